@@ -720,7 +720,7 @@ namespace GarneNo
                             float offset = c.count == 1 ? 0f : Mathf.Lerp(-c.radius * 0.4f, c.radius * 0.4f, i / (float)(c.count - 1));
                             Vector3 at = pos + outward * c.radius * 0.6f + sideways * offset;
                             Vector3 across = sideways * (i % 2 == 0 ? 1f : -1f) + Vector3.up * 0.6f;
-                            MC_SlashVary.Arc(MC_SlashVary.Look.Wind, c.data, at - outward * 0.5f,
+                            MC_SlashVary.Arc(MC_SlashVary.Look.Ribbon, c.data, at - outward * 0.5f,
                                              across.normalized, Vector3.Cross(across.normalized, outward).normalized, 1.4f,
                                              140f, red, 0.35f, 0.3f);
                         }

@@ -76,7 +76,7 @@ namespace GarneNo
                     // direction at the start.
                     dir = Fl(hitAt - c.Pos);
                     MC_Vfx.HitStop(.08f);
-                    Impact(hitAt, Color.white, blast * .7f, fromSky ? ImpactStyle.Slam : ImpactStyle.Punch);
+                    Impact(hitAt, Color.white, blast * .7f, fromSky ? ImpactStyle.Ground : ImpactStyle.Blunt);
                     Shockwave(gp, Color.white, blast * 1.6f, .45f);
                     MC_Vfx.Crater(gp, blast * .45f);
                     Debris(gp, Color.white, blast * .5f);

@@ -90,7 +90,7 @@ namespace GarneNo
                 // target without any flurry.
                 Vector3 dir = Flat(target.mainRig.position - c.Pos);
                 if (style == 2)
-                    MC_SlashVary.Arc(MC_SlashVary.Look.Upward, c.data, target.mainRig.position - dir, Vector3.up,
+                    MC_SlashVary.Arc(MC_SlashVary.Look.BigCrescent, c.data, target.mainRig.position - dir, Vector3.up,
                         Vector3.Cross(Vector3.up, dir).normalized, 1.8f, 160f, colour, 0.4f, 0.4f);
                 MC_Fx3.Punch(target.mainRig.position, dir, colour, 1.3f);
                 MC_Vfx.HitStop(0.08f);

@@ -280,7 +280,7 @@ namespace GarneNo
             };
 
             // Feel: a charging action winds up before it goes.
-            float windup;
+            float windup = 0f;
             // A dead caster never winds up.
             bool gathering = !c.data.Dead && MC_FeelAb.WantsWindup(c, mainAction, out windup);
             // The body poses for the ability: held while the windup winds, or fired as a pulse otherwise.

@@ -103,9 +103,9 @@ namespace GarneNo
                 if (u == null) return true;
                 if (!MC_UnitPowerStore.B(u, sl + ".enabled")) return false;
                 string folder = p.Length > 1 ? p[1] : "";
-                var main = MainAction(u, sl);
-                if (folder == "domain") return MC_DomainRules.IsDomainAbility(main);
-                if (folder == "beam") return main != null && (main.Name + " " + main.Desc).ToLowerInvariant().Contains("beam");
+                var act = MainAction(u, sl);
+                if (folder == "domain") return MC_DomainRules.IsDomainAbility(act);
+                if (folder == "beam") return act != null && (act.Name + " " + act.Desc).ToLowerInvariant().Contains("beam");
                 // Casting, cost, transformed, combo, modifiers and conditions need the slot's own
                 // advanced flag or the global advanced view. Every other folder shows whenever the
                 // slot is on.

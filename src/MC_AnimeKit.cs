@@ -420,7 +420,7 @@ namespace GarneNo
         /// <summary>
         /// None and Point aims become PickPoint. Self aims are used at once.
         /// </summary>
-        static AbAction A(string name, string cat, AbAim aim, string desc,
+        internal static AbAction A(string name, string cat, AbAim aim, string desc,
                           string amountLabel = null, float amount = 0, string radiusLabel = null, float radius = 0,
                           string durationLabel = null, float duration = 0, string countLabel = null, int count = 0)
         {
@@ -442,7 +442,7 @@ namespace GarneNo
         }
 
         // Damages a unit for this move, pushing it and pausing the game a moment on a heavy hit.
-        internal static void Hurt(MC_AbilityCtx c, DataHandler d, float damage, Vector3 push, float up = 0f)
+        internal static void Hurt(MC_AbilityCtx c, DataHandler d, float damage, Vector3 push = default(Vector3), float up = 0f)
         {
             // All of these guards return before damage, hit stop and knockback, so a blocked hit
             // has no effect at all.
@@ -494,7 +494,7 @@ namespace GarneNo
             return (p - (a + ab * t)).magnitude;
         }
 
-        static void Root(MC_AbilityCtx c, float seconds)
+        internal static void Root(MC_AbilityCtx c, float seconds)
         {
             // A 0.05 move multiplier for the given seconds roots the caster almost completely.
             MC_TimedBuff.For(c.data)?.Set("mc_channel", 0.05f, 0f, 0f, seconds); // stand still while it lands
@@ -530,7 +530,7 @@ namespace GarneNo
         // A timed buff with a glowing aura. Regen heals and drain costs a share of max health
         // every quarter second; tick runs every tickEvery seconds.
         internal static void Aura(MC_AbilityCtx c, float seconds, Color colour,
-                                  float move, float attack, float reduction,
+                                  float move, float attack = 0f, float reduction = 0f,
                                   float regen = 0f, float drainPercent = 0f, Action tick = null, float tickEvery = 1f)
         {
             // The buff key includes the slot, so auras from two slots are separate entries.
@@ -610,7 +610,7 @@ namespace GarneNo
                 Color g = lit != null ? lit.color : Col(c, new Color(0.3f, 0.5f, 1f));
                 bool gold = g.r > 0.8f && g.g > 0.25f && g.g < 0.75f && g.b < 0.35f;
                 MC_SigFx.Dress(orb.transform, g, gold ? 2.4f : 1.7f,
-                    gold ? MC_SigFx.Shot.Pin : (MC_FxPlus.Bright(g) ? MC_SigFx.Shot.Climb : MC_SigFx.Shot.Wreath),
+                    gold ? MC_SigFx.Shot.Fire : (MC_FxPlus.Bright(g) ? MC_SigFx.Shot.Energy : MC_SigFx.Shot.Dark),
                     range / Mathf.Max(1f, speed) + 2f, MC_SigCast.Fam(c));
             }
             float travelled = 0f;

@@ -20,7 +20,7 @@ namespace GarneNo {
     }
 
     /// <summary>Floating hex/data text above a unit - chromatic aberration offset so it reads as corrupted data.</summary>
-    public static void GlitchText(Vector3 at, string text, Color colour, float size) {
+    public static void GlitchText(Vector3 at, string text, Color colour, float size = 0.5f) {
       // Offset magenta and cyan copies go first so the main text draws over them.
       MC_WorldText.Show(at + new Vector3(0.05f, 0, 0), text, new Color(1f, 0.1f, 0.6f, 0.6f), size, 0.9f);
       MC_WorldText.Show(at - new Vector3(0.05f, 0, 0), text, new Color(0.1f, 1f, 1f, 0.6f), size, 0.9f);

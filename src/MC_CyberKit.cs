@@ -144,8 +144,8 @@ namespace GarneNo
                     DataHandler me = c.data; float secs = Mathf.Max(0.5f, c.duration); float pw = c.amount / 100f;
                     Color red = new Color(1f, 0.15f, 0.2f);
                     MC_CyberFx.Glitch(0.5f, 1f); MC_CyberFx.GlitchText(c.data.mainRig.position + Vector3.up * 2.2f, "RELIC", red, 0.8f);
-                    MC_AnimeKit.Aura(c, secs, red, 1f + pw * 0.4f, power: pw, riseHeight: 0.15f,
-                        onTick: () => { if (MC_PFx.Alive(me)) MC_CyberFx.Scan(me, UnityEngine.Random.value < 0.5f ? red : Cyan, 0.25f); }, tickEvery: 0.6f);
+                    MC_AnimeKit.Aura(c, secs, red, 1f + pw * 0.4f, attack: pw, reduction: 0.15f,
+                        tick: () => { if (MC_PFx.Alive(me)) MC_CyberFx.Scan(me, UnityEngine.Random.value < 0.5f ? red : Cyan, 0.25f); }, tickEvery: 0.6f);
                     break;
                 }
                 // Every name without a case of its own lands here. A new entry that isn't a
@@ -208,7 +208,7 @@ namespace GarneNo
             float secs = Mathf.Max(0.5f, c.duration);
             // Regen is 8% of slam damage per second, but at least 5. The default 140 gives 11.2
             // per second.
-            MC_AnimeKit.Aura(c, secs, red, 1.1f, 0.6f, 0.4f, regenPerSec: Mathf.Max(5f, c.amount * 0.08f));
+            MC_AnimeKit.Aura(c, secs, red, 1.1f, 0.6f, 0.4f, regen: Mathf.Max(5f, c.amount * 0.08f));
             MC_Cyber cyber = MC_Cyber.For(c.data); if (cyber != null) cyber.AddHeat(35f);
         }
 

@@ -375,7 +375,7 @@ namespace GarneNo
                     live[i] = true; left++;
 
                     MC_FxPlus.Glow(from, Orange, 0.6f * size, 0.06f, false);
-                    MC_SigFx.Shape(MC_SigFx.Form.Spike, from, Quaternion.LookRotation(-vel[i]), Vector3.one * 0.15f, new Vector3(0.4f, 0.4f, 1.2f), 0.15f, MC_MightPlay.A(Orange, 0.8f));
+                    MC_SigFx.Shape(MC_SigFx.Form.Needle, from, Quaternion.LookRotation(-vel[i]), Vector3.one * 0.15f, new Vector3(0.4f, 0.4f, 1.2f), 0.15f, MC_MightPlay.A(Orange, 0.8f));
                 }
 
                 // If he dies, unfired rounds are dropped. Missiles already in flight carry on.

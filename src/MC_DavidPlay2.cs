@@ -114,9 +114,9 @@ namespace GarneNo
             // Fixed at 6 m × √size. This swing does not read c.radius.
             float reach = 6f * Mathf.Sqrt(size);
             MC_FxPlus.Glow(mouth, Color.white, 1.6f * size, 0.08f, true);
-            MC_SigFx.Shape(MC_SigFx.Form.Spike, mouth, Quaternion.LookRotation(fwd), new Vector3(0.3f, 0.3f, 0.6f) * size,
+            MC_SigFx.Shape(MC_SigFx.Form.Needle, mouth, Quaternion.LookRotation(fwd), new Vector3(0.3f, 0.3f, 0.6f) * size,
                            new Vector3(1.4f, 1.4f, 3f) * size, 0.18f, MC_MightPlay.A(Orange, 0.85f));
-            MC_SigFx.Shape(MC_SigFx.Form.Spike, mouth, Quaternion.LookRotation(fwd), new Vector3(0.6f, 0.6f, 1f) * size,
+            MC_SigFx.Shape(MC_SigFx.Form.Needle, mouth, Quaternion.LookRotation(fwd), new Vector3(0.6f, 0.6f, 1f) * size,
                            new Vector3(2.2f, 2.2f, reach) * size, 0.3f, MC_MightPlay.A(new Color(0.75f, 0.72f, 0.7f), 0.45f));
             // the pellets
             for (int m = 0; m < 14; m++)

@@ -312,7 +312,7 @@ namespace GarneNo
                 Ghost(d, 0.35f);
 
                 if (i % 2 == 0)
-                    MC_SigFx.Shape(MC_SigFx.Form.Spike, d.mainRig.position, Quaternion.LookRotation(-flat), Vector3.one * 0.5f * size,
+                    MC_SigFx.Shape(MC_SigFx.Form.Needle, d.mainRig.position, Quaternion.LookRotation(-flat), Vector3.one * 0.5f * size,
                                    new Vector3(1.6f, 1.6f, 3.5f) * size, 0.3f, MC_MightPlay.A(Violet, 0.7f));
                 yield return null;
             }
@@ -321,7 +321,7 @@ namespace GarneNo
             // Impact: a dome over the landing point.
             MC_Vfx.HitStop(0.1f);
             MC_FxStyle.Dome(landing, r, Violet, 0.6f, MC_FxStyle.Family.Cyber);
-            MC_SigFx.Shape(MC_SigFx.Form.Dome, landing, Quaternion.identity, new Vector3(r * 0.3f, r * 0.15f, r * 0.3f),
+            MC_SigFx.Shape(MC_SigFx.Form.Ball, landing, Quaternion.identity, new Vector3(r * 0.3f, r * 0.15f, r * 0.3f),
                            new Vector3(r * 1.8f, r * 0.9f, r * 1.8f), 0.45f, MC_MightPlay.A(Cyan, 0.45f));
             MC_SigFx.Shape(MC_SigFx.Form.Ring, landing + Vector3.up * 0.2f, Quaternion.identity, Vector3.one,
                            Vector3.one * r * 2.6f, 0.5f, Violet);
@@ -461,7 +461,7 @@ namespace GarneNo
             MC_HeroFx.ImpactFrame(point + Vector3.up, Violet, 1.4f);
             MC_FxStyle.Dome(point, r, Violet, 0.9f, Fam);
             MC_InvertSphere.Make(point + Vector3.up * r * 0.3f, r * 1.4f, 0.06f, 0.3f);
-            MC_SigFx.Shape(MC_SigFx.Form.Dome, point + Vector3.up * r * 0.6f, Quaternion.identity, new Vector3(r * 2.2f, r * 1.2f, r * 2.2f),
+            MC_SigFx.Shape(MC_SigFx.Form.Ball, point + Vector3.up * r * 0.6f, Quaternion.identity, new Vector3(r * 2.2f, r * 1.2f, r * 2.2f),
                            new Vector3(r * 2.4f, r * 0.15f, r * 2.4f), 0.4f, MC_MightPlay.A(new Color(0.15f, 0.05f, 0.3f), 0.7f));
             MC_SigFx.Shape(MC_SigFx.Form.Ring, point + Vector3.up * 0.2f, Quaternion.identity, Vector3.one, Vector3.one * r * 3f, 0.7f, Violet);
             MC_SigFx.Shape(MC_SigFx.Form.Ring, point + Vector3.up * 0.5f, Quaternion.identity, Vector3.one, Vector3.one * r * 2.2f, 0.6f, MC_MightPlay.A(Cyan, 0.8f), default, 0, 0.1f);

@@ -350,7 +350,7 @@ namespace GarneNo
                         default: // slashes, the domain default
                             {
                                 var dir = UnityEngine.Random.onUnitSphere;
-                                MC_SlashVary.Arc(MC_SlashVary.Look.Clean, c.data, at - dir * 0.6f,
+                                MC_SlashVary.Arc(MC_SlashVary.Look.Generic, c.data, at - dir * 0.6f,
                                     Vector3.Cross(dir, Vector3.up).normalized, dir, 1.1f, 120f, col, 0.3f, 0.25f);
                                 MC_AnimeKit.Hurt(c, d, c.amount);
                             }

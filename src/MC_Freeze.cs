@@ -248,7 +248,7 @@ namespace GarneNo
 
         public static bool IsShotFrozen(GameObject go) { return go != null && shots.ContainsKey(go); }
 
-        public static void HoldUnit(DataHandler d, object key, float until, bool holdDamage, float mult)
+        public static void HoldUnit(DataHandler d, object key, float until, bool holdDamage = false, float mult = 1f)
         {
             if (!MC_PFx.Alive(d) || d.unit == null) return;
             // The scale only means something when there is something to scale.

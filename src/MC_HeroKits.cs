@@ -1827,7 +1827,7 @@ namespace GarneNo
         {
             var t = Target(c, Mathf.Max(c.radius, 12f));
             if (t == null) yield break;
-            var red = new Color(0.95f, 0.08f, 0.12f), black = new Color(0.05f, 0.02f, 0.04f);
+            Color red = new Color(0.95f, 0.08f, 0.12f), black = new Color(0.05f, 0.02f, 0.04f);
             // Blinks in for the first hit, like any Black Flash.
             Blink(c, Beside(c, t, 1.1f), black);
             var dir = Flat(t.mainRig.position - c.Pos);

@@ -11,9 +11,40 @@ namespace GarneNo
 {
     public static partial class MC_Kits3Domain
     {
-        private static Dictionary<string, Mesh> meshes;
-        private static Material toon;
-        private static Material toonFlat;
+        private const string Resource = "UCPP.Bundles.ucpp_domain.ugm";
+
+        // Without the bundle in the DLL no model loads, and every Spawn returns null.
+        private static void Load()
+        {
+            byte[] raw = Bytes(Resource);
+            if (raw != null) ReadModels(raw);
+        }
+
+        // The kit's own sky art for a domain key, read once; a missing one is remembered as null.
+        public static Texture2D Sky(string key)
+        {
+            Texture2D tex;
+            if (skies.TryGetValue(key, out tex)) return tex;
+            byte[] png = Bytes("UCPP.Bundles.dom_" + key + "_sky.png");
+            if (png != null)
+            {
+                tex = new Texture2D(2, 2) { hideFlags = HideFlags.HideAndDontSave };
+                if (!tex.LoadImage(png)) tex = null;
+            }
+            skies[key] = tex;
+            return tex;
+        }
+
+        private static byte[] Bytes(string resource)
+        {
+            using (Stream s = typeof(MC_Kits3Domain).Assembly.GetManifestResourceStream(resource))
+            {
+                if (s == null) return null;
+                var m = new MemoryStream();
+                s.CopyTo(m);
+                return m.ToArray();
+            }
+        }
 
         private static void ReadModels(byte[] raw)
         {
@@ -103,7 +134,7 @@ namespace GarneNo
 
         // A piece: mesh + toon mat, placed under `parent`.
         internal static Transform Spawn(string model, Transform parent, Vector3 localPos,
-            Quaternion localRot, float scale, bool outline)
+            Quaternion localRot, float scale, bool outline = false)
         {
             Mesh mesh = Mesh(model);
             if (mesh == null) return null;

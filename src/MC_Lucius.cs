@@ -775,7 +775,7 @@ public static class MC_Lucius
             "Passive for Lucius: his black grimoire floats at his side, and his " +
             "Chrono Magic shows him the blow before it lands: one hit in four " +
             "simply misses him, leaving a trail of afterimages.",
-            extra: "Lasts (s)", b: 999f),
+            durationLabel: "Lasts (s)", duration: 999f),
         MC_AnimeKit.A(NSoul, BC, AbAim.Enemy,
             "Soul Magic: he steps in and lays a hand on the target's head and " +
             "alters its soul. It is hurt from within, dazed and cannot use its " +
@@ -785,7 +785,7 @@ public static class MC_Lucius
             "He purifies Astaroth's power: the grimoire's cover turns white and " +
             "a holy light surrounds him. For a while he hits harder, takes less " +
             "damage and heals from what he deals.",
-            extra: "Lasts (s)", b: 10f),
+            durationLabel: "Lasts (s)", duration: 10f),
         MC_AnimeKit.A(NStop, BC, AbAim.Enemy,
             "Time Magic: he slows time to a halt for the target. It hangs frozen " +
             "in a restraining clock glyph, then takes all the damage it was " +

@@ -74,7 +74,7 @@ namespace GarneNo
             // The stretch is drawn at the source's scale, so divide it out;
             // a punch thrown from a giant lands the same size as one from a
             // normal unit.
-            float src = Mathf.Clamp(owner.mainRig.lossyScale.y, 0.6f, 3f);
+            float src = Mathf.Clamp(owner.mainRig.transform.lossyScale.y, 0.6f, 3f);
             // Example: thickness 0.1 on an arm of a normal-size unit (src 1) gives 0.1 / 0.17 ≈
             // 0.59; a unit twice as big gives about 0.29. Legs divide by 0.2 instead.
             real.thick = thickness / ((real.IsLeg ? 0.2f : 0.17f) * src);
@@ -131,7 +131,7 @@ namespace GarneNo
         /// drawn limb.</summary>
         public static IEnumerator Punch(Transform from, System.Func<Vector3> to,
             Color arm, Color fist, float thickness, float fistScale,
-            float outT, float holdT, float backT, System.Action<Vector3> onReach,
+            float outT, float holdT, float backT, System.Action<Vector3> onReach = null,
             float arc = 0f, float bend = 0f, float spin = 0f, Color? trail = null,
             System.Action<Vector3> onTravel = null)
         {
@@ -146,7 +146,7 @@ namespace GarneNo
                 bool isLeg = from == owner.footLeft || from == owner.footRight
                     || from == owner.legLeft || from == owner.legRight
                     || from.position.y < owner.mainRig.position.y - 0.4f
-                        * Mathf.Max(0.5f, owner.mainRig.lossyScale.y);
+                        * Mathf.Max(0.5f, owner.mainRig.transform.lossyScale.y);
                 // A source scaled 2 counts as low below 0.8 under the rig centre; scale is floored
                 // at 0.5, so the line is never above 0.2. If no limb can be claimed, a drawn limb
                 // is used.
@@ -369,7 +369,7 @@ namespace GarneNo
                     MC_FxPlus.Puffs(f, MC_Luffy.Steam, 0.6f, 120f, 1.6f, 2.4f);
                     MC_HeroFx.Say(data, "GEAR... SECOND!", new Color(1f, 0.6f, 0.7f)); break;
                 case 2:
-                    MC_HeroFx.Say(data, "GEAR THIRD!");
+                    MC_HeroFx.Say(data, "GEAR THIRD!", Color.white);
                     MC_Vfx.Burst(pos, MC_Luffy.Steam, 30, 3f, 0.4f, 0.6f, -0.3f, 0.5f); break;
                 case 3:
                     MC_HeroFx.Say(data, "GEAR FOURTH!!", MC_Luffy.Red, 1.1f, 1.6f);

@@ -1356,9 +1356,9 @@ namespace GarneNo
 			Vector3 dir = MC_AnimeKit.Flat(me.mainRig.transform.forward).normalized;
 			Vector3 start = me.mainRig.position + dir * 1.2f + Vector3.up * 0.3f;
 			GameObject wave = new GameObject("MC_Getsuga");
-			Mesh mesh = MC_ModelKit.Blade(0f, 1f, 0.35f, 0.04f, 0.5f, bent: true, doubleEdge: false);
+			Mesh mesh = MC_ModelKit.Blade(0f, 1f, 0.35f, 0.04f, 0.5f, sharpTip: true);
 			wave.AddComponent<MeshFilter>().sharedMesh = mesh;
-			wave.AddComponent<MeshRenderer>().sharedMaterial = MC_ModelKit.Mat(new Color(0.55f, 0.75f, 1f), unlit: true);
+			wave.AddComponent<MeshRenderer>().sharedMaterial = MC_ModelKit.Mat(new Color(0.55f, 0.75f, 1f), glow: true);
 			wave.AddComponent<MC_OwnedMesh>().mesh = mesh;
 			wave.transform.localScale = new Vector3(1f, 3.2f, 1.6f);
 			HashSet<DataHandler> hit = new HashSet<DataHandler>();

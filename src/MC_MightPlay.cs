@@ -464,9 +464,9 @@ namespace GarneNo  // UC++'s compiled classes live in GarneNo
             Vector3 g = MC_PFx.Ground(c.Pos + dir * 1.4f * size);
             // Two counter-spinning domes rise from the ground: a wide one of air and a narrower,
             // taller gold one.
-            MC_SigFx.Shape(MC_SigFx.Form.Dome, g, Quaternion.identity, new Vector3(radius * 0.3f, 2f, radius * 0.3f),
+            MC_SigFx.Shape(MC_SigFx.Form.Ball, g, Quaternion.identity, new Vector3(radius * 0.3f, 2f, radius * 0.3f),
                 new Vector3(radius * 0.7f, 13f * size, radius * 0.7f), 0.9f, A(Air, 0.8f), default, 260f);
-            MC_SigFx.Shape(MC_SigFx.Form.Dome, g, Quaternion.identity, new Vector3(radius * 0.15f, 3f, radius * 0.15f),
+            MC_SigFx.Shape(MC_SigFx.Form.Ball, g, Quaternion.identity, new Vector3(radius * 0.15f, 3f, radius * 0.15f),
                 new Vector3(radius * 0.35f, 16f * size, radius * 0.35f), 0.7f, A(Gold, 0.7f), default, -320f);
             MC_SigFx.Shape(MC_SigFx.Form.Ring, g + Vector3.up * 0.15f, Quaternion.identity,
                 Vector3.one * 0.8f, Vector3.one * radius * 2.2f, 0.6f, Air);          // wave along the ground
@@ -1031,7 +1031,7 @@ namespace GarneNo  // UC++'s compiled classes live in GarneNo
             MC_HeroFx.ImpactFrame(g + Vector3.up, Gold, 1.4f);
             MC_FxStyle.Dome(g, radius, Air, 0.9f, Fam);
             // The landing: an inverted dome of air, two expanding rings, cracks, a crater and debris.
-            MC_SigFx.Shape(MC_SigFx.Form.InvertedDome, g, Quaternion.identity,
+            MC_SigFx.Shape(MC_SigFx.Form.Ball, g, Quaternion.identity,
                 new Vector3(radius * 0.4f, radius * 0.2f, radius * 0.4f), new Vector3(radius * 2.2f, radius * 1.1f, radius * 2.2f),
                 0.6f, new Color(1, 1, 1, 0.6f));
             MC_SigFx.Shape(MC_SigFx.Form.Ring, g + Vector3.up * 0.2f, Quaternion.identity, Vector3.one,

@@ -686,7 +686,7 @@ namespace GarneNo
                     var d = Aim(c, c.radius + 3f);
                     var star = Stand(c, n, "Star Platinum", steel, "ORA!", 1.1f, 0.9f);
                     // The finger starts 0.6 m in front of the caster and reaches at least 2 m.
-                    var from = c.Pos + Vector3.up * 0.4f + d * 0.6f, to = from + d * Mathf.Max(2f, c.radius);
+                    Vector3 from = c.Pos + Vector3.up * 0.4f + d * 0.6f, to = from + d * Mathf.Max(2f, c.radius);
                     if (star != null) { star.Anchor(c.Pos + d * 0.6f, to); star.Punch(to, 0, 0.25f); }
                     MC_FxPlus.Beam(new[] { from, to }, steel, 0.35f, 0.4f, 0.7f);
                     MC_FxPlus.Beam(new[] { from, to }, Color.white, 0.1f, 0.3f, 0.7f);
@@ -2183,7 +2183,7 @@ namespace GarneNo
         // Orbital Strike
         private static IEnumerator Orbital(MC_AbilityCtx c)
         {
-            var red = new Color(1f, 0.15f, 0.15f), beam = Col(c, new Color(0.7f, 0.9f, 1f));
+            Color red = new Color(1f, 0.15f, 0.15f), beam = Col(c, new Color(0.7f, 0.9f, 1f));
             var foe = T(c, 60f);
             var at = foe != null ? foe.mainRig.position : c.Pos + c.Forward * 8f;
             float lockOn = Mathf.Max(0.2f, c.duration), r = Mathf.Max(1f, c.radius);

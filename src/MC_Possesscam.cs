@@ -449,7 +449,7 @@ public class MC_FormLook : MonoBehaviour
         Show(entries[entries.Count - 1].look, entries[entries.Count - 1].fam);
 
         if(shown != null && shown.ki && shown.aura.a > 0f && MC_SigFx.AuraOn)
-            MC_SigFx.Aura(data.mainRig.transform, shown.bolts.a > 0f ? MC_SigFx.Kind.MassiveLightning : MC_SigFx.Kind.GoldAura,
+            MC_SigFx.Aura(data.mainRig.transform, shown.bolts.a > 0f ? MC_SigFx.Kind.KiSpark : MC_SigFx.Kind.Ki,
                           shown.aura, Color.Lerp(shown.aura, Color.white, .7f), 0.5f, MC_FxStyle.Family.Vfx);
         if(auraGo != null) PlaceAura();
         if(celAura) CelAura();

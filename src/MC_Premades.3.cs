@@ -667,7 +667,7 @@ namespace GarneNo
         /// <summary>A template for premades: the first vanilla unit whose name
         /// contains one of the keys, tried in order, else the first unit in
         /// the game.</summary>
-        internal static UnitBlueprint Template(string[] bases)
+        internal static UnitBlueprint Template(params string[] bases)
         {
             List<UnitBlueprint> candidates = new List<UnitBlueprint>();
             foreach (IDatabaseEntity entity in MC_DatabaseMaster._instance.db.UnitList)

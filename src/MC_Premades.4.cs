@@ -53,7 +53,7 @@ namespace GarneNo
         }
 
         // Colour slots filled on a worn prop.
-        private const int BigHit = 12;
+        private const int ColourSlots = 12;
 
         private static void Clothe(UnitBlueprint bp, Hero h)
         {
@@ -147,11 +147,11 @@ namespace GarneNo
                             idx.Add(PaletteIndex(c));
                     if (idx.Count > 0)
                     {
-                        data.m_colors = new int[BigHit];
-                        data.m_isTeamColor = new bool[BigHit];
+                        data.m_colors = new int[ColourSlots];
+                        data.m_isTeamColor = new bool[ColourSlots];
                         // Example: "#ff0000/#00ff00" puts red in slot 0 and green in slots 1 to
                         // 11.
-                        for (int i = 0; i < BigHit; i++)
+                        for (int i = 0; i < ColourSlots; i++)
                             data.m_colors[i] = idx[Mathf.Min(i, idx.Count - 1)];
                     }
                 }

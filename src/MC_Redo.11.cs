@@ -339,9 +339,9 @@ namespace GarneNo
                             if (NearCam(at, 14f)) MC_CyberFx.Glitch(0.2f, 0.6f);
                             foreach (var f in MC_AnimeKit.Foes(c, at, r))
                             {
-                                // A foe with DisruptBuff takes at least 1.5× damage; a buff value
+                                // A foe with passive 50 (Cybernetic) takes at least 1.5× damage; a buff value
                                 // of 80 gives 1.8×.
-                                float mult = MC_Passives.Has(f, SE.DisruptBuff, out var dbl, out _) ? 1f + Mathf.Max(dbl, 50f) / 100f : 1f;
+                                float mult = MC_Passives.Has(f, 50, out var dbl, out _) ? 1f + Mathf.Max(dbl, 50f) / 100f : 1f;
                                 MC_AnimeKit.Hurt(c, f, power * 0.5f * mult, Vector3.zero, 0f);
                                 // An existing Silenced component is reused, and its expiry is
                                 // overwritten to now + dur.

@@ -87,7 +87,7 @@ namespace GarneNo
 
             internal static void Strain(MC_AbilityCtx c, IEnumerator move)
             {
-                MC_SandeAI.Load(c.data);
+                MC_SandeAI.Load(c.data, 3f);
                 R.StartCoroutine(move);
             }
 
@@ -103,7 +103,7 @@ namespace GarneNo
 
             internal static void TimeSkip(MC_AbilityCtx c)
             {
-                MC_SandeAI.Load(c.data);
+                MC_SandeAI.Load(c.data, 3f);
                 if (!NeedSande(c)) return;
                 var t = MC_AnimeKit.Target(c, Mathf.Max(3f, c.radius));
                 if (t == null) return;
@@ -247,7 +247,7 @@ namespace GarneNo
                 var foes = MC_AnimeKit.NearestFoes(c, n, Mathf.Max(3f, c.radius));
                 if (foes.Count == 0) yield break;
                 // mark every target
-                foreach (var f in foes) Glyph(f.mainRig.position + Vector3.up * 0.2f, Red, 0.45f, 0.6f);
+                foreach (var f in foes) Glyph(f.mainRig.position + Vector3.up * 0.2f, Red, 0.45f, 0.6f, false);
                 // held is read once. Rounds fired during a run all wait until it ends, even if it
                 // ends mid-volley.
                 bool held = MC_Sande.Running(c.data);
@@ -333,7 +333,7 @@ namespace GarneNo
 
             internal static void Immuno(MC_AbilityCtx c)
             {
-                MC_Cyber.For(c.data)?.Load();
+                MC_Cyber.For(c.data)?.Load(3f);
                 var col = MC_AnimeKit.Col(c, new Color(0.6f, 0.9f, 1f));
                 doses.TryGetValue(c.data, out int used);
                 // At least one dose is always allowed, even when count is 0 or less.
@@ -398,7 +398,7 @@ namespace GarneNo
                 var col = MC_AnimeKit.Col(c, new Color(0.75f, 0.85f, 1f));
                 float reach = Mathf.Max(2f, c.radius);
                 var hand = Hand(me, true);
-                float charge = MC_AnimeKit.Charge(c);
+                float charge = MC_AnimeKit.Charge(c, 0.3f);
                 if (charge > 0f)
                 {
                     R.StartCoroutine(MC_HeroFx.Inflow(hand, Vector3.zero, col, charge, 2f));

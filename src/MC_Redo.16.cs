@@ -104,7 +104,7 @@ namespace GarneNo
                         MC_UnitOps.Teleport(c.data, MC_UnitOps.SafeOffset(anchor, foe.mainRig.position + side - anchor));
                         // The knockback direction is measured from the new position after the
                         // teleport.
-                        MC_HeroKits.Strike(c, foe, 45f, Flat(foe.mainRig.position - c.Pos) * 8f, 3f, silver);
+                        MC_HeroKits.Strike(c, foe, 45f, Flat(foe.mainRig.position - c.Pos) * 8f, 3f, silver, MC_Element.Physical, false);
                         // Only the first foe in range is struck per 0.6 s tick.
                         MC_Redo.Impact(foe.mainRig.position, silver, 0.9f, MC_Redo.ImpactStyle.Pierce); break;
                     }
@@ -138,7 +138,7 @@ namespace GarneNo
                         // level's buff ends when the form ends.
                         MC_TimedBuff.For(c.data)?.Set("mc_kaioken", move[level], attack[level], 0f, left);
                         MC_HeroFx.Say(c.data, names[level], red, 0.9f + level * 0.15f, 1.6f);
-                        FormBurst(c, red, 0.8f + level * 0.35f);
+                        FormBurst(c, red, 0.8f + level * 0.35f, null);
                         MC_CombatHud.Flash(new Color(1f, 0.15f, 0.1f), 0.2f + level * 0.1f, 0.15f);
                         if (level == 2) { MC_Feel.RaiseDebris(c.Feet, 1.2f, left, 14); MC_Vfx.HitStop(0.06f); }
                     }

@@ -83,7 +83,7 @@ namespace GarneNo
                 Vector3 d = Flat(t.mainRig.position - c.Pos);
                 MC_Vfx.HitStop(0.06f);
                 MC_HeroFx.ImpactFrame(t.mainRig.position, col, 1f);
-                MC_HeroKits.Strike(c, t, c.amount * 5f, d * 16f, 5f, col, MC_Element.Physical);
+                MC_HeroKits.Strike(c, t, c.amount * 5f, d * 16f, 5f, col, MC_Element.Physical, false);
                 Impact(t.mainRig.position, col, 1.5f, ImpactStyle.Blunt);
                 MC_Fx3.AirBlast(c.Pos, d, 8f, 30f, col, 1f);
                 MC_CamShake.ShakeDir(d, 0.25f, 0.25f);
@@ -428,7 +428,7 @@ namespace GarneNo
                 MC_AnimeKit.Foes(c, at, r);
 
             internal static void Hurt(MC_AbilityCtx c, DataHandler d, float dmg,
-                                      Vector3 push, float up = 0f)
+                                      Vector3 push = default(Vector3), float up = 0f)
             { MC_AnimeKit.Hurt(c, d, dmg, push, up); }
 
             internal static bool Alive(DataHandler d) => MC_PFx.Alive(d);

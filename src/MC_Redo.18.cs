@@ -14,7 +14,7 @@ namespace GarneNo
             /// limbs and an aura for the duration; past a fifth the body takes damage every second.</summary>
             internal static IEnumerator OfaPercent(MC_AbilityCtx c)
             {
-                Color col = c.Col(Green);
+                Color col = MC_AnimeKit.Col(c, Green);
                 // Amount is clamped to 1..100, so pct runs from 0.01 to 1.
                 float pct = Mathf.Clamp(c.amount, 1f, 100f) / 100f;
                 float life = Mathf.Max(0.5f, c.duration);
@@ -78,7 +78,7 @@ namespace GarneNo
             internal static IEnumerator DangerSense(MC_AbilityCtx c)
             {
                 Color col = Color.white;
-                var p = OfaPassive(c, c.Col(Green)); if (p != null) p.reach = Mathf.Clamp(c.radius, 0f, 90f);
+                var p = OfaPassive(c, MC_AnimeKit.Col(c, Green)); if (p != null) p.reach = Mathf.Clamp(c.radius, 0f, 90f);
 
                 var me = c.data;
                 var head = Head(me);
@@ -150,7 +150,7 @@ namespace GarneNo
             /// triple damage, then dashes to the target and strikes.</summary>
             internal static IEnumerator FaJin(MC_AbilityCtx c)
             {
-                Color col = Color.Lerp(c.Col(Green), new Color(1f, 0.95f, 0.4f), 0.45f);
+                Color col = Color.Lerp(MC_AnimeKit.Col(c, Green), new Color(1f, 0.95f, 0.4f), 0.45f);
                 var foe = T(c, Mathf.Max(4f, c.radius + 6f));
                 if (foe == null) yield break;
 
@@ -201,7 +201,7 @@ namespace GarneNo
             {
                 var foe = T(c, Mathf.Max(5f, c.radius));
                 if (foe == null) yield break;
-                Color col = c.Col(Green);
+                Color col = MC_AnimeKit.Col(c, Green);
                 Color hot = new Color(1f, 0.95f, 0.5f);
                 int hits = Mathf.Clamp(c.count, 2, 20);
                 // Stays upright long enough to cover every hit: 10 hits give 2 s.
@@ -233,7 +233,7 @@ namespace GarneNo
                     {
                         Smash(c, foe, c.amount * 2f, away * 20f, 7f, hot,
                             MC_Redo.ImpactStyle.Blast, 2f);
-                        MC_Redo.WindTunnel(foe.mainRig.position - away, away, 5f, 2.5f, col_i);
+                        WindTunnel(foe.mainRig.position - away, away, 5f, 2.5f, col_i, 1f);
                     }
                     else
                     {
@@ -254,7 +254,7 @@ namespace GarneNo
             {
                 var foe = T(c, 30f);
                 if (foe == null) yield break;
-                Color col = c.Col(Green);
+                Color col = MC_AnimeKit.Col(c, Green);
                 float r = Mathf.Max(2f, c.radius);
                 var start = c.Pos;
                 var above = Lead(foe, 0.8f) + Vector3.up * 7f;
@@ -348,7 +348,7 @@ namespace GarneNo
             /// binds it for the duration.</summary>
             internal static IEnumerator Blackwhip(MC_AbilityCtx c)
             {
-                Color col = c.Col(Green);
+                Color col = MC_AnimeKit.Col(c, Green);
                 float reach = Mathf.Max(4f, c.radius);
                 var targets = MC_AnimeKit.NearestFoes(c, Mathf.Clamp(c.count, 1, 8), reach);
                 if (targets.Count == 0) yield break;
@@ -474,7 +474,7 @@ namespace GarneNo
             /// scarf, pulls it in and stuns it.</summary>
             internal static IEnumerator Erasure(MC_AbilityCtx c)
             {
-                Color red = c.Col(new Color(0.95f, 0.1f, 0.1f));
+                Color red = MC_AnimeKit.Col(c, new Color(0.95f, 0.1f, 0.1f));
                 float r = Mathf.Max(2f, c.radius);
                 float secs = Mathf.Max(0.5f, c.duration);
                 MC_Vfx.GlowEyes(c.unit, red, secs);

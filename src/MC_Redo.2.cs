@@ -9,13 +9,6 @@ namespace GarneNo
     public static partial class MC_Redo
     {
         /// <summary>
-        /// Resolved on every access, so each move uses whatever runner instance exists when it
-        /// fires, not when it was registered. If Inst is null at that moment, the StartCoroutine
-        /// call throws a NullReferenceException.
-        /// </summary>
-        static MC_KitRunner R => MC_KitRunner.Inst;
-
-        /// <summary>
         /// Binds each hero move name to a routine that runs on the shared runner. The name string
         /// is the key the move is registered under, so renaming a string changes which name
         /// triggers the routine. Every routine here receives only the acting unit; the ability

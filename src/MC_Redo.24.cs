@@ -74,7 +74,7 @@ namespace GarneNo
                             MC_UnitOps.Impulse(near, away * 12f + Vector3.up * 3f);
                             Pin(near, "mc_ger_zero", 0.6f);
                         }
-                        else if (stand != null) stand.Anchor();
+                        else if (stand != null) stand.Anchor(null, null);
                     }
                     yield return null;
                 }

@@ -10,7 +10,7 @@ namespace GarneNo
 {
 	public static partial class MC_Redo
 	{
-		private static class JoJo
+		private static partial class JoJo
 		{
 			// Chibaku Tensei: a dark orb flies up over the target, raises rocks from the ground and pulls nearby foes into a ball
 			// around it for a while, then drops the whole thing in one crushing smash.
@@ -322,7 +322,7 @@ namespace GarneNo
 							// cleave, 75 for a crescent.
 							if (Vector3.Angle(Flat(f.mainRig.position - c.Pos), dir) > (cleave ? 35f : 75f)) continue;
 							MC_AnimeKit.Hurt(c, f, c.amount * (cleave ? 1.4f : 1f), dir * 8f, cleave ? 1f : 3f);
-							MC_Redo.Impact(f.mainRig.position, col, 1f, cleave ? MC_Redo.ImpactStyle.Sever : MC_Redo.ImpactStyle.Gouge);
+							MC_Redo.Impact(f.mainRig.position, col, 1f, cleave ? MC_Redo.ImpactStyle.Pierce : MC_Redo.ImpactStyle.Blunt);
 						}
 					}
 					yield return null;

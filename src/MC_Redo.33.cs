@@ -57,7 +57,7 @@ namespace GarneNo
                     // when the caster is gone and no copies are made.
                     Kill(lumps[i]);
                     if (!Ok(c)) continue;
-                    MC_SeriesLook.Blood(spots[i] + Vector3.up * 0.5f);
+                    MC_SeriesLook.Blood(spots[i] + Vector3.up * 0.5f, 1f);
                     MC_FxPlus.Streaks(spots[i] + Vector3.up * 0.5f, Soul, 12, 3f, 0.4f, 0.07f, 0.5f);
                     // Foes are reused round robin when there are more lumps than foes. With 5
                     // lumps and 2 foes, the lumps copy foes 0, 1, 0, 1, 0. A foe destroyed since

@@ -532,7 +532,7 @@ namespace GarneNo
                     Vector3 at = struck[i].mainRig.position;
                     Hurt(c, struck[i], c.amount, dirs[i] * 3f, 2f);
                     MC_Redo.Slash(at, dirs[i], MC_FxPlus.Hot(col, 0.4f), 1.4f,
-                        i % 2 == 0 ? MC_Redo.SlashStyle.Vertical : MC_Redo.SlashStyle.Horizontal);
+                        i % 2 == 0 ? MC_Redo.SlashStyle.Cleave : MC_Redo.SlashStyle.Crescent);
                     MC_FxPlus.Glow(at, col, 2.4f, 0.3f, true);
                     MC_FxPlus.Streaks(at, col, 14, 8f, 0.3f, 0.08f, 0.6f);
                 }

@@ -240,7 +240,7 @@ namespace GarneNo
                 }
                 // The hammer model is removed if the wielder dies during the wind-up, so no model
                 // is left behind.
-                if (hammer == null || !MC_PFx.Alive(c.data)) { if (hammer != null) Destroy(hammer); yield break; }
+                if (hammer == null || !MC_PFx.Alive(c.data)) { if (hammer != null) Object.Destroy(hammer); yield break; }
                 if (targ != null && MC_PFx.Alive(targ)) { aim = targ.mainRig.position; dir = Flat(aim - c.Pos); }
                 // close on the target, then swing down flat onto its own level -- a hammer aimed at an enemy
                 // across a gap of ground still crashes where you pointed, not into your feet
@@ -263,7 +263,7 @@ namespace GarneNo
                 // The strike lands reach ahead of the pivot on the ground. It still lands if the
                 // hammer object is already gone.
                 Vector3 spot = MC_PFx.Ground(pivot + dir * reach);
-                if (hammer != null) Destroy(hammer, 0.6f);
+                if (hammer != null) Object.Destroy(hammer, 0.6f);
                 // The quake is never smaller than 1.5 across.
                 float rad = Mathf.Max(1.5f, c.radius);
                 MC_AnimeKit.Explode(c, spot + Up * 0.3f, c.amount, rad, 500f);
@@ -310,7 +310,7 @@ namespace GarneNo
                     yield return null;
                 }
                 // The spear model is removed if the wielder dies while it forms.
-                if (spear == null || !MC_PFx.Alive(c.data)) { if (spear != null) Destroy(spear); yield break; }
+                if (spear == null || !MC_PFx.Alive(c.data)) { if (spear != null) Object.Destroy(spear); yield break; }
                 // Restores full length in case the charge was zero or ended before the spear
                 // finished growing.
                 spear.transform.localScale = Vector3.one;
@@ -348,7 +348,7 @@ namespace GarneNo
                     Vector3 spot = MC_PFx.Ground(at);  // planted where it stops
                     spear.transform.position = spot + Up * 0.7f - dir * 0.6f;
                     spear.transform.rotation = Quaternion.LookRotation((dir + Vector3.down * 0.8f).normalized); // leaned, buried
-                    Destroy(spear, 1.2f);
+                    Object.Destroy(spear, 1.2f);
                     for (int i = 0; i < 6; ++i)  // blood spikes around the planted spear
                     {
                         Vector3 outd = Quaternion.AngleAxis(i * 60f, Vector3.up) * dir;

@@ -14,8 +14,8 @@ namespace GarneNo
             {
                 DataHandler target = MC_AnimeKit.Target(c, 30f);
                 if (target == null) { yield break; }
-                Color col = MC_Redo.Col(c, new Color(1f, 0.75f, 0.25f));
-                float wind = MC_Redo.Charge(c, 0.6f);
+                Color col = Col(c, new Color(1f, 0.75f, 0.25f));
+                float wind = Charge(c, 0.6f);
                 float dmg = c.amount;
                 // The radius never drops below 2, even when none is set.
                 float rad = Mathf.Max(2f, c.radius);
@@ -81,7 +81,7 @@ namespace GarneNo
             // on the foes around the aim point.
             internal static IEnumerator Guanyin(MC_AbilityCtx c)
             {
-                Color gold = MC_Redo.Col(c, new Color(1f, 0.82f, 0.3f));
+                Color gold = Col(c, new Color(1f, 0.82f, 0.3f));
                 // Hand count is clamped to 1 to 40, so a zero or negative count still drops one
                 // hand.
                 int n = Mathf.Clamp(c.count, 1, 40);
@@ -289,7 +289,7 @@ namespace GarneNo
             // and exploding where it lands.
             internal static IEnumerator Paper(MC_AbilityCtx c)
             {
-                Color gold = MC_Redo.Col(c, new Color(1f, 0.9f, 0.4f));
+                Color gold = Col(c, new Color(1f, 0.9f, 0.4f));
                 MC_HeroFx.Say(c.data, "PAPER!", gold, 0.9f, 1.6f);
                 GameObject orb = MC_AnimeKit.Orb(gold, 0.2f);
                 MC_FxRework.SwirlOn(orb, gold, 0.6f, 4);
@@ -338,7 +338,7 @@ namespace GarneNo
             // line - the hit is instant along it, the way a cut is.
             internal static IEnumerator Scissors(MC_AbilityCtx c)
             {
-                Color gold = MC_Redo.Col(c, new Color(1f, 0.9f, 0.4f));
+                Color gold = Col(c, new Color(1f, 0.9f, 0.4f));
                 // The cut is at least 3 long, and the aim reaches 5 past its end.
                 float len = Mathf.Max(3f, c.radius);
                 DataHandler lead;

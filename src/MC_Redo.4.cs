@@ -265,7 +265,7 @@ public static partial class MC_Redo
             // second over 0.35 s.
             ps = Ps("MC_LookGather", at.position, hot, col, life, life,
                 -start / life, -start / life * 0.8f, 0.05f + 0.04f * size, 0.1f + 0.06f * size,
-                0f, "glow", MC_FxPlus.Bright(col));
+                0f, "glow", MC_FxPlus.Bright(col), null);
             // Parenting with local simulation keeps the converging shell centred on the weapon as
             // it moves.
             ps.transform.SetParent(at, true);

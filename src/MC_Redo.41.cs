@@ -398,7 +398,7 @@ namespace GarneNo
                         MC_FxPlus.Shockwave(c.Feet, 11f, 12f, col, 0.5f);
                         break;
                     case 2:
-                        foreach (var a in MC_AbilityKit.Near(c, feet, 12f))
+                        foreach (var a in MC_AbilityKit.Near(c, feet, 12f, true))
                         {
                             MC_TimedBuff.For(a)?.Set("mc_resolve", 1.3f, 0.5f, 0.25f, 0.8f);
                             if (a != c.data && Random.value < 0.2f)
@@ -409,7 +409,7 @@ namespace GarneNo
                     case 3:
                         // Heals 3% of max health per pulse, which with 0.5 s pulses is about 6%
                         // per second.
-                        foreach (var a in MC_AbilityKit.Near(c, feet, 12f)) MC_PFx.Heal(a, a.maxHealth * 0.03f);
+                        foreach (var a in MC_AbilityKit.Near(c, feet, 12f, true)) MC_PFx.Heal(a, a.maxHealth * 0.03f);
                         MC_FxPlus.Shockwave(c.Feet, 0.3f, 12f, col, 0.8f);
                         if (Random.value < 0.3f) MC_MobKit.Watercolour(feet + Vector3.up, 2f, 1.5f);
                         break;
@@ -453,13 +453,13 @@ namespace GarneNo
                         MC_FxPlus.GlowPiece(s.position, new Color(col.r, col.g, col.b, 0.7f),
                             0.9f, end - Time.time + 0.3f).follow = s.transform;
                         MC_FxRework.Ring(s.position, Vector3.up, col, 0.1f, 0.8f, 0.3f);
-                        Bolts(c.Pos + Vector3.up * 0.5f, s.position, col, prism);
+                        Bolts(c.Pos + Vector3.up * 0.5f, s.position, col, prism, 0.03f);
                     }
                     // allies in range that have toppled over are stood up and given a hover
                     if (Time.time >= nextAllies)
                     {
                         nextAllies = Time.time + 0.5f;
-                        foreach (var a in MC_AbilityKit.Near(c, c.Pos, r))
+                        foreach (var a in MC_AbilityKit.Near(c, c.Pos, r, true))
                             if (a != c.data && a.mainRig.transform.up.y < 0.6f)
                             {
                                 MC_StayUpright.For(a, 1.5f);

@@ -111,7 +111,7 @@ namespace GarneNo
                 {
                     at = t.mainRig.position;
                     MC_Redo.Slash(at, Quaternion.AngleAxis(i * 120, Vector3.up) * dir, blade,
-                        1.5f + i * 0.3f, i == 2 ? MC_Redo.SlashStyle.Reverse : MC_Redo.SlashStyle.Vertical);
+                        1.5f + i * 0.3f, i == 2 ? MC_Redo.SlashStyle.Cross : MC_Redo.SlashStyle.Cleave);
                     MC_Vfx.Burst(at, Color.white, 12, 6f, 0.08f, 0.25f, 0, 0.2f);
                     // Only the third hit uses the heavier 4 instead of 1.
                     MC_AnimeKit.Hurt(c, t, dmg / 3f, dir * 2f, i == 2 ? 4f : 1f);

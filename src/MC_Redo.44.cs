@@ -563,7 +563,7 @@ namespace GarneNo
                         Vector3 push = Fl(t.mainRig.position - c.Pos);
                         // The final blow deals double damage.
                         Hit(c, t, dmg * 2f, push * 12f, 4f);
-                        Pow(t.mainRig.position, push, flash, 1.3f, haki ? MC_Redo.ImpactStyle.Haki : MC_Redo.ImpactStyle.Iron);
+                        Pow(t.mainRig.position, push, flash, 1.3f, haki ? MC_Redo.ImpactStyle.Dark : MC_Redo.ImpactStyle.Blunt);
                     }
                 }
                 finally
@@ -643,9 +643,9 @@ namespace GarneNo
                     leg.Kill();
                 }
                 // Runs even when the caster died mid-sweep. Only sweeps wider than 200 degrees get
-                // the Haki slash.
+                // the Spin slash.
                 MC_Redo.Slash(c.Feet + Vector3.up * 0.6f, fwd, new Color(1f, 1f, 1f, 0.9f), r,
-                    degrees > 200f ? MC_Redo.SlashStyle.Haki : MC_Redo.SlashStyle.Beam);
+                    degrees > 200f ? MC_Redo.SlashStyle.Spin : MC_Redo.SlashStyle.Crescent);
                 MC_Redo.Shockwave(c.Feet, new Color(1f, 1f, 1f, 0.5f), r, 0.45f);
             }
 

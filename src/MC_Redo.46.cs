@@ -126,7 +126,7 @@ namespace GarneNo
                             // Half the time a stamp: a longer limb from the foot, aimed just
                             // above the target.
                             bool stamp = UnityEngine.Random.value < 0.5f;
-                            Limb arm = new Limb(c, Nika, Nika, 0.17f, stamp ? 0.9f : 0.7f, stamp ? Tip.Claws : Tip.Fist, 2f);
+                            Limb arm = new Limb(c, Nika, Nika, 0.17f, stamp ? 0.9f : 0.7f, stamp ? Tip.Sole : Tip.Fist, 2f);
                             // The first foe gets one hand and the second the other, unless the
                             // limb is a stamp from the foot.
                             Transform from = stamp ? FootT(c) : HandT(c, i == 0);
@@ -503,7 +503,7 @@ namespace GarneNo
                             int el = UnityEngine.Random.Range(0, 4);
                             Vector3 from = el == 0 ? fireOrb.transform.position : el == 1 ? waterOrb.transform.position : el == 2 ? rocks[0].transform.position : o;
                             MC_Redo.Streak(from, d.mainRig.position, cols[el], 0.6f);
-                            Impact(d.mainRig.position, cols[el], 0.8f, el == 0 ? ImpactStyle.Star : el == 2 ? ImpactStyle.Blunt : ImpactStyle.Spark);
+                            Impact(d.mainRig.position, cols[el], 0.8f, el == 0 ? ImpactStyle.Blast : el == 2 ? ImpactStyle.Blunt : ImpactStyle.Energy);
                             Hit(c, d, hitDmg, Fl(d.mainRig.position - o) * 4f, 1f);
                             if (el == 0) MC_AnimeKit.Burn(c, d, hitDmg * 0.2f, 2f);
                         }

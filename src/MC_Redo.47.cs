@@ -6,16 +6,6 @@ namespace GarneNo
 {
     public static partial class MC_Redo
     {
-        public enum SlashStyle
-        {
-            Crescent,
-            Cross,
-            Thrust,
-            Flurry,
-            Cleave,
-            Spin
-        }
-
         public enum ShotStyle
         {
             Orb,
@@ -23,16 +13,6 @@ namespace GarneNo
             Blade,
             Rock,
             Flame
-        }
-
-        public enum ImpactStyle
-        {
-            Blunt,
-            Blast,
-            Energy,
-            Pierce,
-            Ground,
-            Dark
         }
 
         private static partial class OnePiece
@@ -160,7 +140,7 @@ namespace GarneNo
                 if (shell != null && MC_SigCast.Active(c))
                 {
                     MC_SigFx.Dress(shell.transform, col, size2 / Mathf.Max(0.05f, shell.transform.lossyScale.x),
-                        MC_FxPlus.Bright(col) ? MC_SigFx.Shot.Halo : MC_SigFx.Shot.Ring, range / speed + 1f, MC_SigCast.Fam(c));
+                        MC_FxPlus.Bright(col) ? MC_SigFx.Shot.Energy : MC_SigFx.Shot.Dark, range / speed + 1f, MC_SigCast.Fam(c));
                 }
 
                 ShotMuzzle(from, fwd, col, size2, style);

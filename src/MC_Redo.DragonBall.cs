@@ -41,7 +41,7 @@ public static partial class MC_Redo
 				from = c.Pos;
 				MC_GameSwing.Toward(c.data, dataHandler, 0f);
 				Hurt(c, dataHandler, c.amount, -MC_Redo.Flat(vector) * 1.5f, 0.5f);
-				MC_Redo.Impact(dataHandler.mainRig.position, fx, 0.8f, (i % 2 == 0) ? MC_Redo.ImpactStyle.Fire : MC_Redo.ImpactStyle.Light);
+				MC_Redo.Impact(dataHandler.mainRig.position, fx, 0.8f, (i % 2 == 0) ? MC_Redo.ImpactStyle.Blast : MC_Redo.ImpactStyle.Energy);
 				MC_CamShake.Shake(0.06f, 0.06f);
 				yield return Wait(0.085f);
 			}
@@ -177,7 +177,7 @@ public static partial class MC_Redo
 			Color fx = Col(c, MC_HeroKits.NamekGreen);
 			LineRenderer link = MC_Vfx.Line("MC_StretchArm", arm, 0.22f, 2);
 			link.sharedMaterial = MC_SeriesLook.Model.Mat(arm);
-			GameObject hand = MC_SeriesLook.Model.Hand(arm, 0.4f, 3f, round: false);
+			GameObject hand = MC_SeriesLook.Model.Hand(arm, 0.4f, 3f, false);
 			Object.Destroy(link.gameObject, 3f);
 			Hold(c, 1.2f);
 			float t0 = Time.time;
@@ -216,7 +216,7 @@ public static partial class MC_Redo
 				if (Alive(t))
 				{
 					Vector3 position3 = t.mainRig.position;
-					MC_HeroKits.Strike(c, t, c.amount, Vector3.down * 26f, 0f, fx, MC_Element.Energy, showDamage: false);
+					MC_HeroKits.Strike(c, t, c.amount, Vector3.down * 26f, 0f, fx, MC_Element.Energy, false);
 					MC_Redo.Impact(MC_PFx.Ground(position3), fx, 1.6f, MC_Redo.ImpactStyle.Ground);
 					MC_Redo.Debris(MC_PFx.Ground(position3), fx, 1f);
 					MC_HeroFx.Crater(position3, 1.4f, new Color(0f, 0f, 0f, 0f), -1f);
@@ -276,7 +276,7 @@ public static partial class MC_Redo
 					}
 					else
 					{
-						MC_HeroKits.Strike(c, t, Mathf.Max(1, c.count), Vector3.up, 2f, col, MC_Element.Dark);
+						MC_HeroKits.Strike(c, t, Mathf.Max(1, c.count), Vector3.up, 2f, col, MC_Element.Dark, true);
 						MC_FxPlus.Streaks(position, new Color(0.65f, 0.6f, 0.7f), 25, 2f, 1f, 0.06f, -0.6f);
 					}
 				}

@@ -217,7 +217,7 @@ namespace GarneNo
                         (finisher ? dir * 16f : UnityEngine.Random.onUnitSphere * 6f) + Vector3.up * 2f,
                         finisher ? 5f : 2f, col, MC_Element.Gravity, finisher);
                     MC_Redo.Slash(foe.mainRig.position, dir, col, 1.4f,
-                        i % 2 == 0 ? MC_Redo.SlashStyle.Arc : MC_Redo.SlashStyle.Cross);
+                        i % 2 == 0 ? MC_Redo.SlashStyle.Crescent : MC_Redo.SlashStyle.Cross);
                     yield return Wait(0.1f);
                 }
                 SphereRings(centre, col, r * 0.6f, 0.2f, 0.35f);

@@ -487,7 +487,7 @@ namespace GarneNo
                     ++ghosts;
                     if (MC_FrameCfg.On(MC_FrameCfg.SandeGhosts))
                         MC_Sande.SolidGhost(me.unit, colour, life: 0.45f,
-                            pushback: Vector3.zero);
+                            offset: Vector3.zero);
                 }
                 yield return null;
             }

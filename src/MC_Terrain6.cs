@@ -185,7 +185,7 @@ namespace GarneNo
         public static readonly AbAction[] Entries = new[]
         {
             MC_AnimeKit.A(NBoulder, "Attack", AbAim.NearestEnemy, "Tears a slab of ground out of the floor (leaving a hole), lifts it overhead and hurls it at the target; it smashes into rubble where it lands.", "Damage", 120, "Splash radius (m)", 3f),
-            MC_AnimeKit.A(NSpikes, "Attack", AbAim.NearestEnemy, "Stamps the ground: stone spikes burst up under the target and the enemies around it, launching them.", "Damage", 90, "Radius (m)", 6f, extraLabel: "Spikes", extraDefault: 5),
+            MC_AnimeKit.A(NSpikes, "Attack", AbAim.NearestEnemy, "Stamps the ground: stone spikes burst up under the target and the enemies around it, launching them.", "Damage", 90, "Radius (m)", 6f, countLabel: "Spikes", count: 5),
             MC_AnimeKit.A(NWall, "Support", AbAim.NearestEnemy, "Raises a wall of rock between it and the enemy that stops shots and units, then crumbles.", null, 0f, "Wall width (m)", 6f, "Lasts (s)", 6f),
             MC_AnimeKit.A(NProp, "Attack", AbAim.NearestEnemy, "Rips a tree, rock or crate already on the map out of the ground and throws it at the target. Props go back when the battle ends.", "Damage", 100, "Reach for props (m)", 8f),
         };

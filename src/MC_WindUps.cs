@@ -11,7 +11,7 @@ namespace GarneNo
     /// </summary>
     public static class MC_WindUps
     {
-        public enum Family { Generic, Ki, Jujutsu, Force, Haki, Breathing, Chakra, Psychic, Tech, Heavy }
+        public enum Family { Generic, Ki, Jujutsu, Force, Haki, Breathing, Chakra, Psychic, Tech, Heavy, None }
 
         public enum Look
         {

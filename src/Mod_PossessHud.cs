@@ -121,7 +121,7 @@ namespace GarneNo
             foreach (int i in show)
             {
             string p = "ab" + i;
-            UnitBlueprint bp = pw.BP;
+            Landfall.TABS.UnitBlueprint bp = pw.BP;
             AbAction a = MC_AbilityCatalog.Action(MC_UnitPowerStore.I(bp, p + ".action"));
             Color col = MC_PFx.ToColor(MC_UnitPowerStore.V(bp, p + ".colour"), 1f);
             int trig = MC_UnitPowerStore.I(bp, p + ".trigger");

@@ -169,7 +169,7 @@ namespace GarneNo
         // materials.
         private static readonly Dictionary<string, Material> mats = new Dictionary<string, Material>();
 
-        public static Material Mat(Color want, bool glow)
+        public static Material Mat(Color want, bool glow = false)
         {
             // The key is the RGB hex plus the flag, e.g. "FF8000True". Alpha is not in the key, so
             // colours that differ only in alpha share one entry, while the glow and flat variants
