@@ -77,9 +77,6 @@ namespace GarneNo
         public static Vector3[] ThemeColours = new Vector3[0];
         public static string[] AuraStyles = new string[0];
 
-        /// <summary>Raised after the catalog changed.</summary>
-        public static event Action OnChanged;
-
         static AbAction[] namedActions;
         static string[] actionNames, comboNames;
         static AbTrigger[] namedTriggers;
@@ -236,7 +233,6 @@ namespace GarneNo
             namedActions = null;
             namedTriggers = null;
             MC_UnitPowerStore.InvalidateFields();
-            OnChanged?.Invoke();
         }
     }
 

@@ -65,8 +65,6 @@ namespace GarneNo
             return list;
         }
 
-        public static int Count { get { return clears.Count; } }
-
         public static void ClearAll()
         {
             foreach (Action a in clears)

@@ -54,10 +54,11 @@ namespace GarneNo
         static bool started;
         static readonly HashSet<Unit> scanned = new HashSet<Unit>();
 
-        /// <summary>Sets up the core's config file and its singletons. Called by the plug-in's Awake.</summary>
+        /// <summary>Sets up the core's config file (the given one, else its own) and its singletons. Called by the plug-in's Awake.</summary>
         public static void Init(BepInEx.Configuration.ConfigFile config)
         {
-            if (MC_Cfg.File == null) MC_Cfg.File = config;
+            if (MC_Cfg.File == null)
+                MC_Cfg.File = config ?? new BepInEx.Configuration.ConfigFile(System.IO.Path.Combine(Paths.ConfigPath, "garneno.unitcreator.cfg"), true);
             MCInit.Ensure();
             MC_DatabaseMaster.Ensure();
             MC_CombatHooks.Install();
@@ -71,10 +72,7 @@ namespace GarneNo
         {
             if (started) return;
             started = true;
-            if (MC_Cfg.File == null) MC_Cfg.File = new BepInEx.Configuration.ConfigFile(System.IO.Path.Combine(Paths.ConfigPath, "garneno.unitcreator.cfg"), true);
-            MCInit.Ensure();
-            MC_DatabaseMaster.Ensure();
-            MC_CombatHooks.Install();
+            Init(null);
             MCCreator.Ensure();
             MC_Hooks.Each(MC_Hooks.Installed, "Installed");
             if (harmony == null)
@@ -128,7 +126,6 @@ namespace GarneNo
             MC_CombatHooks.ClearBattle();
             MC_Hooks.Stopped = true;
             MC_Battle.End();
-            scanned.Clear();
         }
 
         /// <summary>Ends a test run in the editor.</summary>

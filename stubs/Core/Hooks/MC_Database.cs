@@ -18,9 +18,7 @@ namespace GarneNo.Database.Data
         public readonly List<GameObject> WeaponList = new List<GameObject>();
         public readonly List<GameObject> ProjectileList = new List<GameObject>();
         public readonly List<GameObject> CharacterPropList = new List<GameObject>();
-        public readonly List<GameObject> EffectList = new List<GameObject>();
         public readonly List<IDatabaseEntity> UnitList = new List<IDatabaseEntity>();
-        public readonly List<IDatabaseEntity> FactionList = new List<IDatabaseEntity>();
     }
 }
 
@@ -96,11 +94,9 @@ namespace GarneNo.Database
                 switch (e.kind)
                 {
                     case "unit": if (e.item is IDatabaseEntity) l.UnitList.Add((IDatabaseEntity)e.item); break;
-                    case "faction": if (e.item is IDatabaseEntity) l.FactionList.Add((IDatabaseEntity)e.item); break;
                     case "weapon": if (go != null) l.WeaponList.Add(go); break;
                     case "projectile": if (go != null) l.ProjectileList.Add(go); break;
                     case "prop": if (go != null) l.CharacterPropList.Add(go); break;
-                    case "effect": if (go != null) l.EffectList.Add(go); break;
                 }
             }
             db = l;
@@ -112,7 +108,6 @@ namespace GarneNo.Database
             if (n.StartsWith("projectile")) return db.ProjectileList;
             if (n.StartsWith("weapon")) return db.WeaponList;
             if (n.Contains("prop") || n.Contains("cloth")) return db.CharacterPropList;
-            if (n.StartsWith("effect")) return db.EffectList;
             return new List<GameObject>();
         }
 
@@ -277,7 +272,7 @@ namespace GarneNo.Database
         static MC_SaveLoad instance;
         public static MC_SaveLoad _instance { get { return instance ?? (instance = new MC_SaveLoad()); } }
 
-        public static string FileOf(AssetType type, string fileName)
+        static string FileOf(AssetType type, string fileName)
         {
             return Path.Combine(MCInit.Ensure().Path_SaveFiles, "MC_" + MC_DatabaseMaster.KindOf(type).ToUpperInvariant() + "_" + fileName + ".mc");
         }
@@ -376,8 +371,6 @@ namespace GarneNo
             if (tabs.TryGetValue(tab, out l)) foreach (var e in l) if (e.Key == kind) names.Add(e.Value);
             return names;
         }
-
-        public static IEnumerable<string> Tabs { get { return tabs.Keys; } }
     }
 
     public static class MC_Compat

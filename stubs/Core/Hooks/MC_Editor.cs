@@ -456,7 +456,14 @@ namespace GarneNo
                 int colon = def.Label.IndexOf(':');
                 string[] choices = colon >= 0 ? def.Label.Substring(colon + 1).Split('/') : new string[0];
                 int i = MC_UnitPowerStore.I(bp, key);
-                return i >= 0 && i < choices.Length ? choices[i] : i.ToString(CultureInfo.InvariantCulture);
+                if (i < 0 || i >= choices.Length) return i.ToString(CultureInfo.InvariantCulture);
+                int slot;
+                if (choices[i].StartsWith("Slot ") && int.TryParse(choices[i].Substring(5), out slot) && MC_Hooks.SlotName != null)
+                {
+                    try { return choices[i] + " (" + MC_Hooks.SlotName(bp, slot) + ")"; }
+                    catch (Exception e) { MC_Debug.Caught("SlotName", e); }
+                }
+                return choices[i];
             }
             if (def.Asset.HasValue)
             {

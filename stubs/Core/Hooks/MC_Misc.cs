@@ -128,11 +128,14 @@ namespace GarneNo
             return lvl;
         }
 
-        /// <summary>The characters of the signature passives, in kind order (read from the pack's passive kinds).</summary>
+        static string[] sigOrder;
+
+        /// <summary>The characters of the signature passives, in kind order (read once from the pack's passive kinds).</summary>
         public static string[] SigOrder
         {
             get
             {
+                if (sigOrder != null && sigOrder.Length > 0) return sigOrder;
                 var names = new List<string>();
                 string[] cats, descs;
                 if (!MC_AbilityEd.OptionInfo("MCU:psv1:kind", out cats, out descs) || cats == null || descs == null) return names.ToArray();
@@ -144,7 +147,7 @@ namespace GarneNo
                     int cut = s.IndexOfAny(new[] { ';', ':' });
                     names.Add((cut < 0 ? s : s.Substring(0, cut)).Trim());
                 }
-                return names.ToArray();
+                return sigOrder = names.ToArray();
             }
         }
     }

@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -102,7 +101,14 @@ namespace UnityEngine
                 if (!moved)
                 {
                     co.m_Stack.Pop();
-                    if (co.m_Stack.Count == 0) { Finish(co); return; }
+                    if (co.m_Stack.Count == 0)
+                    {
+                        Finish(co);
+                        // whoever waits on this coroutine goes on at once
+                        foreach (var waiter in s_Running.ToArray())
+                            if (waiter.m_Wait == co && !waiter.m_Done && Object.IsAlive(waiter.m_Owner) && waiter.m_Owner.gameObject.activeInHierarchy) Advance(waiter);
+                        return;
+                    }
                     continue;
                 }
                 object cur = top.Current;

@@ -1,8 +1,6 @@
 // Stand-in for the engine (UnityEngine): UnityEngine.Object, the base of every engine object (name, destroy, instantiate, find).
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {

@@ -38,7 +38,6 @@ namespace UnityEngine
             Array.Copy(data, 0, m_Data, start, n);
             return true;
         }
-
     }
 
     public class AudioBehaviour : Behaviour { }

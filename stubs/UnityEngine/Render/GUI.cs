@@ -72,8 +72,6 @@ namespace UnityEngine
             foreach (var line in lines) widest = Mathf.Max(widest, line.Length * Size * 0.55f);
             return new Vector2(Mathf.Ceil(widest) + 8f, lines.Length * lineHeight + 6f);
         }
-
-
     }
 
     public class GUIContent
@@ -110,7 +108,6 @@ namespace UnityEngine
             s.normal.textColor = text;
             return s;
         }
-
     }
 
     public static class GUI
@@ -324,7 +321,6 @@ namespace UnityEngine
             finally { EndGroup(); }
             return clientRect;
         }
-
     }
 
     public static class GUIUtility
@@ -343,7 +339,6 @@ namespace UnityEngine
             Matrix4x4 m = Matrix4x4.TRS(pivotPoint, Quaternion.Euler(0f, 0f, angle), Vector3.one) * Matrix4x4.TRS(-pivotPoint, Quaternion.identity, Vector3.one);
             GUI.matrix = m * GUI.matrix;
         }
-
     }
 
     public sealed class GUILayoutOption

@@ -72,6 +72,17 @@ namespace UnityEngine
         public static void SetGlobalFloat(int nameID, float value) { s_GlobalFloats[nameID] = value; }
 
         internal bool Declares(int id) { return m_Properties.Contains(id); }
+
+        // Blended shaders draw in the transparent queue, the rest with the opaque geometry.
+        internal int DefaultQueue
+        {
+            get
+            {
+                foreach (var prefix in new[] { "Sprites/", "Particles/", "Legacy Shaders/Particles/", "Mobile/Particles/", "UI/", "GUI/", "Unlit/Transparent" })
+                    if (m_Name.StartsWith(prefix)) return 3000;
+                return 2000;
+            }
+        }
     }
 
     // One property value of a material or property block. Values sit in lists of these (not
@@ -147,7 +158,7 @@ namespace UnityEngine
 
         public int renderQueue
         {
-            get { return m_RenderQueue >= 0 ? m_RenderQueue : 2000; }
+            get { return m_RenderQueue >= 0 ? m_RenderQueue : m_Shader.DefaultQueue; }
             set { m_RenderQueue = value; }
         }
 

@@ -188,7 +188,6 @@ namespace UnityEngine
                 if (bursts != null) Array.Copy(bursts, s.m_Bursts, Math.Min(size, bursts.Length));
                 s.m_BurstsFired = new bool[size];
             }
-
         }
 
         public struct ShapeModule
@@ -270,7 +269,6 @@ namespace UnityEngine
             public MinMaxCurve lifetime { get { return s.m_TrailLifetime; } set { s.m_TrailLifetime = value; } }
         }
 
-
         // ---- settings (plain fields, so Object.Instantiate copies them) ----
         float m_Duration = 5f;
         bool m_Loop = true, m_PlayOnAwake = true;
@@ -311,7 +309,7 @@ namespace UnityEngine
         // ---- state ----
         List<Particle> m_Particles = new List<Particle>();
         bool m_Playing = true, m_Paused, m_Emitting = true;
-        float m_Time, m_EmitCarry, m_LastClock = -1f;
+        float m_Time, m_EmitCarry, m_LastClock = Time.time;
 
         public MainModule main { get { return new MainModule(this); } }
         public EmissionModule emission { get { return new EmissionModule(this); } }
@@ -323,7 +321,8 @@ namespace UnityEngine
         public NoiseModule noise { get { return new NoiseModule(this); } }
         public TrailModule trails { get { return new TrailModule(this); } }
 
-        // Playing from creation (as with playOnAwake) until stopped and its last particle has died.
+        // Playing from creation (as with playOnAwake) until stopped, or until a system that does not loop has
+        // run its duration and its last particle has died. Particles already out keep moving either way.
         public bool isPlaying { get { CatchUp(); return m_Playing && !m_Paused; } }
         public bool isPaused { get { return m_Paused; } }
         public int particleCount { get { CatchUp(); return m_Particles.Count; } }
@@ -368,8 +367,8 @@ namespace UnityEngine
                 ps.CatchUp();
                 ps.m_Emitting = false;
                 ps.m_Paused = false;
+                ps.m_Playing = false;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ps.m_Particles.Clear();
-                if (ps.m_Particles.Count == 0) ps.m_Playing = false;
             }
         }
 
@@ -395,12 +394,11 @@ namespace UnityEngine
             }
         }
 
-        // Emitting by hand works whether or not the system is emitting by itself.
+        // Emitting by hand works whether or not the system is playing.
         public void Emit(int count)
         {
             CatchUp();
             for (int i = 0; i < count; i++) Spawn();
-            if (count > 0) m_Playing = true;
         }
 
         public int GetParticles(Particle[] particles) { return GetParticles(particles, particles.Length); }
@@ -423,7 +421,6 @@ namespace UnityEngine
             int n = Math.Min(size, particles.Length);
             for (int i = 0; i < n && m_Particles.Count < m_MaxParticles; i++)
                 if (particles[i].remainingLifetime > 0f) m_Particles.Add(particles[i]);
-            if (m_Particles.Count > 0) m_Playing = true;
         }
 
         // ---- simulation ----
@@ -431,7 +428,7 @@ namespace UnityEngine
         void CatchUp()
         {
             float clock = Time.time;
-            if (m_LastClock < 0f || clock < m_LastClock) { m_LastClock = clock; return; }
+            if (clock < m_LastClock) { m_LastClock = clock; return; }   // the clock was reset
             float dt = clock - m_LastClock;
             m_LastClock = clock;
             if (dt <= 0f || m_Paused || m_Destroyed || gameObject == null || !gameObject.activeInHierarchy) return;

@@ -120,7 +120,6 @@ namespace UnityEngine
                     if (dx >= 0 && dy >= 0 && dx < m_Width && dy < m_Height) m_Pixels[dy * m_Width + dx] = c;
                 }
         }
-
     }
 
     public class RenderTexture : Texture
