@@ -297,8 +297,8 @@ namespace GarneNo
             if (match != null && !match.ended)
             {
                 match.Step();
-                // Step can mark this beam as lost.
-                if (lost) return b;
+                // Step can mark this beam as lost, or end the match and let go of it.
+                if (lost || match == null) return b;
                 Vector3 p = match.point;            // where this unit's beam reaches
                 // A meeting point more than 2 beyond the target is drawn at the target instead.
                 return (p - a).magnitude >= (b - a).magnitude + 2f ? b : p;

@@ -143,8 +143,8 @@ namespace GarneNo
         /// </summary>
         private static Ammo Lift(Vector3 near, float range, float fallbackSize)
         {
-            Bounds b;
-            Rigidbody rb = MC_Impact.TakeProp(near, range, out b);
+            Bounds b = default(Bounds);
+            Rigidbody rb = MC_Impact.TakeProp(near, range, ref b);
             if (rb != null)
             {
                 rb.useGravity = false;

@@ -18,7 +18,7 @@ namespace GarneNo
 			AllyDies = 7, Surrounded = 9, AllyHurt = 13, BigHit = 12, Crowd = 14,
 			Dodged = 53, EnemyDomain = 69, ShotIncoming = 77, FewAllies = 15, PossessKey = 62,
 			EnemyFar = 17, SlotHits = 83;
-		static HashSet<string> names = new HashSet<string>();
+		static HashSet<string> names;
 
 		const int WeaponsVersion = 2;
 		public static string KeptMessage;

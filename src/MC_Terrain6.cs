@@ -194,8 +194,8 @@ namespace GarneNo
         private static IEnumerator Prop(MC_AbilityCtx c, DataHandler t)
         {
             float range = Mathf.Clamp(c.radius, 2f, 20f);
-            Bounds b;
-            Rigidbody slab = MC_Impact.TakeProp(c.data.mainRig.position, range, out b);
+            Bounds b = default(Bounds);
+            Rigidbody slab = MC_Impact.TakeProp(c.data.mainRig.position, range, ref b);
             // With no movable prop in reach, the boulder runs inside this same coroutine.
             if (slab == null) { yield return Boulder(c, t); yield break; }                 // nothing movable nearby — a rock it is
 

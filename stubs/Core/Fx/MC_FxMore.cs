@@ -338,13 +338,6 @@ namespace GarneNo
             return best;
         }
 
-        // src calls TakeProp with "out" as well as "ref" bounds; the range type tells the two apart.
-        public static Rigidbody TakeProp(Vector3 near, double range, out Bounds box)
-        {
-            box = default(Bounds);
-            return TakeProp(near, (float)range, ref box);
-        }
-
         /// <summary>Breaks what is near a point: pushes loose props and throws debris.</summary>
         public static void Break(Vector3 at, Vector3 dir, float force, DataHandler by)
         {

@@ -102,6 +102,8 @@ namespace GarneNo
             const int rings = 8, sides = 16;
             var verts = new List<Vector3>();
             var uvs = new List<Vector2>();
+            // One colour per vertex: white, with the ring at the ground transparent (a feathered edge).
+            var cols = new List<Color>();
             for (int r = 0; r <= rings; r++)
             {
                 float lat = r * Mathf.PI * 0.5f / rings;
@@ -110,6 +112,7 @@ namespace GarneNo
                     float lon = s * Mathf.PI * 2f / sides;
                     verts.Add(new Vector3(Mathf.Cos(lat) * Mathf.Cos(lon), Mathf.Sin(lat), Mathf.Cos(lat) * Mathf.Sin(lon)) * 0.5f);
                     uvs.Add(new Vector2((float)s / sides, (float)r / rings));
+                    cols.Add(new Color(1f, 1f, 1f, r == 0 ? 0f : 1f));
                 }
             }
             var tris = new List<int>();
@@ -123,6 +126,7 @@ namespace GarneNo
             var m = new Mesh { name = name };
             m.vertices = verts.ToArray();
             m.uv = uvs.ToArray();
+            m.colors = cols.ToArray();
             m.triangles = tris.ToArray();
             return m;
         }

@@ -46,31 +46,43 @@ namespace GarneNo
     public static class MC_BattleReset
     {
         static readonly List<Action> clears = new List<Action>();
+        static readonly List<Func<int>> sizes = new List<Func<int>>();
+
+        /// <summary>How many collections are tracked.</summary>
+        public static int Tracked { get { return clears.Count; } }
+        /// <summary>What the last ClearAll emptied: entries, and collections that held any.</summary>
+        public static int LastClearedEntries { get; private set; }
+        public static int LastClearedCollections { get; private set; }
 
         public static Dictionary<K, V> Track<K, V>(Dictionary<K, V> map)
         {
-            if (map != null) clears.Add(map.Clear);
+            if (map != null) { clears.Add(map.Clear); sizes.Add(() => map.Count); }
             return map;
         }
 
         public static HashSet<T> Track<T>(HashSet<T> set)
         {
-            if (set != null) clears.Add(set.Clear);
+            if (set != null) { clears.Add(set.Clear); sizes.Add(() => set.Count); }
             return set;
         }
 
         public static List<T> Track<T>(List<T> list)
         {
-            if (list != null) clears.Add(list.Clear);
+            if (list != null) { clears.Add(list.Clear); sizes.Add(() => list.Count); }
             return list;
         }
 
         public static void ClearAll()
         {
-            foreach (Action a in clears)
+            int entries = 0, collections = 0;
+            for (int i = 0; i < clears.Count; i++)
             {
-                try { a(); } catch (Exception e) { MC_Debug.Caught("battle reset", e); }
+                int n = sizes[i]();
+                if (n > 0) { entries += n; collections++; }
+                try { clears[i](); } catch (Exception e) { MC_Debug.Caught("battle reset", e); }
             }
+            LastClearedEntries = entries;
+            LastClearedCollections = collections;
         }
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for the core plug-in (garneno.unitcreator): the combat settings and the hit chain
-// (Intercepts -> Defences -> AttackMods -> health lowered -> HitTaken -> HitLanding -> Died).
+// (Intercepts -> Defences -> AttackMods -> HitLanding -> health lowered -> HitTaken -> Died).
 using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
@@ -194,12 +194,17 @@ namespace GarneNo
             catch (Exception e) { MC_Debug.Caught(what + " " + h.Method.Name, e); return false; }
         }
 
-        /// <summary>The second half: HitTaken with the health lost, HitLanding, then Died when the hit killed.</summary>
-        public static void After(DataHandler victim, Unit damager, int kind, float damage, float lost, string ability, bool wasAlive)
+        /// <summary>HitLanding: the hit will land, raised while the victim still has its health from before it.</summary>
+        public static void Landing(DataHandler victim, Unit damager, int kind, float damage, string ability)
+        {
+            MC_Hooks.Each(MC_Hooks.HitLanding, "HitLanding", victim, damager, kind, damage, ability ?? CurrentAbility);
+        }
+
+        /// <summary>The second half: HitTaken with the health lost, then Died when the hit killed.</summary>
+        public static void After(DataHandler victim, Unit damager, int kind, float lost, bool wasAlive)
         {
             Hits++;
             MC_Hooks.Each(MC_Hooks.HitTaken, "HitTaken", victim, damager, kind, lost);
-            MC_Hooks.Each(MC_Hooks.HitLanding, "HitLanding", victim, damager, kind, damage, ability ?? CurrentAbility);
             if (wasAlive && (victim.Dead || victim.health <= 0f))
             {
                 Deaths++;
@@ -209,7 +214,7 @@ namespace GarneNo
 
         /// <summary>
         /// One hit through the whole chain: the core's order is Intercepts, Defences, AttackMods,
-        /// the health lowered (a linked share goes to the ally), HitTaken, HitLanding, Died.
+        /// HitLanding (a linked share goes to the ally first), the health lowered, HitTaken, Died.
         /// kind: 0 melee, 1 projectile, 2 ability, 3 other. Returns the health the victim lost.
         /// </summary>
         public static float Hit(DataHandler victim, float damage, Vector3 dir, Unit damager = null, int kind = 2, string ability = null)
@@ -228,11 +233,12 @@ namespace GarneNo
                 finally { linking = false; }
             }
 
+            Landing(victim, damager, kind, damage, ability);
             bool wasAlive = !victim.Dead && victim.health > 0f;
             float before = victim.health;
             Lower(victim, damage, dir, damager);
             float lost = Mathf.Max(0f, before - victim.health);
-            After(victim, damager, kind, damage, lost, ability, wasAlive);
+            After(victim, damager, kind, lost, wasAlive);
             return lost;
         }
 
@@ -304,6 +310,7 @@ namespace GarneNo
             if (InChain || victim == null || victim.Dead || damage <= 0f) return true;
             int kind = MC_CombatHooks.IsRanged(damager) ? 1 : 0;
             if (!MC_CombatHooks.Before(victim, ref damage, damager, kind)) return false;
+            MC_CombatHooks.Landing(victim, damager, kind, damage, null);
             __state.run = true;
             __state.kind = kind;
             __state.before = victim.health;
@@ -315,7 +322,7 @@ namespace GarneNo
         {
             if (__state == null || !__state.run || __instance.data == null) return;
             DataHandler victim = __instance.data;
-            MC_CombatHooks.After(victim, damager, __state.kind, damage, Mathf.Max(0f, __state.before - victim.health), null, __state.wasAlive);
+            MC_CombatHooks.After(victim, damager, __state.kind, Mathf.Max(0f, __state.before - victim.health), __state.wasAlive);
         }
     }
 }

@@ -51,7 +51,7 @@ namespace GarneNo
     /// <summary>Entry points where the core raises the hooks.</summary>
     public static class MC_Core
     {
-        static bool started;
+        static bool started, listening;
         static readonly HashSet<Unit> scanned = new HashSet<Unit>();
 
         /// <summary>Sets up the core's config file (the given one, else its own) and its singletons. Called by the plug-in's Awake.</summary>
@@ -62,6 +62,11 @@ namespace GarneNo
             MCInit.Ensure();
             MC_DatabaseMaster.Ensure();
             MC_CombatHooks.Install();
+            if (!listening)
+            {
+                listening = true;
+                GameContent.UnitListsLoaded += UnitListsLoaded;
+            }
         }
 
         /// <summary>
@@ -88,9 +93,22 @@ namespace GarneNo
         /// <summary>The unit lists were (re)loaded: refreshes the database and asks the packs for their premades.</summary>
         public static void UnitListsLoaded()
         {
+            ReadGameContent();
             MC_DatabaseMaster.Ensure().Refresh();
             MC_Hooks.Each(MC_Hooks.EnsurePremades, "EnsurePremades");
             MC_DatabaseMaster._instance.Refresh();
+        }
+
+        /// <summary>Files what the game loaded (units, weapons, projectiles, props, factions) as game items and takes its colour palette.</summary>
+        static void ReadGameContent()
+        {
+            var db = MC_DatabaseMaster.Ensure();
+            if (GameContent.Palette != null) MC_Compat.ColorPalette = GameContent.Palette;
+            foreach (UnitBlueprint u in GameContent.Units) db.AddItem(u, AssetType.Unit, false);
+            foreach (GameObject w in GameContent.Weapons) db.AddItem(w, AssetType.Weapon, false);
+            foreach (GameObject p in GameContent.Projectiles) db.AddItem(p, AssetType.Projectile, false);
+            foreach (GameObject p in GameContent.Props) db.AddItem(p, AssetType.Prop, false);
+            foreach (Faction f in GameContent.Factions) db.AddItem(f, AssetType.Faction, false);
         }
 
         /// <summary>Starts a battle: every unit in the scene is scanned once (UnitScanned).</summary>

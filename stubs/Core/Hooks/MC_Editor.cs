@@ -303,6 +303,8 @@ namespace GarneNo
         public readonly List<string> SummaryLines = new List<string>();
         readonly List<KeyValuePair<string, Action>> buttons = new List<KeyValuePair<string, Action>>();
         int builtVersion = -1;
+        /// <summary>In the last Build: the headers and labels a pack's hooks gave.</summary>
+        public int PackHeaders, PackLabels;
 
         void Awake()
         {
@@ -374,6 +376,7 @@ namespace GarneNo
         public void Build()
         {
             Rows.Clear();
+            PackHeaders = PackLabels = 0;
             SummaryLines.Clear();
             buttons.Clear();
             MC_EditorTools.Redraws.Clear();
@@ -399,7 +402,7 @@ namespace GarneNo
 
                 string head = MC_UnitPowerStore.SectionTitle(section.Key);
                 string asked = Ask(MC_AbilityEd.HeaderHook, groupParam);
-                if (asked != null) head = asked;
+                if (asked != null) { head = asked; PackHeaders++; }
                 GameObject headObj = FieldObject(head, null, temp);
                 var group = new MC_UIGroup { ParamName = groupParam, FieldItem = new MC_FieldItem { fieldObject = headObj, HeadVisible = true } };
                 if (MC_Hooks.GroupHeader != null)
@@ -413,7 +416,7 @@ namespace GarneNo
                     if (!Visible(param)) continue;
                     string label = LabelOf(def);
                     string own = Ask(MC_AbilityEd.LabelHook, param);
-                    if (own != null) label = own;
+                    if (own != null) { label = own; PackLabels++; }
                     string value = Shown(bp, id + "." + def.Key, def);
                     GameObject obj = FieldObject(label, value, temp);
                     var data = new MC_UIData { ParamName = param, ParamType = def.Type, FieldItem = new MC_FieldItem { fieldObject = obj, HeadVisible = true } };
@@ -502,10 +505,12 @@ namespace GarneNo
             return input != null ? input.text : "";
         }
 
+        // EditorTick is raised every frame, in battle too (the pack polls the possession keys on
+        // it); the rest is the open editor's.
         void Update()
         {
-            if (!CreatorCanvas.activeSelf) return;
             MC_Hooks.Each(MC_Hooks.EditorTick, "EditorTick");
+            if (!CreatorCanvas.activeSelf) return;
             if (MC_EditorTools.Redraws.Count > 0 || builtVersion != MC_UnitPowerStore.Version) Build();
         }
 

@@ -9,7 +9,7 @@ namespace GarneNo
 {
     public static class MC_PFx
     {
-        // Units that used their dying cast, with the time until which it counts.
+        // Units casting their on-death abilities, with the time until which their own casts still run.
         public static Dictionary<DataHandler, float> DyingCast = new Dictionary<DataHandler, float>();
 
         // The living units on the field.
@@ -21,9 +21,13 @@ namespace GarneNo
             return list;
         }
 
+        // A dead unit in DyingCast still counts as alive for the ability it is casting itself.
         public static bool Alive(DataHandler d)
         {
-            return d != null && d.unit != null && d.mainRig != null && !d.Dead && d.health > 0f;
+            if (d == null || d.unit == null || d.mainRig == null) return false;
+            if (!d.Dead && d.health > 0f) return true;
+            float until;
+            return d == MC_KitRunner.Owner && DyingCast.TryGetValue(d, out until) && Time.time < until;
         }
 
         // Damage from an ability, through the core's hit chain.

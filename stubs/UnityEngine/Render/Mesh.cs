@@ -234,6 +234,7 @@ namespace UnityEngine
                 for (int i = 0; i + 2 < s.indices.Length; i += 3)
                 {
                     int a = s.indices[i], b = s.indices[i + 1], c = s.indices[i + 2];
+                    if (a >= n.Length || b >= n.Length || c >= n.Length) continue;   // vertices cut after the indices were set
                     Vector3 face = Vector3.Cross(m_Vertices[b] - m_Vertices[a], m_Vertices[c] - m_Vertices[a]);
                     n[a] += face;
                     n[b] += face;

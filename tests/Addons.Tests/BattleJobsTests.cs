@@ -1,0 +1,398 @@
+// Jobs 13, 14, 15 and 22: abilities firing on their triggers, passives and meters on the hit chain,
+// domains (sure hit, clash) and the battle-end clean-up, through the pack as the start joins it.
+using System;
+using System.Linq;
+using GarneNo;
+using Landfall.TABS;
+using UnityEngine;
+using Xunit;
+
+public class BattleJobsTests
+{
+    static int made;
+
+    public BattleJobsTests() { Host.Start(); }
+
+    // ----- set-up helpers ----------------------------------------------------------------------
+
+    // A unit that stands where it is put: it only fights with what the test gives it.
+    static UnitBlueprint Blank(float health = 1000f)
+    {
+        var bp = ScriptableObject.CreateInstance<UnitBlueprint>();
+        bp.name = "T3 Unit " + (++made);
+        bp.health = health;
+        bp.movementSpeedMuiltiplier = 0f;
+        return bp;
+    }
+
+    // Slot 1 of the unit casts the action on the trigger, with no wind-up.
+    static UnitBlueprint Ability(UnitBlueprint bp, string action, string trigger, params object[] pairs)
+    {
+        const string s = "ab1.";
+        MC_UnitPowerStore.Set(bp, s + "enabled", true);
+        MC_UnitPowerStore.Set(bp, s + "action", Array.IndexOf(MC_AbilityCatalog.ActionNames, action));
+        MC_UnitPowerStore.Set(bp, s + "trigger", Array.IndexOf(MC_AbilityCatalog.TriggerNames, trigger));
+        MC_UnitPowerStore.Set(bp, s + "windup", false);
+        for (int i = 0; i + 1 < pairs.Length; i += 2) MC_UnitPowerStore.Set(bp, s + pairs[i], pairs[i + 1]);
+        return bp;
+    }
+
+    // Passive slot 1 of the unit holds the passive whose catalog entry starts with the name.
+    static UnitBlueprint Passive(UnitBlueprint bp, string kind, params object[] pairs)
+    {
+        const string s = "psv1.";
+        MC_UnitPowerStore.Set(bp, s + "enabled", true);
+        MC_UnitPowerStore.Set(bp, s + "kind", Array.FindIndex(MC_Passives.Kinds, k => k.StartsWith(kind + " (")));
+        for (int i = 0; i + 1 < pairs.Length; i += 2) MC_UnitPowerStore.Set(bp, s + pairs[i], pairs[i + 1]);
+        return bp;
+    }
+
+    static Unit At(UnitBlueprint bp, float x, Team team) { return Host.Spawn(bp, new Vector3(x, 0f, 0f), team); }
+
+    // One hit through the core's chain; returns the health the victim lost.
+    static float Hit(Unit victim, float damage, Unit by, int kind)
+    {
+        return MC_CombatHooks.Hit(victim.data, damage, Vector3.forward, by, kind, null);
+    }
+
+    static int Fired(string ability) { return MC_BattleLog.Entries.Count(e => e.ability == ability); }
+
+    // Every test ends its battle and clears its units, whatever happened.
+    static void Battle(Action body)
+    {
+        try { Host.BeginBattle(); body(); }
+        finally { Host.EndBattle(); Host.ClearUnits(); }
+    }
+
+    // ----- job 13: abilities firing in battle on their triggers -------------------------------
+
+    [Fact]
+    public void AbilityFiresOnItsTriggerHurtsTheFoeAndIsCreditedToItsSlot()
+    {
+        var bp = Ability(Blank(), "Shockwave", "At battle start", "amount", 80f, "radius", 6f);
+        var caster = At(bp, -2f, Team.Red);
+        var foe = At(Blank(), 2f, Team.Blue);
+        Battle(() =>
+        {
+            Host.Run(2f);
+            float lost = foe.data.maxHealth - foe.data.health;
+            Assert.Equal(1, Fired("Shockwave"));
+            Assert.True(lost > 0f);
+            Assert.Equal(caster.data.maxHealth, caster.data.health);
+            Assert.Equal(lost, MC_FightReadout.DamageOf(bp, 1), 2);
+        });
+    }
+
+    [Fact]
+    public void DeathTriggerFiresOnceAsTheUnitDies()
+    {
+        var caster = At(Ability(Blank(), "Self-destruct", "On death", "amount", 80f, "radius", 6f), -2f, Team.Red);
+        var foe = At(Blank(), 2f, Team.Blue);
+        Battle(() =>
+        {
+            Host.Run(1f);
+            Assert.Equal(0, Fired("Self-destruct"));
+            Hit(caster, 5000f, null, 0);
+            Host.Run(0.5f);
+            Assert.True(caster.data.Dead);
+            Assert.Equal(1, Fired("Self-destruct"));
+            Assert.True(foe.data.health < foe.data.maxHealth);
+        });
+    }
+
+    [Fact]
+    public void WhenHitTriggerWaitsUntilItsDamageTotalIsReached()
+    {
+        var caster = At(Ability(Blank(), "Rage", "When hit", "value", 100f), -3f, Team.Red);
+        var foe = At(Blank(), 3f, Team.Blue);
+        Battle(() =>
+        {
+            Host.Run(0.5f);
+            Hit(caster, 40f, foe, 0);
+            Host.Run(0.5f);
+            Assert.Equal(0, Fired("Rage"));
+            Hit(caster, 70f, foe, 0);
+            Host.Run(0.5f);
+            Assert.Equal(1, Fired("Rage"));
+        });
+    }
+
+    [Fact]
+    public void TimerSlotStopsAtItsMaxUses()
+    {
+        At(Ability(Blank(), "Rage", "Every X seconds", "value", 0.5f, "maxUses", 2), -3f, Team.Red);
+        At(Blank(), 3f, Team.Blue);
+        Battle(() =>
+        {
+            Host.Run(3f);
+            Assert.Equal(2, Fired("Rage"));
+        });
+    }
+
+    [Fact]
+    public void BlockTriggerFiresWhenTheCoreReportsABlock()
+    {
+        var caster = At(Ability(Blank(), "Rage", "When it blocks", "value", 1f), -3f, Team.Red);
+        var foe = At(Blank(), 3f, Team.Blue);
+        Battle(() =>
+        {
+            Host.Run(0.5f);
+            Assert.Equal(0, Fired("Rage"));
+            MC_BlockEvents.Fire(caster.data, foe, caster.data.mainRig.position, false);
+            Host.Run(0.5f);
+            Assert.Equal(1, Fired("Rage"));
+        });
+    }
+
+    // The pack counts a kill when the hit's damage is at least the victim's health as HitLanding
+    // sees it: the core raises HitLanding before the health is lowered.
+    [Fact]
+    public void KillCutsTheCooldownButAHitThatLeavesTheFoeStandingDoesNot()
+    {
+        var caster = At(Ability(Blank(), "Rage", "Every X seconds", "value", 20f, "cdOnKill", 30f), -3f, Team.Red);
+        var foe = At(Blank(100f), 3f, Team.Blue);
+        Battle(() =>
+        {
+            Host.Run(0.5f);
+            Hit(foe, 60f, caster, 0);
+            Host.Run(0.5f);
+            Assert.Equal(0, Fired("Rage"));
+            Hit(foe, 60f, caster, 0);
+            Host.Run(0.5f);
+            Assert.True(foe.data.Dead);
+            Assert.Equal(1, Fired("Rage"));
+        });
+    }
+
+    // ----- job 14: passives and meters on the hit chain ---------------------------------------
+
+    [Fact]
+    public void AttackerPassiveRaisesItsHits()
+    {
+        var attacker = At(Passive(Blank(), "Critical Hits", "chance", 100f, "power", 3f), -3f, Team.Red);
+        var victim = At(Blank(), 3f, Team.Blue);
+        Battle(() => Assert.Equal(30f, Hit(victim, 10f, attacker, 0), 2));
+    }
+
+    [Fact]
+    public void DamageCapHoldsUnlessTheAttackerHasHaki()
+    {
+        var victim = At(Passive(Blank(), "Damage Cap", "power", 20f), 0f, Team.Blue);
+        var plain = At(Blank(), -4f, Team.Red);
+        var haki = At(Passive(Blank(), "Haki"), 4f, Team.Red);
+        Battle(() =>
+        {
+            Assert.Equal(victim.data.maxHealth * 0.2f, Hit(victim, 500f, plain, 0), 2);
+            Assert.Equal(300f, Hit(victim, 300f, haki, 0), 2);
+        });
+    }
+
+    [Fact]
+    public void ArmorPlatesBlockWholeHitsButAreNotSpentOnScratches()
+    {
+        var victim = At(Passive(Blank(), "Armor Plates", "power", 2f), 0f, Team.Blue);
+        var foe = At(Blank(), -4f, Team.Red);
+        Battle(() =>
+        {
+            Assert.Equal(5f, Hit(victim, 5f, foe, 0), 2);     // under 2% of max health: no plate spent
+            Assert.Equal(0f, Hit(victim, 100f, foe, 0));
+            Assert.Equal(0f, Hit(victim, 100f, foe, 0));
+            Assert.Equal(100f, Hit(victim, 100f, foe, 0), 2); // both plates gone
+        });
+    }
+
+    [Fact]
+    public void MagicNullStopsAbilityHitsAndMultipliesWeaponHits()
+    {
+        var victim = At(Passive(Blank(), "Magic Null", "power", 2f), 0f, Team.Blue);
+        var foe = At(Blank(), -4f, Team.Red);
+        Battle(() =>
+        {
+            Assert.Equal(0f, Hit(victim, 100f, foe, 2));
+            Assert.Equal(200f, Hit(victim, 100f, foe, 0), 2);
+        });
+    }
+
+    [Fact]
+    public void ThornsReturnMeleeDamageButNotAbilityDamage()
+    {
+        var victim = At(Passive(Blank(), "Thorns", "power", 50f), 0f, Team.Blue);
+        var foe = At(Blank(), -4f, Team.Red);
+        Battle(() =>
+        {
+            Hit(victim, 100f, foe, 2);
+            Assert.Equal(foe.data.maxHealth, foe.data.health);
+            Hit(victim, 100f, foe, 0);
+            Assert.Equal(foe.data.maxHealth - 50f, foe.data.health, 2);
+        });
+    }
+
+    [Fact]
+    public void MartyrHealsNearbyAlliesWhenItDies()
+    {
+        var martyr = At(Passive(Blank(), "Martyr", "power", 150f, "radius", 5f), 0f, Team.Blue);
+        var ally = At(Blank(), 2f, Team.Blue);
+        var foe = At(Blank(), -4f, Team.Red);
+        Battle(() =>
+        {
+            ally.data.health = 500f;
+            Hit(martyr, 5000f, foe, 0);
+            Assert.True(martyr.data.Dead);
+            Assert.Equal(650f, ally.data.health, 2);
+        });
+    }
+
+    [Fact]
+    public void ZenkaiFromABigHitMakesTheSaiyanHitHarder()
+    {
+        var saiyan = At(Ability(Blank(), "Saiyan Blood", "At battle start", "t2", true), -3f, Team.Red);
+        var foe = At(Blank(), 3f, Team.Blue);
+        Battle(() =>
+        {
+            Host.Run(1f);
+            Assert.Equal(1, Fired("Saiyan Blood"));
+            float before = Hit(foe, 100f, saiyan, 0);
+            Hit(saiyan, saiyan.data.maxHealth * 0.25f, foe, 0);
+            float after = Hit(foe, 100f, saiyan, 0);
+            Assert.Equal(before * 1.1f, after, 2);
+        });
+    }
+
+    [Fact]
+    public void ChainsawBloodFillsFromKillsAndPaysOutAsAHealOnTheNextCast()
+    {
+        var devil = At(Ability(Blank(), "Future Devil", "At battle start"), -3f, Team.Red);
+        var fodder = Enumerable.Range(0, 4).Select(i => At(Blank(10f), 3f + 2f * i, Team.Blue)).ToArray();
+        Battle(() =>
+        {
+            Host.Run(1f);
+            Assert.Equal(1, Fired("Future Devil"));
+            foreach (Unit f in fodder) Hit(f, 10f, devil, 0);
+            devil.data.health = 500f;
+            devil.GetComponent<MC_UnitPowers>().TryFire(1);
+            Assert.Equal(500f + devil.data.maxHealth * 0.15f, devil.data.health, 2);
+        });
+    }
+
+    // ----- job 15: domains -------------------------------------------------------------------
+
+    const float Slash = 20f;
+
+    static UnitBlueprint Shrine(float radius = 8f, float seconds = 4f)
+    {
+        return Ability(Blank(), "Malevolent Shrine", "At battle start", "amount", Slash, "radius", radius, "duration", seconds);
+    }
+
+    // A unit with powers whose dodge undoes every hit it takes (its slot never fires here).
+    static UnitBlueprint Dodger()
+    {
+        var bp = Ability(Blank(), "Rage", "On death");
+        MC_UnitPowerStore.Set(bp, "powerset.dodge", 100f);
+        return bp;
+    }
+
+    [Fact]
+    public void DomainSureHitLandsThroughADodge()
+    {
+        At(Shrine(), 0f, Team.Red);
+        var foe = At(Dodger(), 4f, Team.Blue);
+        Battle(() =>
+        {
+            Host.Run(3f);
+            Assert.Equal(1, Fired("Malevolent Shrine"));
+            // A dodge undoes each hit at its next 0.2 s tick, so without the sure hit at most the
+            // last slash or two would still show.
+            Assert.True(foe.data.maxHealth - foe.data.health > 4 * Slash);
+        });
+    }
+
+    [Fact]
+    public void ProtectedFoeIsKeptOutOfTheSureHit()
+    {
+        At(Shrine(), 0f, Team.Red);
+        var guarded = At(Blank(), 4f, Team.Blue);
+        var open = At(Blank(), -4f, Team.Blue);
+        Battle(() =>
+        {
+            MC_DomainRules.Protect(guarded.data, 10f, "TEST GUARD");
+            Host.Run(3f);
+            Assert.True(open.data.health < open.data.maxHealth);
+            Assert.Equal(guarded.data.maxHealth, guarded.data.health);
+        });
+    }
+
+    [Fact]
+    public void DomainClashIsLostByTheSideWhoseCasterIsHurt()
+    {
+        var red = At(Shrine(8f, 10f), -5f, Team.Red);
+        At(Shrine(8f, 10f), 5f, Team.Blue);
+        float length = MC_CombatHooks.DomainClashLengthCfg.Value;
+        MC_CombatHooks.DomainClashLengthCfg.Value = 0.3f;
+        try
+        {
+            Battle(() =>
+            {
+                MC_DomainClash redSide = null;
+                for (int i = 0; i < 50 && (redSide == null || MC_DomainClash.LeadClash() != null); i++)
+                {
+                    Host.Run(0.1f);
+                    MC_DomainClash lead = MC_DomainClash.LeadClash();
+                    if (lead == null) continue;
+                    redSide = lead.team == Team.Red ? lead : lead.rival;
+                    Assert.Contains("domain clash: Malevolent Shrine", MC_Core.DebugText());
+                    Hit(red, 30f, null, 0);
+                }
+                Assert.NotNull(redSide);
+                // Pushed back to the edge, not a verdict at the time limit.
+                Assert.True(redSide.broken && redSide.lowest <= 0.05f);
+                Host.Run(0.2f);
+                Assert.False(MC_DomainClash.InsideTeamDomain(new Vector3(-5f, 0f, 0f), Team.Red));
+                Assert.True(MC_DomainClash.InsideTeamDomain(new Vector3(5f, 0f, 0f), Team.Blue));
+            });
+        }
+        finally { MC_CombatHooks.DomainClashLengthCfg.Value = length; }
+    }
+
+    [Fact]
+    public void ClosedDomainBreaksUnderPressureFromOutsideItsWall()
+    {
+        var caster = At(Ability(Blank(), "Infinite Void", "At battle start", "radius", 6f, "duration", 10f), 0f, Team.Red);
+        At(Blank(20000f), 7f, Team.Blue);
+        Battle(() =>
+        {
+            for (int i = 0; i < 30; i++) { Host.Run(0.1f); Console.WriteLine("DBG " + Time.time + " " + Fired("Infinite Void") + " " + MC_DomainClash.InsideTeamDomain(caster.data.mainRig.position, Team.Red) + " " + string.Join("|", MC_FloatText.Live.Select(e => e.text))); }
+            Host.Run(0.8f);
+            Assert.True(MC_DomainClash.InsideTeamDomain(caster.data.mainRig.position, Team.Red));
+            Host.Run(2f);
+            Assert.False(MC_DomainClash.InsideTeamDomain(caster.data.mainRig.position, Team.Red));
+            Assert.Contains(MC_FloatText.Live, e => e.text == "BARRIER BROKEN FROM OUTSIDE");
+        });
+    }
+
+    // ----- job 22: battle-end clean-up -------------------------------------------------------
+
+    [Fact]
+    public void BattleEndClearsDomainsClashesAndHeroState()
+    {
+        var saiyan = At(Ability(Blank(), "Saiyan Blood", "At battle start"), 0f, Team.Red);
+        At(Shrine(8f, 30f), -5f, Team.Red);
+        At(Shrine(8f, 30f), 5f, Team.Blue);
+        try
+        {
+            Host.BeginBattle();
+            Host.Run(1.5f);
+            Assert.NotNull(saiyan.GetComponent<MC_HeroPassive>());
+            Assert.True(MC_HeroCore.FirstUse(saiyan.data, "ab9"));
+            Assert.NotNull(MC_DomainClash.LeadClash());
+            Assert.True(MC_DomainScene.AnyOpen());
+            Host.EndBattle();
+            Assert.Null(saiyan.GetComponent<MC_HeroPassive>());
+            Assert.True(MC_HeroCore.FirstUse(saiyan.data, "ab9"));
+            Assert.Null(MC_DomainClash.LeadClash());
+            Assert.False(MC_DomainScene.AnyOpen());
+            Assert.False(MC_DomainClash.InsideTeamDomain(new Vector3(5f, 0f, 0f), Team.Blue));
+            Assert.Contains("Domains open: no, domain clash: none", MC_Core.DebugText());
+        }
+        finally { Host.EndBattle(); Host.ClearUnits(); }
+    }
+}
