@@ -51,24 +51,28 @@ class Program
         MCCreator editor = Host.OpenEditor(a);
         Console.WriteLine("fields " + editor.Rows.Count(r => !r.Head) + ", section headers " + editor.Rows.Count(r => r.Head)
             + "; the pack gave " + editor.PackLabels + " labels and " + editor.PackHeaders + " headers");
-        Console.WriteLine("editor frame drew " + GUI.LastFrame.Count + " items, " + GUI.LastFrame.Count(i => i.kind == "Window") + " window(s)");
+        Console.WriteLine("editor frame drew " + GUI.LastFrame.Count + " items: "
+            + string.Join(", ", GUI.LastFrame.GroupBy(i => i.kind).Select(g => g.Count() + " " + g.Key)));
+        foreach (var item in GUI.LastFrame.Where(i => i.kind == "Button" || i.kind == "Window").Take(8))
+            Console.WriteLine("  " + item.kind + " \"" + item.text + "\"");
         Host.CloseEditor();
 
-        Section("Battle: " + a.Name + " (red) against " + b.Name + " (blue), 20 s");
+        Section("Battle: " + a.Name + " (red) against " + b.Name + " (blue), 20 s of game time");
         var dealt = new Dictionary<Unit, float>();
         var taken = new Dictionary<Unit, float>();
         MC_Hooks.HitTaken += (victim, damager, kind, lost) =>
         {
             if (victim != null && victim.unit != null) taken[victim.unit] = Get(taken, victim.unit) + lost;
-            if (damager != null) dealt[damager] = Get(dealt, damager) + lost;
-            if (victim != null && victim.unit == damager) Console.WriteLine("DBG self " + lost + " ab " + MC_CombatHooks.CurrentAbility + "\n" + Environment.StackTrace);
-            if (false) Console.WriteLine("DBG hit " + (victim != null ? victim.name + "/" + (victim.unit != null ? victim.unit.name : "nounit") : "null") + " by " + (damager != null ? damager.name : "null") + " kind " + kind + " lost " + lost);
+            if (damager != null && (victim == null || victim.unit != damager)) dealt[damager] = Get(dealt, damager) + lost;
         };
         Unit ua = Host.Spawn(a, new Vector3(-6f, 0f, 0f), Team.Red);
         Unit ub = Host.Spawn(b, new Vector3(6f, 0f, 0f), Team.Blue);
         Host.BeginBattle();
-        Host.Run(20f);
+        // Game time runs slower while a move slows it down, so frames are stepped until 20 s of
+        // battle time have passed (at most 40 s of frames).
+        for (int i = 0; i < 80 && MC_Battle.Seconds < 20f; i++) Host.Run(0.5f);
         Console.WriteLine(MC_Core.DebugText().TrimEnd());
+        Console.WriteLine("blocks and parries: " + MC_BlockEvents.Count);
         foreach (Unit u in new[] { ua, ub })
         {
             string name = MC_CombatHooks.UnitName(u);

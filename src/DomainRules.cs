@@ -333,7 +333,7 @@ namespace GarneNo
                     // added, and after this point the set only shrinks through escapes. The closed
                     // branch reads c.Team, so c must not be null.
                     foreach (DataHandler d in MC_PFx.Units())
-                        if (MC_PFx.Alive(d) && d.team != c.Team && (MC_AnimeKit.Flat(d.mainRig.position - ground)).magnitude <= radius) r.trapped.Add(d);
+                        if (MC_PFx.Alive(d) && d.team != c.Team && (Vector3.ProjectOnPlane(d.mainRig.position - ground, Vector3.up)).magnitude <= radius) r.trapped.Add(d);
                 }
                 return r;
             }
@@ -365,7 +365,7 @@ namespace GarneNo
                         // Frozen units are skipped, so they are neither freed nor pushed back
                         // while frozen.
                         if (!MC_PFx.Alive(d) || MC_Freeze.IsFrozen(d)) continue;
-                        Vector3 off = MC_AnimeKit.Flat(d.mainRig.position - ground);
+                        Vector3 off = Vector3.ProjectOnPlane(d.mainRig.position - ground, Vector3.up);
                         float dist = off.magnitude;
                         // Only the band from 0.92 to 1.6 of the radius counts as the wall. Trapped
                         // units deeper inside or further out are neither freed nor shoved, and
@@ -391,7 +391,7 @@ namespace GarneNo
                         // Units still held in trapped never count as outside pressure, even when
                         // they stand in the breaking ring.
                         if (!MC_PFx.Alive(d) || d.team == c.Team || trapped.Contains(d)) continue;
-                        float dist = MC_AnimeKit.Flat(d.mainRig.position - ground).magnitude;
+                        float dist = Vector3.ProjectOnPlane(d.mainRig.position - ground, Vector3.up).magnitude;
                         if (dist <= radius || dist >= radius + 2.2f) continue;
                         // Each enemy standing in the ring from radius to radius + 2.2 chips the
                         // shell on every rule tick. A unit with 1000 max health removes 4 + 4 = 8
@@ -463,7 +463,7 @@ namespace GarneNo
                     // The caster is always buffed. Allies are buffed only when the slot's
                     // domAllies flag is set.
                     if (!MC_PFx.Alive(d) || d.team != c.Team || (d != c.data && !alliesBuffed)) continue;
-                    if ((MC_AnimeKit.Flat(d.mainRig.position - ground)) .magnitude > radius) continue;
+                    if ((Vector3.ProjectOnPlane(d.mainRig.position - ground, Vector3.up)) .magnitude > radius) continue;
                     MC_TimedBuff.For(d)?.Set("mc_domainboost", 1.12f, 0.25f, 0.15f, 0.7f);
                     // BuffInside runs every 0.5 s, so this heals 1% of max health per second.
                     if (d.maxHealth > 0f && d.health < d.maxHealth) MC_PFx.Heal(d, d.maxHealth * 0.005f);

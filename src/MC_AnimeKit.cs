@@ -286,7 +286,7 @@ namespace GarneNo
         /// </summary>
         internal static DataHandler Target(MC_AbilityCtx c, float range = 60f)
         {
-            return MC_AbilityKit.PickTarget(c, AbAim.None, Mathf.Max(5f, range));
+            return MC_AbilityKit.PickTarget(c, AbAim.Signpost, Mathf.Max(5f, range));
         }
 
         /// <summary>

@@ -349,7 +349,7 @@ namespace GarneNo
                     continue;
                 // The spheres must overlap by more than 3% of the summed radii; with radii 10 and
                 // 10 the centres must be within 19.4.
-                if ((MC_AnimeKit.Flat(s.centre - centre)).magnitude > (radius + s.radius) * 0.97f)
+                if ((Vector3.ProjectOnPlane(s.centre - centre, Vector3.up)).magnitude > (radius + s.radius) * 0.97f)
                     continue;
                 // A helper joins the ally's side, never the enemy's, and from then on only follows
                 // that ally.
@@ -371,7 +371,7 @@ namespace GarneNo
                 // Only enemy domains that are neither paired nor helping can be challenged.
                 if (o == this || o.broken || o.team == team || o.rival != null || o.joinedTo != null)
                     continue;
-                Vector3 gap = MC_AnimeKit.Flat(o.centre - centre);
+                Vector3 gap = Vector3.ProjectOnPlane(o.centre - centre, Vector3.up);
                 if (gap.magnitude > (radius + o.radius) * 0.97f)
                     continue;
                 rival = o;

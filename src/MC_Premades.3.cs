@@ -121,7 +121,7 @@ namespace GarneNo
                             // Edited stays true. After a rewrite, the call above has already
                             // stored the new fingerprint, so this call changes nothing.
                             Remember(h.name, false);
-                            finished.Add(existing);
+                            if (!finished.Contains(existing)) finished.Add(existing);
                             continue;
                         }
                         // With Marker present, a premade that has a fingerprint but no unit was

@@ -318,6 +318,6 @@ namespace GarneNo
         }
 
         // ------------------- first-30-seconds timeline -------------------
-        public static void ShowTimeline(UnitBlueprint u) { }
+        public static void ShowTimeline(UnitBlueprint u) { MC_SlotTimeline.Open(u); }
     }
 }

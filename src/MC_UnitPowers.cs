@@ -2571,8 +2571,8 @@ namespace GarneNo
                 case 25: return StatusBits(data)!=0;
                 case 26: return StatusBits(data)==0;
                 case 27: return UnitsNear(data.mainRig.position,Mathf.Max(0.5f,v),true,false).Count>=Mathf.Max(1,Mathf.RoundToInt(v2));
-                case 28: return MC_AnimeKit.Flat(data.mainRig.velocity).magnitude>1f;
-                case 29: return MC_AnimeKit.Flat(data.mainRig.velocity).magnitude<=1f;
+                case 28: return Vector3.ProjectOnPlane(data.mainRig.velocity,Vector3.up).magnitude>1f;
+                case 29: return Vector3.ProjectOnPlane(data.mainRig.velocity,Vector3.up).magnitude<=1f;
                 case 30: return airTime<=0f;
                 case 31: return airTime>0f;
                 case 32: return !IsRanged(data);

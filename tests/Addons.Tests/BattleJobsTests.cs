@@ -144,6 +144,23 @@ public class BattleJobsTests
         });
     }
 
+    [Fact]
+    public void MovingConditionHoldsTheSlotWhileTheUnitStandsStill()
+    {
+        var bp = Ability(Blank(), "Rage", "Every X seconds", "value", 0.5f,
+            "condition", Array.IndexOf(MC_AbilityCatalog.Conditions, "It is moving"));
+        var unit = At(bp, -3f, Team.Red);
+        At(Blank(), 3f, Team.Blue);
+        Battle(() =>
+        {
+            Host.Run(1.5f);
+            Assert.Equal(0, Fired("Rage"));
+            unit.data.mainRig.velocity = new Vector3(3f, 0f, 0f);
+            Host.Run(1.5f);
+            Assert.True(Fired("Rage") > 0);
+        });
+    }
+
     // The pack counts a kill when the hit's damage is at least the victim's health as HitLanding
     // sees it: the core raises HitLanding before the health is lowered.
     [Fact]
@@ -354,14 +371,27 @@ public class BattleJobsTests
     }
 
     [Fact]
+    public void DomainsFarApartDoNotClash()
+    {
+        At(Shrine(8f, 10f), -15f, Team.Red);
+        At(Shrine(8f, 10f), 15f, Team.Blue);
+        Battle(() =>
+        {
+            Host.Run(2f);
+            Assert.True(MC_DomainClash.InsideTeamDomain(new Vector3(-15f, 0f, 0f), Team.Red));
+            Assert.True(MC_DomainClash.InsideTeamDomain(new Vector3(15f, 0f, 0f), Team.Blue));
+            Assert.Null(MC_DomainClash.LeadClash());
+        });
+    }
+
+    [Fact]
     public void ClosedDomainBreaksUnderPressureFromOutsideItsWall()
     {
         var caster = At(Ability(Blank(), "Infinite Void", "At battle start", "radius", 6f, "duration", 10f), 0f, Team.Red);
         At(Blank(20000f), 7f, Team.Blue);
         Battle(() =>
         {
-            for (int i = 0; i < 30; i++) { Host.Run(0.1f); Console.WriteLine("DBG " + Time.time + " " + Fired("Infinite Void") + " " + MC_DomainClash.InsideTeamDomain(caster.data.mainRig.position, Team.Red) + " " + string.Join("|", MC_FloatText.Live.Select(e => e.text))); }
-            Host.Run(0.8f);
+            Host.Run(1.3f);
             Assert.True(MC_DomainClash.InsideTeamDomain(caster.data.mainRig.position, Team.Red));
             Host.Run(2f);
             Assert.False(MC_DomainClash.InsideTeamDomain(caster.data.mainRig.position, Team.Red));

@@ -22,11 +22,6 @@ public class ContentJobsTests
     static MC_DatabaseMaster Db { get { return MC_DatabaseMaster._instance; } }
     static string Saved { get { return MCInit._instance.Path_SaveFiles; } }
 
-    static List<UnitBlueprint> Premades()
-    {
-        return Db.db.UnitList.OfType<UnitBlueprint>().Where(bp => Db.IsOwn(bp) && MC_Hooks.IsPremade(bp.Name)).ToList();
-    }
-
     static GameObject OwnWeapon(string name) { return Db.GetOwnItemByName(name, AssetType.Weapon) as GameObject; }
 
     /// <summary>A unit of the player's own, copied from a game unit; Forget takes it out again.</summary>
@@ -48,14 +43,10 @@ public class ContentJobsTests
     static string SigFile { get { return Path.Combine(Saved, "premades_sigs.dat"); } }
     static Faction Legends { get { return Db.GetOwnItemByName(MC_Premades.FactionName, AssetType.Faction) as Faction; } }
 
-    /// <summary>Sets the pack's record of a premade's save: the save as it is now, or none.</summary>
-    static void Record(string name, bool asSaved)
+    /// <summary>Drops the pack's record (fingerprint) of a premade's save, as on a computer that never made it.</summary>
+    static void ForgetRecord(string name)
     {
-        var lines = File.ReadAllLines(SigFile).Where(l => !l.StartsWith(name + "\t")).ToList();
-        if (asSaved)
-            using (var md5 = System.Security.Cryptography.MD5.Create())
-                lines.Add(name + "\t" + BitConverter.ToString(md5.ComputeHash(File.ReadAllBytes(UnitFile(name)))).Replace("-", ""));
-        File.WriteAllLines(SigFile, lines);
+        File.WriteAllLines(SigFile, File.ReadAllLines(SigFile).Where(l => !l.StartsWith(name + "\t")));
     }
 
     /// <summary>The player deletes a premade: out of the game's list, its save gone, the faction's stale entry dropped.</summary>
@@ -79,16 +70,17 @@ public class ContentJobsTests
     [Fact]
     public void Premades_AreMadeWithTheirKitsAndFiledUnderTheFaction()
     {
-        var faction = Db.GetOwnItemByName(MC_Premades.FactionName, AssetType.Faction) as Faction;
+        Faction faction = Legends;
         Assert.NotNull(faction);
-        List<UnitBlueprint> premades = Premades();
+        var premades = Db.db.UnitList.OfType<UnitBlueprint>().Where(bp => Db.IsOwn(bp) && MC_Hooks.IsPremade(bp.Name)).ToList();
         Assert.NotEmpty(premades);
+        Assert.Equal(faction.Units.Length, faction.Units.Distinct().Count());
         foreach (UnitBlueprint bp in premades)
         {
             Assert.Contains(bp, faction.Units);
             Assert.Equal(9, MC_UnitPowerStore.I(bp, "premade.version"));
             Assert.True(MC_UnitPowerStore.B(bp, "ab1.enabled"), bp.Name + " has no first slot");
-            Assert.True(File.Exists(Path.Combine(Saved, "MC_UNIT_" + bp.Name + ".mc")), bp.Name + " is not saved");
+            Assert.True(File.Exists(UnitFile(bp.Name)), bp.Name + " is not saved");
         }
         Assert.False(MC_Hooks.IsPremade("Squire"));
         Assert.True(MC_Hooks.IsPremade(" Gojo Satoru "));
@@ -107,7 +99,6 @@ public class ContentJobsTests
         MC_Hooks.TakeMessage();
         try
         {
-            Record(name, true);
             MC_UnitPowerStore.Set(bp, "premade.version", 8);
             if (edited) MC_SaveLoad._instance.Save(Db.GetItemGUID(bp, AssetType.Unit), AssetType.Unit, name, name);
             MC_CombatHooks.KeepPremadeEdits.Value = keepEdits;
@@ -153,7 +144,7 @@ public class ContentJobsTests
     {
         const string name = "Example 2 - Duelist";
         DeletePremade(name);
-        Record(name, false);
+        ForgetRecord(name);
         UnitBlueprint mine = NewUnit(name);
         try
         {
@@ -352,7 +343,7 @@ public class ContentJobsTests
     {
         UnitBlueprint bp = Host.Unit(name);
         Vector3 body = MC_UnitPowerStore.V(bp, "looks.bodyColour");
-        Assert.Equal(new Vector3(r, g, b).ToString(), body.ToString());
+        Assert.Equal(new[] { r, g, b }, new[] { body.x, body.y, body.z });
         Assert.Equal(eyes, MC_UnitPowerStore.Raw(bp, "looks.eyeColour") != null);
     }
 
@@ -510,6 +501,7 @@ public class ContentJobsTests
 
         foreach (string f in units) Assert.True(File.Exists(Path.Combine(wiped, f)), f + " was not put back");
         Assert.Equal("mine", File.ReadAllText(Path.Combine(wiped, "MC_WEAPON_Kamutoke.mc")));
+        Assert.False(File.Exists(Path.Combine(wiped, "README.md")));
         Assert.Single(Directory.GetFiles(partial, "MC_UNIT_*.mc"));
     }
 }

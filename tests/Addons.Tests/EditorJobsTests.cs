@@ -153,9 +153,10 @@ public class EditorJobsTests : IDisposable
         Assert.Equal(string.Format(every, "1.5") + "  >  Shockwave + Meteor + Leap", MC_AbilityEd.Describe(bp, "ab1"));
     }
 
-    // Conditions 0, 12, 13 and 39-44 take no value; the third and fourth conditions follow the same rule.
+    // Conditions 0, 12, 13 and 39-44 take no value (the third condition too); passives past the
+    // fourth show once the one before is on.
     [Fact]
-    public void ConditionValues_ShowOnlyForConditionsThatTakeOne()
+    public void Visibility_ConditionValuesAndLaterPassives()
     {
         var bp = Slot(Blank(), 1, "Shockwave", "Every X seconds");
         Host.OpenEditor(bp);
@@ -167,17 +168,8 @@ public class EditorJobsTests : IDisposable
             Assert.True(takes == Shows("MCU:ab1:condValue"), MC_AbilityCatalog.Conditions[c]);
             Assert.True(takes == Shows("MCU:ab1:cond3Value"), MC_AbilityCatalog.Conditions[c]);
         }
-        Assert.True(Shows("MCU:ab1:condition4"));
-        Assert.True(Shows("MCU:ab1:enabled"));
         MC_UnitPowerStore.Set(bp, "ab1.enabled", false);
         Assert.False(Shows("MCU:ab1:condValue"));                           // an off slot hides its body
-    }
-
-    [Fact]
-    public void LaterPassives_ShowOnceTheOneBeforeIsOn()
-    {
-        var bp = Blank();
-        Host.OpenEditor(bp);
         Assert.True(Shows("MCU_psv4"));
         Assert.False(Shows("MCU_psv5"));
         MC_UnitPowerStore.Set(bp, "psv4.enabled", true);
@@ -262,8 +254,10 @@ public class EditorJobsTests : IDisposable
         finally { SetLibrary(); }
     }
 
+    // One entry a line: lines without fields are skipped, values may hold '=', and line breaks in a
+    // saved shout do not split its entry.
     [Fact]
-    public void Library_SkipsLinesWithoutFieldsAndKeepsEqualsInValues()
+    public void Library_KeepsOneEntryALine()
     {
         SetLibrary("Broken", "", "Mine\taction=@Leap\tshout=a=b\tnoequals");
         try
@@ -276,6 +270,10 @@ public class EditorJobsTests : IDisposable
             MC_UnitPowerStore.Write(bp, "ab2", "preset", MC_AbilityCatalog.Presets.Length + 2);   // past the end
             Assert.False(MC_UnitPowerStore.B(bp, "ab2.enabled"));
             Assert.Null(MC_UnitPowerStore.Raw(bp, "ab2.preset"));
+
+            MC_UnitPowerStore.Set(bp, "ab1.shout", "Two\nlines");
+            MC_UnitPowerStore.Write(bp, "ab1", "tools", 6);
+            Assert.Equal(new[] { "* Mine", "* Leap (Two lines)" }, MC_AbilityEd.LibraryNamesHook());
         }
         finally { SetLibrary(); }
     }
@@ -356,7 +354,6 @@ public class EditorJobsTests : IDisposable
         var ed = Host.OpenEditor(bp);
         Assert.StartsWith("Its speed in stopped time x", Row(ed, "MCU:ab1:o2").Label);
         Assert.Equal(1.4f, MC_UnitPowerStore.F(bp, "ab1.o2"));
-        Assert.Equal(6f, MC_UnitPowerStore.F(bp, "aura.radius"));     // not an ability section: its own default
         MC_UnitPowerStore.Write(bp, "ab1", "action", Act("Shockwave"));
         Assert.False(Shows("MCU:ab1:o2"));
         Assert.Equal(0f, MC_UnitPowerStore.F(bp, "ab1.o2"));

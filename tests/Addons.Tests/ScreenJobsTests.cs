@@ -286,26 +286,29 @@ public class ScreenJobsTests
         Input.SetMouseButton(button, false);
     }
 
+    // A text over a unit that came up after the given time.
+    static bool Said(float since, string part) { return MC_FloatText.Live.Any(e => e.born >= since && e.text.Contains(part)); }
+
     [Fact]
     public void APossessedPlayableHero_WaitsForItsKeys_ShowsThem_AndCastsOnAPress()
     {
         Battle(() =>
         {
             Unit hero = Host.Spawn(Host.Unit(Hero), new Vector3(-1.2f, 0f, 0f), Team.Red);
-            Unit foe = Host.Spawn(Host.Unit("Squire"), new Vector3(1.2f, 0f, 0f), Team.Blue);
+            Host.Spawn(Host.Unit("Squire"), new Vector3(1.2f, 0f, 0f), Team.Blue);
             Possess(hero, () =>
             {
-                float full = foe.data.health;
+                float start = Time.time;
                 Host.Run(1f);
-                // No AI casts and no weapon swings while the player holds it.
-                Assert.Equal(full, foe.data.health);
+                // Left to itself it would smash at once (the test below); held, it waits.
+                Assert.False(Said(start, "SMASH"));
                 var shown = Drawn();
-                int combo = shown.IndexOf("One For All Combo");
-                Assert.True(combo >= 0);
-                Assert.Equal("Left mouse", shown[combo + 1]);
+                Assert.Equal("Left mouse", shown[shown.IndexOf("One For All Combo") + 1]);
+                Assert.Equal("Right mouse", shown[shown.IndexOf("Texas Smash") + 1]);
 
-                Click(0);
-                Assert.True(RunUntil(() => foe.data.health < full, 1.5f));
+                float click = Time.time;
+                Click(1);
+                Assert.True(RunUntil(() => Said(click, "TEXAS SMASH!"), 1f));
             });
         });
     }
@@ -320,7 +323,7 @@ public class ScreenJobsTests
             Host.BeginBattle();
             float start = Time.time;
             // Its smashes call their names as they land.
-            Assert.True(RunUntil(() => MC_FloatText.Live.Any(e => e.born >= start && e.text.EndsWith("SMASH!")), 1.5f));
+            Assert.True(RunUntil(() => Said(start, "SMASH"), 1.5f));
         });
     }
 

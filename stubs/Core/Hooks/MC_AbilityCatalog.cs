@@ -10,11 +10,13 @@ namespace GarneNo
     /// <summary>What an action aims at.</summary>
     public enum AbAim
     {
-        None, Self, Target, Point, Foe, Around, Area, Nearest, Signpost, Rstand, TargetEnemy, Enemy, Rarget,
+        None, Self, Target, Point, Foe, Around, Area, Signpost, Rstand, TargetEnemy, Enemy, Rarget,
         Ground, EnemyPoint, GroundFlasher, Caster, Aimed, Rself, Cone, Unit, Field, World, Passive, SelfRing,
-        One, NearestEnemy, ALL_ENEMIES, SelfOK, SelfGround, Ally, Zone, TARGET_ALLY, Sweep, SelfTarget,
+        One, ALL_ENEMIES, SelfOK, SelfGround, Ally, Zone, TARGET_ALLY, Sweep, SelfTarget,
         NoTarget, AtCenter, AnyPoint, ALL_ALLIES,
         SELF = Self,
+        // The pack tests Nearest where it tests Signpost elsewhere (MC_Redo_Basic vs MC_AbilityKit): one aim, the nearest enemy.
+        Nearest = Signpost, NearestEnemy = Signpost,
     }
 
     /// <summary>What an action uses (which editor fields it needs and how it is cast).</summary>
