@@ -33,6 +33,7 @@ public static class Host
         Root = Path.Combine(Path.GetTempPath(), "addons-run-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Root);
         Paths.SetRoot(Root);
+        Application.persistentDataPath = Path.Combine(Root, "persistent");
         Chainloader.Start(typeof(MC_CorePlugin).Assembly, typeof(AddonPlugin).Assembly);
         EngineLoop.Step();
         GameContent.Load();

@@ -85,8 +85,9 @@ namespace GarneNo
                 string name = MC_AbilityCatalog.Action(actionIndex).Name;
                 string shout; if (slotValues.TryGetValue("shout", out shout) && !string.IsNullOrEmpty(shout))
                     name = name + " (" + shout + ")";
-                // The name is the first tab-separated field, so it must not contain a tab.
-                name = name.Replace("/", "-").Replace(":", "-").Replace("\t", " ");
+                // The name is the first tab-separated field of one line, so it must not contain a
+                // tab or a line break.
+                name = name.Replace("/", "-").Replace(":", "-").Replace("\t", " ").Replace("\n", " ");
 
                 List<string> parts = new List<string> { name };
                 foreach (KeyValuePair<string, string> kv in slotValues)

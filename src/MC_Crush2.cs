@@ -278,7 +278,7 @@ namespace GarneNo
                 Vector3 now = MC_PFx.Alive(t) ? MC_PFx.Ground(t.mainRig.position) : g;
                 // Only a target within 1.6 m of the landing point takes full damage. Its knockback
                 // is its offset from the centre times two, so it is zero dead centre.
-                if (MC_PFx.Alive(t) && MC_AnimeKit.Flat(now - g).magnitude < 1.6f)
+                if (MC_PFx.Alive(t) && Vector3.ProjectOnPlane(now - g, Vector3.up).magnitude < 1.6f)
                 {
                     Squash(t, 0.25f, 0.3f, false);
                     MC_AnimeKit.Hurt(c, t, dmg, MC_AnimeKit.Flat(now - g) * 2f, launch);
@@ -357,7 +357,7 @@ namespace GarneNo
                     Vector3 rel = d.mainRig.position - ground;
                     // Anything below the impact passes the height test; only units 3 m or more
                     // above are excluded.
-                    if (rel.y < 3f && MC_AnimeKit.Flat(rel).magnitude <= hurt) Squash(d, 0.45f, 0.35f, false);
+                    if (rel.y < 3f && Vector3.ProjectOnPlane(rel, Vector3.up).magnitude <= hurt) Squash(d, 0.45f, 0.35f, false);
                 }
         }
 

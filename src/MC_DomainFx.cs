@@ -548,7 +548,7 @@ namespace GarneNo
                     nextFlood = Time.time + 1f;
                     foreach (var oth in MC_PFx.Units())
                         if (MC_PFx.Alive(oth) && (!hasTeam || oth.team != team)
-                            && MC_AnimeKit.Flat(oth.mainRig.position - g).magnitude < r
+                            && Vector3.ProjectOnPlane(oth.mainRig.position - g, Vector3.up).magnitude < r
                             && scene.Owns(oth.mainRig.position))
                             MC_HeroKits.Overload(oth, 1.1f);
                 }

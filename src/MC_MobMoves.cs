@@ -666,7 +666,7 @@ namespace GarneNo
             MC_Banner.Show("EARTH PILLARS", col);
             // With a target, the line ends 1.5 m past it, kept between 3 m and the set length plus
             // 6. Example: a set length of 18 and a target 10 m away gives 11.5 m.
-            if (t != null) len = Mathf.Clamp(Flat(t.mainRig.position - c.Pos).magnitude + 1.5f, 3f, Mathf.Max(len, 3f) + 6f);
+            if (t != null) len = Mathf.Clamp(Vector3.ProjectOnPlane(t.mainRig.position - c.Pos, Vector3.up).magnitude + 1.5f, 3f, Mathf.Max(len, 3f) + 6f);
             // Shared by every pillar, so each foe is hit once per cast.
             var hit = new HashSet<DataHandler>();
             Vector3 side = Vector3.Cross(Vector3.up, dir);

@@ -821,7 +821,7 @@ namespace GarneNo
             Vector3 end = Clear(start + Vector3.up * 0.6f, dir, range) - Vector3.up * 0.6f;
             // Less than 60% of the range travelled means something stopped the line. Clear's own
             // 0.6m margin counts toward that.
-            bool wall = Flat(end - start).magnitude < range * 0.6f;   // ran into something
+            bool wall = Vector3.ProjectOnPlane(end - start, Vector3.up).magnitude < range * 0.6f;   // ran into something
             // His height above the floor, kept between 0.3 and 2.5m, is reused for every frame so
             // the dash follows the ground.
             float height = Mathf.Clamp(start.y - MC_PFx.Ground(start).y, 0.3f, 2.5f);

@@ -169,7 +169,7 @@ namespace GarneNo
             {
                 if (!MC_PFx.Alive(d) || d == stop.user || d.unit == null || stop.units.ContainsKey(d)) continue;
                 if (stop.alliesMove && d.team == stop.team) continue;
-                if (MC_AnimeKit.Flat(d.mainRig.position - stop.centre).magnitude > stop.radius) continue;
+                if (Vector3.ProjectOnPlane(d.mainRig.position - stop.centre, Vector3.up).magnitude > stop.radius) continue;
 
                 if (MC_Speedster.Speeding(d))
                 {

@@ -57,6 +57,8 @@ namespace GarneNo
         public bool crit;
         public bool heavy;
         public bool killed;
+        // Set by a part to let the hit pass the victim's defences.
+        public bool pierce;
         public float finalDamage;
 
         // The health the hit took.
@@ -147,6 +149,7 @@ namespace GarneNo
                 {
                     case "_cooldown": if (weapon != null && v != null) weapon.internalCooldown = Num(v); continue;
                     case "_range": if (weapon != null && v != null) weapon.maxRange = Num(v); continue;
+                    case "_knock": if (v != null) (w.GetComponent<MC_MeleeRuntime>() ?? w.AddComponent<MC_MeleeRuntime>()).knock = Num(v); continue;
                     case "_damage":
                     {
                         if (v == null) continue;
@@ -247,6 +250,8 @@ namespace GarneNo
         private CollisionWeapon cw;
         // The weapon's own damage, taken from its contact hit once (copies keep it).
         public float weaponDamage = -1f;
+        // The weapon's own knock (a preset's _knock): the push of a landed hit, 100 to 1 m/s; 0 is the usual push.
+        public float knock;
         private float baseSpeed = 1f;
         private bool wasSwinging;
         private static bool hooked;
@@ -411,8 +416,12 @@ namespace GarneNo
                 catch (Exception e) { MC_PFx.Note("melee modify: " + e.Message); }
             }
             float before = t.health;
-            MC_PFx.Hurt(t, h.baseDamage * h.mult, dir * (1f + h.knockMul), h.by, 0);
-            MC_UnitOps.Impulse(t, dir * (h.heavy ? 6f : 2.5f) * (1f + h.knockMul) + Vector3.up * (h.heavy ? 2f : 0.5f));
+            bool ignored = MC_CombatHooks.IgnoreDefences;
+            MC_CombatHooks.IgnoreDefences = ignored || h.pierce;
+            try { MC_PFx.Hurt(t, h.baseDamage * h.mult, dir * (1f + h.knockMul), h.by, 0); }
+            finally { MC_CombatHooks.IgnoreDefences = ignored; }
+            float push = (knock > 0f ? knock / 100f : 2.5f) * (h.heavy ? 2.4f : 1f);
+            MC_UnitOps.Impulse(t, dir * push * (1f + h.knockMul) + Vector3.up * (h.heavy ? 2f : 0.5f));
             h.finalDamage = Mathf.Max(0f, before - t.health);
             h.killed = !MC_PFx.Alive(t);
             foreach (MC_MeleeBase p in parts)

@@ -1,6 +1,7 @@
 // Stand-in for the core plug-in (garneno.unitcreator): the core's own melee weapon parts that the pack's
-// presets name (knockback, crit, heavy, cleave, chain, bleed, stun, silence, weaken, launch, explode,
-// combo, reach, double, finisher). Each is an MC_MeleeBase whose public fields are the preset's
+// presets name: the table of all of them by key, and here knockback, crit, heavy, cleave, chain, bleed,
+// stun, silence, weaken, launch, explode, combo, reach, double, finisher (the rest are in
+// MC_MeleeLooks.cs and MC_MeleeMoves.cs). Each is an MC_MeleeBase whose public fields are the preset's
 // "field=value" settings.
 using System;
 using System.Collections;
@@ -19,6 +20,18 @@ namespace GarneNo
             { "stun", typeof(MC_PartStun) }, { "silence", typeof(MC_PartSilence) }, { "weaken", typeof(MC_PartWeaken) },
             { "launch", typeof(MC_PartLaunch) }, { "explode", typeof(MC_PartExplode) }, { "combo", typeof(MC_PartCombo) },
             { "reach", typeof(MC_PartReach) }, { "double", typeof(MC_PartDouble) }, { "finisher", typeof(MC_PartFinisher) },
+            // MC_MeleeLooks.cs
+            { "hitvisual", typeof(MC_PartHitVisual) }, { "trailplus", typeof(MC_PartTrailPlus) }, { "glow", typeof(MC_PartGlow) },
+            { "impact", typeof(MC_PartImpact) }, { "decal", typeof(MC_PartDecal) }, { "element", typeof(MC_PartElement) },
+            // MC_MeleeMoves.cs
+            { "pierce", typeof(MC_PartPierce) }, { "lifesteal", typeof(MC_PartLifesteal) }, { "sweetspot", typeof(MC_PartSweetspot) },
+            { "shatter", typeof(MC_PartShatter) }, { "armourbreak", typeof(MC_PartArmourBreak) }, { "shieldbreak", typeof(MC_PartShieldBreak) },
+            { "velocity", typeof(MC_PartVelocity) }, { "chargeup", typeof(MC_PartChargeUp) }, { "echo", typeof(MC_PartEcho) },
+            { "momentum", typeof(MC_PartMomentum) }, { "timing", typeof(MC_PartTiming) }, { "form", typeof(MC_PartForm) },
+            { "flames", typeof(MC_PartFlames) }, { "shockwave", typeof(MC_PartShockwave) }, { "earthshatter", typeof(MC_PartEarthShatter) },
+            { "slash", typeof(MC_PartSlash) }, { "uppercut", typeof(MC_PartUppercut) }, { "retreat", typeof(MC_PartRetreat) },
+            { "lunge", typeof(MC_PartLunge) }, { "charge", typeof(MC_PartCharge) }, { "stretch", typeof(MC_PartStretch) },
+            { "block", typeof(MC_PartBlock) }, { "parry", typeof(MC_PartParry) }, { "g_bash", typeof(MC_PartGuardBash) },
         };
 
         internal static Type TypeOf(string key)

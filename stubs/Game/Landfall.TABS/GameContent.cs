@@ -1,7 +1,7 @@
 // Stand-in for the game (Landfall.TABS): the game's own base content that it loads at start:
-// a few plain units (each with a unit base), melee and ranged weapons, a projectile, a prop,
-// the unit editor's colour palette and a faction. Load() builds them once (switched-off
-// prefabs) and then announces that the unit lists are loaded.
+// a few plain units (each with a unit base), melee and ranged weapons, a projectile, props (a helmet
+// and blank clothing placeholders), the unit editor's colour palette and a faction. Load() builds
+// them once (switched-off prefabs) and then announces that the unit lists are loaded.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -18,6 +18,42 @@ namespace Landfall.TABS
         public static UnitEditorColorPalette Palette;
 
         public static bool Loaded { get; private set; }
+
+        // The clothing items by name, as blank placeholders (their art is not here).
+        static readonly string[] Clothing =
+        {
+            "Ancient_Sandals_Low", "Ancient_WristGuard002", "ArmBandana001", "Asia_Belt001", "Asia_Belt002",
+            "Asia_Belt004", "Asia_Belt005", "Asia_Clothing001", "Asia_dobokpants001", "asia_katanaback_001",
+            "Asia_Pants002", "Asia_Pants003", "Asia_Scarf001", "Asia_Shirt001", "Asia_Shoes002",
+            "Asia_Shoes003", "Beanie002", "Boots001", "Boots002", "Coat001", "CrazyHair001",
+            "Crusader_Knight_Cape", "Crusader_Knight_KneeArmor", "Crusader_Knight_ThighArmor",
+            "Crusader_Priest_Gown", "DadHair001", "davinci_hair001", "egyptian_collar001",
+            "egyptian_hair001", "ElvisJacket001", "evil_assassin_helmet001", "evil_firebat_hair001",
+            "evil_slicey_skull001", "Farmer_Coat001", "Farmer_Halfling_Hair001", "GladiatorSleeve001",
+            "Glasses003", "Good_Elephantrider_earrings001", "good_gauntlet_circlet001",
+            "good_gauntlet_glove001", "Good_TimeNinjaTorso001", "halloween_candle_neck001",
+            "Halloween_swordcaster_hair001", "Halloween_Vampire_Hair001", "HippieHair003", "Hoodie001",
+            "Hoodie003", "KarateBandana001", "KarateGiPants001", "KarateGiShirt001", "KarateGiShirt002",
+            "legacy_darkpeasant_vest001", "legacy_flagbearer_shoes001", "legacy_jacket001",
+            "legacy_shirt001", "legacy_superboxer_hair001", "legacy_superpeasant_hair001",
+            "legacy_Thor_hair001", "LongShirt001", "Mask001", "MCHelmet001", "MCHelmet002",
+            "Medieval_Cape002", "Medieval_ElbowArmor002_L", "Medieval_ElbowArmor_Both", "Medieval_Pants002",
+            "Medieval_ShoulderPad001", "MelonHat001", "misc_choker001", "misc_egyptiancollar002",
+            "misc_mask_001", "misc_monsterfoot001", "misc_nightgownpants_001", "MiscSunglasses",
+            "neon_Choker002", "ottomanian_scarf001", "Pants003", "Pirate_Belt002", "Pirate_Coat001",
+            "Pirate_Hair004", "pirate_Queen_armbands001", "pirate_Queen_skirt001", "Pirate_Shirt004",
+            "Pirate_Vest001", "PonyTail001", "raptorrider_hair001", "Renaissance_Leggings001",
+            "RockabillyHair001", "RockabillyHair002", "SailorCaptainCap001", "SailorHat001", "Scarf001",
+            "Shirt001", "ShirtRolled001", "Shoes001", "Shorts001", "SkeletonMask002", "Sneaker001",
+            "Spidermage_coat001", "sporty_headband001", "sporty_wristband001", "SquidHat001", "Suit",
+            "SunHat001", "TankTop001", "TornJeans001", "TrackPants001", "TrackSuit001", "Tribal_Hair001",
+            "TribalWaist001", "Turban001", "VigilanteBoots001", "Viking_Belt001", "Viking_Boots001",
+            "Viking_Cape001", "Viking_ChestArmor001", "Viking_Hair004", "Viking_Helmet005",
+            "Viking_Helmet006", "Viking_Pants001", "Viking_ShoulderPelt001", "Viking_Wrist002",
+            "Western_ballnchain_pants001", "western_beard001", "western_beard002", "western_beard003",
+            "western_hair001", "western_hair003", "WetSuit001", "wilnyl_Gloves001", "wilnyl_hair001",
+            "WinterSuit001", "WrestlingOutfit001"
+        };
 
         // Raised each time the unit lists (re)load.
         public static event Action UnitListsLoaded;
@@ -73,6 +109,12 @@ namespace Landfall.TABS
             helmet.AddComponent<CharacterItem>().Entity.Name = "Helmet";
             Mesh(helmet, PrimitiveType.Sphere, new Vector3(0.38f, 0.2f, 0.38f));
             Props.Add(helmet);
+            foreach (string name in Clothing)
+            {
+                GameObject prop = Prefab(name);
+                prop.AddComponent<CharacterItem>().Entity.Name = name;
+                Props.Add(prop);
+            }
 
             Unit("Peasant", 70f, null, null);
             Unit("Squire", 120f, sword, helmet);
