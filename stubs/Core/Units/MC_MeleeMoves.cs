@@ -90,7 +90,7 @@ namespace GarneNo
             h.mult *= multiplier;
             if (!Roll(disarmChance)) return;
             HoldingHandler hands = u.holdingHandler;
-            Holdable held = hands != null ? hands.leftObject ?? hands.rightObject : null;
+            Holdable held = hands == null ? null : hands.leftObject != null ? hands.leftObject : hands.rightObject;
             if (held != null && !held.ignoreDissarm) held.LetGoOfall();
         }
     }
@@ -422,7 +422,7 @@ namespace GarneNo
             float range = w.maxRange;
             Vector3 scale = transform.localScale;
             w.maxRange = range * multiplier;
-            transform.localScale = new Vector3(scale.x, scale.y, scale.z * multiplier);
+            transform.localScale = new Vector3(scale.x, scale.y * multiplier, scale.z);
             yield return new WaitForSeconds(holdSeconds);
             if (w != null) w.maxRange = range;
             transform.localScale = scale;
