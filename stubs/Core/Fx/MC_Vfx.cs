@@ -37,6 +37,12 @@ namespace GarneNo
             StartTime();
         }
 
+        /// <summary>The battle ended: hit stop and slow motion end with it (the time routine puts the scale back to 1 on its next step).</summary>
+        internal static void BattleEnded()
+        {
+            FrozenUntil = SlowUntil = 0f;
+        }
+
         static void StartTime()
         {
             if (timeHost != null) return;

@@ -1,6 +1,7 @@
 // Stand-in for the core plug-in (garneno.unitcreator): MC_KitRunner, the object that runs the ability
 // kits' coroutines, the unit whose ability is running, and the effect scope (size and second colour)
 // that a running ability sets for the effects it makes.
+using System.Collections;
 using System.Collections.Generic;
 using Landfall.TABS;
 using UnityEngine;
@@ -24,6 +25,32 @@ namespace GarneNo
 
         // The unit whose ability is running right now; effects made meanwhile belong to it.
         public static DataHandler Owner;
+
+        // Ability routines run here: each keeps the unit that started it as Owner while it steps,
+        // and waits while a pack holds that unit's routines (MC_Hooks.RoutineHeld, a time stop).
+        public new Coroutine StartCoroutine(IEnumerator routine)
+        {
+            return base.StartCoroutine(Owned(routine, Owner));
+        }
+
+        private static IEnumerator Owned(IEnumerator routine, DataHandler owner)
+        {
+            while (true)
+            {
+                if (owner != null && MC_Hooks.RoutineHeld != null && MC_Hooks.RoutineHeld(owner))
+                {
+                    yield return null;
+                    continue;
+                }
+                DataHandler prev = Owner;
+                if (owner != null) Owner = owner;
+                bool more;
+                try { more = routine.MoveNext(); }
+                finally { Owner = prev; }
+                if (!more) yield break;
+                yield return routine.Current;
+            }
+        }
 
         // The effect scope of the running ability, innermost last.
         private static readonly List<KeyValuePair<float, Color?>> scopes = new List<KeyValuePair<float, Color?>>();

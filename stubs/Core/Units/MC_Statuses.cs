@@ -270,13 +270,19 @@ namespace GarneNo
             return left;
         }
 
+        private float next = -1f;
+
+        // One tick a second: each wound deals its damage per second as one hit.
         private void Update()
         {
             Unit u = GetComponent<Unit>();
             wounds.RemoveAll(w => Time.time >= w.until);
             if (wounds.Count == 0 || u == null || !MC_PFx.Alive(u.data)) { Destroy(this); return; }
+            if (next < 0f) next = Time.time;
+            if (Time.time < next) return;
+            next += 1f;
             foreach (Wound w in wounds.ToArray())
-                MC_PFx.Damage(u.data, w.dps * Time.deltaTime, Vector3.up, w.by);
+                MC_PFx.Damage(u.data, w.dps, Vector3.up, w.by);
         }
     }
 
@@ -306,7 +312,10 @@ namespace GarneNo
         {
             Unit u = GetComponent<Unit>();
             if (UnityEngine.Time.time >= until || u == null || !MC_PFx.Alive(u.data)) { Destroy(this); return; }
-            if (UnityEngine.Time.time >= start) MC_PFx.Damage(u.data, dps * UnityEngine.Time.deltaTime, Vector3.up, by);
+            // One tick a second from the start: dps as one hit.
+            if (UnityEngine.Time.time < start) return;
+            start += 1f;
+            MC_PFx.Damage(u.data, dps, Vector3.up, by);
         }
     }
 }

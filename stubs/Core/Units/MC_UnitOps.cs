@@ -19,6 +19,8 @@ namespace GarneNo
         public static void Impulse(DataHandler d, Vector3 velocity)
         {
             if (!MC_PFx.Alive(d)) return;
+            // A pack may hold the push for later (a unit frozen in a time stop feels it on release).
+            if (MC_Hooks.ImpulseHeld != null && MC_Hooks.ImpulseHeld(d, velocity)) return;
             foreach (Rigidbody rb in MC_PFx.Rigs(d))
                 if (rb != null) rb.AddForce(velocity, ForceMode.VelocityChange);
         }
