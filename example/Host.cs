@@ -20,24 +20,32 @@ public static class Host
     /// <summary>The temporary folder the loader's paths sit under.</summary>
     public static string Root { get; private set; }
 
+    /// <summary>The seed the engine's random numbers start from.</summary>
+    const int Seed = 1234;
+
     /// <summary>
     /// Once per process: sets the loader's folders under a fresh temporary root, lets the loader
     /// start the core and the pack (the engine calls their Awake), steps a frame so their Start
     /// runs (the core raises Installed and Patch), then has the game load its content and unit
     /// lists (the core raises EnsurePremades) and steps another frame.
+    /// Every call (each test begins with one) then starts the engine's random numbers again from
+    /// the same seed, so what a run rolls does not hang on what ran before it.
     /// </summary>
     public static void Start()
     {
-        if (started) return;
-        started = true;
-        Root = Path.Combine(Path.GetTempPath(), "addons-run-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Root);
-        Paths.SetRoot(Root);
-        Application.persistentDataPath = Path.Combine(Root, "persistent");
-        Chainloader.Start(typeof(MC_CorePlugin).Assembly, typeof(AddonPlugin).Assembly);
-        EngineLoop.Step();
-        GameContent.Load();
-        EngineLoop.Step();
+        if (!started)
+        {
+            started = true;
+            Root = Path.Combine(Path.GetTempPath(), "addons-run-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Root);
+            Paths.SetRoot(Root);
+            Application.persistentDataPath = Path.Combine(Root, "persistent");
+            Chainloader.Start(typeof(MC_CorePlugin).Assembly, typeof(AddonPlugin).Assembly);
+            EngineLoop.Step();
+            GameContent.Load();
+            EngineLoop.Step();
+        }
+        UnityEngine.Random.InitState(Seed);
     }
 
     /// <summary>A unit blueprint by name from the core's database (premade or game unit); null if none.</summary>

@@ -72,15 +72,24 @@ public class BattleJobsTests
         var bp = Ability(Blank(), "Shockwave", "At battle start", "amount", 80f, "radius", 6f);
         var caster = At(bp, -2f, Team.Red);
         var foe = At(Blank(), 2f, Team.Blue);
-        Battle(() =>
+        // The foe is to lose only what the slot's hits take. The name makes the hit a lightning
+        // hit, and a typed hit has a 15% roll for its type's own status (a shock whose ticks are
+        // the caster's, not the slot's), so that setting is off while this battle runs.
+        bool typeStatuses = MC_Mech2Cfg.TypeStatuses.Value;
+        MC_Mech2Cfg.TypeStatuses.Value = false;
+        try
         {
-            Host.Run(2f);
-            float lost = foe.data.maxHealth - foe.data.health;
-            Assert.Equal(1, Fired("Shockwave"));
-            Assert.True(lost > 0f);
-            Assert.Equal(caster.data.maxHealth, caster.data.health);
-            Assert.Equal(lost, MC_FightReadout.DamageOf(bp, 1), 2);
-        });
+            Battle(() =>
+            {
+                Host.Run(2f);
+                float lost = foe.data.maxHealth - foe.data.health;
+                Assert.Equal(1, Fired("Shockwave"));
+                Assert.True(lost > 0f);
+                Assert.Equal(caster.data.maxHealth, caster.data.health);
+                Assert.Equal(lost, MC_FightReadout.DamageOf(bp, 1), 2);
+            });
+        }
+        finally { MC_Mech2Cfg.TypeStatuses.Value = typeStatuses; }
     }
 
     [Fact]

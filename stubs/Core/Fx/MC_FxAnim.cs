@@ -28,6 +28,8 @@ namespace GarneNo
 
         protected virtual void Update()
         {
+            // Held (no ageing, animation or movement) while a pack freezes the effect.
+            if (FxKit.Frozen(this, follow)) return;
             age += Time.deltaTime;
             Apply();
             if (age >= life) Destroy(gameObject);

@@ -47,7 +47,8 @@ namespace GarneNo
         }
     }
 
-    /// <summary>Fades the colours of the renderers, lines and lights on its object and destroys it at the end of its life.</summary>
+    /// <summary>Fades the colours of the renderers, lines and lights on its object and destroys it at the end of its life;
+    /// its age stands still while a pack freezes the effect (MC_Hooks.FxFrozen).</summary>
     public class MC_FxFade : MonoBehaviour
     {
         public float life = 1f;
@@ -75,6 +76,7 @@ namespace GarneNo
 
         void Update()
         {
+            if (FxKit.Frozen(this, null)) return;
             age += Time.deltaTime;
             float t = life > 0f ? age / life : 1f;
             float k = t <= fadeFrom ? 1f : Mathf.Clamp01(1f - (t - fadeFrom) / Mathf.Max(0.0001f, 1f - fadeFrom));
@@ -101,7 +103,7 @@ namespace GarneNo
 
         void LateUpdate()
         {
-            if (target == null) return;
+            if (target == null || FxKit.Frozen(this, target)) return;
             transform.position = target.position + offset;
         }
     }
@@ -140,7 +142,17 @@ namespace GarneNo
         {
             var go = new GameObject(name);
             go.transform.position = at;
+            MC_Hooks.TagFx?.Invoke(go);
             return go;
+        }
+
+        /// <summary>True while a pack holds this effect still (a time stop), asked with the owner it was
+        /// tagged with, its place, and what it follows (else the object it sits on).</summary>
+        public static bool Frozen(Component c, Transform follow)
+        {
+            if (MC_Hooks.FxFrozen == null) return false;
+            var tag = c.GetComponentInParent<MC_FxOwnerTag>();
+            return MC_Hooks.FxFrozen(tag != null ? tag.owner : null, c.transform.position, follow != null ? follow : c.transform.parent);
         }
 
         /// <summary>Gives the object a life: it fades after fadeFrom of it and is destroyed at its end.</summary>
@@ -213,6 +225,7 @@ namespace GarneNo
             go.transform.localScale = scale;
             var r = go.GetComponent<MeshRenderer>();
             if (r != null) r.sharedMaterial = Mat(c);
+            MC_Hooks.TagFx?.Invoke(go);
             return go;
         }
 
@@ -249,7 +262,8 @@ namespace GarneNo
             var em = ps.emission;
             em.rateOverTime = 0f;
             ps.Emit(Mathf.Max(1, count));
-            UnityEngine.Object.Destroy(ps.gameObject, Mathf.Max(0.05f, life));
+            // A life (no fade) rather than a delayed destroy, so a time stop can hold it.
+            Life(ps, Mathf.Max(0.05f, life), 1f);
             return ps;
         }
 
@@ -268,7 +282,7 @@ namespace GarneNo
             var shape = ps.shape;
             shape.radius = radius;
             ps.Play();
-            UnityEngine.Object.Destroy(ps.gameObject, Mathf.Max(0.05f, secs) + life);
+            Life(ps, Mathf.Max(0.05f, secs) + life, 1f);
             return ps;
         }
 

@@ -134,7 +134,7 @@ namespace GarneNo
             MC_Hooks.Each(MC_Hooks.UnitScanned, "UnitScanned", unit);
         }
 
-        /// <summary>Ends the battle: BattleEnded, then every tracked per-battle collection is cleared.</summary>
+        /// <summary>Ends the battle: BattleEnded, then every tracked per-battle collection is cleared and hit stop and slow motion end.</summary>
         public static void BattleEnd()
         {
             if (!MC_Battle.InBattleNow()) return;
@@ -142,6 +142,7 @@ namespace GarneNo
             MC_Hooks.Each(MC_Hooks.BattleEnded, "BattleEnded");
             MC_BattleReset.ClearAll();
             MC_CombatHooks.ClearBattle();
+            MC_Vfx.BattleEnded();
             MC_Hooks.Stopped = true;
             MC_Battle.End();
         }
