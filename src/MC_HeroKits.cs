@@ -2536,6 +2536,10 @@ namespace GarneNo
             // A caster killed during the wind-up never fires the move.
             if (!MC_PFx.Alive(c.data)) yield break;
             inner = true;
+            // The slot's run has put the previous ability name back by now, so the move is
+            // named again for what it starts (a beam reads it in its first step).
+            string was = MC_CombatHooks.CurrentAbility;
+            MC_CombatHooks.CurrentAbility = a.Name;
             // The finally clears inner even if Run throws. A flag left set would make Before skip
             // every later lead-in for all casters. If Run throws, Landed below is skipped.
             try
@@ -2545,6 +2549,7 @@ namespace GarneNo
             finally
             {
                 inner = false;
+                MC_CombatHooks.CurrentAbility = was;
             }
             // The marks the move leaves where it landed.
             Landed(c, a);

@@ -181,7 +181,8 @@ public class ScreenJobsTests
     {
         Battle(() =>
         {
-            var (a, b) = Beams(Slot("Kamehameha"), Slot("Galick Gun"));
+            // With their wind-ups on: the beams start after the lead-in and still carry the moves' names.
+            var (a, b) = Beams(Slot("Kamehameha", ("ab1.windup", true)), Slot("Galick Gun", ("ab1.windup", true)));
             Assert.True(RunUntil(() => Struggling(1), 4f));
             Assert.Contains("Domains open: no, domain clash: none, beam struggles: 1", MC_Core.DebugText());
             Assert.True(MC_Hooks.Busy());
