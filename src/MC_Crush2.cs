@@ -281,7 +281,7 @@ namespace GarneNo
                 if (MC_PFx.Alive(t) && Vector3.ProjectOnPlane(now - g, Vector3.up).magnitude < 1.6f)
                 {
                     Squash(t, 0.25f, 0.3f, false);
-                    MC_AnimeKit.Hurt(c, t, dmg, MC_AnimeKit.Flat(now - g) * 2f, launch);
+                    MC_AnimeKit.Hurt(c, t, dmg, Vector3.ProjectOnPlane(now - g, Vector3.up) * 2f, launch);
                 }
                 foreach (DataHandler f in MC_AnimeKit.Foes(c, g, 2f))
                     if (f != t) MC_AnimeKit.Hurt(c, f, dmg * 0.5f, MC_AnimeKit.Flat(f.mainRig.position - g).normalized * 6f, launch * 0.6f);

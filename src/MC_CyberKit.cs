@@ -144,7 +144,7 @@ namespace GarneNo
                     DataHandler me = c.data; float secs = Mathf.Max(0.5f, c.duration); float pw = c.amount / 100f;
                     Color red = new Color(1f, 0.15f, 0.2f);
                     MC_CyberFx.Glitch(0.5f, 1f); MC_CyberFx.GlitchText(c.data.mainRig.position + Vector3.up * 2.2f, "RELIC", red, 0.8f);
-                    MC_AnimeKit.Aura(c, secs, red, 1f + pw * 0.4f, attack: pw, reduction: 0.15f,
+                    MC_AnimeKit.Aura(c, secs, red, 1f + pw * 0.4f, attack: pw,
                         tick: () => { if (MC_PFx.Alive(me)) MC_CyberFx.Scan(me, UnityEngine.Random.value < 0.5f ? red : Cyan, 0.25f); }, tickEvery: 0.6f);
                     break;
                 }

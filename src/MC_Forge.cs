@@ -234,7 +234,7 @@ namespace GarneNo {
       // The unit may have died or lost its rig during the wait; then it is not healed, but the
       // look still ends.
       if (d != null && d.mainRig != null && !d.Dead) {
-        MC_Clover.Restore(d, 4f, true, true);                   // 4 seconds back
+        MC_Clover.Restore(d, 4f, true, true);               // 4 seconds back
         MC_Survive.Mend(d, 0.5f);
         MC_FloatText.Show(d.mainRig.transform, "undone", MC_Clover.Chrono);
       }

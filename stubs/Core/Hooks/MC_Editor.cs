@@ -160,12 +160,6 @@ namespace GarneNo
 
         public static void Block(Rect r) { Blocked.Add(r); }
 
-        public static bool IsBlocked(Vector2 screenPoint)
-        {
-            foreach (Rect r in Blocked) if (r.Contains(screenPoint)) return true;
-            return false;
-        }
-
         public static void RequestPanelRedraw(string group = null)
         {
             Redraws.Add(group ?? "");
@@ -362,15 +356,6 @@ namespace GarneNo
         }
 
         public static bool IsOpen { get { return _instance != null && _instance.CreatorCanvas.activeSelf; } }
-
-        /// <summary>The panel as text (what the rows show), for logs.</summary>
-        public string PanelText()
-        {
-            var sb = new System.Text.StringBuilder();
-            foreach (string s in SummaryLines) sb.AppendLine(s);
-            foreach (Row r in Rows) sb.AppendLine(r.Head ? "[" + r.Label + "]" : "  " + r.Label + ": " + r.Value);
-            return sb.ToString();
-        }
 
         /// <summary>Builds the rows: visible sections and fields, with the packs' labels and headers.</summary>
         public void Build()

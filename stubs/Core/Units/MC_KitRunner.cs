@@ -21,8 +21,6 @@ namespace GarneNo
             }
         }
 
-        public static MC_KitRunner Inst { get { return Instance; } }
-
         // The unit whose ability is running right now; effects made meanwhile belong to it.
         public static DataHandler Owner;
 
@@ -54,9 +52,6 @@ namespace GarneNo
 
         // The effect scope of the running ability, innermost last.
         private static readonly List<KeyValuePair<float, Color?>> scopes = new List<KeyValuePair<float, Color?>>();
-
-        public static float FxSize { get { return scopes.Count > 0 ? scopes[scopes.Count - 1].Key : 1f; } }
-        public static Color? FxColour2 { get { return scopes.Count > 0 ? scopes[scopes.Count - 1].Value : null; } }
 
         public static void BeginFx(float size, Color? colour2)
         {

@@ -157,8 +157,7 @@ namespace GarneNo
         public override void OnHit(MC_MeleeHit h)
         {
             if (!MC_PFx.Alive(h.target)) return;
-            MC_Silenced s = h.target.unit.GetComponent<MC_Silenced>() ?? h.target.unit.gameObject.AddComponent<MC_Silenced>();
-            s.until = Mathf.Max(s.until, Time.time + duration);
+            MC_UnitState.Hold<MC_Silenced>(h.target, duration);
         }
     }
 

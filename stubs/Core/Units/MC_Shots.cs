@@ -415,10 +415,7 @@ namespace GarneNo
             if (Has("knockdown")) { MC_UnitOps.Impulse(d, MC_UnitOps.Flat(dir).normalized * F("knockdown", "force", 10f)); MC_StatusRunner.Apply(d, MC_StatusRunner.Kind.Stun, 0.8f, 0f, position, Color.white, Holder != null ? Holder.team : default(Team)); }
             if (Has("stun")) MC_StatusRunner.Apply(d, MC_StatusRunner.Kind.Stun, F("stun", "duration", 0.5f), 0f, position, Color.white, Holder != null ? Holder.team : default(Team));
             if (Has("silence"))
-            {
-                MC_Silenced s = d.unit.GetComponent<MC_Silenced>() ?? d.unit.gameObject.AddComponent<MC_Silenced>();
-                s.until = Mathf.Max(s.until, Time.time + F("silence", "duration", 2f));
-            }
+                MC_UnitState.Hold<MC_Silenced>(d, F("silence", "duration", 2f));
             if (Has("bleed"))
             {
                 MC_Bleeding b = d.unit.GetComponent<MC_Bleeding>() ?? d.unit.gameObject.AddComponent<MC_Bleeding>();

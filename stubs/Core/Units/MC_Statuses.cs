@@ -26,6 +26,14 @@ namespace GarneNo
 
         protected virtual void Tick(DataHandler d) { }
 
+        // The unit's state of this kind (added if it has none), kept at least seconds from now.
+        internal static T Hold<T>(DataHandler d, float seconds) where T : MC_UnitState
+        {
+            T s = d.unit.GetComponent<T>() ?? d.unit.gameObject.AddComponent<T>();
+            s.until = Mathf.Max(s.until, Time.time + seconds);
+            return s;
+        }
+
         // Holds the unit's horizontal motion still.
         internal static void Pin(DataHandler d)
         {
@@ -183,10 +191,7 @@ namespace GarneNo
     {
         public static MC_StayUpright For(DataHandler d, float seconds)
         {
-            if (!MC_PFx.Alive(d)) return null;
-            MC_StayUpright s = d.unit.GetComponent<MC_StayUpright>() ?? d.unit.gameObject.AddComponent<MC_StayUpright>();
-            s.until = Mathf.Max(s.until, Time.time + seconds);
-            return s;
+            return MC_PFx.Alive(d) ? Hold<MC_StayUpright>(d, seconds) : null;
         }
 
         protected override void Tick(DataHandler d)
@@ -200,10 +205,7 @@ namespace GarneNo
     {
         public static MC_Hover For(DataHandler d, float seconds)
         {
-            if (!MC_PFx.Alive(d)) return null;
-            MC_Hover h = d.unit.GetComponent<MC_Hover>() ?? d.unit.gameObject.AddComponent<MC_Hover>();
-            h.until = Mathf.Max(h.until, Time.time + seconds);
-            return h;
+            return MC_PFx.Alive(d) ? Hold<MC_Hover>(d, seconds) : null;
         }
 
         protected override void Tick(DataHandler d)

@@ -13,10 +13,7 @@ namespace GarneNo
             public MC_Timeline timeline;
             public UnitBlueprint bp;
             public string slot;
-            public float started;
             public bool done;
-
-            public float Age { get { return Time.time - started; } }
 
             public void Stop()
             {
@@ -32,7 +29,6 @@ namespace GarneNo
             r.timeline = tl;
             r.bp = bp;
             r.slot = slot;
-            r.started = Time.time;
             return r;
         }
 

@@ -12,10 +12,6 @@ namespace UnityEngine
         public static void LogError(object message) { Write(LogType.Error, message); }
         public static void LogException(Exception exception) { Write(LogType.Exception, exception); }
 
-        // Nothing is drawn in this engine; the lines are dropped.
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default(Color), float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default(Color), float duration = 0f) { }
-
         static void Write(LogType type, object message)
         {
             string text = message == null ? "Null" : message.ToString();

@@ -73,7 +73,6 @@ namespace UnityEngine
             Invokes.Clear();
             s_FixedAccumulator = 0f;
             Time.Reset();
-            SceneManagement.SceneManager.Reset();
         }
 
         // ---- lifecycle ----

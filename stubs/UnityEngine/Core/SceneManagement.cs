@@ -1,4 +1,4 @@
-// Stand-in for the engine (UnityEngine.SceneManagement): one active scene; loading a scene raises sceneLoaded.
+// Stand-in for the engine (UnityEngine.SceneManagement): one scene that is never reloaded, so sceneLoaded is never raised.
 using System;
 
 namespace UnityEngine.SceneManagement
@@ -13,22 +13,6 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        static Scene s_Active = new Scene { m_Name = "Main" };
-
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-
-        // Loading a scene (single mode) destroys every root object not kept by DontDestroyOnLoad.
-        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
-        {
-            if (mode == LoadSceneMode.Single)
-            {
-                foreach (var go in GameObject.s_All.ToArray())
-                    if (go && go.transform.parent == null && !go.m_DontDestroyOnLoad) Object.DestroyImmediate(go);
-                s_Active = new Scene { m_Name = sceneName };
-            }
-            sceneLoaded?.Invoke(s_Active, mode);
-        }
-
-        internal static void Reset() { s_Active = new Scene { m_Name = "Main" }; }
     }
 }

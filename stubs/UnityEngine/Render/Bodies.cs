@@ -19,8 +19,6 @@ namespace UnityEngine
         public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
         public Vector3 worldCenterOfMass { get { return transform.TransformPoint(centerOfMass); } }
 
-        public void MovePosition(Vector3 position) { transform.position = position; }
-
         // The change of velocity a force gives in one physics step.
         Vector3 VelocityChange(Vector3 force, ForceMode mode)
         {
@@ -119,24 +117,19 @@ namespace UnityEngine
 
     public struct ContactPoint
     {
-        internal Vector3 m_Point, m_Normal;
+        internal Vector3 m_Point;
 
         public Vector3 point { get { return m_Point; } }
-        public Vector3 normal { get { return m_Normal; } }
     }
 
     public class Collision
     {
         internal Collider m_Collider;
-        internal Vector3 m_RelativeVelocity, m_Impulse;
+        internal Vector3 m_RelativeVelocity;
         internal ContactPoint[] m_Contacts = new ContactPoint[0];
 
         public Collider collider { get { return m_Collider; } }
-        public Rigidbody rigidbody { get { return m_Collider != null ? m_Collider.attachedRigidbody : null; } }
-        public Transform transform { get { return m_Collider != null ? m_Collider.transform : null; } }
-        public GameObject gameObject { get { return m_Collider != null ? m_Collider.gameObject : null; } }
         public Vector3 relativeVelocity { get { return m_RelativeVelocity; } }
-        public Vector3 impulse { get { return m_Impulse; } }
         public int contactCount { get { return m_Contacts.Length; } }
         public ContactPoint GetContact(int index) { return m_Contacts[index]; }
     }
@@ -148,8 +141,6 @@ namespace UnityEngine
     public struct SoftJointLimit
     {
         public float limit;
-        public float bounciness;
-        public float contactDistance;
     }
 
     public class Joint : Component

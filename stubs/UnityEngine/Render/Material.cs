@@ -115,6 +115,11 @@ namespace UnityEngine
             int i = Find(list, v.id);
             if (i >= 0) list[i] = v; else list.Add(v);
         }
+
+        internal static void SetColor(List<ShaderValue> list, int id, Color value) { var v = Get(list, id); v.color = value; v.hasColor = true; Put(list, v); }
+        internal static void SetNumber(List<ShaderValue> list, int id, float value) { var v = Get(list, id); v.number = value; v.hasNumber = true; Put(list, v); }
+        internal static void SetVector(List<ShaderValue> list, int id, Vector4 value) { var v = Get(list, id); v.vector = value; v.hasVector = true; Put(list, v); }
+        internal static void SetTexture(List<ShaderValue> list, int id, Texture value) { var v = Get(list, id); v.texture = value; v.hasTexture = true; Put(list, v); }
     }
 
     public class Material : Object
@@ -175,7 +180,7 @@ namespace UnityEngine
         }
 
         public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
-        public void SetColor(int nameID, Color value) { var v = ShaderValue.Get(m_Values, nameID); v.color = value; v.hasColor = true; ShaderValue.Put(m_Values, v); }
+        public void SetColor(int nameID, Color value) { ShaderValue.SetColor(m_Values, nameID, value); }
         public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }
 
         public Color GetColor(int nameID)
@@ -187,7 +192,7 @@ namespace UnityEngine
         }
 
         public void SetFloat(string name, float value) { SetFloat(Shader.PropertyToID(name), value); }
-        public void SetFloat(int nameID, float value) { var v = ShaderValue.Get(m_Values, nameID); v.number = value; v.hasNumber = true; ShaderValue.Put(m_Values, v); }
+        public void SetFloat(int nameID, float value) { ShaderValue.SetNumber(m_Values, nameID, value); }
         public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
         public float GetFloat(int nameID) { return ShaderValue.Get(m_Values, nameID).number; }
 
@@ -195,7 +200,7 @@ namespace UnityEngine
         public void SetInt(int nameID, int value) { SetFloat(nameID, value); }
 
         public void SetVector(string name, Vector4 value) { SetVector(Shader.PropertyToID(name), value); }
-        public void SetVector(int nameID, Vector4 value) { var v = ShaderValue.Get(m_Values, nameID); v.vector = value; v.hasVector = true; ShaderValue.Put(m_Values, v); }
+        public void SetVector(int nameID, Vector4 value) { ShaderValue.SetVector(m_Values, nameID, value); }
         public Vector4 GetVector(string name) { return GetVector(Shader.PropertyToID(name)); }
 
         public Vector4 GetVector(int nameID)
@@ -207,7 +212,7 @@ namespace UnityEngine
         }
 
         public void SetTexture(string name, Texture value) { SetTexture(Shader.PropertyToID(name), value); }
-        public void SetTexture(int nameID, Texture value) { var v = ShaderValue.Get(m_Values, nameID); v.texture = value; v.hasTexture = true; ShaderValue.Put(m_Values, v); }
+        public void SetTexture(int nameID, Texture value) { ShaderValue.SetTexture(m_Values, nameID, value); }
         public Texture GetTexture(string name) { return GetTexture(Shader.PropertyToID(name)); }
         public Texture GetTexture(int nameID) { return ShaderValue.Get(m_Values, nameID).texture; }
 
@@ -218,7 +223,6 @@ namespace UnityEngine
         Vector2 GetTextureOffset(int nameID) { return ShaderValue.Get(m_Values, nameID).offset; }
 
         public void EnableKeyword(string keyword) { if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) { m_Keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) { return m_Keywords.Contains(keyword); }
     }
 
@@ -229,12 +233,12 @@ namespace UnityEngine
         public void Clear() { m_Values.Clear(); }
 
         public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
-        public void SetColor(int nameID, Color value) { var v = ShaderValue.Get(m_Values, nameID); v.color = value; v.hasColor = true; ShaderValue.Put(m_Values, v); }
+        public void SetColor(int nameID, Color value) { ShaderValue.SetColor(m_Values, nameID, value); }
         public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }
         public Color GetColor(int nameID) { return ShaderValue.Get(m_Values, nameID).color; }
 
         public void SetFloat(string name, float value) { SetFloat(Shader.PropertyToID(name), value); }
-        public void SetFloat(int nameID, float value) { var v = ShaderValue.Get(m_Values, nameID); v.number = value; v.hasNumber = true; ShaderValue.Put(m_Values, v); }
+        public void SetFloat(int nameID, float value) { ShaderValue.SetNumber(m_Values, nameID, value); }
         public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
         public float GetFloat(int nameID) { return ShaderValue.Get(m_Values, nameID).number; }
 
@@ -242,12 +246,12 @@ namespace UnityEngine
         public void SetInt(int nameID, int value) { SetFloat(nameID, value); }
 
         public void SetVector(string name, Vector4 value) { SetVector(Shader.PropertyToID(name), value); }
-        public void SetVector(int nameID, Vector4 value) { var v = ShaderValue.Get(m_Values, nameID); v.vector = value; v.hasVector = true; ShaderValue.Put(m_Values, v); }
+        public void SetVector(int nameID, Vector4 value) { ShaderValue.SetVector(m_Values, nameID, value); }
         public Vector4 GetVector(string name) { return GetVector(Shader.PropertyToID(name)); }
         public Vector4 GetVector(int nameID) { return ShaderValue.Get(m_Values, nameID).vector; }
 
         public void SetTexture(string name, Texture value) { SetTexture(Shader.PropertyToID(name), value); }
-        public void SetTexture(int nameID, Texture value) { var v = ShaderValue.Get(m_Values, nameID); v.texture = value; v.hasTexture = true; ShaderValue.Put(m_Values, v); }
+        public void SetTexture(int nameID, Texture value) { ShaderValue.SetTexture(m_Values, nameID, value); }
 
         internal MaterialPropertyBlock Copy() { return new MaterialPropertyBlock { m_Values = new List<ShaderValue>(m_Values) }; }
     }

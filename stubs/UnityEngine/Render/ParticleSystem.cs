@@ -61,9 +61,6 @@ namespace UnityEngine
                 curveMax = max;
             }
 
-            public float constant { get { return constantMax; } set { constantMax = value; } }
-            public AnimationCurve curve { get { return curveMax; } set { curveMax = value; } }
-
             public float Evaluate(float time) { return Evaluate(time, 1f); }
 
             public float Evaluate(float time, float lerpFactor)
@@ -94,7 +91,6 @@ namespace UnityEngine
             public MinMaxGradient(Gradient min, Gradient max) : this() { mode = ParticleSystemGradientMode.TwoGradients; gradientMin = min; gradientMax = max; }
 
             public Color color { get { return colorMax; } set { colorMax = value; } }
-            public Gradient gradient { get { return gradientMax; } set { gradientMax = value; } }
 
             public Color Evaluate(float time) { return Evaluate(time, 1f); }
 
@@ -157,7 +153,6 @@ namespace UnityEngine
 
             public float duration { get { return s.m_Duration; } set { s.m_Duration = Mathf.Max(0.05f, value); } }
             public bool loop { get { return s.m_Loop; } set { s.m_Loop = value; } }
-            public MinMaxCurve startDelay { get { return s.m_StartDelay; } set { s.m_StartDelay = value; } }
             public MinMaxCurve startLifetime { get { return s.m_StartLifetime; } set { s.m_StartLifetime = value; } }
             public MinMaxCurve startSpeed { get { return s.m_StartSpeed; } set { s.m_StartSpeed = value; } }
             public MinMaxCurve startSize { get { return s.m_StartSize; } set { s.m_StartSize = value; } }
@@ -200,7 +195,6 @@ namespace UnityEngine
             public float radius { get { return s.m_ShapeRadius; } set { s.m_ShapeRadius = value; } }
             public float radiusThickness { get { return s.m_ShapeRadiusThickness; } set { s.m_ShapeRadiusThickness = Mathf.Clamp01(value); } }
             public float angle { get { return s.m_ShapeAngle; } set { s.m_ShapeAngle = Mathf.Clamp(value, 0f, 90f); } }
-            public float arc { get { return s.m_ShapeArc; } set { s.m_ShapeArc = Mathf.Clamp(value, 0f, 360f); } }
             public Vector3 position { get { return s.m_ShapePosition; } set { s.m_ShapePosition = value; } }
             public Vector3 rotation { get { return s.m_ShapeRotation; } set { s.m_ShapeRotation = value; } }
             public Vector3 scale { get { return s.m_ShapeScale; } set { s.m_ShapeScale = value; } }
@@ -234,7 +228,6 @@ namespace UnityEngine
             public MinMaxCurve x { get { return s.m_VelocityX; } set { s.m_VelocityX = value; } }
             public MinMaxCurve y { get { return s.m_VelocityY; } set { s.m_VelocityY = value; } }
             public MinMaxCurve z { get { return s.m_VelocityZ; } set { s.m_VelocityZ = value; } }
-            public MinMaxCurve radial { get { return s.m_VelocityRadial; } set { s.m_VelocityRadial = value; } }
         }
 
         public struct LimitVelocityOverLifetimeModule
@@ -256,23 +249,12 @@ namespace UnityEngine
             public MinMaxCurve strength { get { return s.m_NoiseStrength; } set { s.m_NoiseStrength = value; } }
             public float frequency { get { return s.m_NoiseFrequency; } set { s.m_NoiseFrequency = value; } }
             public MinMaxCurve scrollSpeed { get { return s.m_NoiseScroll; } set { s.m_NoiseScroll = value; } }
-            public bool damping { get { return s.m_NoiseDamping; } set { s.m_NoiseDamping = value; } }
-        }
-
-        public struct TrailModule
-        {
-            readonly ParticleSystem s;
-            internal TrailModule(ParticleSystem system) { s = system; }
-
-            public bool enabled { get { return s.m_TrailsEnabled; } set { s.m_TrailsEnabled = value; } }
-            public float ratio { get { return s.m_TrailRatio; } set { s.m_TrailRatio = Mathf.Clamp01(value); } }
-            public MinMaxCurve lifetime { get { return s.m_TrailLifetime; } set { s.m_TrailLifetime = value; } }
         }
 
         // ---- settings (plain fields, so Object.Instantiate copies them) ----
         float m_Duration = 5f;
         bool m_Loop = true, m_PlayOnAwake = true;
-        MinMaxCurve m_StartDelay = 0f, m_StartLifetime = 5f, m_StartSpeed = 5f, m_StartSize = 1f, m_StartRotation = 0f, m_GravityModifier = 0f;
+        MinMaxCurve m_StartLifetime = 5f, m_StartSpeed = 5f, m_StartSize = 1f, m_StartRotation = 0f, m_GravityModifier = 0f;
         MinMaxGradient m_StartColor = Color.white;
         ParticleSystemSimulationSpace m_SimulationSpace = ParticleSystemSimulationSpace.Local;
         float m_SimulationSpeed = 1f;
@@ -286,7 +268,7 @@ namespace UnityEngine
 
         bool m_ShapeEnabled = true;
         ParticleSystemShapeType m_ShapeType = ParticleSystemShapeType.Cone;
-        float m_ShapeRadius = 1f, m_ShapeRadiusThickness = 1f, m_ShapeAngle = 25f, m_ShapeArc = 360f;
+        float m_ShapeRadius = 1f, m_ShapeRadiusThickness = 1f, m_ShapeAngle = 25f;
         Vector3 m_ShapePosition, m_ShapeRotation, m_ShapeScale = Vector3.one;
 
         bool m_ColorOverLifetimeEnabled;
@@ -295,16 +277,13 @@ namespace UnityEngine
         MinMaxCurve m_SizeOverLifetime = 1f;
         bool m_VelocityEnabled;
         ParticleSystemSimulationSpace m_VelocitySpace = ParticleSystemSimulationSpace.Local;
-        MinMaxCurve m_VelocityX = 0f, m_VelocityY = 0f, m_VelocityZ = 0f, m_VelocityRadial = 0f;
+        MinMaxCurve m_VelocityX = 0f, m_VelocityY = 0f, m_VelocityZ = 0f;
         bool m_LimitEnabled;
         MinMaxCurve m_Limit = 1f;
         float m_Dampen;
-        bool m_NoiseEnabled, m_NoiseDamping = true;
+        bool m_NoiseEnabled;
         MinMaxCurve m_NoiseStrength = 1f, m_NoiseScroll = 0f;
         float m_NoiseFrequency = 0.5f;
-        bool m_TrailsEnabled;
-        float m_TrailRatio = 1f;
-        MinMaxCurve m_TrailLifetime = 1f;
 
         // ---- state ----
         List<Particle> m_Particles = new List<Particle>();
@@ -319,7 +298,6 @@ namespace UnityEngine
         public VelocityOverLifetimeModule velocityOverLifetime { get { return new VelocityOverLifetimeModule(this); } }
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get { return new LimitVelocityOverLifetimeModule(this); } }
         public NoiseModule noise { get { return new NoiseModule(this); } }
-        public TrailModule trails { get { return new TrailModule(this); } }
 
         // Playing from creation (as with playOnAwake) until stopped, or until a system that does not loop has
         // run its duration and its last particle has died. Particles already out keep moving either way.
@@ -468,19 +446,18 @@ namespace UnityEngine
             if (!m_Playing) return;
             if (m_Emitting)
             {
-                float start = m_StartDelay.Evaluate(0f, 0.5f);
                 float before = m_Time;
                 m_Time += dt;
-                if (m_EmissionEnabled && m_Time >= start)
+                if (m_EmissionEnabled)
                 {
-                    float norm = m_Duration > 0f ? Mathf.Clamp01((before - start) / m_Duration) : 0f;
+                    float norm = m_Duration > 0f ? Mathf.Clamp01(before / m_Duration) : 0f;
                     m_EmitCarry += m_RateOverTime.Evaluate(norm, Random.value) * dt;
                     int whole = (int)m_EmitCarry;
                     m_EmitCarry -= whole;
                     for (int i = 0; i < whole; i++) Spawn();
-                    FireBursts(m_Time - start);
+                    FireBursts(m_Time);
                 }
-                if (m_Time >= start + m_Duration)
+                if (m_Time >= m_Duration)
                 {
                     if (m_Loop) { m_Time -= m_Duration; m_BurstsFired = new bool[m_Bursts.Length]; }
                     else m_Emitting = false;
@@ -545,7 +522,7 @@ namespace UnityEngine
                 case ParticleSystemShapeType.Circle:
                 case ParticleSystemShapeType.Donut:
                 {
-                    float a = Random.value * m_ShapeArc * Mathf.Deg2Rad;
+                    float a = Random.value * 2f * Mathf.PI;
                     dir = new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f);
                     pos = dir * r;
                     break;
@@ -553,7 +530,7 @@ namespace UnityEngine
                 case ParticleSystemShapeType.Cone:
                 case ParticleSystemShapeType.ConeVolume:
                 {
-                    float a = Random.value * m_ShapeArc * Mathf.Deg2Rad;
+                    float a = Random.value * 2f * Mathf.PI;
                     var ring = new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f);
                     float f = r / Mathf.Max(0.0001f, m_ShapeRadius);
                     pos = ring * r;

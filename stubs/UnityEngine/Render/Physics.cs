@@ -202,10 +202,5 @@ namespace UnityEngine
             s_Ignored.RemoveAll(p => (p.Key == collider1 && p.Value == collider2) || (p.Key == collider2 && p.Value == collider1));
             if (ignore) s_Ignored.Add(new KeyValuePair<Collider, Collider>(collider1, collider2));
         }
-
-        internal static bool IgnoresCollision(Collider collider1, Collider collider2)
-        {
-            return s_Ignored.Exists(p => (p.Key == collider1 && p.Value == collider2) || (p.Key == collider2 && p.Value == collider1));
-        }
     }
 }

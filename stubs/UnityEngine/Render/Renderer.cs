@@ -8,7 +8,6 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
-    public enum LineAlignment { View = 0, TransformZ = 1 }
 
     public class Renderer : Component
     {
@@ -20,7 +19,6 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public bool forceRenderingOff { get; set; }
-        public int sortingOrder { get; set; }
 
         public Material sharedMaterial
         {
@@ -232,7 +230,6 @@ namespace UnityEngine
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
         public LineTextureMode textureMode { get; set; }
-        public LineAlignment alignment { get; set; }
 
         public float startWidth { get { return m_Stroke.GetWidth(false); } set { m_Stroke.SetWidth(false, value); } }
         public float endWidth { get { return m_Stroke.GetWidth(true); } set { m_Stroke.SetWidth(true, value); } }
@@ -300,7 +297,6 @@ namespace UnityEngine
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
         public LineTextureMode textureMode { get; set; }
-        public LineAlignment alignment { get; set; }
 
         public float startWidth { get { return m_Stroke.GetWidth(false); } set { m_Stroke.SetWidth(false, value); } }
         public float endWidth { get { return m_Stroke.GetWidth(true); } set { m_Stroke.SetWidth(true, value); } }
