@@ -1,6 +1,7 @@
 // The hosts' part, shared by the start (Program.cs) and the tests: a temporary root for the
 // loader's folders, the loader starting the core and the pack, engine frames, the game's content
-// and unit lists, spawning units, the battle's start and end, and the unit editor.
+// and unit lists, spawning units, the battle's start and end, the player's possessing a unit, and
+// the unit editor.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -101,6 +102,12 @@ public static class Host
             if (u != null) UnityEngine.Object.Destroy(u.gameObject);
         spawned.Clear();
         EngineLoop.Step();
+    }
+
+    /// <summary>The player takes the unit over through the scene's possession camera; null lets go.</summary>
+    public static void Possess(Unit unit)
+    {
+        Camera.main.GetComponent<CameraAbilityPossess>().currentUnit = unit;
     }
 
     /// <summary>Opens the core's unit editor on the blueprint and steps one frame (the editor asks the pack's hooks and draws its windows).</summary>

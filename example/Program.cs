@@ -86,7 +86,7 @@ class Program
 
         Section("HUD text in the last battle frame");
         foreach (var item in GUI.LastFrame)
-            if (!string.IsNullOrEmpty(item.text)) Console.WriteLine("  " + item.text.Replace("\n", " | "));
+            if (item.kind != "Texture" && !string.IsNullOrEmpty(item.text)) Console.WriteLine("  " + item.text.Replace("\n", " | "));
 
         Section("Battle end");
         int objects = UnityEngine.Object.FindObjectsOfType<GameObject>().Length;

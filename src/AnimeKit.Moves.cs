@@ -88,7 +88,8 @@ namespace GarneNo
             float nextParticles = 0f;
             // The beam runs past its end while the clash holds or is extended. The cap is 12 s
             // past end, and because end grows while frozen, the cap moves with it.
-            while ((Time.time < end || clash.Holding || Time.time < clash.ExtendUntil)
+            // A lost clash keeps it for one more step, which takes the loss.
+            while ((Time.time < end || clash.Holding || Time.time < clash.ExtendUntil || clash.lost)
                    && MC_PFx.Alive(c.data) && Time.time < end + 12f)
             {
                 // An interrupt uses break, not yield break, so the cleanup after the loop still

@@ -48,7 +48,7 @@ namespace GarneNo {
         // Resistance presets: what a fighter of that sort takes in each type (%). Applied on top of the fields.
         public static readonly string[] ResistPresets = {
             "None", "Armoured", "Fire elemental", "Ice elemental", "Storm spirit",
-            "Stone / golem", "Cursed spirit", "Beast (fur and hide)", "Machine"
+            "Stone - golem", "Cursed spirit", "Beast (fur and hide)", "Machine"
         };
 
         /// <summary>

@@ -6,36 +6,13 @@ using GarneNo;
 using Landfall.TABS;
 using UnityEngine;
 using Xunit;
+using static Setup;
 
 public class BattleJobsTests
 {
-    static int made;
-
     public BattleJobsTests() { Host.Start(); }
 
     // ----- set-up helpers ----------------------------------------------------------------------
-
-    // A unit that stands where it is put: it only fights with what the test gives it.
-    static UnitBlueprint Blank(float health = 1000f)
-    {
-        var bp = ScriptableObject.CreateInstance<UnitBlueprint>();
-        bp.name = "T3 Unit " + (++made);
-        bp.health = health;
-        bp.movementSpeedMuiltiplier = 0f;
-        return bp;
-    }
-
-    // Slot 1 of the unit casts the action on the trigger, with no wind-up.
-    static UnitBlueprint Ability(UnitBlueprint bp, string action, string trigger, params object[] pairs)
-    {
-        const string s = "ab1.";
-        MC_UnitPowerStore.Set(bp, s + "enabled", true);
-        MC_UnitPowerStore.Set(bp, s + "action", Array.IndexOf(MC_AbilityCatalog.ActionNames, action));
-        MC_UnitPowerStore.Set(bp, s + "trigger", Array.IndexOf(MC_AbilityCatalog.TriggerNames, trigger));
-        MC_UnitPowerStore.Set(bp, s + "windup", false);
-        for (int i = 0; i + 1 < pairs.Length; i += 2) MC_UnitPowerStore.Set(bp, s + pairs[i], pairs[i + 1]);
-        return bp;
-    }
 
     // Passive slot 1 of the unit holds the passive whose catalog entry starts with the name.
     static UnitBlueprint Passive(UnitBlueprint bp, string kind, params object[] pairs)
@@ -57,19 +34,12 @@ public class BattleJobsTests
 
     static int Fired(string ability) { return MC_BattleLog.Entries.Count(e => e.ability == ability); }
 
-    // Every test ends its battle and clears its units, whatever happened.
-    static void Battle(Action body)
-    {
-        try { Host.BeginBattle(); body(); }
-        finally { Host.EndBattle(); Host.ClearUnits(); }
-    }
-
     // ----- job 13: abilities firing in battle on their triggers -------------------------------
 
     [Fact]
     public void AbilityFiresOnItsTriggerHurtsTheFoeAndIsCreditedToItsSlot()
     {
-        var bp = Ability(Blank(), "Shockwave", "At battle start", "amount", 80f, "radius", 6f);
+        var bp = Slot(Blank(), 1, "Shockwave", "At battle start", "amount", 80f, "radius", 6f);
         var caster = At(bp, -2f, Team.Red);
         var foe = At(Blank(), 2f, Team.Blue);
         // The foe is to lose only what the slot's hits take. The name makes the hit a lightning
@@ -92,10 +62,28 @@ public class BattleJobsTests
         finally { MC_Mech2Cfg.TypeStatuses.Value = typeStatuses; }
     }
 
+    // A slot aimed at the most expensive enemy strikes the one that costs more, its weapon counted.
+    [Fact]
+    public void PriciestTargetIsTheEnemyThatCostsMoreWithItsWeapon()
+    {
+        At(Slot(Blank(), 1, "Lightning strike", "Every X seconds", "value", 1f, "target", Array.IndexOf(MC_AbilityCatalog.Targets, "Most expensive enemy")), 0f, Team.Red);
+        var cheap = At(Blank(), 3f, Team.Blue);
+        var armed = Blank();
+        armed.RightWeapon = Host.Unit("Musketeer").RightWeapon;
+        var dear = At(armed, -6f, Team.Blue);
+        Battle(() =>
+        {
+            Host.Run(3.5f);
+            Assert.True(Fired("Lightning strike") >= 2);
+            Assert.Equal(cheap.data.maxHealth, cheap.data.health);
+            Assert.True(dear.data.health < dear.data.maxHealth);
+        });
+    }
+
     [Fact]
     public void DeathTriggerFiresOnceAsTheUnitDies()
     {
-        var caster = At(Ability(Blank(), "Self-destruct", "On death", "amount", 80f, "radius", 6f), -2f, Team.Red);
+        var caster = At(Slot(Blank(), 1, "Self-destruct", "On death", "amount", 80f, "radius", 6f), -2f, Team.Red);
         var foe = At(Blank(), 2f, Team.Blue);
         Battle(() =>
         {
@@ -112,7 +100,7 @@ public class BattleJobsTests
     [Fact]
     public void WhenHitTriggerWaitsUntilItsDamageTotalIsReached()
     {
-        var caster = At(Ability(Blank(), "Rage", "When hit", "value", 100f), -3f, Team.Red);
+        var caster = At(Slot(Blank(), 1, "Rage", "When hit", "value", 100f), -3f, Team.Red);
         var foe = At(Blank(), 3f, Team.Blue);
         Battle(() =>
         {
@@ -129,7 +117,7 @@ public class BattleJobsTests
     [Fact]
     public void TimerSlotStopsAtItsMaxUses()
     {
-        At(Ability(Blank(), "Rage", "Every X seconds", "value", 0.5f, "maxUses", 2), -3f, Team.Red);
+        At(Slot(Blank(), 1, "Rage", "Every X seconds", "value", 0.5f, "maxUses", 2), -3f, Team.Red);
         At(Blank(), 3f, Team.Blue);
         Battle(() =>
         {
@@ -141,7 +129,7 @@ public class BattleJobsTests
     [Fact]
     public void BlockTriggerFiresWhenTheCoreReportsABlock()
     {
-        var caster = At(Ability(Blank(), "Rage", "When it blocks", "value", 1f), -3f, Team.Red);
+        var caster = At(Slot(Blank(), 1, "Rage", "When it blocks", "value", 1f), -3f, Team.Red);
         var foe = At(Blank(), 3f, Team.Blue);
         Battle(() =>
         {
@@ -156,7 +144,7 @@ public class BattleJobsTests
     [Fact]
     public void MovingConditionHoldsTheSlotWhileTheUnitStandsStill()
     {
-        var bp = Ability(Blank(), "Rage", "Every X seconds", "value", 0.5f,
+        var bp = Slot(Blank(), 1, "Rage", "Every X seconds", "value", 0.5f,
             "condition", Array.IndexOf(MC_AbilityCatalog.Conditions, "It is moving"));
         var unit = At(bp, -3f, Team.Red);
         At(Blank(), 3f, Team.Blue);
@@ -175,7 +163,7 @@ public class BattleJobsTests
     [Fact]
     public void KillCutsTheCooldownButAHitThatLeavesTheFoeStandingDoesNot()
     {
-        var caster = At(Ability(Blank(), "Rage", "Every X seconds", "value", 20f, "cdOnKill", 30f), -3f, Team.Red);
+        var caster = At(Slot(Blank(), 1, "Rage", "Every X seconds", "value", 20f, "cdOnKill", 30f), -3f, Team.Red);
         var foe = At(Blank(100f), 3f, Team.Blue);
         Battle(() =>
         {
@@ -271,7 +259,7 @@ public class BattleJobsTests
     [Fact]
     public void ZenkaiFromABigHitMakesTheSaiyanHitHarder()
     {
-        var saiyan = At(Ability(Blank(), "Saiyan Blood", "At battle start", "t2", true), -3f, Team.Red);
+        var saiyan = At(Slot(Blank(), 1, "Saiyan Blood", "At battle start", "t2", true), -3f, Team.Red);
         var foe = At(Blank(), 3f, Team.Blue);
         Battle(() =>
         {
@@ -287,7 +275,7 @@ public class BattleJobsTests
     [Fact]
     public void ChainsawBloodFillsFromKillsAndPaysOutAsAHealOnTheNextCast()
     {
-        var devil = At(Ability(Blank(), "Future Devil", "At battle start"), -3f, Team.Red);
+        var devil = At(Slot(Blank(), 1, "Future Devil", "At battle start"), -3f, Team.Red);
         var fodder = Enumerable.Range(0, 4).Select(i => At(Blank(10f), 3f + 2f * i, Team.Blue)).ToArray();
         Battle(() =>
         {
@@ -306,13 +294,13 @@ public class BattleJobsTests
 
     static UnitBlueprint Shrine(float radius = 8f, float seconds = 4f)
     {
-        return Ability(Blank(), "Malevolent Shrine", "At battle start", "amount", Slash, "radius", radius, "duration", seconds);
+        return Slot(Blank(), 1, "Malevolent Shrine", "At battle start", "amount", Slash, "radius", radius, "duration", seconds);
     }
 
     // A unit with powers whose dodge undoes every hit it takes (its slot never fires here).
     static UnitBlueprint Dodger()
     {
-        var bp = Ability(Blank(), "Rage", "On death");
+        var bp = Slot(Blank(), 1, "Rage", "On death");
         MC_UnitPowerStore.Set(bp, "powerset.dodge", 100f);
         return bp;
     }
@@ -396,7 +384,7 @@ public class BattleJobsTests
     [Fact]
     public void ClosedDomainBreaksUnderPressureFromOutsideItsWall()
     {
-        var caster = At(Ability(Blank(), "Infinite Void", "At battle start", "radius", 6f, "duration", 10f), 0f, Team.Red);
+        var caster = At(Slot(Blank(), 1, "Infinite Void", "At battle start", "radius", 6f, "duration", 10f), 0f, Team.Red);
         At(Blank(20000f), 7f, Team.Blue);
         Battle(() =>
         {
@@ -413,7 +401,7 @@ public class BattleJobsTests
     [Fact]
     public void BattleEndClearsDomainsClashesAndHeroState()
     {
-        var saiyan = At(Ability(Blank(), "Saiyan Blood", "At battle start"), 0f, Team.Red);
+        var saiyan = At(Slot(Blank(), 1, "Saiyan Blood", "At battle start"), 0f, Team.Red);
         At(Shrine(8f, 30f), -5f, Team.Red);
         At(Shrine(8f, 30f), 5f, Team.Blue);
         try

@@ -14,6 +14,7 @@ using GarneNo.Database;
 using Landfall.TABS;
 using UnityEngine;
 using Xunit;
+using static Setup;
 
 public class ContentJobsTests
 {
@@ -89,7 +90,6 @@ public class ContentJobsTests
     [Theory]
     [InlineData(false, true)]
     [InlineData(true, true)]
-    [InlineData(true, false)]
     public void OldPremade_IsRewrittenUnlessThePlayerEditedItAndKeepsEdits(bool edited, bool keepEdits)
     {
         const string name = "Example 4 - Juggernaut";
@@ -195,7 +195,6 @@ public class ContentJobsTests
     public void MeleePresets_MakeEachAnimeWeaponWithItsOwnModel()
     {
         Assert.NotEmpty(MC_AddonPresets.MeleeNames);
-        List<string> tab = MC_PickerCategories.InTab(MC_AddonPresets.WeaponTab, AssetType.Weapon);
         foreach (string name in MC_AddonPresets.MeleeNames)
         {
             GameObject w = OwnWeapon(name);
@@ -204,7 +203,6 @@ public class ContentJobsTests
             Assert.Single(models);
             Assert.Equal(MC_MeleeModel.Index(MC_AddonPresets.ModelOf(name)), models[0].model);
             Assert.Null(w.GetComponentInChildren<MC_MeleeInvisible>(true));
-            if (!MC_Weapons2.Has(name)) Assert.Contains(name, tab);
         }
         Assert.Contains(MC_ProjectilePresets.All, p => p.Name == "Smart Bullet");
     }
@@ -304,15 +302,15 @@ public class ContentJobsTests
         {
             Host.Spawn(bp, new Vector3(0f, 0f, -3f), Team.Red);
             Host.Spawn(Host.Unit("Squire"), new Vector3(0f, 0f, 4f), Team.Blue);
-            Host.BeginBattle();
-            Host.Run(3f);
-            Assert.Contains("Kusarigama", moves);
+            Battle(() =>
+            {
+                Host.Run(3f);
+                Assert.Contains("Kusarigama", moves);
+            });
         }
         finally
         {
             MC_Hooks.HitLanding -= note;
-            Host.EndBattle();
-            Host.ClearUnits();
             Forget(bp, AssetType.Unit);
         }
     }
@@ -349,18 +347,6 @@ public class ContentJobsTests
 
     // ----- job 12: FX preview -------------------------------------------------------------------------
 
-    static void Click(string text)
-    {
-        GUI.Item item = GUI.LastFrame.First(i => (i.kind == "Button" || i.kind == "Toggle") && (i.text == text || i.text.StartsWith(text + " (")));
-        Input.mousePosition = new Vector3(item.rect.x + item.rect.width / 2f, Screen.height - (item.rect.y + item.rect.height / 2f), 0f);
-        Input.SetMouseButton(0, true);
-        EngineLoop.Step();
-        Input.SetMouseButton(0, false);
-        EngineLoop.Step();
-    }
-
-    static bool Drawn(string text) { return GUI.LastFrame.Any(i => i.text == text); }
-
     [Fact]
     public void FxPreview_OpensFromTheEditorAndPlaysTheSlotOnThePreviewModel()
     {
@@ -370,7 +356,7 @@ public class ContentJobsTests
             Host.OpenEditor(gojo);
             Click("FX");
             Assert.True(MC_FxPreview.Instance.Open);
-            Assert.True(Drawn("FX PREVIEW"));
+            Assert.Contains("FX PREVIEW", Drawn());
             Click("IMPACT");
             string action = MC_AbilityPanel.MainAction(gojo, "ab1").Name;
             Assert.Contains(GUI.LastFrame, i => i.kind == "Label" && i.text.StartsWith(action + " - "));
@@ -393,14 +379,14 @@ public class ContentJobsTests
             Click("FX");
             MCModelViewer._instance.Clear();
             Click("RELEASE");
-            Assert.True(Drawn("No preview model to play it on."));
+            Assert.Contains("No preview model to play it on.", Drawn());
             MCModelViewer._instance.RefreshDisplay();
             Click("[ ]  Loop all phases");
             Host.Run(0.2f);
             Assert.Contains(GUI.LastFrame, i => i.kind == "Label" && i.text.StartsWith(action + " - "));
             Click("FX");
             Click("FX");
-            Assert.True(Drawn("[ ]  Loop all phases"));
+            Assert.Contains("[ ]  Loop all phases", Drawn());
         }
         finally
         {

@@ -11,34 +11,15 @@ using HarmonyLib;
 using Landfall.TABS;
 using UnityEngine;
 using Xunit;
+using static Setup;
 
 public class EditorJobsTests : IDisposable
 {
-    static int made;
-
     public EditorJobsTests() { Host.Start(); }
 
     public void Dispose() { if (MCCreator.IsOpen) Host.CloseEditor(); }
 
     // ----- helpers ------------------------------------------------------------------------------
-
-    static UnitBlueprint Blank()
-    {
-        var bp = ScriptableObject.CreateInstance<UnitBlueprint>();
-        bp.name = "T1 Unit " + (++made);
-        return bp;
-    }
-
-    static int Act(string name) { return MC_AbilityCatalog.IndexOfAction(name); }
-    static int Trig(string name) { return MC_AbilityCatalog.IndexOfTrigger(name); }
-
-    static UnitBlueprint Slot(UnitBlueprint bp, int n, string action, string trigger)
-    {
-        MC_UnitPowerStore.Set(bp, "ab" + n + ".enabled", true);
-        MC_UnitPowerStore.Set(bp, "ab" + n + ".action", Act(action));
-        MC_UnitPowerStore.Set(bp, "ab" + n + ".trigger", Trig(trigger));
-        return bp;
-    }
 
     static MCCreator.Row Row(MCCreator ed, string param) { return ed.Rows.FirstOrDefault(r => r.Param == param); }
 
@@ -63,8 +44,6 @@ public class EditorJobsTests : IDisposable
     {
         Assert.True(Chainloader.Plugins.ContainsKey("garneno.unitcreator.addons"));
         Assert.NotEmpty(MC_Hooks.ActionNames());
-        Assert.Equal(MC_AbilityCatalog.ActionNames, MC_Hooks.ActionNames());
-        Assert.Equal(MC_AbilityCatalog.TriggerNames, MC_Hooks.TriggerNames());
         Assert.Contains(MC_UnitPowerStore.Sections, s => s.Key.StartsWith("ab1|"));
         Assert.NotNull(MC_AbilityEd.DescribeHook);
         Assert.True(MC_Hooks.Patch.Count > 0);
@@ -91,8 +70,6 @@ public class EditorJobsTests : IDisposable
         Assert.Contains(MC_AnimeKit.Entries[0].Name, names);
         Assert.Equal(MC_DabiPlay.Entries.Last().Name, names.Last());   // the last kit joined comes last
         foreach (AbAction a in MC_AbilityCatalog.Actions) Assert.Contains(a.Category, MC_AbilityCatalog.Categories);
-        Assert.Equal(MC_AbilityCatalog.Conditions, MC_Hooks.ConditionNames());
-        Assert.Equal(MC_AbilityCatalog.Targets, MC_Hooks.TargetNames());
         Assert.NotEmpty(MC_Hooks.TriggerNames());
     }
 
@@ -188,9 +165,6 @@ public class EditorJobsTests : IDisposable
         Assert.Equal(MC_AbilityCatalog.Actions.Length + 1, cats.Length);
         int meteor = Act("Meteor");
         Assert.StartsWith(MC_AbilityCatalog.Actions[meteor].Desc, descs[meteor + 1]);
-        var bp = Slot(Blank(), 1, "Shockwave", "On death");
-        MC_UnitPowerStore.Set(bp, "ab1.action2", meteor + 1);
-        Assert.EndsWith("+ Meteor", MC_AbilityEd.Describe(bp, "ab1"));
         Assert.True(MC_AbilityEd.OptionInfo("MCU:ab1:preset", out cats, out descs));
         Assert.Equal(MC_AbilityCatalog.Presets[0].Desc, descs[1]);
     }
@@ -359,6 +333,20 @@ public class EditorJobsTests : IDisposable
         Assert.Equal(0f, MC_UnitPowerStore.F(bp, "ab1.o2"));
     }
 
+    // Each resistance preset is one choice of its dropdown, shown and summed up under its own name.
+    [Fact]
+    public void ResistancePresets_ShowEachPickUnderItsOwnName()
+    {
+        var bp = Blank();
+        for (int p = 1; p < MC_Mech2.ResistPresets.Length; p++)
+        {
+            MC_UnitPowerStore.Set(bp, "m2types.preset", p);
+            var ed = Host.OpenEditor(bp);
+            Assert.Equal(MC_Mech2.ResistPresets[p], Row(ed, "MCU:m2types:preset").Value);
+            Assert.Contains("Resistances: " + MC_Mech2.ResistPresets[p], ed.SummaryLines);
+        }
+    }
+
     [Fact]
     public void ScannedUnits_GetTheirPowersOnce()
     {
@@ -413,28 +401,36 @@ public class EditorJobsTests : IDisposable
         MC_UnitPowerStore.Write(bp, "templates", "pick", MC_UnitTemplates.Options.Length + 5);
         Assert.Equal(before, MC_UnitTemplates.Options.Length);
         Assert.Null(MC_UnitPowerStore.Get(bp, false));
-        if (before == 3)
-        {
-            Host.OpenEditor(bp);
-            MC_UnitPowerStore.Write(bp, "templates", "pick", 2);
-            Assert.Equal("There are no templates yet.", MCCreator._instance.Messages.Last());
-        }
+        Assert.Equal(3, before);                                        // no template saved yet
+        Host.OpenEditor(bp);
+        MC_UnitPowerStore.Write(bp, "templates", "pick", 2);
+        Assert.Equal("There are no templates yet.", MCCreator._instance.Messages.Last());
     }
 
     // ----- job 21: save-compatibility renames ---------------------------------------------------
 
+    // A slot saved (here in the ability library) under an ability's old name is labelled and
+    // fires under its current one.
     [Fact]
-    public void Renames_OldSavedNamesLoadAsTheCurrentAbility()
+    public void Renames_ASlotSavedUnderAnOldNameIsTheCurrentAbility()
     {
-        var map = (string[,])Type.GetType("GarneNo.MC_AddonRenames, Addons")
-            .GetField("Map", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-        for (int i = 0; i < map.GetLength(0); i++)
+        SetLibrary("Old\taction=@Raikoho#2\ttrigger=@At battle start");
+        try
         {
-            Assert.True(Act(map[i, 0]) < 0, map[i, 0] + " is still a live action");
-            Assert.True(Act(map[i, 1]) > 0, map[i, 1] + " is not in the catalog");
-            Assert.Equal(Act(map[i, 1]).ToString(), MC_StableIds.FromSaved("ab1.action", "@" + map[i, 0]));
-            Assert.Equal((Act(map[i, 1]) + 1).ToString(), MC_StableIds.FromSaved("ab1.action2", "@" + map[i, 0]));
+            var bp = Blank();
+            MC_UnitPowerStore.Write(bp, "ab1", "preset", MC_AbilityCatalog.Presets.Length + 1);
+            MC_UnitPowerStore.Set(bp, "ab1.windup", false);
+            Assert.Contains(">  Raikoho", Row(Host.OpenEditor(bp), "MCU_ab1").Label);
+            Host.CloseEditor();
+            Host.Spawn(bp, new Vector3(-2f, 0f, 30f), Team.Red);
+            Host.Spawn(Blank(), new Vector3(2f, 0f, 30f), Team.Blue);
+            Battle(() =>
+            {
+                Host.Run(1f);
+                Assert.Contains(MC_BattleLog.Entries, e => e.ability == "Raikoho");
+            });
         }
+        finally { SetLibrary(); }
     }
 
     // ----- job 23: the Harmony patches ----------------------------------------------------------

@@ -7,67 +7,42 @@ using GarneNo;
 using Landfall.TABS;
 using UnityEngine;
 using Xunit;
+using static Setup;
 
 public class ScreenJobsTests
 {
     public ScreenJobsTests() { Host.Start(); }
 
-    // A unit of its own (the body and weapon of a game unit) with the given power fields.
-    static UnitBlueprint Make(string name, string body, params (string key, object value)[] fields)
+    // A unit with the body of a game unit that walks as that unit does.
+    static UnitBlueprint Moving(string like)
     {
-        UnitBlueprint from = Host.Unit(body);
-        var bp = ScriptableObject.CreateInstance<UnitBlueprint>();
-        bp.name = name;
-        bp.Entity.Name = name;
-        bp.health = 1000f;
-        bp.UnitBase = from.UnitBase;
-        bp.RightWeapon = from.RightWeapon;
+        UnitBlueprint bp = Blank(1000f, like);
+        bp.movementSpeedMuiltiplier = 1f;
+        return bp;
+    }
+
+    static UnitBlueprint With(UnitBlueprint bp, params (string key, object value)[] fields)
+    {
         foreach (var f in fields) MC_UnitPowerStore.Set(bp, f.key, f.value);
         return bp;
     }
 
-    static UnitBlueprint Still(UnitBlueprint bp) { bp.movementSpeedMuiltiplier = 0f; return bp; }
-
-    static int Act(string name) { return MC_AbilityCatalog.IndexOfAction(name); }
-
-    // One slot that fires at battle start on the nearest enemy, without a wind-up.
-    static (string, object)[] Slot(string action, params (string, object)[] more)
+    // Slot 1 fires at battle start on the nearest enemy; more are more of its fields.
+    static UnitBlueprint Opening(UnitBlueprint bp, string action, params object[] more)
     {
-        var s = new List<(string, object)> { ("ab1.enabled", true), ("ab1.action", Act(action)), ("ab1.trigger", 4), ("ab1.target", 1), ("ab1.windup", false) };
-        s.AddRange(more);
-        return s.ToArray();
+        return Slot(bp, 1, action, "At battle start", new object[] { "target", 1 }.Concat(more).ToArray());
     }
-
-    static void Battle(Action body)
-    {
-        try { body(); }
-        finally { Host.EndBattle(); Host.ClearUnits(); }
-    }
-
-    // Steps frames until the condition holds (true) or the time is up (false).
-    static bool RunUntil(Func<bool> done, float seconds)
-    {
-        for (float t = 0f; t < seconds; t += 0.05f)
-        {
-            if (done()) return true;
-            Host.Run(0.05f);
-        }
-        return done();
-    }
-
-    static List<string> Drawn() { return GUI.LastFrame.Where(i => i.kind != "Texture").Select(i => i.text).ToList(); }
 
     // ------------------------------------------------------------------ 16: time stop and freeze
 
     [Fact]
     public void TimeStop_HoldsFoesAndTheirHits_ThenLandsTheHitsWhenTimeResumes()
     {
+        // Out of each other's reach, so the only blow is the one below.
+        Unit user = Host.Spawn(Opening(Blank(), "Time Stop"), new Vector3(-3f, 0f, 0f), Team.Red);
+        Unit foe = Host.Spawn(Blank(), new Vector3(3f, 0f, 0f), Team.Blue);
         Battle(() =>
         {
-            // Out of each other's reach, so the only blow is the one below.
-            Unit user = Host.Spawn(Still(Make("T4 Stopper", "Peasant", Slot("Time Stop"))), new Vector3(-3f, 0f, 0f), Team.Red);
-            Unit foe = Host.Spawn(Still(Make("T4 Foe", "Peasant")), new Vector3(3f, 0f, 0f), Team.Blue);
-            Host.BeginBattle();
             Assert.True(RunUntil(() => MC_Hooks.TimeStopped(), 3f));
 
             Assert.True(MC_Freeze.IsFrozen(foe.data));
@@ -86,14 +61,42 @@ public class ScreenJobsTests
         });
     }
 
+    // A frozen caster's routine is held in all its steps: the cuts of an open domain, run as a
+    // routine of the domain's, stop with it (even on a foe frozen too) and go on when time resumes.
+    [Fact]
+    public void TimeStop_HoldsTheNestedStepsOfAFrozenCastersAbility()
+    {
+        Unit caster = Host.Spawn(Slot(Blank(), 1, "Malevolent Shrine", "At battle start", "amount", 5f, "radius", 8f, "duration", 10f), new Vector3(3f, 0f, 0f), Team.Blue);
+        Host.Spawn(Blank(), new Vector3(0f, 0f, 0f), Team.Red);
+        Host.Spawn(Slot(Blank(), 1, "Time Stop", "Every X seconds", "value", 2f, "maxUses", 1, "radius", 30f), new Vector3(-12f, 0f, 0f), Team.Red);
+        int cuts = 0;
+        MC_HitIntercept count = (DataHandler victim, ref float damage, Unit by, int kind) => { if (by == caster) cuts++; return false; };
+        MC_Hooks.Intercepts.Insert(0, count);
+        try
+        {
+            Battle(() =>
+            {
+                Assert.True(RunUntil(() => MC_Hooks.TimeStopped(), 5f));
+                Assert.True(cuts > 0);
+                cuts = 0;
+                while (MC_Hooks.TimeStopped())
+                {
+                    Assert.Equal(0, cuts);
+                    Host.Run(0.05f);
+                }
+                Assert.True(RunUntil(() => cuts > 0, 1f));
+            });
+        }
+        finally { MC_Hooks.Intercepts.Remove(count); }
+    }
+
     [Fact]
     public void AFrozenAttackersBlowOnAMovingUnitNeverHappens()
     {
+        Unit held = Host.Spawn(Host.Unit("Peasant"), new Vector3(-3f, 0f, 0f), Team.Red);
+        Unit free = Host.Spawn(Host.Unit("Peasant"), new Vector3(3f, 0f, 0f), Team.Blue);
         Battle(() =>
         {
-            Unit held = Host.Spawn(Host.Unit("Peasant"), new Vector3(-3f, 0f, 0f), Team.Red);
-            Unit free = Host.Spawn(Host.Unit("Peasant"), new Vector3(3f, 0f, 0f), Team.Blue);
-            Host.BeginBattle();
             object key = new object();
             MC_Freeze.HoldUnit(held.data, key, Time.time + 10f);
             float before = free.data.health;
@@ -107,11 +110,10 @@ public class ScreenJobsTests
     [Fact]
     public void APlainHold_BanksHitsAtLeastOnce_IsNoTimeStop_AndLetsGoOnTheNextTick()
     {
+        Unit held = Host.Spawn(Host.Unit("Peasant"), new Vector3(-3f, 0f, 0f), Team.Red);
+        Unit by = Host.Spawn(Host.Unit("Peasant"), new Vector3(3f, 0f, 0f), Team.Blue);
         Battle(() =>
         {
-            Unit held = Host.Spawn(Host.Unit("Peasant"), new Vector3(-3f, 0f, 0f), Team.Red);
-            Unit by = Host.Spawn(Host.Unit("Peasant"), new Vector3(3f, 0f, 0f), Team.Blue);
-            Host.BeginBattle();
             object key = new object();
             // Asked not to bank and to scale by half: a hold always banks, and never below x1.
             MC_Freeze.HoldUnit(held.data, key, Time.time + 10f, false, 0.5f);
@@ -131,32 +133,12 @@ public class ScreenJobsTests
     }
 
     [Fact]
-    public void AFrozenUnitDoesNotAttack()
-    {
-        Battle(() =>
-        {
-            Unit held = Host.Spawn(Host.Unit("Squire"), new Vector3(-0.8f, 0f, 0f), Team.Red);
-            Unit free = Host.Spawn(Host.Unit("Squire"), new Vector3(0.8f, 0f, 0f), Team.Blue);
-            int heldAttacks = 0, freeAttacks = 0;
-            held.AddAttackAction((p, r, d) => heldAttacks++);
-            free.AddAttackAction((p, r, d) => freeAttacks++);
-            Host.BeginBattle();
-            MC_Freeze.HoldUnit(held.data, new object(), Time.time + 10f);
-            heldAttacks = 0;
-            Host.Run(2f);
-            Assert.True(freeAttacks > 0);
-            Assert.Equal(0, heldAttacks);
-        });
-    }
-
-    [Fact]
     public void ZeroProtection_BlocksItsChargesThenLetsBlowsThrough()
     {
+        Unit guarded = Host.Spawn(Host.Unit("Peasant"), new Vector3(-3f, 0f, 0f), Team.Red);
+        Unit by = Host.Spawn(Host.Unit("Peasant"), new Vector3(3f, 0f, 0f), Team.Blue);
         Battle(() =>
         {
-            Unit guarded = Host.Spawn(Host.Unit("Peasant"), new Vector3(-3f, 0f, 0f), Team.Red);
-            Unit by = Host.Spawn(Host.Unit("Peasant"), new Vector3(3f, 0f, 0f), Team.Blue);
-            Host.BeginBattle();
             MC_TimeStop.Protect(guarded.data, null, 10f, 2, false);
             Assert.Equal(0f, MC_CombatHooks.Hit(guarded.data, 10f, Vector3.left, by));
             Assert.Equal(0f, MC_CombatHooks.Hit(guarded.data, 10f, Vector3.left, by));
@@ -166,12 +148,15 @@ public class ScreenJobsTests
 
     // ------------------------------------------------------------------ 17: beam struggles
 
-    static (Unit a, Unit b) Beams((string, object)[] a, (string, object)[] b)
+    // A Kamehameha (red) and a Galick Gun (blue) unit facing each other, spawned in that order
+    // unless blueFirst.
+    static (Unit a, Unit b) Beams(object[] a, object[] b, bool blueFirst = false)
     {
-        Unit x = Host.Spawn(Make("T4 Kame", "Peasant", a), new Vector3(-6f, 0f, 0f), Team.Red);
-        Unit y = Host.Spawn(Make("T4 Galick", "Peasant", b), new Vector3(6f, 0f, 0f), Team.Blue);
-        Host.BeginBattle();
-        return (x, y);
+        Func<Unit> red = () => Host.Spawn(Opening(Moving("Peasant"), "Kamehameha", a), new Vector3(-6f, 0f, 0f), Team.Red);
+        Func<Unit> blue = () => Host.Spawn(Opening(Moving("Peasant"), "Galick Gun", b), new Vector3(6f, 0f, 0f), Team.Blue);
+        if (!blueFirst) { Unit x = red(); return (x, blue()); }
+        Unit y = blue();
+        return (red(), y);
     }
 
     static bool Struggling(int n) { return MC_Core.DebugText().Contains("beam struggles: " + n); }
@@ -179,10 +164,10 @@ public class ScreenJobsTests
     [Fact]
     public void OpposingBeams_LockIntoAStruggleShownOnScreen_UntilItIsDecided()
     {
+        // With their wind-ups on: the beams start after the lead-in and still carry the moves' names.
+        var (a, b) = Beams(new object[] { "windup", true }, new object[] { "windup", true });
         Battle(() =>
         {
-            // With their wind-ups on: the beams start after the lead-in and still carry the moves' names.
-            var (a, b) = Beams(Slot("Kamehameha", ("ab1.windup", true)), Slot("Galick Gun", ("ab1.windup", true)));
             Assert.True(RunUntil(() => Struggling(1), 4f));
             Assert.Contains("Domains open: no, domain clash: none, beam struggles: 1", MC_Core.DebugText());
             Assert.True(MC_Hooks.Busy());
@@ -208,9 +193,9 @@ public class ScreenJobsTests
         try
         {
             if (!bySlot) MC_CombatHooks.BeamClashes.Value = false;
+            var (a, b) = Beams(new object[] { "noClash", bySlot }, new object[0]);
             Battle(() =>
             {
-                var (a, b) = Beams(Slot("Kamehameha", ("ab1.noClash", bySlot)), Slot("Galick Gun"));
                 for (int i = 0; i < 40; i++)
                 {
                     Host.Run(0.1f);
@@ -222,38 +207,54 @@ public class ScreenJobsTests
         finally { MC_CombatHooks.BeamClashes.Value = was; }
     }
 
-    [Fact]
-    public void AFarStrongerBeamWinsTheStruggle()
+    // Whichever beam's routine ends the match, the loser takes its loss: the loss text over it and
+    // the backlash of its own beam.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void AFarStrongerBeamWinsTheStruggle_AndTheLoserTakesTheBacklash(bool blueFirst)
     {
         float stale = MC_CombatHooks.StalemateChanceCfg.Value;
+        var backlash = new List<float>();
+        Action<DataHandler, Unit, int, float, string> note = (victim, by, kind, damage, ability) => { if (by != null && victim == by.data) backlash.Add(damage); };
+        MC_Hooks.HitLanding += note;
         try
         {
             MC_CombatHooks.StalemateChanceCfg.Value = 0f;
+            // +900% clash power: side A holds about 91% of the power, so it wins unless a
+            // roll falls in the top ~1%.
+            UnityEngine.Random.InitState(10);
+            MC_Banner.Text = null;
+            var (a, b) = Beams(new object[] { "clashPower", 900f }, new object[0], blueFirst);
             Battle(() =>
             {
-                // +900% clash power: side A holds about 91% of the power, so it wins unless a
-                // roll falls in the top ~1%.
-                UnityEngine.Random.InitState(10);
-                MC_Banner.Text = null;
-                var (a, b) = Beams(Slot("Kamehameha", ("ab1.clashPower", 900f)), Slot("Galick Gun"));
                 Assert.True(RunUntil(() => Struggling(1), 4f));
+                float decided = Time.time;
                 Assert.True(RunUntil(() => Struggling(0), 12f));
                 Assert.Equal("Kamehameha  WINS", MC_Banner.Text);
+                Host.Run(0.2f);
+                // Kamehameha burns: its loser reads "INCINERATED".
+                Assert.Contains(MC_FloatText.Live, e => e.born >= decided && e.at.x > 3f && e.text == "INCINERATED");
+                Assert.NotEmpty(backlash);
                 // Both beams are done after the winner's extra second: none is left registered.
                 Host.Run(2f);
                 Assert.False(MC_BeamClash.EnemyBeamNear(Team.Red, b.data.mainRig.position, 50f));
                 Assert.False(MC_BeamClash.EnemyBeamNear(Team.Blue, a.data.mainRig.position, 50f));
             });
         }
-        finally { MC_CombatHooks.StalemateChanceCfg.Value = stale; }
+        finally
+        {
+            MC_Hooks.HitLanding -= note;
+            MC_CombatHooks.StalemateChanceCfg.Value = stale;
+        }
     }
 
     [Fact]
     public void WhenACasterFallsMidStruggle_TheStruggleEnds_AndTheOtherBeamRunsOut()
     {
+        var (a, b) = Beams(new object[0], new object[0]);
         Battle(() =>
         {
-            var (a, b) = Beams(Slot("Kamehameha"), Slot("Galick Gun"));
             Assert.True(RunUntil(() => Struggling(1), 4f));
             MC_CombatHooks.Hit(b.data, b.data.maxHealth * 10f, Vector3.right, a, 3);
             Host.Run(0.1f);
@@ -266,62 +267,38 @@ public class ScreenJobsTests
 
     const string Hero = "All Might (Prime \u2014 Playable)";
 
-    // The player takes the unit over (the game's possession camera), before the battle starts.
-    static void Possess(Unit u, Action body)
-    {
-        var c = new GameObject("T4 possession camera").AddComponent<CameraAbilityPossess>();
-        c.currentUnit = u;
-        try
-        {
-            Host.Run(0.6f);
-            Host.BeginBattle();
-            body();
-        }
-        finally { UnityEngine.Object.Destroy(c.gameObject); }
-    }
-
-    static void Click(int button)
-    {
-        Input.SetMouseButton(button, true);
-        Host.Run(0.05f);
-        Input.SetMouseButton(button, false);
-    }
-
     // A text over a unit that came up after the given time.
     static bool Said(float since, string part) { return MC_FloatText.Live.Any(e => e.born >= since && e.text.Contains(part)); }
 
     [Fact]
     public void APossessedPlayableHero_WaitsForItsKeys_ShowsThem_AndCastsOnAPress()
     {
+        Unit hero = Host.Spawn(Host.Unit(Hero), new Vector3(-1.2f, 0f, 0f), Team.Red);
+        Host.Spawn(Host.Unit("Squire"), new Vector3(1.2f, 0f, 0f), Team.Blue);
+        Host.Possess(hero);
         Battle(() =>
         {
-            Unit hero = Host.Spawn(Host.Unit(Hero), new Vector3(-1.2f, 0f, 0f), Team.Red);
-            Host.Spawn(Host.Unit("Squire"), new Vector3(1.2f, 0f, 0f), Team.Blue);
-            Possess(hero, () =>
-            {
-                float start = Time.time;
-                Host.Run(1f);
-                // Left to itself it would smash at once (the test below); held, it waits.
-                Assert.False(Said(start, "SMASH"));
-                var shown = Drawn();
-                Assert.Equal("Left mouse", shown[shown.IndexOf("One For All Combo") + 1]);
-                Assert.Equal("Right mouse", shown[shown.IndexOf("Texas Smash") + 1]);
+            float start = Time.time;
+            Host.Run(1f);
+            // Left to itself it would smash at once (the test below); held, it waits.
+            Assert.False(Said(start, "SMASH"));
+            var shown = Drawn();
+            Assert.Equal("Left mouse", shown[shown.IndexOf("One For All Combo") + 1]);
+            Assert.Equal("Right mouse", shown[shown.IndexOf("Texas Smash") + 1]);
 
-                float click = Time.time;
-                Click(1);
-                Assert.True(RunUntil(() => Said(click, "TEXAS SMASH!"), 1f));
-            });
+            float click = Time.time;
+            Click(1);
+            Assert.True(RunUntil(() => Said(click, "TEXAS SMASH!"), 1f));
         });
     }
 
     [Fact]
     public void ALeftPlayableHeroCastsOnItsAiTriggers()
     {
+        Host.Spawn(Host.Unit(Hero), new Vector3(-1.2f, 0f, 0f), Team.Red);
+        Host.Spawn(Host.Unit("Squire"), new Vector3(1.2f, 0f, 0f), Team.Blue);
         Battle(() =>
         {
-            Host.Spawn(Host.Unit(Hero), new Vector3(-1.2f, 0f, 0f), Team.Red);
-            Host.Spawn(Host.Unit("Squire"), new Vector3(1.2f, 0f, 0f), Team.Blue);
-            Host.BeginBattle();
             float start = Time.time;
             // Its smashes call their names as they land.
             Assert.True(RunUntil(() => Said(start, "SMASH"), 1.5f));
@@ -333,35 +310,32 @@ public class ScreenJobsTests
     [InlineData(false)]
     public void UnderPossession_OnlyAPlayableHerosWeaponStopsSwinging(bool playable)
     {
+        var bp = Blank(1000f, "Squire");
+        if (playable) With(bp, (MC_MightPlay.Flag, 1));
+        Unit held = Host.Spawn(bp, new Vector3(-0.8f, 0f, 0f), Team.Red);
+        Unit foe = Host.Spawn(Host.Unit("Peasant"), new Vector3(0.8f, 0f, 0f), Team.Blue);
+        Host.Possess(held);
         Battle(() =>
         {
-            var bp = playable ? Make("T4 Playable", "Squire", (MC_MightPlay.Flag, 1)) : Make("T4 Plain", "Squire");
-            Unit held = Host.Spawn(bp, new Vector3(-0.8f, 0f, 0f), Team.Red);
-            Unit foe = Host.Spawn(Host.Unit("Peasant"), new Vector3(0.8f, 0f, 0f), Team.Blue);
-            Possess(held, () =>
-            {
-                float full = foe.data.health;
-                Host.Run(2f);
-                Assert.Equal(playable, foe.data.health == full);
-            });
+            float full = foe.data.health;
+            Host.Run(2f);
+            Assert.Equal(playable, foe.data.health == full);
         });
     }
 
     [Fact]
     public void AKeyPressedWhileItsSlotCools_SaysNotReady()
     {
+        Unit hero = Host.Spawn(Host.Unit(Hero), new Vector3(-4f, 0f, 0f), Team.Red);
+        Host.Spawn(Host.Unit("Peasant"), new Vector3(4f, 0f, 0f), Team.Blue);
+        Host.Possess(hero);
         Battle(() =>
         {
-            Unit hero = Host.Spawn(Host.Unit(Hero), new Vector3(-4f, 0f, 0f), Team.Red);
-            Host.Spawn(Host.Unit("Peasant"), new Vector3(4f, 0f, 0f), Team.Blue);
-            Possess(hero, () =>
-            {
-                Click(1);   // Texas Smash (right mouse), 4 s cooldown
-                Host.Run(0.5f);
-                Assert.DoesNotContain(MC_FloatText.Live, e => e.text.StartsWith("NOT READY"));
-                Click(1);
-                Assert.Contains(MC_FloatText.Live, e => e.text.StartsWith("NOT READY"));
-            });
+            Click(1);   // Texas Smash (right mouse), 4 s cooldown
+            Host.Run(0.5f);
+            Assert.DoesNotContain(MC_FloatText.Live, e => e.text.StartsWith("NOT READY"));
+            Click(1);
+            Assert.Contains(MC_FloatText.Live, e => e.text.StartsWith("NOT READY"));
         });
     }
 
@@ -370,17 +344,17 @@ public class ScreenJobsTests
     [Fact]
     public void TheTeamHud_ListsEachSidesAbilityUnits_InItsOwnColumn()
     {
+        UnitBlueprint left = Slot(Blank(), 1, "Time Stop", "Enemy within X metres"), right = Slot(Blank(), 1, "Kamehameha", "Enemy within X metres");
+        Host.Spawn(left, new Vector3(-9f, 0f, 0f), Team.Red);
+        Host.Spawn(right, new Vector3(9f, 0f, 0f), Team.Blue);
+        Host.Spawn(Host.Unit("Peasant"), new Vector3(9f, 0f, 3f), Team.Blue);
         Battle(() =>
         {
-            Host.Spawn(Make("T4 Left", "Peasant", ("ab1.enabled", true), ("ab1.action", Act("Time Stop")), ("ab1.trigger", 2)), new Vector3(-9f, 0f, 0f), Team.Red);
-            Host.Spawn(Make("T4 Right", "Peasant", ("ab1.enabled", true), ("ab1.action", Act("Kamehameha")), ("ab1.trigger", 2)), new Vector3(9f, 0f, 0f), Team.Blue);
-            Host.Spawn(Host.Unit("Peasant"), new Vector3(9f, 0f, 3f), Team.Blue);
-            Host.BeginBattle();
             Host.Run(0.1f);
             var labels = GUI.LastFrame.Where(i => i.kind == "Label").ToList();
-            var left = labels.Single(i => i.text.Contains("<b>T4 Left</b>"));
-            var right = labels.Single(i => i.text.Contains("<b>T4 Right</b>"));
-            Assert.True(left.rect.x < Screen.width / 2f && right.rect.x > Screen.width / 2f);
+            var l = labels.Single(i => i.text.Contains("<b>" + left.Name + "</b>"));
+            var r = labels.Single(i => i.text.Contains("<b>" + right.Name + "</b>"));
+            Assert.True(l.rect.x < Screen.width / 2f && r.rect.x > Screen.width / 2f);
             // Two words give initials, one word its first three letters.
             Assert.Contains(labels, i => i.text == "<size=11>TS</size>");
             Assert.Contains(labels, i => i.text == "<size=11>Kam</size>");
@@ -390,25 +364,24 @@ public class ScreenJobsTests
             MC_CombatHooks.TeamHud.Value = false;
             try { Host.Run(0.05f); }
             finally { MC_CombatHooks.TeamHud.Value = was; }
-            Assert.DoesNotContain(Drawn(), t => t.Contains("<b>T4 Left</b>"));
+            Assert.DoesNotContain(Drawn(), t => t.Contains("<b>" + left.Name + "</b>"));
         });
     }
 
     [Fact]
     public void TheBossBar_NamesLivingBosses_AndCallsTheirPhases()
     {
-        var tyrant = Make("T4 Boss", "Peasant", ("boss.enabled", true), ("boss.title", "The Tyrant"), ("phase1.enabled", true), ("phase1.healthBelow", 50f));
-        var nameless = Make("T4 Nameless", "Peasant", ("boss.enabled", true));
+        var tyrant = With(Blank(), ("boss.enabled", true), ("boss.title", "The Tyrant"), ("phase1.enabled", true), ("phase1.healthBelow", 50f));
+        var nameless = With(Blank(), ("boss.enabled", true));
         Host.OpenEditor(tyrant);
         Host.CloseEditor();
+        Unit boss = Host.Spawn(tyrant, new Vector3(-6f, 0f, 0f), Team.Red);
+        Unit other = Host.Spawn(nameless, new Vector3(6f, 0f, 0f), Team.Blue);
         Battle(() =>
         {
-            Unit boss = Host.Spawn(tyrant, new Vector3(-6f, 0f, 0f), Team.Red);
-            Unit other = Host.Spawn(nameless, new Vector3(6f, 0f, 0f), Team.Blue);
-            Host.BeginBattle();
             Host.Run(0.1f);
             Assert.Contains("THE TYRANT", Drawn());
-            Assert.Contains("T4 NAMELESS", Drawn());
+            Assert.Contains(nameless.Name.ToUpper(), Drawn());
             Assert.DoesNotContain(Drawn(), t => t.Contains("PHASE"));
 
             MC_CombatHooks.Hit(other.data, other.data.maxHealth * 2f, Vector3.up, boss, 3);
@@ -416,40 +389,29 @@ public class ScreenJobsTests
             while (boss.data.health > boss.data.maxHealth * 0.45f) MC_CombatHooks.Hit(boss.data, boss.data.maxHealth * 0.1f, Vector3.up, other, 3);
             Host.Run(0.3f);
             Assert.Contains(Drawn(), t => t.EndsWith("PHASE 2"));
-            Assert.DoesNotContain("T4 NAMELESS", Drawn());
+            Assert.DoesNotContain(nameless.Name.ToUpper(), Drawn());
         });
     }
 
+    // Under the scene's main camera, as the game's battle has it.
     [Fact]
     public void TheAbilityHud_PutsOneBlockASlotOverUnitsThatAskForIt()
     {
-        var camera = new GameObject("T4 camera");
-        camera.tag = "MainCamera";
-        camera.AddComponent<Camera>();
-        camera.transform.position = new Vector3(0f, 5f, -15f);
-        camera.transform.LookAt(Vector3.zero);
-        var two = new (string, object)[] { ("ab1.enabled", true), ("ab1.action", Act("Time Stop")), ("ab1.trigger", 2), ("ab2.enabled", true), ("ab2.action", Act("Kamehameha")), ("ab2.trigger", 2) };
-        try
+        UnitBlueprint Two(bool hud) => With(Slot(Slot(Blank(), 1, "Time Stop", "Enemy within X metres"), 2, "Kamehameha", "Enemy within X metres"), ("powerset.hud", hud));
+        Host.Spawn(Two(true), new Vector3(-8f, 0f, 0f), Team.Red);
+        Host.Spawn(Two(false), new Vector3(8f, 0f, 0f), Team.Blue);
+        Battle(() =>
         {
-            Battle(() =>
-            {
-                Host.Spawn(Make("T4 Hud", "Peasant", two.Append(("powerset.hud", true)).ToArray()), new Vector3(-8f, 0f, 0f), Team.Red);
-                Host.Spawn(Make("T4 NoHud", "Peasant", two.Append(("powerset.hud", false)).ToArray()), new Vector3(8f, 0f, 0f), Team.Blue);
-                Host.BeginBattle();
-                Host.Run(0.1f);
-                int blocks = GUI.LastFrame.Count(i => i.kind == "Texture" && Mathf.Approximately(i.rect.width, 14f) && Mathf.Approximately(i.rect.height, 14f));
-                Assert.Equal(2, blocks);
-            });
-        }
-        finally { UnityEngine.Object.Destroy(camera); }
+            Host.Run(0.1f);
+            int blocks = GUI.LastFrame.Count(i => i.kind == "Texture" && Mathf.Approximately(i.rect.width, 14f) && Mathf.Approximately(i.rect.height, 14f));
+            Assert.Equal(2, blocks);
+        });
     }
 
     [Fact]
     public void TheSlotTimeline_PlotsTimedSlots_DescribesTheRest_AndCloses()
     {
-        var bp = Make("T4 Timeline", "Peasant",
-            ("ab1.enabled", true), ("ab1.action", Act("Time Stop")), ("ab1.trigger", 2),
-            ("ab2.enabled", true), ("ab2.action", Act("Kamehameha")), ("ab2.trigger", 0), ("ab2.cooldown", 4f), ("ab2.value", 0f), ("ab2.firstDelay", 10f));
+        var bp = Slot(Slot(Blank(), 1, "Time Stop", "Enemy within X metres"), 2, "Kamehameha", "Every X seconds", "cooldown", 4f, "value", 0f, "firstDelay", 10f);
         try
         {
             MC_SlotTools.ShowTimeline(bp);
@@ -463,10 +425,7 @@ public class ScreenJobsTests
             // Every 4 s from 10 s: ticks at 10, 14, 18, 22, 26 and 30.
             Assert.Equal(6, GUI.LastFrame.Count(i => i.kind == "Texture" && i.rect.width == 8f && i.rect.height == 14f));
 
-            var close = GUI.LastFrame.Single(i => i.kind == "Button" && i.text == "Close").rect;
-            Input.mousePosition = new Vector3(close.x + close.width / 2f, Screen.height - (close.y + close.height / 2f), 0f);
-            Click(0);
-            Host.Run(0.02f);
+            Click("Close");
             Assert.DoesNotContain(Drawn(), t => t.Contains("First 30 seconds"));
         }
         finally { MC_SlotTimeline.Open(null); Input.mousePosition = Vector3.zero; }

@@ -361,16 +361,6 @@ namespace GarneNo
             var e = new KeyValuePair<string, string>(MC_DatabaseMaster.KindOf(type), itemName);
             if (!l.Contains(e)) l.Add(e);
         }
-
-        /// <summary>The names listed under a tab for a kind of item.</summary>
-        public static List<string> InTab(string tab, AssetType type)
-        {
-            var names = new List<string>();
-            List<KeyValuePair<string, string>> l;
-            string kind = MC_DatabaseMaster.KindOf(type);
-            if (tabs.TryGetValue(tab, out l)) foreach (var e in l) if (e.Key == kind) names.Add(e.Value);
-            return names;
-        }
     }
 
     public static class MC_Compat

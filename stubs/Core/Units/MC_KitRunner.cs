@@ -25,13 +25,17 @@ namespace GarneNo
         public static DataHandler Owner;
 
         // Ability routines run here: each keeps the unit that started it as Owner while it steps,
-        // and waits while a pack holds that unit's routines (MC_Hooks.RoutineHeld, a time stop).
+        // and waits while a pack holds that unit's routines (MC_Hooks.RoutineHeld, a time stop);
+        // a routine it yields runs as the same unit's. Once the unit has died, only the routines
+        // it started dying (its on-death casts) still run as its own.
         public new Coroutine StartCoroutine(IEnumerator routine)
         {
-            return base.StartCoroutine(Owned(routine, Owner));
+            return base.StartCoroutine(Owned(routine, Owner, Dead(Owner)));
         }
 
-        private static IEnumerator Owned(IEnumerator routine, DataHandler owner)
+        private static bool Dead(DataHandler d) { return d != null && d.Dead; }
+
+        private static IEnumerator Owned(IEnumerator routine, DataHandler owner, bool startedDead)
         {
             while (true)
             {
@@ -41,12 +45,12 @@ namespace GarneNo
                     continue;
                 }
                 DataHandler prev = Owner;
-                if (owner != null) Owner = owner;
+                if (owner != null && (startedDead || !Dead(owner))) Owner = owner;
                 bool more;
                 try { more = routine.MoveNext(); }
                 finally { Owner = prev; }
                 if (!more) yield break;
-                yield return routine.Current;
+                yield return routine.Current is IEnumerator nested ? Owned(nested, owner, startedDead) : routine.Current;
             }
         }
 

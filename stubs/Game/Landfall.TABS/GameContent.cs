@@ -1,7 +1,8 @@
 // Stand-in for the game (Landfall.TABS): the game's own base content that it loads at start:
 // a few plain units (each with a unit base), melee and ranged weapons, a projectile, props (a helmet
-// and blank clothing placeholders), the unit editor's colour palette and a faction. Load() builds
-// them once (switched-off prefabs) and then announces that the unit lists are loaded.
+// and blank clothing placeholders), the unit editor's colour palette, a faction, and the battle
+// scene's main camera with the possession controller on it. Load() builds them once (switched-off
+// prefabs) and then announces that the unit lists are loaded.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -92,18 +93,18 @@ namespace Landfall.TABS
             Mesh(arrow, PrimitiveType.Cube, new Vector3(0.05f, 0.05f, 0.7f));
             Projectiles.Add(arrow);
 
-            GameObject sword = Melee("Sword", 1.1f, 1.6f, 60f);
-            GameObject spear = Melee("Spear", 2.0f, 2.4f, 50f);
-            GameObject club = Melee("Club", 0.7f, 1.2f, 40f);
+            GameObject sword = Melee("Sword", 1.1f, 1.6f, 60f, 40);
+            GameObject spear = Melee("Spear", 2.0f, 2.4f, 50f, 30);
+            GameObject club = Melee("Club", 0.7f, 1.2f, 40f, 20);
             GameObject bullet = Prefab("Bullet");
             bullet.AddComponent<MoveTransform>().selfImpulse = new Vector3(0f, 0f, 120f);
             bullet.AddComponent<ProjectileHit>().damage = 90f;
             Mesh(bullet, PrimitiveType.Sphere, new Vector3(0.04f, 0.04f, 0.04f));
             Projectiles.Add(bullet);
 
-            GameObject bow = Ranged("Bow", arrow, 25f, 2f, new Vector3(0.05f, 1.0f, 0.1f));
-            GameObject musket = Ranged("Musket", bullet, 35f, 4f, new Vector3(0.06f, 0.06f, 1.3f));
-            Ranged("Flintlock Pistol", bullet, 18f, 3f, new Vector3(0.05f, 0.05f, 0.35f));
+            GameObject bow = Ranged("Bow", arrow, 25f, 2f, new Vector3(0.05f, 1.0f, 0.1f), 60);
+            GameObject musket = Ranged("Musket", bullet, 35f, 4f, new Vector3(0.06f, 0.06f, 1.3f), 120);
+            Ranged("Flintlock Pistol", bullet, 18f, 3f, new Vector3(0.05f, 0.05f, 0.35f), 50);
 
             GameObject helmet = Prefab("Helmet");
             helmet.AddComponent<CharacterItem>().Entity.Name = "Helmet";
@@ -116,12 +117,21 @@ namespace Landfall.TABS
                 Props.Add(prop);
             }
 
-            Unit("Peasant", 70f, null, null);
-            Unit("Squire", 120f, sword, helmet);
-            Unit("Spearman", 100f, spear, null);
-            Unit("Clubber", 90f, club, null);
-            Unit("Archer", 80f, bow, null);
-            Unit("Musketeer", 80f, musket, null);
+            Unit("Peasant", 70f, 40, null, null);
+            Unit("Squire", 120f, 60, sword, helmet);
+            Unit("Spearman", 100f, 60, spear, null);
+            Unit("Clubber", 90f, 50, club, null);
+            Unit("Archer", 80f, 60, bow, null);
+            Unit("Musketeer", 80f, 80, musket, null);
+
+            // The scene's main camera overlooks the field; the player possesses units through it.
+            GameObject camera = new GameObject("Main Camera");
+            camera.tag = "MainCamera";
+            camera.AddComponent<Camera>();
+            camera.AddComponent<CameraAbilityPossess>();
+            camera.transform.position = new Vector3(0f, 5f, -15f);
+            camera.transform.LookAt(Vector3.zero);
+            UnityEngine.Object.DontDestroyOnLoad(camera);
 
             Faction f = ScriptableObject.CreateInstance<Faction>();
             f.name = "Medieval";
@@ -147,10 +157,12 @@ namespace Landfall.TABS
             mesh.transform.localScale = size;
         }
 
-        static GameObject Melee(string name, float length, float reach, float damage)
+        static GameObject Melee(string name, float length, float reach, float damage, int cost)
         {
             GameObject w = Prefab(name);
-            w.AddComponent<WeaponItem>().Entity.Name = name;
+            WeaponItem item = w.AddComponent<WeaponItem>();
+            item.Entity.Name = name;
+            item.cost = cost;
             w.AddComponent<Holdable>();
             w.AddComponent<MeleeWeapon>().maxRange = reach;
             w.AddComponent<CollisionWeapon>().damage = damage;
@@ -160,10 +172,12 @@ namespace Landfall.TABS
         }
 
         // A ranged weapon: shots of the given projectile leave from a shoot position at its tip.
-        static GameObject Ranged(string name, GameObject projectile, float range, float cooldown, Vector3 size)
+        static GameObject Ranged(string name, GameObject projectile, float range, float cooldown, Vector3 size, int cost)
         {
             GameObject w = Prefab(name);
-            w.AddComponent<WeaponItem>().Entity.Name = name;
+            WeaponItem item = w.AddComponent<WeaponItem>();
+            item.Entity.Name = name;
+            item.cost = cost;
             w.AddComponent<Holdable>();
             RangeWeapon rw = w.AddComponent<RangeWeapon>();
             rw.ObjectToSpawn = projectile;
@@ -178,12 +192,13 @@ namespace Landfall.TABS
             return w;
         }
 
-        static void Unit(string name, float health, GameObject weapon, GameObject prop)
+        static void Unit(string name, float health, int cost, GameObject weapon, GameObject prop)
         {
             UnitBlueprint bp = ScriptableObject.CreateInstance<UnitBlueprint>();
             bp.name = name;
             bp.Entity.Name = name;
             bp.health = health;
+            bp.unitCost = cost;
             bp.UnitBase = Prefab("Humanoid");
             bp.RightWeapon = weapon;
             if (prop != null)

@@ -16,10 +16,11 @@ namespace Landfall.TABS
         public bool[] m_isTeamColor = new bool[0];
     }
 
-    // The database record on a weapon prefab.
+    // The database record on a weapon prefab, with what the weapon adds to the cost of a unit that holds it.
     public class WeaponItem : MonoBehaviour
     {
         public DatabaseEntity Entity = new DatabaseEntity();
+        public int cost;
     }
 
     // The database record on a clothing prefab.

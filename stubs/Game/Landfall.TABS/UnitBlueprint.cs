@@ -42,10 +42,16 @@ namespace Landfall.TABS
         public GameObject[] m_props = new GameObject[0];
         public PropItemData[] m_propData = new PropItemData[0];
 
-        // The stand-in prices no equipment, so with or without it the cost is the unit's own.
+        // The unit's own cost, with its weapons' costs added when includeEquipment is true.
         public int GetUnitCost(bool includeEquipment)
         {
-            return unitCost;
+            return unitCost + (includeEquipment ? CostOf(RightWeapon) + CostOf(LeftWeapon) : 0);
+        }
+
+        static int CostOf(GameObject weapon)
+        {
+            WeaponItem item = weapon != null ? weapon.GetComponent<WeaponItem>() : null;
+            return item != null ? item.cost : 0;
         }
 
         // Builds one unit at position, facing rotation, on team. Returns the unit's root object.
