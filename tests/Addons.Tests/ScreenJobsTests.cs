@@ -152,11 +152,10 @@ public class ScreenJobsTests
     // unless blueFirst.
     static (Unit a, Unit b) Beams(object[] a, object[] b, bool blueFirst = false)
     {
-        Func<Unit> red = () => Host.Spawn(Opening(Moving("Peasant"), "Kamehameha", a), new Vector3(-6f, 0f, 0f), Team.Red);
-        Func<Unit> blue = () => Host.Spawn(Opening(Moving("Peasant"), "Galick Gun", b), new Vector3(6f, 0f, 0f), Team.Blue);
-        if (!blueFirst) { Unit x = red(); return (x, blue()); }
-        Unit y = blue();
-        return (red(), y);
+        UnitBlueprint red = Opening(Moving("Peasant"), "Kamehameha", a), blue = Opening(Moving("Peasant"), "Galick Gun", b);
+        Unit y = blueFirst ? Host.Spawn(blue, new Vector3(6f, 0f, 0f), Team.Blue) : null;
+        Unit x = Host.Spawn(red, new Vector3(-6f, 0f, 0f), Team.Red);
+        return (x, y ?? Host.Spawn(blue, new Vector3(6f, 0f, 0f), Team.Blue));
     }
 
     static bool Struggling(int n) { return MC_Core.DebugText().Contains("beam struggles: " + n); }

@@ -19,7 +19,6 @@ static class Setup
     {
         var bp = ScriptableObject.CreateInstance<UnitBlueprint>();
         bp.name = "Test Unit " + (++made);
-        bp.Entity.Name = bp.name;
         bp.health = health;
         bp.movementSpeedMuiltiplier = 0f;
         if (like != null)
