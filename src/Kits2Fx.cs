@@ -412,8 +412,8 @@ namespace GarneNo
             if (vel.sqrMagnitude > 0.01f) transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(vel), 1f - Mathf.Exp(-10f * dt));
             flap += dt * 22f;
             float ang = Mathf.Sin(flap) * 55f;
-            // Since the left wing is mirrored, the same angle on both gives a symmetric flap.
-            wingL.localRotation = Quaternion.Euler(0f, 0f, ang); wingR.localRotation = Quaternion.Euler(0f, 0f, ang); // -55..55
+            // Since the left wing is mirrored before it is rotated, it takes the opposite angle for a symmetric flap.
+            wingL.localRotation = Quaternion.Euler(0f, 0f, -ang); wingR.localRotation = Quaternion.Euler(0f, 0f, ang); // -55..55
         }
 
         void Peck()
