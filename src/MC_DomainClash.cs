@@ -380,6 +380,7 @@ namespace GarneNo
                 // mirrors its share.
                 leader = true;
                 o.leader = false;
+                finishing = false;
                 share = 0.5f;
                 o.share = 0.5f;
                 clashStart = Time.time;
