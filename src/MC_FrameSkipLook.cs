@@ -27,6 +27,11 @@ namespace GarneNo
             f.until = Time.time + seconds;
             f.colour = colour;
             f.data = u.data;
+            if (f.hidden && f.rends != null)
+            {
+                foreach (Renderer r in f.rends) if (r != null) r.enabled = true;
+                f.hidden = false;
+            }
             var rs = new System.Collections.Generic.List<Renderer>();
             foreach (Renderer r in u.GetComponentsInChildren<Renderer>())
             {
