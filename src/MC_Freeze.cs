@@ -252,7 +252,7 @@ namespace GarneNo
         {
             if (!MC_PFx.Alive(d) || d.unit == null) return;
             // The scale only means something when there is something to scale.
-            holdDamage = true;
+            if (!holdDamage) mult = 1f;
             mult = Mathf.Max(1f, mult);
             EnsureRunner();
             UnitEntry e;

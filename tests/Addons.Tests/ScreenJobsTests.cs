@@ -108,17 +108,17 @@ public class ScreenJobsTests
     }
 
     [Fact]
-    public void APlainHold_BanksHitsAtLeastOnce_IsNoTimeStop_AndLetsGoOnTheNextTick()
+    public void APlainHold_LetsHitsThroughAtOnce_IsNoTimeStop_AndLetsGoOnTheNextTick()
     {
         Unit held = Host.Spawn(Host.Unit("Peasant"), new Vector3(-3f, 0f, 0f), Team.Red);
         Unit by = Host.Spawn(Host.Unit("Peasant"), new Vector3(3f, 0f, 0f), Team.Blue);
         Battle(() =>
         {
             object key = new object();
-            // Asked not to bank and to scale by half: a hold always banks, and never below x1.
+            // Asked not to bank and to scale by half: the hit lands at once and unscaled.
             MC_Freeze.HoldUnit(held.data, key, Time.time + 10f, false, 0.5f);
             float before = held.data.health;
-            Assert.Equal(0f, MC_CombatHooks.Hit(held.data, 20f, Vector3.left, by));
+            Assert.Equal(20f, MC_CombatHooks.Hit(held.data, 20f, Vector3.left, by));
             Assert.False(MC_Hooks.TimeStopped());
             Assert.False(MC_Hooks.RoutineHeld(held.data));
             Assert.True(MC_Hooks.ImpulseHeld(held.data, Vector3.up));
