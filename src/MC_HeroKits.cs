@@ -1585,6 +1585,7 @@ namespace GarneNo
                     off.Add(r);
                 }
 
+            bool raised = c.host != null && c.host.stage < 1;
             if (c.host != null) c.host.stage = Mathf.Max(c.host.stage, 1);
             MC_Vfx.GlowEyes(c.unit, col, secs);
             var p = MC_FxPlus.GlowPiece(Head(c.data), col, 1.4f, secs, true);
@@ -1601,6 +1602,8 @@ namespace GarneNo
                 yield return Wait(0.5f);
             }
 
+            // Drops back only if this raised it and stage is still 1, so a higher stage is kept.
+            if (raised && c.host != null && c.host.stage == 1) c.host.stage = 0;
             foreach (var r in off)
                 if (r != null) r.enabled = true;
         }

@@ -510,7 +510,8 @@ namespace GarneNo
                         off.Add(worn);
                     }
                 }
-                // The host stage is raised to at least 1 and is never lowered here.
+                // The host stage is raised to at least 1 for the duration.
+                bool raised = c.host != null && c.host.stage < 1;
                 if (c.host != null) c.host.stage = Mathf.Max(c.host.stage, 1);
 
                 MC_FormLook.Begin(c.data, c.bp, new MC_FormLook.Look
@@ -550,6 +551,8 @@ namespace GarneNo
                     if (beat % 4 == 0) Hold(head, Color.white, 0.9f, 0.2f, true);
                     yield return new WaitForSeconds(0.5f);
                 }
+                // Drops back only if this raised it and stage is still 1, so a higher stage is kept.
+                if (raised && c.host != null && c.host.stage == 1) c.host.stage = 0;
                 // The covering comes back whether the loop ran out of time or stopped because
                 // Ok(c) failed.
                 foreach (Renderer worn in off)
