@@ -106,6 +106,7 @@ namespace GarneNo
                 // A slow estimate replaces the old velocity only after 0.3 s, so a brief stall
                 // between close samples doesn't erase it.
                 if (v.sqrMagnitude > 0.25f || dt > 0.3f) s.vel = v;
+                else return;
             }
             s.last = now;
             s.lastTime = Time.time;
