@@ -65,8 +65,9 @@ namespace GarneNo
             }
             else
             {
+                if (target == null || target.mainRig == null) { onLand?.Invoke(here); Destroy(this); return; }
                 Vector3 to = target.mainRig.position - here;
-                // Any of three ends the dive: within 2.4 of the target, under 1.4 above ground, or
+                // Besides the target being gone, any of three ends the dive: within 2.4 of the target, under 1.4 above ground, or
                 // 1.6 s in. Removing the component right after onLand makes it fire only once.
                 if (to.magnitude < 2.4f || here.y - ground.y < 1.4f || Time.time > diveStart + 1.6f) { onLand?.Invoke(here); Destroy(this); return; }
                 rb.AddForce(Vector3.ClampMagnitude((to.normalized * diveSpeed - rb.velocity) * 10f, 90f), ForceMode.Acceleration);
