@@ -288,7 +288,13 @@ namespace GarneNo
         {
             if (r == null) return;
             // A white tint clears the block so the material's own colours show.
-            if (tint == Color.white) { r.SetPropertyBlock(null); return; }
+            if (tint == Color.white)
+            {
+                r.SetPropertyBlock(null);
+                mpb.Clear();
+                for (int i = 0; i < baseCols.Length; i++) r.SetPropertyBlock(mpb, i);
+                return;
+            }
             for (int i = 0; i < baseCols.Length; i++)
             {
                 mpb.Clear();
@@ -332,6 +338,7 @@ namespace GarneNo
             var ch = me.Get((leg ? 2 : 0) + (left ? 0 : 1));
             // A limb that is currently stretched cannot be severed.
             if (ch == null || ch.owner != null || ch.parts == null || ch.parts.Length == 0) return null;
+            me.EndSettle(ch);
             me.SetHidden(ch, true);
             // Get returns null once ok is false. After severing, the chain can no longer be
             // claimed, settled or severed. It stays hidden on the body until OnDestroy.
@@ -586,7 +593,8 @@ namespace GarneNo
                 if (ch == null) continue;
                 SetHidden(ch, false);
                 if (ch.main != null && ch.main.go != null) Object.Destroy(ch.main.go);
-                foreach (var p in ch.extras) if (p.go != null) Object.Destroy(p.go);
+                if (ch.main != null) { if (ch.main.armM != null) Object.Destroy(ch.main.armM); if (ch.main.fistM != null) Object.Destroy(ch.main.fistM); }
+                foreach (var p in ch.extras) { if (p.go != null) Object.Destroy(p.go); if (p.armM != null) Object.Destroy(p.armM); if (p.fistM != null) Object.Destroy(p.fistM); }
                 foreach (var m in ch.varM) if (m != null) Object.Destroy(m);
                 if (ch.armSrc != null) Object.Destroy(ch.armSrc);
                 if (ch.fistSrc != null) Object.Destroy(ch.fistSrc);
