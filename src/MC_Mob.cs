@@ -495,7 +495,7 @@ namespace GarneNo
                 }
                 yield return null;
             }
-            if (!MC_PFx.Alive(t) || !Ok(c)) yield break;
+            if (!MC_PFx.Alive(t) || !Ok(c)) { foreach (Ammo a in ammo) if (a?.rb != null) a.rb.useGravity = true; yield break; }
             Vector3 p = Chest(t);
             // Every rock is sent at 12 times its offset, so each would reach the chest in about
             // 1/12 s, which the .08 s wait below matches: a rock 3 m out goes at 36 m/s.
@@ -751,7 +751,7 @@ namespace GarneNo
                 }
                 yield return null;
             }
-            if (!Ok(c)) yield break;
+            if (!Ok(c)) { foreach (Ammo a in drift) if (a?.rb != null) a.rb.useGravity = true; yield break; }
             Vector3 here = c.Pos + Vector3.up;
             MC_Vfx.HitStop(.12f);
             MC_HeroFx.ImpactFrame(here, Hue(Time.time), 1.4f);
