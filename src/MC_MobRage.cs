@@ -193,9 +193,10 @@ namespace GarneNo
             {
                 nextScan = Time.time + 0.5f;
                 Scan();
+                if (ended) return;
             }
 
-            if (revamped) { Climb(dt, lost); Tick(dt); if (counter != null) { counter.value = value; counter.stage = stage; } return; }
+            if (revamped) { Climb(dt, lost); if (ended) return; Tick(dt); if (counter != null) { counter.value = value; counter.stage = stage; } return; }
             // The meter freezes while a stage cinematic plays. The check uses unscaled time
             // because slow motion changes the time scale.
             if (!SelfControl && !transitioning && Time.unscaledTime > cinematicUntil)
