@@ -282,7 +282,7 @@ namespace GarneNo
                 }
                 else if (chase != null)
                 {
-                    Vector3 target = chase.mainRig.position; Vector3 d = Flat(target - before);
+                    Vector3 target = chase.mainRig.position; Vector3 d = Vector3.ProjectOnPlane(target - before, Vector3.up);
                     float dist = d.magnitude;
                     b?.Set("mc_projdrive", 0.05f, 0f, 0f, 0.15f);
                     if (dist > 1.3f)
@@ -290,7 +290,7 @@ namespace GarneNo
                         // He moves at most speed x one frame (17m/s gives about 0.71m) and stops
                         // 1.2m short of the target.
                         Vector3 to = before + d.normalized * Mathf.Min(dist - 1.2f, speed * Frame);
-                        to = Clear(before + Vector3.up * 0.2f, d.normalized, (to - before).magnitude) - Vector3.up * 0.2f;
+                        to = Clear(before + Vector3.up * 0.2f, d.normalized, (to - before).magnitude + 0.6f) - Vector3.up * 0.2f;
                         MC_UnitOps.Teleport(me, to - before);
                         expected = to;
                     }
@@ -791,7 +791,7 @@ namespace GarneNo
             Vector3 reach;
             if (PossessedAim(c, out reach))
             {
-                Vector3 toward = Flat(reach - start);
+                Vector3 toward = Vector3.ProjectOnPlane(reach - start, Vector3.up);
                 // The aim point must be more than 0.5m away on the flat (squared 0.25). Closer
                 // points leave the normal direction and range.
                 if (toward.sqrMagnitude > 0.25f)
