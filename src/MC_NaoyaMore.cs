@@ -331,9 +331,9 @@ namespace GarneNo
         {
             Color col = MC_Naoya.Counter(c);
             float reach = Mathf.Max(4f, c.radius);
-            // The threshold comes from count in percent, clamped to 5..90. Zero or less uses 30,
+            // The threshold comes from duration in percent, clamped to 5..90. Zero or less uses 30,
             // giving 0.3.
-            float below = Mathf.Clamp(c.count > 0 ? c.count : 30f,
+            float below = Mathf.Clamp(c.duration > 0f ? c.duration : 30f,
                 5f, 90f) / 100f;
             DataHandler t = null;
             // Starting at 99, any live foe's ratio beats it. maxHealth floored at 1 keeps the
