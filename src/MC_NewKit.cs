@@ -1666,10 +1666,10 @@ namespace GarneNo
                 {
                     tick = Time.time + 0.2f;
                     MC_Vfx.Lightning(HandPos(c), foe.mainRig.position, hamon, 0.06f, 0.15f,10, 0.4f);
-                    // About secs / 0.2 ticks each deal amount × 0.2 / secs, so the hold adds up to
+                    // About secs / 0.2 ticks each deal amount × 0.2 × 0.2 / secs, so the hold adds up to
                     // roughly a fifth of c.amount. The closing hit below adds the other four
-                    // fifths. With 90 damage over 1.5 s that is 12 per tick and 72 at the end.
-                    Hurt(c, foe, c.amount * 0.2f / Mathf.Max(0.2f, secs) * 1f, Vector3.zero);
+                    // fifths. With 90 damage over 1.5 s that is 2.4 per tick and 72 at the end.
+                    Hurt(c, foe, c.amount * 0.2f * 0.2f / Mathf.Max(0.2f, secs) * 1f, Vector3.zero);
                     MC_FxPlus.Glow(foe.mainRig.position, hamon, 1.2f, 0.15f, true);
                 }
                 yield return new WaitForSeconds(0.05f);
