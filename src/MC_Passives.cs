@@ -3348,9 +3348,9 @@ namespace GarneNo
                 if (sigAlt && victim.unit != null) MC_Burning.Ignite(victim.unit, 8f, 2f, 0, 0f, unit);
                 else MC_TimedBuff.For(victim)?.Set("mc_chill", 0.6f, 0f, 0f, 2f);
             }
-            if (HasSig(47, out s) && kind == 1 && victim.mainRig != null)
+            if (HasSig(46, out s) && kind == 1 && victim.mainRig != null)
                 MC_UnitOps.Impulse(victim, MC_AnimeKit.Flat(victim.mainRig.position - data.mainRig.position) * 8f + Vector3.up * 2.5f);
-            if (HasSig(48, out s) && kind == 2 && !procing && victim.mainRig != null)
+            if (HasSig(47, out s) && kind == 2 && !procing && victim.mainRig != null)
             {
                 global::DataHandler next = NearestFoe(victim.mainRig.position, 6f, victim);
                 if (next != null)
@@ -3491,8 +3491,8 @@ namespace GarneNo
         private void Rise(global::DataHandler fallen)
         {
             shadows.RemoveAll(g => g == null);
-            // While eight shadows are alive, no more rise.
-            if (shadows.Count >= 8) return;
+            // While four shadows are alive, no more rise.
+            if (shadows.Count >= 4) return;
             Vector3 at = fallen.mainRig.position;
             UnitBlueprint bp = fallen.unit.unitBlueprint;
             StartCoroutine(RiseLater(bp, at));
