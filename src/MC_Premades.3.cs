@@ -199,6 +199,7 @@ namespace GarneNo
             int made = 0, rebuilt = 0;
             foreach (string name in MC_AddonPresets.MeleeNames)
             {
+                GameObject old = null;
                 // A name already in the current list is never touched again, whether it was made,
                 // adopted or skipped as deleted.
                 if (done.Contains(name))
@@ -216,13 +217,9 @@ namespace GarneNo
                             done.Add(name);
                             continue;
                         }
-                        // Made under the old set: thrown away and made again.
-                        DatabaseID wid = master.GetItemGUID(existing, AssetType.Weapon);
-                        MC_SaveLoad._instance.DeleteSave(wid, AssetType.Weapon);
-                        master.RemoveItemFromDatabase(wid, AssetType.Weapon);
-                        // Each deletion counts here. The weapon also counts in made once its clone
-                        // succeeds.
-                        rebuilt++;
+                        // Made under the old set: thrown away and made again, once
+                        // its replacement has been cloned.
+                        old = existing;
                     }
                     else if (had.Contains(name))
                     {
@@ -246,6 +243,15 @@ namespace GarneNo
                     if (clone == null)
                     {
                         continue;
+                    }
+                    if (old != null)
+                    {
+                        DatabaseID wid = master.GetItemGUID(old, AssetType.Weapon);
+                        MC_SaveLoad._instance.DeleteSave(wid, AssetType.Weapon);
+                        master.RemoveItemFromDatabase(wid, AssetType.Weapon);
+                        // Each deletion counts here. The weapon also counts in made once it is
+                        // saved.
+                        rebuilt++;
                     }
                     master.SetItemName(clone, name, AssetType.Weapon);
                     MC_MeleeKit.ApplyPreset(clone, idx);
@@ -756,12 +762,19 @@ namespace GarneNo
             List<string> order = new List<string>(h.bases);
             order.Add("squire");
             order.Add("peasant");
+            int left = order.Count;
             foreach (string basekey in order)
             {
-                // Template falls back to the first unit when a key matches nothing. A later key is
-                // reached only when a clone fails or has no Entity.
+                left--;
+                // Template falls back to the first unit when a key matches nothing. That fallback
+                // is used only for the last key; otherwise the next key is tried.
                 UnitBlueprint baseTemplate = Template(new[] { basekey });
                 if (baseTemplate == null)
+                {
+                    continue;
+                }
+                string tn = (baseTemplate.Entity != null && !string.IsNullOrEmpty(baseTemplate.Entity.Name)) ? baseTemplate.Entity.Name : baseTemplate.name;
+                if (left > 0 && (baseTemplate.Entity == null || !tn.ToLowerInvariant().Contains(basekey)))
                 {
                     continue;
                 }
