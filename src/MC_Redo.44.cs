@@ -631,7 +631,7 @@ namespace GarneNo
                             // The set makes each unit take one hit per sweep, however many frames
                             // it stays near the tip.
                             if (!hit.Add(v)) continue;
-                            Vector3 side = Vector3.Cross(Vector3.up, Fl(tip - c.Pos)) * -1f;
+                            Vector3 side = Vector3.Cross(Vector3.up, Fl(tip - c.Pos));
                             Hit(c, v, dmg, side * 9f + Fl(v.mainRig.position - c.Pos) * 4f, 4f);
                             Pow(v.mainRig.position, side, Color.white, 0.9f, MC_Redo.ImpactStyle.Blunt);
                         }
