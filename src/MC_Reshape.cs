@@ -399,7 +399,7 @@ namespace GarneNo
                 if (slots.Count == 0) return false;
 
                 // Lineage: every slot among a transform's parents (up to the unit), nearest first.
-                // Their scale is divided out of the slot's own in LateUpdate, so each part ends up
+                // The nearest one's scale is divided out of the slot's own in LateUpdate, so each part ends up
                 // at exactly its own shape.
                 var chain = new List<Slot>();
                 foreach (Slot s in slots)
@@ -567,10 +567,10 @@ namespace GarneNo
                 Slot sl = slots[s];
                 if (sl.t == null) continue;
                 Vector3 local = sl.f;
-                for (int i = 0; i < sl.anc.Length; ++i)
+                for (int i = 0; i < Mathf.Min(1, sl.anc.Length); ++i)
                 {
                     Vector3 a = sl.anc[i].f;
-                    // Dividing out every registered ancestor's composed factor cancels the scale
+                    // Dividing out the nearest registered ancestor's composed factor cancels the scale
                     // that Unity passes down through parents, so each part keeps only its own
                     // shape. If the torso's f is (1.2,1.2,1.2) and the arm's is (1,1,1), the arm
                     // gets 1/1.2 ≈ 0.83 locally and stays its real size. Divisors are held at .05
