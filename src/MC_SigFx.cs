@@ -1061,8 +1061,8 @@ namespace GarneNo
             // A claim lasts from 0.3 to 60 s.
             seconds = Mathf.Clamp(seconds, 0.3f, 60f);
             float until;
-            // A claim within 0.05 s of its end counts as ended and starts a fresh run.
-            if (auraUntil.TryGetValue(body, out until) && until > Time.time + 0.05f)
+            // While a claim still has an entry its run is still going, so a call only extends it.
+            if (auraUntil.TryGetValue(body, out until))
             {
                 // A renewal while it still runs: the end is pushed out, the look stays.
                 auraUntil[body] = Mathf.Max(until, Time.time + seconds);
