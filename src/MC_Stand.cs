@@ -434,8 +434,9 @@ namespace GarneNo
                 {
                     cp.rend.SetPropertyBlock(mpb);
                     // This relies on Mirror, called at the top of this method, having reset
-                    // localScale this frame. Otherwise the scale would compound every frame.
-                    if (leaving) cp.copy.localScale *= s;
+                    // localScale this frame. Otherwise the scale would compound every frame,
+                    // so it is skipped when Mirror had no owner rig to read.
+                    if (leaving && owner != null && owner.mainRig != null) cp.copy.localScale *= s;
                 }
             foreach (var r in unitParts) if (r != null) r.SetPropertyBlock(mpb);
             if (mih != null && body != null)
