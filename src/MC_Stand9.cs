@@ -1439,6 +1439,7 @@ namespace GarneNo
                     // The buff and the link run for at least 0.5 s, matching the loop.
                     MC_TimedBuff.For(c.data)?.Set("mc_stand9_parry", 1.0f, 0, 0.7f, Mathf.Max(0.5f, c.duration));
                     MC_TeacherLink.Open(c.data, Mathf.Max(0.5f, c.duration));
+                    HashSet<Rigidbody> knocked = new HashSet<Rigidbody>();
                     float end = Time.time + Mathf.Max(0.5f, c.duration);
                     while (Time.time < end && MC_PFx.Alive(c.data))
                     {
@@ -1454,9 +1455,9 @@ namespace GarneNo
                             Rigidbody rb = co.attachedRigidbody;
                             // Unit rigidbodies are skipped.
                             if (rb == null || rb.GetComponentInParent<Unit>() != null) continue;
-                            // Only bodies faster than 10 m/s are turned back, at 60% of their
-                            // speed.
-                            if (rb.velocity.sqrMagnitude > 100f) { rb.velocity = -rb.velocity * 0.6f; MC_FxPlus.Glow(rb.position, Color.white, 0.6f, 0.06f, true); }
+                            // Only bodies faster than 10 m/s are turned back, once each, at 60% of
+                            // their speed.
+                            if (rb.velocity.sqrMagnitude > 100f && knocked.Add(rb)) { rb.velocity = -rb.velocity * 0.6f; MC_FxPlus.Glow(rb.position, Color.white, 0.6f, 0.06f, true); }
                         }
                         yield return new WaitForSeconds(0.04f);
                     }
