@@ -20,6 +20,9 @@ namespace GarneNo
         /// </summary>
         static List<KeyValuePair<string, Dictionary<string,string>>> entries;
 
+        // Set when the file could not be read in full, so it is not rewritten from a partial list.
+        static bool loadFailed;
+
         static string FilePath
         {
             get { return Path.Combine(MCInit._instance.Path_ContentRoot, "MC_UnitTemplates.dat"); }
@@ -61,7 +64,7 @@ namespace GarneNo
                     entries.Add(new KeyValuePair<string, Dictionary<string,string>>(f[0], d));
                 }
             }
-            catch (Exception e) { Debug.LogWarning("UC++ : could not read unit templates: " + e.Message); }
+            catch (Exception e) { loadFailed = true; Debug.LogWarning("UC++ : could not read unit templates: " + e.Message); }
         }
 
         static void Write()
@@ -82,6 +85,7 @@ namespace GarneNo
                 lines.Add(string.Join("\t", f.ToArray()));
             }
             // Rewrites the whole file from the in-memory list.
+            if (loadFailed) throw new IOException("the template file could not be read in full, so it was left unchanged");
             File.WriteAllLines(FilePath, lines.ToArray());
         }
 
