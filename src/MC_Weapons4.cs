@@ -191,7 +191,7 @@ namespace GarneNo
             // A '/' left in a description would split one entry into two and shift every later
             // kind by one, so slashes become ' or '.
             for (int i = 0; i < All.Length; i++) l.Add(All[i].Name + " - " + All[i].Desc.Replace("/", " or ").Replace(":", ","));
-            l.Add(InvertedName + " - Cancels techniques: a hit strips the target's buffs and cracks any domain it stands in, with a grey shatter of glass.");
+            l.Add(InvertedName + " - Cancels techniques, a hit strips the target's buffs and cracks any domain it stands in, with a grey shatter of glass.");
             l.Add(CloudName + " - Every third swing the three-section staff unfolds and whips out wide with raw force and a ripple of bent air.");
             return string.Join("/", l.ToArray());
         }
