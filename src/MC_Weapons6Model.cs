@@ -270,6 +270,7 @@ namespace GarneNo
             MC_ModelKit.Part(root, MC_Weapons2Model.Ball(new Vector3(0.05f, 0.22f, 0f), 0.025f, 4), c1, false);
             // A small glowing ball offset from the ornament ball above.
             MC_ModelKit.Part(root, MC_Weapons2Model.Ball(new Vector3(0.056f, 0.228f, 0.012f), 0.007f, 3), Color.red, true);
+            MC_ModelKit.Handle(root, 0f, 0.18f, 0.017f, c2, dark);
             Pommel(root, c1, true);
         }
     }
