@@ -1155,13 +1155,13 @@ namespace GarneNo
                 yield return new WaitForSeconds(0.02f);
             }
             float end = Time.time + secs;
-            // Damage ticks every 0.5 s, on anyone within 1 of the wall's line. The ticks stop
+            // Damage ticks every 0.5 s, on anyone within 1 of the wall's line, raised 1 off the ground. The ticks stop
             // early if the caster dies, but the flames keep burning.
             while (Time.time < end && MC_PFx.Alive(c.data))
             {
                 foreach (DataHandler f in MC_AnimeKit.Foes(c, centre, len * 0.6f))
                 {
-                    if (MC_AnimeKit.SegDist(f.mainRig.position, centre - side * len * 0.5f, centre + side * len * 0.5f) >= 1f) continue;
+                    if (MC_AnimeKit.SegDist(f.mainRig.position, centre + Vector3.up - side * len * 0.5f, centre + Vector3.up + side * len * 0.5f) >= 1f) continue;
                     MC_AnimeKit.Hurt(c, f, c.amount * 0.5f * Power(c), dir * 2f, 0f);
                     MC_AnimeKit.Burn(c, f, c.amount * 0.2f, 1f);
                 }

@@ -1125,8 +1125,8 @@ namespace GarneNo
                     foreach (var d in MC_PFx.Units())
                     {
                         if (!MC_PFx.Alive(d) || d.team == c.Team) continue;
-                        // Only enemies within 0.6 m of the jets' line are hit.
-                        if (MC_AnimeKit.SegDist(d.mainRig.position, origin, end) > 0.6f) continue;
+                        // Only enemies within 0.6 m of the jets' line are hit, measured at the jets' height.
+                        if (MC_AnimeKit.SegDist(d.mainRig.position + Vector3.up * 0.75f, origin, end) > 0.6f) continue;
                         Hurt(c, d, c.amount, dir * 4f);
                         MC_FxPlus.Streaks(d.mainRig.position, hot, 10, 6, 0.2f, 0.05f, 0.5f);
                     }

@@ -465,9 +465,9 @@ public class MC_Weapon6Move : MC_MeleeBase
             // along.
             if (along < 0f || along > len) continue;
             Vector3 closest = from + dir * along;
-            // The perpendicular distance uses unflattened positions against the raised start
-            // point, so height differences count toward the 1.1 limit.
-            if ((d.mainRig.position - closest).magnitude > 1.1f) continue;
+            // The perpendicular distance is measured flat, so height differences do not count
+            // toward the 1.1 limit.
+            if (Flat(d.mainRig.position - closest).magnitude > 1.1f) continue;
             rt.Hurt(d, 85f * P, dir * 3f, "Kusanagi");
             rt.Run(Poison(rt, d));
         }
