@@ -256,6 +256,56 @@ public class BattleJobsTests
         });
     }
 
+    // Netrunner spreads 40% of an ability hit to the next foe; Bodyguard, the kind after it, does not.
+    [Theory]
+    [InlineData("Signature: Netrunner", 40f)]
+    [InlineData("Signature: Bodyguard", 0f)]
+    public void OnlyNetrunnerSpreadsAbilityHitsToTheNextFoe(string signature, float spread)
+    {
+        var attacker = At(Passive(Blank(), signature), -3f, Team.Red);
+        var first = At(Blank(), 0f, Team.Blue);
+        var next = At(Blank(), 3f, Team.Blue);
+        Battle(() =>
+        {
+            Hit(first, 100f, attacker, 2);
+            Host.Run(0.2f);
+            Assert.Equal(spread, next.data.maxHealth - next.data.health, 1);
+        });
+    }
+
+    [Fact]
+    public void FinalCutCutsDownAFoeBelowItsSetPercent()
+    {
+        At(Slot(Blank(), 1, "Final Cut", "At battle start", "amount", 10f, "radius", 14f, "duration", 60f), -3f, Team.Red);
+        var foe = At(Blank(), 2f, Team.Blue);
+        foe.data.health = 500f;
+        Battle(() =>
+        {
+            Host.Run(1.5f);
+            Assert.True(foe.data.Dead);
+        });
+    }
+
+    // With the reworked moves off, Hermit Purple's ticks and closing hit add up to its damage once.
+    [Fact]
+    public void HermitPurpleDealsItsDamageOnce()
+    {
+        At(Slot(Blank(), 1, "Hermit Purple", "At battle start", "amount", 90f, "radius", 12f, "duration", 1.5f), -3f, Team.Red);
+        var foe = At(Blank(5000f), 2f, Team.Blue);
+        bool reworked = MC_CombatHooks.ReworkedMoves.Value, typeStatuses = MC_Mech2Cfg.TypeStatuses.Value;
+        MC_CombatHooks.ReworkedMoves.Value = false;
+        MC_Mech2Cfg.TypeStatuses.Value = false;
+        try
+        {
+            Battle(() =>
+            {
+                Host.Run(3f);
+                Assert.InRange(foe.data.maxHealth - foe.data.health, 80f, 117f);
+            });
+        }
+        finally { MC_CombatHooks.ReworkedMoves.Value = reworked; MC_Mech2Cfg.TypeStatuses.Value = typeStatuses; }
+    }
+
     [Fact]
     public void ZenkaiFromABigHitMakesTheSaiyanHitHarder()
     {

@@ -85,6 +85,8 @@ public class ContentJobsTests
         }
         Assert.False(MC_Hooks.IsPremade("Squire"));
         Assert.True(MC_Hooks.IsPremade(" Gojo Satoru "));
+        // A base that matches no game unit ("ninja", "samurai") passes to the next one.
+        Assert.Same(Host.Unit("Squire").UnitBase, Host.Unit("Naoya Zenin").UnitBase);
     }
 
     [Theory]
@@ -306,6 +308,33 @@ public class ContentJobsTests
             {
                 Host.Run(3f);
                 Assert.Contains("Kusarigama", moves);
+            });
+        }
+        finally
+        {
+            MC_Hooks.HitLanding -= note;
+            Forget(bp, AssetType.Unit);
+        }
+    }
+
+    [Fact]
+    public void Kusanagi_StrikesAFoeBesideItsLine()
+    {
+        UnitBlueprint bp = NewUnit("T2 Kusanagi User");
+        bp.RightWeapon = OwnWeapon("Sword of Kusanagi");
+        bp.LeftWeapon = null;
+        var struck = new List<DataHandler>();
+        Action<DataHandler, Unit, int, float, string> note = (victim, by, kind, damage, ability) => { if (ability == "Kusanagi") struck.Add(victim); };
+        MC_Hooks.HitLanding += note;
+        try
+        {
+            Host.Spawn(bp, new Vector3(0f, 0f, -3f), Team.Red);
+            Host.Spawn(Host.Unit("Squire"), new Vector3(0f, 0f, 5f), Team.Blue);
+            Unit beside = Host.Spawn(Host.Unit("Squire"), new Vector3(0.6f, 0f, 6f), Team.Blue);
+            Battle(() =>
+            {
+                Assert.True(RunUntil(() => struck.Count > 0, 3f));
+                Assert.Contains(beside.data, struck);
             });
         }
         finally

@@ -407,6 +407,30 @@ public class EditorJobsTests : IDisposable
         Assert.Equal("There are no templates yet.", MCCreator._instance.Messages.Last());
     }
 
+    [Fact]
+    public void Templates_AFileThatCouldNotBeReadIsNotRewritten()
+    {
+        string file = Path.Combine(MCInit._instance.Path_ContentRoot, "MC_UnitTemplates.dat");
+        string[] saved = { "Kept\ts:health=50" };
+        File.WriteAllLines(file, saved);
+        FieldInfo entries = typeof(MC_UnitTemplates).GetField("entries", BindingFlags.Static | BindingFlags.NonPublic);
+        FieldInfo failed = typeof(MC_UnitTemplates).GetField("loadFailed", BindingFlags.Static | BindingFlags.NonPublic);
+        entries.SetValue(null, null);
+        try
+        {
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.Equal(3, MC_UnitTemplates.Options.Length);
+            MC_UnitPowerStore.Write(Blank(), "templates", "pick", 1);            // save
+            Assert.Equal(saved, File.ReadAllLines(file));
+        }
+        finally
+        {
+            File.Delete(file);
+            entries.SetValue(null, null);
+            failed.SetValue(null, false);
+        }
+    }
+
     // ----- job 21: save-compatibility renames ---------------------------------------------------
 
     // A slot saved (here in the ability library) under an ability's old name is labelled and
