@@ -436,8 +436,8 @@ namespace GarneNo
         internal static Color Col(MC_AbilityCtx c, Color series)
         {
             // The default colour means "use the moveset's own".
-            Color white = new Color(1f, 0.85f, 0.3f);
-            bool defaultCol = Mathf.Abs(c.colour.r - white.r) < 0.02f && Mathf.Abs(c.colour.g - white.g) < 0.02f && Mathf.Abs(c.colour.b - white.b) < 0.02f;
+            Color defaultColour = new Color(1f, 0.85f, 0.3f);
+            bool defaultCol = Mathf.Abs(c.colour.r - defaultColour.r) < 0.02f && Mathf.Abs(c.colour.g - defaultColour.g) < 0.02f && Mathf.Abs(c.colour.b - defaultColour.b) < 0.02f;
             return defaultCol ? series : c.colour;
         }
 

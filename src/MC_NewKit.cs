@@ -708,28 +708,28 @@ namespace GarneNo
                 {
                     var foe = T(c, Mathf.Max(3f, c.radius));
                     if (foe == null) break;
-                    var pink = new Color(0.35f, 0.5f, 1f);
-                    var hand = Stand(c, n, "The Hand", pink, "Za Hando!", 1.1f, 0.9f);
+                    var handBlue = new Color(0.35f, 0.5f, 1f);
+                    var hand = Stand(c, n, "The Hand", handBlue, "Za Hando!", 1.1f, 0.9f);
 
                     // The target's position is read before it is pulled in. The effects below are
                     // drawn to where it was.
-                    var fooma = foe.mainRig.position; var dir = Flat(fooma - c.Pos);
-                    if (hand != null) { hand.Anchor(c.Pos + dir * 0.6f, fooma); hand.Punch(c.Pos + dir * 2f, 1, 0.2f); }
+                    var foeAt = foe.mainRig.position; var dir = Flat(foeAt - c.Pos);
+                    if (hand != null) { hand.Anchor(c.Pos + dir * 0.6f, foeAt); hand.Punch(c.Pos + dir * 2f, 1, 0.2f); }
                     var at = c.Pos + dir * 1.5f + Vector3.up * 0.3f;
                     var side = Vector3.Cross(Vector3.up, dir);
-                    MC_FxPlus.Beam(new[] { at, fooma + Vector3.up * 0.3f },
+                    MC_FxPlus.Beam(new[] { at, foeAt + Vector3.up * 0.3f },
                         new Color(0, 0, 0.02f, 0.95f), 0.6f, 0.9f, 0.7f);
-                    MC_FxPlus.Beam(new[] { at + side * 0.32f, fooma + side * 0.32f + Vector3.up * 0.3f },
-                        pink, 0.08f, 0.6f, 0.7f);
-                    MC_FxPlus.Beam(new[] { at - side * 0.32f, fooma - side * 0.32f + Vector3.up * 0.3f },
-                        pink, 0.08f, 0.6f, 0.7f);
+                    MC_FxPlus.Beam(new[] { at + side * 0.32f, foeAt + side * 0.32f + Vector3.up * 0.3f },
+                        handBlue, 0.08f, 0.6f, 0.7f);
+                    MC_FxPlus.Beam(new[] { at - side * 0.32f, foeAt - side * 0.32f + Vector3.up * 0.3f },
+                        handBlue, 0.08f, 0.6f, 0.7f);
 
                     if (B(c, n, "t1"))
-                        MC_UnitOps.Teleport(foe, c.Pos + dir * 1.4f - fooma);
-                    MC_FxPlus.Glow(foe.mainRig.position, pink, 2.5f, 0.3f, true);
+                        MC_UnitOps.Teleport(foe, c.Pos + dir * 1.4f - foeAt);
+                    MC_FxPlus.Glow(foe.mainRig.position, handBlue, 2.5f, 0.3f, true);
                     Hurt(c, foe, c.amount, Vector3.zero, 0.5f);
                     Stun(foe, 0.6f);
-                    MC_FloatText.Show(foe.mainRig.transform, "ERASED", pink);
+                    MC_FloatText.Show(foe.mainRig.transform, "ERASED", handBlue);
                     break;
                 }
 

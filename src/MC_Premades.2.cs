@@ -30,7 +30,7 @@ namespace GarneNo
             // Used only by Byakuya.
             UnityEngine.Color cInvertEye = new UnityEngine.Color(1f, 0.55f, 0.75f);
             // Used by both Trafalgar Law entries and Aang.
-            UnityEngine.Color cPurpleEye = new UnityEngine.Color(0.3f, 0.9f, 1f);
+            UnityEngine.Color cCyanEye = new UnityEngine.Color(0.3f, 0.9f, 1f);
             // Filled in Add order and returned whole. Entries built from identical arguments
             // remain separate elements.
             var r = new System.Collections.Generic.List<MC_Premades.Hero>();
@@ -350,7 +350,7 @@ namespace GarneNo
                 "Armament Haki", 2, 6f, 20f, false), "Asura - Nine Swords", 1, 50f, 45f, true), "Conqueror's Haki", 1, 30f, 60f, false),
                 30, 0f, 0f, 4f, 30f), 21, 15f, 3f, 4f, 30f), 19, 1.8f, 0f, 4f, 15f), 63, 0f, 3f, 4f, 0f));
             // Look passes 0 for all four integers. The entry holds only two tuples.
-            r.Add(S(S(Look(Wear(Skin(W(H("Trafalgar Law", "knight|samurai|squire", 2000f, cPurpleEye, 1f, 1f), "=Kikoku"), new UnityEngine.Color(0.84f, 0.65f, 0.49f)),
+            r.Add(S(S(Look(Wear(Skin(W(H("Trafalgar Law", "knight|samurai|squire", 2000f, cCyanEye, 1f, 1f), "=Kikoku"), new UnityEngine.Color(0.84f, 0.65f, 0.49f)),
                 new[]{"western_hair001 #121214", "Beanie002 #EFE8D8", "western_beard003 #121214", "Hoodie001 #F2D23C/#1A1A1A", "TornJeans001|Pants002 #6A86A8", "Ancient_Sandals_Low|Shoes001 #2A2A2E"}),
                 default(UnityEngine.Color?), 0f, default(UnityEngine.Color?), 0, 0, 0, 0, true, false),
                 "Room - Shambles", 2, 10f, 12f, true), "Swap places", 2, 8f, 10f, false));
@@ -565,7 +565,7 @@ namespace GarneNo
                 30, 0f, 0f, 4f, 30f), 21, 15f, 3f, 4f, 30f), 19, 1.8f, 0f, 4f, 15f), 63, 0f, 3f, 4f, 0f));
             // Same arguments as the earlier Trafalgar Law entry; both stay in the list and are
             // edited separately.
-            r.Add(S(S(Look(Wear(Skin(W(H("Trafalgar Law", "knight|samurai|squire", 2000f, cPurpleEye, 1f, 1f), "=Kikoku"), new UnityEngine.Color(0.84f, 0.65f, 0.49f)),
+            r.Add(S(S(Look(Wear(Skin(W(H("Trafalgar Law", "knight|samurai|squire", 2000f, cCyanEye, 1f, 1f), "=Kikoku"), new UnityEngine.Color(0.84f, 0.65f, 0.49f)),
                 new[]{"western_hair001 #121214", "Beanie002 #EFE8D8", "western_beard003 #121214", "Hoodie001 #F2D23C/#1A1A1A", "TornJeans001|Pants002 #6A86A8", "Ancient_Sandals_Low|Shoes001 #2A2A2E"}),
                 default(UnityEngine.Color?), 0f, default(UnityEngine.Color?), 0, 0, 0, 0, true, false),
                 "Room - Shambles", 2, 10f, 12f, true), "Swap places", 2, 8f, 10f, false));
@@ -890,7 +890,7 @@ namespace GarneNo
                 "Lightsaber Throw", 0, 8f, 8f, false), "modPierce", true), "Force Lightning", 0, 9f, 9f, false), "modChain", 2));
             // "modStatus", 3 binds to "Earthbending Pillar" and "modStatus", 1 to "Firebending
             // Blast".
-            r.Add(S(M(S(S(M(S(S(Look(EyeStyle(Wear(Skin(W(H("Aang", "monk|squire", 2000f, cPurpleEye, 1f, 1f), "=Glider Staff"), new UnityEngine.Color(0.96f, 0.84f, 0.72f)),
+            r.Add(S(M(S(S(M(S(S(Look(EyeStyle(Wear(Skin(W(H("Aang", "monk|squire", 2000f, cCyanEye, 1f, 1f), "=Glider Staff"), new UnityEngine.Color(0.96f, 0.84f, 0.72f)),
                 new[]{"Asia_Clothing001 #F2B83A/#E8701A", "Medieval_Cape002 #E8701A/#E8701A", "Asia_Belt001 #8B3A1A", "Asia_Pants002 #F2B83A", "Ancient_Sandals_Low|Asia_Shoes002 #8B5A2B"}), 1),
                 default(UnityEngine.Color?), 0f, default(UnityEngine.Color?), 0, 1, 0, 0, true, false),
                 "Airbending Tornado", 0, 7f, 7f, false), "Earthbending Pillar", 2, 6f, 8f, false), "modStatus", 3),

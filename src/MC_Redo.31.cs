@@ -128,10 +128,10 @@ namespace GarneNo
                 Kill(wheel);
                 // The Mahoraga blueprint is looked up only when no unit name is set. It stays null
                 // if there is no database instance.
-                UnitBlueprint woman = string.IsNullOrEmpty(c.S("unit")) ? MC_DatabaseMaster._instance?.GetOwnItemByName("Mahoraga") as UnitBlueprint : null;
+                UnitBlueprint mahoraga = string.IsNullOrEmpty(c.S("unit")) ? MC_DatabaseMaster._instance?.GetOwnItemByName("Mahoraga") as UnitBlueprint : null;
                 // A caster that is itself Mahoraga never summons the Mahoraga blueprint. The
                 // ritual then passes null, and the plain summon falls back to a template.
-                if (woman != null && c.bp != null && c.bp.Name == "Mahoraga") woman = null;
+                if (mahoraga != null && c.bp != null && c.bp.Name == "Mahoraga") mahoraga = null;
                 List<DataHandler> heads;
                 if (ritual)
                 {
@@ -142,11 +142,11 @@ namespace GarneNo
                         c.data.health = Mathf.Max(1f, c.data.health - c.data.maxHealth * c.amount / 100f);
                         MC_SeriesLook.Blood(c.Pos, 1f);
                     }
-                    heads = SummonHere(c, Mathf.Max(1, c.count), at, 100f, gold, woman);
+                    heads = SummonHere(c, Mathf.Max(1, c.count), at, 100f, gold, mahoraga);
                 }
                 else
                 {
-                    UnitBlueprint body = woman ?? MC_Premades.Template("super boxer", "giant", "ogre", "mammoth");
+                    UnitBlueprint body = mahoraga ?? MC_Premades.Template("super boxer", "giant", "ogre", "mammoth");
                     // Nothing is summoned when no unit is named and no blueprint or template was
                     // found. Summon strength is held between 10 and 100.
                     heads = string.IsNullOrEmpty(c.S("unit")) && body == null
@@ -159,8 +159,8 @@ namespace GarneNo
                         // The bonus handed to the wheel is only the part of the amount above 100
                         // (amount 150 gives 50). A ritual summon always gets 0. The component
                         // check keeps a head from getting a second wheel.
-                        MC_MahoragaWheel.Add(head, ritual ? 0f : Mathf.Max(0f, c.amount - 100f), woman == null);
-                        if (woman == null) MC_Costume.Apply(head, "Mahoraga");
+                        MC_MahoragaWheel.Add(head, ritual ? 0f : Mathf.Max(0f, c.amount - 100f), mahoraga == null);
+                        if (mahoraga == null) MC_Costume.Apply(head, "Mahoraga");
                     }
             }
 

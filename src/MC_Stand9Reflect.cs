@@ -217,9 +217,9 @@ namespace GarneNo
             // Saitama gets the One Punch flourish.
             if (((c.bp != null && c.bp.Entity != null ? c.bp.Entity.Name : "") ?? "").StartsWith("Saitama")) family = "One Punch";   // prebuilt 'Saitama (One Punch)' too
             if (family == "Black Clover") family = "Bleach";    // shares Bleach's treatment
-            // foe holds the caster's own data here, so every flourish is placed on the caster.
-            DataHandler foe = c.data;
-            Vector3 hand = foe.rightHand != null ? foe.rightHand.position : foe.mainRig.position + Vector3.up * 0.3f;
+            // Every flourish is placed on the caster.
+            DataHandler caster = c.data;
+            Vector3 hand = caster.rightHand != null ? caster.rightHand.position : caster.mainRig.position + Vector3.up * 0.3f;
             switch (family)
             {
                 case "Jujutsu Kaisen":
@@ -234,11 +234,11 @@ namespace GarneNo
                     break;
                 case "Dragon Ball":
                     // instant ground speed: streaks at the feet and a dust ring out
-                    Vector3 sDGround = MC_PFx.Ground(foe.mainRig.position);
+                    Vector3 sDGround = MC_PFx.Ground(caster.mainRig.position);
                     Color sDDust = sPal != null ? sPal[0] : new Color(1f, 0.9f, 0.4f);
                     MC_FxPlus.Shockwave(sDGround, 0.3f, 2.4f, new Color(sDDust.r, sDDust.g, sDDust.b, 0.6f), 0.35f);
                     MC_Vfx.Burst(sDGround + Vector3.up * 0.1f, new Color(0.7f, 0.65f, 0.55f, 0.6f), 10, 3f, 0.4f, 0.6f, -0.1f, 0.6f);
-                    MC_FxPlus.Streaks(foe.mainRig.position, sDDust, 8, 6f, 0.35f, 0.1f, -2f);
+                    MC_FxPlus.Streaks(caster.mainRig.position, sDDust, 8, 6f, 0.35f, 0.1f, -2f);
                     break;
                 case "Naruto":
                     // a handseal: a ring of chakra wisps around the hand
@@ -250,26 +250,26 @@ namespace GarneNo
                         MC_Vfx.Burst(hand + Quaternion.Euler(0f, sAng, 0f) * Vector3.forward * 0.35f, sChak, 1, 1.5f, 0.12f, 0.35f, 0f, 0.02f);
                     }
                     MC_FxPlus.Glow(hand, new Color(sChak.r, sChak.g, sChak.b, 0.5f), 0.6f, 0.2f, false);
-                    MC_Vfx.Burst(foe.mainRig.position, new Color(0.9f, 0.9f, 0.92f, 0.5f), 6, 1.5f, 0.5f, 0.6f, -0.1f, 0.4f);
+                    MC_Vfx.Burst(caster.mainRig.position, new Color(0.9f, 0.9f, 0.92f, 0.5f), 6, 1.5f, 0.5f, 0.6f, -0.1f, 0.4f);
                     break;
                 case "My Hero Academia":
                 case "One Punch":
                     // stepped in too fast to see: the speed blur and a sonic shockwave
                     Color sSpd = sPal != null ? sPal[0] : Color.white;
-                    Vector3 sGround = MC_PFx.Ground(foe.mainRig.position);
+                    Vector3 sGround = MC_PFx.Ground(caster.mainRig.position);
                     MC_FxPlus.Shockwave(sGround, 0.2f, 1.8f, new Color(1f, 1f, 1f, 0.7f), 0.2f);
-                    MC_FxPlus.Streaks(foe.mainRig.position, sSpd, 10, 9f, 0.25f, 0.06f, 0f);
+                    MC_FxPlus.Streaks(caster.mainRig.position, sSpd, 10, 9f, 0.25f, 0.06f, 0f);
                     break;
                 case "Mob Psycho":
                     // confetti: a few pastel sparks of random hue around him
                     for (int sN = 0; sN < 6; sN++)
-                        MC_Vfx.Burst(foe.mainRig.position + UnityEngine.Random.insideUnitSphere * 0.6f,
+                        MC_Vfx.Burst(caster.mainRig.position + UnityEngine.Random.insideUnitSphere * 0.6f,
                             UnityEngine.Color.HSVToRGB(UnityEngine.Random.value, 0.45f, 1f), 1, 0.8f, 0.1f, 0.6f, -0.4f, 0.05f);
                     break;
                 case "JoJo":
                     // a pressure pulse in the Stand's tint accompanies the attack
                     Color sTint = sPal != null ? sPal[0] : new Color(0.55f, 0.35f, 0.85f);
-                    MC_Vfx.Burst(foe.mainRig.position + Vector3.up * 0.5f, new Color(sTint.r, sTint.g, sTint.b, 0.45f), 6, 1f, 0.5f, 0.8f, -0.3f, 0.5f);
+                    MC_Vfx.Burst(caster.mainRig.position + Vector3.up * 0.5f, new Color(sTint.r, sTint.g, sTint.b, 0.45f), 6, 1f, 0.5f, 0.8f, -0.3f, 0.5f);
                     break;
                 default:
                     return;
