@@ -272,7 +272,7 @@ namespace GarneNo
 
             // Cap on where the border may start. For radius 10 on ground 0, the start is at least
             // 8.5 and at most 27, before the 0.2 headroom.
-            float folk = ground + scene.fullRadius * 2.5f + 2f;
+            float startCap = ground + scene.fullRadius * 2.5f + 2f;
             foreach (Renderer r in root.GetComponentsInChildren<Renderer>(false))
             {
                 // Renderers on inactive objects are not returned, and disabled ones are skipped,
@@ -281,7 +281,7 @@ namespace GarneNo
                 Bounds b = r.bounds;
                 // Particle bounds never raise the start height.
                 if (!(r is ParticleSystemRenderer))
-                    top = Mathf.Max(top, Mathf.Min(b.max.y, folk));
+                    top = Mathf.Max(top, Mathf.Min(b.max.y, startCap));
 
                 // A mesh with its own fade is cut by that fade; splitting its mesh here too would
                 // fight over the same surface.

@@ -728,16 +728,16 @@ namespace GarneNo
             var dim = new Color(0.6f, 0.22f, 0.22f, 0.6f);
             bool honored = MC_DomainSets.Shrine(root, radius, back, s, floor, dim);
             // A honored set takes the pool's place, so the pool is spawned only without a set.
-            var city = honored ? null : MC_Models.Spawn("shrine_pool", root);
-            if (city != null)
+            var pool = honored ? null : MC_Models.Spawn("shrine_pool", root);
+            if (pool != null)
             {
                 // The pool lies flat on the ground across the domain.
-                city.transform.localPosition = Vector3.up * 0.03f;
+                pool.transform.localPosition = Vector3.up * 0.03f;
                 // 0.985 of the radius keeps the pool's edge just inside the rim.
-                city.transform.localScale = new Vector3(radius * 0.985f, 1f, radius * 0.985f);
+                pool.transform.localScale = new Vector3(radius * 0.985f, 1f, radius * 0.985f);
                 Tint(floor, new Color(0.25f, 0.01f, 0.02f, 0.25f));
             }
-            bool hasSet = honored || city != null;
+            bool hasSet = honored || pool != null;
             // The shrine reflected in the ground below it.
             if (hasSet) Mirror("shrine", root, shrine.localPosition, shrine.localRotation, s, dim, 15f);
 

@@ -239,19 +239,19 @@ namespace GarneNo {
 
             // Hand the look to the caster so the FX and the sounds that follow share it.
             var styleFx = MC_FxStyleAb.Of(c);
-            var cAst = MC_Feel.Get(c.unit);
-            if (cAst != null) {
-                cAst.intensity = Intensity(c);
-                cAst.element = e;
-                cAst.colour = th.glow;
-                cAst.fx = styleFx;
+            var feel = MC_Feel.Get(c.unit);
+            if (feel != null) {
+                feel.intensity = Intensity(c);
+                feel.element = e;
+                feel.colour = th.glow;
+                feel.fx = styleFx;
                 // Sounds turn off only when soundSet is exactly 1; with no blueprint they stay on.
-                cAst.sounds = !c.bp || MC_UnitPowerStore.I(c.bp, c.slot + ".soundSet") != 1;
-                cAst.hitSound = c.bp ? MC_UnitPowerStore.S(c.bp, c.slot + ".hitSound") : null;
+                feel.sounds = !c.bp || MC_UnitPowerStore.I(c.bp, c.slot + ".soundSet") != 1;
+                feel.hitSound = c.bp ? MC_UnitPowerStore.S(c.bp, c.slot + ".hitSound") : null;
                 if (c.bp && MC_UnitPowerStore.B(c.bp, c.slot + ".ultimate")) {
                     // An ultimate opens a 4-second window from now, unpaused, on the caster.
-                    cAst.ultUntil = Time.time + 4f;
-                    cAst.ultPaused = false;
+                    feel.ultUntil = Time.time + 4f;
+                    feel.ultPaused = false;
                 }
             }
             Vector3 p = c.Pos;

@@ -81,11 +81,11 @@ namespace GarneNo
         {
             MC_StandPreset p = Stand(c, a, 1);
             bool free = MC_FrameCfg.StandFreeFor(c.bp != null && c.bp.Entity != null ? c.bp.Entity.Name : null);
-            MC_Stand eco;
+            MC_Stand existing;
             // With free Stands, a second cast only resets the anchor of the Stand already out and
             // returns, so there is never more than one per user.
-            if (free && standing.TryGetValue(c.data, out eco) && eco != null)
-            { eco.Anchor(null, null); yield break; }       // already out: no second Stand
+            if (free && standing.TryGetValue(c.data, out existing) && existing != null)
+            { existing.Anchor(null, null); yield break; }       // already out: no second Stand
             // 9999 s stands for "until the loop below ends". A timed Stand lasts at least 0.5 s.
             float hold = free ? 9999f : Mathf.Max(0.5f, c.duration);
             MC_Stand s = MC_Stand.Summon(c.data, p, F(c, a, "o1"), hold);

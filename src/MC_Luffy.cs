@@ -964,20 +964,19 @@ public static class MC_Luffy {
 
     /// <summary>Gear Fourth, Boundman: bigger, tougher and bouncing, wrapped in Haki for the given time.</summary>
     public static IEnumerator Boundman(MC_AbilityCtx c, float secs, float power) {
-        Color exciton = Red;
-        MC_Banner.Show("GEAR FOURTH", exciton);
-        MC_HeroFx.Say(c.data, "BOUNDMAN!", exciton, 1f);
+        MC_Banner.Show("GEAR FOURTH", Red);
+        MC_HeroFx.Say(c.data, "BOUNDMAN!", Red, 1f);
         MC_FxPlus.Puffs(c.data.mainRig.transform, Steam, 0.6f, 120f, 2.2f, 2f);
-        MC_FxPlus.Shockwave(c.Feet, 0.3f, 7f, exciton, 0.6f);
+        MC_FxPlus.Shockwave(c.Feet, 0.3f, 7f, Red, 0.6f);
         MC_CamShake.Shake(0.25f, 0.4f);
         if (c.host != null && !c.host.giant) c.host.StartCoroutine(c.host.Giant(1.35f, secs));
         MC_TimedBuff b = MC_TimedBuff.For(c.data);
         // The third value rises with power: the default 60 gives 0.8 + 0.6 = 1.4.
         if (b != null) b.Set("mc_boundman", 1.15f, 0.8f + power, 0.35f, secs);
         MC_Passives.GiveHaki(c.data, secs);
-        MC_FormLook.Begin(c.data, c.bp, MC_FormLook.Preset("Gear Fourth", exciton), secs);
+        MC_FormLook.Begin(c.data, c.bp, MC_FormLook.Preset("Gear Fourth", Red), secs);
         MC_FxPlus.Flames(c.data.mainRig.transform, new Color(0.04f, 0.02f, 0.03f, 0.9f), secs, 40f, 2.2f, 0.5f, 0.5f);
-        MC_FxPlus.Flames(c.data.mainRig.transform, exciton, secs, 15f, 2.6f, 0.3f, 0.3f);
+        MC_FxPlus.Flames(c.data.mainRig.transform, Red, secs, 15f, 2.6f, 0.3f, 0.3f);
         MC_FxPlus.Puffs(c.data.mainRig.transform, Steam, secs, 10f, 1.2f, 1.6f);
         MC_SeriesLook.HakiArcs(c.data, secs);
         float end = Time.time + secs;

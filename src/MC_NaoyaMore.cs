@@ -118,10 +118,10 @@ namespace GarneNo
             // depend on planning.
             if (!MC_PFx.Alive(d)) return false;
             var s = d.unit.GetComponent<MC_NaoyaState>();
-            bool did = s != null && s.planning;
+            bool wasPlanning = s != null && s.planning;
             if (s != null)
             {
-                s.cancelled = did;
+                s.cancelled = wasPlanning;
                 s.queue.Clear();
                 if (s.stacks > 0) s.stacks--;
             }
@@ -137,7 +137,7 @@ namespace GarneNo
                 2f, 0.3f);
             MC_FloatText.Show(d.mainRig.transform, "FRAME CANCEL", col);
             MC_ProjFx.Click(d.mainRig.position);
-            return did;
+            return wasPlanning;
         }
 
         /// <summary>The path he just came, played back as a trail, and

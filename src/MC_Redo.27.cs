@@ -36,14 +36,14 @@ internal static IEnumerator KingCrimson(MC_AbilityCtx c, string param) {
         if (crack != null) MC_PQ.Later(0.18f, () => { if (crack != null) crack.Shatter(); });
     }
     MC_EraseVoid erase = B(c, param, "t1") ? MC_EraseVoid.Make(Mathf.Clamp(F(c, param, "o3"), 0f, 100f) / 100f, col) : null;
-    List<DataHandler> parfait = MC_AnimeKit.Foes(c, c.Pos, Mathf.Max(3f, c.radius));
+    List<DataHandler> victims = MC_AnimeKit.Foes(c, c.Pos, Mathf.Max(3f, c.radius));
     // The chosen target may lie outside the wound radius, so it is added here to get the trails,
     // erase and ghost effects too.
-    if (target != null && !parfait.Contains(target)) parfait.Add(target);
-    MC_EraseTrails trails = B(c, param, "t5") ? MC_EraseTrails.Make(parfait, col, dur) : null;
+    if (target != null && !victims.Contains(target)) victims.Add(target);
+    MC_EraseTrails trails = B(c, param, "t5") ? MC_EraseTrails.Make(victims, col, dur) : null;
     ParticleSystem flame = MC_FxPlus.Flames(data.mainRig.transform, col, dur, 40f, 1.8f, 0.4f, 0.45f);
     // Erasing for 0.3 s longer than the loop keeps victims erased through the teardown frames.
-    if (B(c, param, "t3")) foreach (DataHandler u in parfait) MC_TimeStop.Erase(u, dur + 0.3f);
+    if (B(c, param, "t3")) foreach (DataHandler u in victims) MC_TimeStop.Erase(u, dur + 0.3f);
     MC_TimedBuff.For(data)?.Set("mc_kc_speed", Mathf.Max(0.1f, F(c, param, "o2")), 0.3f, 0.6f, dur);
     float end = Time.time + dur;
     // Starting at zero makes the first ghost pass run on the first frame.
@@ -52,7 +52,7 @@ internal static IEnumerator KingCrimson(MC_AbilityCtx c, string param) {
     while (Time.time < end && MC_PFx.Alive(data)) {
         if (reveal && Time.time >= nextGhost) {
             nextGhost = Time.time + 0.25f;
-            foreach (DataHandler u in parfait) {
+            foreach (DataHandler u in victims) {
                 if (!MC_PFx.Alive(u) || u.unit == null) continue;
                 Vector3 drift = u.mainRig.velocity * 0.7f;
                 drift.y = 0f;
@@ -82,7 +82,7 @@ internal static IEnumerator KingCrimson(MC_AbilityCtx c, string param) {
     }
     // The target is skipped here because it takes the full strike below. The others take 40% only
     // if they are still within max(3, radius) of the caster now, not at the start.
-    foreach (DataHandler p in parfait) {
+    foreach (DataHandler p in victims) {
         if (p == target || !MC_PFx.Alive(p)) continue;
         Vector3 offset = p.mainRig.position - data.mainRig.position;
         if (offset.magnitude > Mathf.Max(3f, c.radius)) continue;
@@ -99,14 +99,14 @@ internal static IEnumerator KingCrimson(MC_AbilityCtx c, string param) {
     // Teleport takes an offset, not a destination, hence the subtraction.
     MC_UnitOps.Teleport(data, back - data.mainRig.position);
     MC_StayUpright.For(data, 1f);
-    MC_Stand pnj = B(c, param, "t4") ? Call(c, pre, 1.15f, 1.3f) : null;
-    if (pnj != null) pnj.Anchor(data.mainRig.position + Flat(target.mainRig.position - data.mainRig.position) * 0.4f + Vector3.up * 0.1f, target.mainRig.position);
+    MC_Stand stand = B(c, param, "t4") ? Call(c, pre, 1.15f, 1.3f) : null;
+    if (stand != null) stand.Anchor(data.mainRig.position + Flat(target.mainRig.position - data.mainRig.position) * 0.4f + Vector3.up * 0.1f, target.mainRig.position);
     yield return new WaitForSeconds(0.1f);
     // Both units are checked again after the 0.1 s pause before the strike.
     if (!MC_PFx.Alive(data) || !MC_PFx.Alive(target)) yield break;
     Vector3 behind = target.mainRig.position;
     Vector3 cutDir = Flat(behind - data.mainRig.position);
-    if (pnj != null) pnj.Punch(behind + cutDir * 0.8f, 1, 0.18f);
+    if (stand != null) stand.Punch(behind + cutDir * 0.8f, 1, 0.18f);
     MC_Vfx.HitStop(0.14f);
     MC_HeroFx.ImpactFrame(behind, col, 1.2f);
     MC_FxPlus.Beam(new[] { behind - cutDir * 0.8f, behind + cutDir * 1.6f }, col, 0.35f, 0.4f, 0.7f);

@@ -56,13 +56,13 @@ namespace GarneNo
                 float bleed = Mathf.Max(0.5f, c.duration);
                 Saws(c, 1.6f, 0.85f);
                 Engine(c.Pos, 1f, 1f);
-                float t0w = Charge(c, 0.3f);
-                if (t0w > 0f)
+                float windUp = Charge(c, 0.3f);
+                if (windUp > 0f)
                 {
                     // the crouch holds him in place
-                    MC_AnimeKit.Root(c, t0w);
+                    MC_AnimeKit.Root(c, windUp);
                     float t0 = Time.time;
-                    while (Time.time < t0 + t0w && MC_PFx.Alive(c.data))
+                    while (Time.time < t0 + windUp && MC_PFx.Alive(c.data))
                     {
                         MC_FxPlus.Streaks(Hand(c, true), Spark, 4, 6f, 0.2f, 0.05f, 1f);
                         MC_FxPlus.Streaks(Hand(c, false), Spark, 4, 6f, 0.2f, 0.05f, 1f);
@@ -121,13 +121,13 @@ namespace GarneNo
                 // foe per tick, with an aura scale of 1.25.
                 float secs = Mathf.Max(0.5f, c.duration), p = c.amount / 100f;
                 Transform body = c.data.mainRig.transform;
-                float t0w = Charge(c, 0.3f);
-                if (t0w > 0f)
+                float windUp = Charge(c, 0.3f);
+                if (windUp > 0f)
                 {
-                    MC_AnimeKit.Root(c, t0w);  // the pull-cord wind-up holds him in place
-                    MC_FxRework.Smoke(c.Pos + Up * 0.4f, new Color(0.25f, 0.25f, 0.25f, 0.7f), t0w + 0.3f, 0.6f, 40f);
+                    MC_AnimeKit.Root(c, windUp);  // the pull-cord wind-up holds him in place
+                    MC_FxRework.Smoke(c.Pos + Up * 0.4f, new Color(0.25f, 0.25f, 0.25f, 0.7f), windUp + 0.3f, 0.6f, 40f);
                     Engine(c.Pos, 0.9f, 0.8f);
-                    yield return Wait(t0w);
+                    yield return Wait(windUp);
                 }
                 if (!MC_PFx.Alive(c.data)) yield break;
                 var saws = Saws(c, secs, 1f);

@@ -218,11 +218,11 @@ namespace GarneNo
                 // Range is 3 + amount / 6, clamped to 3..20. Amount 60 gives 13.
                 float max = Mathf.Clamp(3f + c.amount / 6f, 3f, 20f);
                 var from = c.Pos;
-                bool has = MC_PFx.Alive(t);
-                var dir = has ? Fl(t.mainRig.position - from) : c.Forward;
+                bool hasTarget = MC_PFx.Alive(t);
+                var dir = hasTarget ? Fl(t.mainRig.position - from) : c.Forward;
                 // The dash stops 1.2 short of the target and is capped at max. With no target it
                 // covers 60% of max.
-                float gap = has ? Mathf.Min(FlatDist(t.mainRig.position, from) - 1.2f, max) : max * 0.6f;
+                float gap = hasTarget ? Mathf.Min(FlatDist(t.mainRig.position, from) - 1.2f, max) : max * 0.6f;
                 // This also catches a target closer than 1.2, where the gap would be negative.
                 gap = Mathf.Max(0.5f, gap);
                 var offset = MC_UnitOps.SafeOffset(from, dir * gap);

@@ -436,7 +436,7 @@ namespace GarneNo
 
         // Nearest living foe in range that is not itself mid-burst.
         internal static DataHandler Nearest(DataHandler me, float range,
-            DataHandler not)
+            DataHandler skip)
         {
             DataHandler best = null;
             // Starting at range means only foes strictly inside it qualify; the result is null if
@@ -445,7 +445,7 @@ namespace GarneNo
             Vector3 at = me.mainRig.position;
             foreach (DataHandler f in MC_PFx.Units())
             {
-                if (!MC_PFx.Alive(f) || f == not || f.team == me.team ||
+                if (!MC_PFx.Alive(f) || f == skip || f.team == me.team ||
                     f.mainRig == null || MC_Sande.Running(f))
                     continue;
                 float d = (f.mainRig.position - at).magnitude;

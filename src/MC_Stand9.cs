@@ -571,7 +571,7 @@ namespace GarneNo
             bool alive = MC_PFx.Alive(t);
             Vector3 dir = MC_AnimeKit.AimDir(c, t);
             // The preset colour, used as the accent for most effects below.
-            Color issue = p.Colour;
+            Color accent = p.Colour;
             switch (n)
             {
                 // ---------------- Star Platinum ----------------
@@ -581,7 +581,7 @@ namespace GarneNo
                     MC_Stand st = Out(c, p, 1.3f);
                     // Without a stand, the source is just above the user.
                     Vector3 from = st != null ? st.FistPos(0) : c.Pos + Vector3.up * 0.4f; // raised fist = the source
-                    MC_FxPlus.Glow(from, MC_FxPlus.Hot(issue, 0.6f), 0.7f, 0.2f, true);
+                    MC_FxPlus.Glow(from, MC_FxPlus.Hot(accent, 0.6f), 0.7f, 0.2f, true);
                     yield return new WaitForSeconds(0.18f);
                     // Re-aimed after the wind-up, from the fist rather than from the user.
                     if (MC_PFx.Alive(t)) dir = (t.mainRig.position - from).normalized;
@@ -599,11 +599,11 @@ namespace GarneNo
                     while (ext <= 1.001f)
                     {
                         Vector3 tip = from + dir * reach * ext;
-                        MC_FxPlus.Beam(new[] { from, tip }, issue, 0.16f, 0.18f, 0.7f);
+                        MC_FxPlus.Beam(new[] { from, tip }, accent, 0.16f, 0.18f, 0.7f);
                         MC_FxPlus.Beam(new[] { from, tip }, Color.white, 0.05f, 0.18f, 0.7f);
                         // Each unit in the line is hurt once at 1.3× amount: 140 gives 182.
                         foreach (DataHandler d in MC_AnimeKit.Foes(c, tip, 1f))
-                            if (hit.Add(d)) { MC_AnimeKit.Hurt(c, d, c.amount * 1.3f, dir * 4f, 0.6f); MC_Stand9.Impact(d.mainRig.position, dir, issue, 0.6f); }
+                            if (hit.Add(d)) { MC_AnimeKit.Hurt(c, d, c.amount * 1.3f, dir * 4f, 0.6f); MC_Stand9.Impact(d.mainRig.position, dir, accent, 0.6f); }
                         yield return null;
                         ext += 0.15f;
                     }
@@ -650,7 +650,7 @@ namespace GarneNo
                     while (Time.time < end && MC_PFx.Alive(c.data))
                     {
                         Vector3 mouth = st != null ? st.transform.position + Vector3.up * 1.4f * st.size : c.Pos + Vector3.up;
-                        MC_FxPlus.Glow(mouth, new Color(issue.r, issue.g, issue.b, 0.5f), 0.6f, 0.1f, false);
+                        MC_FxPlus.Glow(mouth, new Color(accent.r, accent.g, accent.b, 0.5f), 0.6f, 0.1f, false);
                         for (int i = 0; i < 3; i++)
                         {
                             Vector3 from = mouth + Quaternion.AngleAxis(UnityEngine.Random.Range(-40f, 40f), Vector3.up) * dir * c.radius * UnityEngine.Random.Range(0.5f, 1f) + Vector3.up * UnityEngine.Random.Range(-1f, 1f);
@@ -666,7 +666,7 @@ namespace GarneNo
                     Vector3 hit = c.Pos + dir * 1.5f;
                     foreach (DataHandler d in MC_AnimeKit.Foes(c, hit, 3.5f))
                         MC_AnimeKit.Hurt(c, d, c.amount, dir * 9f, 2f);
-                    MC_Stand9.Impact(hit, dir, issue, 0.9f);
+                    MC_Stand9.Impact(hit, dir, accent, 0.9f);
                     MC_FxPlus.Shockwave(MC_PFx.Ground(hit), 0.4f, 4f, new Color(0.85f, 0.95f, 1f), 0.4f);
                     Done(st);
                 }
@@ -679,19 +679,19 @@ namespace GarneNo
                     // Set 1.1 stand-sizes back and 0.6 below the target, so the punch rises
                     // through it.
                     if (st != null) { Vector3 tp = t.mainRig.position; st.Anchor(tp - MC_AnimeKit.Flat(tp - c.Pos) * 1.1f * st.size + Vector3.down * 0.6f * st.size, tp); }
-                    MC_FxPlus.Glow(c.Pos + Vector3.up * 0.3f, issue, 1f, 0.2f, true);
+                    MC_FxPlus.Glow(c.Pos + Vector3.up * 0.3f, accent, 1f, 0.2f, true);
                     yield return new WaitForSeconds(0.2f);
                     // The target may have died during the wind-up.
                     if (!MC_PFx.Alive(t)) { Done(st); break; }
                     // up 20 launches the target. The follow-up deals 60% with more push: 180, then
                     // 108.
                     Hit(c, st, t, c.amount, 1.5f, 20f, 1.6f);
-                    MC_Stand9.Impact(t.mainRig.position, Vector3.up, issue, 1f);
-                    MC_FxPlus.Shockwave(MC_PFx.Ground(t.mainRig.position), 0.3f, 4f, issue, 0.45f);
-                    MC_FxPlus.Pillar(MC_PFx.Ground(t.mainRig.position), MC_FxPlus.Hot(issue, 0.4f), 0.6f, 5f, 0.35f);
+                    MC_Stand9.Impact(t.mainRig.position, Vector3.up, accent, 1f);
+                    MC_FxPlus.Shockwave(MC_PFx.Ground(t.mainRig.position), 0.3f, 4f, accent, 0.45f);
+                    MC_FxPlus.Pillar(MC_PFx.Ground(t.mainRig.position), MC_FxPlus.Hot(accent, 0.4f), 0.6f, 5f, 0.35f);
                     Cry(t.mainRig.position, p, "ORA!", 1.8f);
                     yield return new WaitForSeconds(0.35f);
-                    if (MC_PFx.Alive(t)) { Hit(c, st, t, c.amount * 0.6f, 6f, 2f, 1.2f); MC_Stand9.Impact(t.mainRig.position, MC_AnimeKit.Flat(t.mainRig.position - c.Pos), issue, 0.5f); Cry(t.mainRig.position, p, "ORA!", 1.3f); }
+                    if (MC_PFx.Alive(t)) { Hit(c, st, t, c.amount * 0.6f, 6f, 2f, 1.2f); MC_Stand9.Impact(t.mainRig.position, MC_AnimeKit.Flat(t.mainRig.position - c.Pos), accent, 0.5f); Cry(t.mainRig.position, p, "ORA!", 1.3f); }
                     yield return new WaitForSeconds(0.4f);
                     Done(st);
                 }
@@ -703,7 +703,7 @@ namespace GarneNo
                     MC_Stand st = Out(c, p, c.duration + 0.4f);
                     // Lasts at least 0.5 s and scans every 0.05 s.
                     float end = Time.time + Mathf.Max(0.5f, c.duration);
-                    int qq = 0;
+                    int punches = 0;
                     while (Time.time < end && MC_PFx.Alive(c.data))
                     {
                         // Catch radius is at least 1 m around the user.
@@ -716,7 +716,7 @@ namespace GarneNo
                             // sqrMagnitude 100 is 10 m/s; slower bodies are left alone.
                             if (rb.velocity.sqrMagnitude < 100f) continue;   // projectiles only
                             Vector3 sh = rb.position;
-                            if (st != null) st.Punch(sh, (qq++) % 2, 0.08f);
+                            if (st != null) st.Punch(sh, (punches++) % 2, 0.08f);
                             MC_FxPlus.Glow(sh, Color.white, 1f, 0.1f, true);
                             MC_Vfx.HitStop(0.03f);
                             rb.velocity = Vector3.zero;
@@ -725,7 +725,7 @@ namespace GarneNo
                             rb.gameObject.SetActive(false);   // the piece is gone
                             // Throw it back at an enemy
                             DataHandler y = MC_AnimeKit.Target(c, Mathf.Max(8f, c.radius * 3f));
-                            if (MC_PFx.Alive(y)) R.StartCoroutine(Shot(c, sh, (y.mainRig.position - sh).normalized, c.radius * 3f, 100f, 0.04f, issue, c.amount, false));
+                            if (MC_PFx.Alive(y)) R.StartCoroutine(Shot(c, sh, (y.mainRig.position - sh).normalized, c.radius * 3f, 100f, 0.04f, accent, c.amount, false));
                         }
                         yield return new WaitForSeconds(0.05f);
                     }
@@ -741,7 +741,7 @@ namespace GarneNo
                     float stopTime = Mathf.Clamp(c.duration > 0f ? c.duration : 1.6f, 0.8f, 3f);
                     // Between 6 and 40 punches; the entry's 16 is used as is.
                     int rushHits = Mathf.Clamp(c.count, 6, 40);
-                    MC_Banner.Show("STAR PLATINUM: THE WORLD!", issue);
+                    MC_Banner.Show("STAR PLATINUM: THE WORLD!", accent);
                     MC_Feel.PlayBass(c.Pos);
                     MC_Stand st = Out(c, p, stopTime + 1.2f);
                     MC_FxPlus.Glow(c.Pos + Vector3.up, Color.white, 3f, 0.25f, true);
@@ -755,7 +755,7 @@ namespace GarneNo
                     // 12 at 1.6 s gives 24 m for 1.9 s.
                     foreach (DataHandler d in MC_AnimeKit.Foes(c, c.Pos, Mathf.Max(8f, c.radius * 2f))) MC_AnimeKit.Freeze(d, stopTime + 0.3f, c.Pos);
                     yield return new WaitForSeconds(0.3f);
-                    if (MC_PFx.Alive(t)) MC_HeroKits.Blink(c, t.mainRig.position - MC_AnimeKit.Flat(t.mainRig.position - c.Pos) * 1.4f, issue);
+                    if (MC_PFx.Alive(t)) MC_HeroKits.Blink(c, t.mainRig.position - MC_AnimeKit.Flat(t.mainRig.position - c.Pos) * 1.4f, accent);
                     // Punch spacing fills the stop minus 0.5 s: (1.6 − 0.5) / 16 ≈ 0.069 s,
                     // floored at 0.025 s.
                     float gapK = Mathf.Max(0.025f, (stopTime - 0.5f) / rushHits);
@@ -777,14 +777,14 @@ namespace GarneNo
                         // resumes.
                         MC_FxPlus.Glow(o + UnityEngine.Random.insideUnitSphere * 0.35f, new Color(0.9f, 0.9f, 1f, 0.6f), 0.4f, stopTime, true);
                         rushDmg += c.amount;
-                        if (i % 3 == 0) MC_Stands.Cry(o + Vector3.up * UnityEngine.Random.Range(0.8f, 1.8f) + UnityEngine.Random.insideUnitSphere, "ORA", issue, UnityEngine.Random.Range(0.6f, 1f));
+                        if (i % 3 == 0) MC_Stands.Cry(o + Vector3.up * UnityEngine.Random.Range(0.8f, 1.8f) + UnityEngine.Random.insideUnitSphere, "ORA", accent, UnityEngine.Random.Range(0.6f, 1f));
                         yield return new WaitForSeconds(gapK);
                     }
                     // Timeline with the defaults: the freeze starts 0.15 s in and ends near 2.05
                     // s. Resume comes at about 0.15 + 0.3 + 1.1 + 0.2 = 1.75 s, so enemies are
                     // still frozen when the stored hit lands.
                     yield return new WaitForSeconds(0.2f);
-                    MC_Banner.Show("Time resumes.", issue);
+                    MC_Banner.Show("Time resumes.", accent);
                     if (stopFx != null) stopFx.End(0.25f);
                     // The stored damage lands in one hit: 16 × 25 = 400.
                     if (MC_PFx.Alive(t))
@@ -792,9 +792,9 @@ namespace GarneNo
                         Vector3 at = t.mainRig.position;
                         Vector3 ad = MC_AnimeKit.Flat(at - c.Pos);
                         MC_AnimeKit.Hurt(c, t, rushDmg, ad * 16f, 5f);
-                        MC_Stand9.Impact(at, ad, issue, 1.4f);
-                        MC_FxPlus.Shockwave(MC_PFx.Ground(at), 0.4f, 5f, issue, 0.5f);
-                        MC_Vfx.Burst(at, MC_FxPlus.Hot(issue, 0.5f), 40, 8f, 0.4f, 0.5f, 0.3f, 0.2f);
+                        MC_Stand9.Impact(at, ad, accent, 1.4f);
+                        MC_FxPlus.Shockwave(MC_PFx.Ground(at), 0.4f, 5f, accent, 0.5f);
+                        MC_Vfx.Burst(at, MC_FxPlus.Hot(accent, 0.5f), 40, 8f, 0.4f, 0.5f, 0.3f, 0.2f);
                         Cry(at, p, "ORAAAA!", 2f);
                     }
                     yield return new WaitForSeconds(0.4f);
@@ -866,8 +866,8 @@ namespace GarneNo
                     // impact effect.
                     Vector3 bp = MC_AnimeKit.Flat(t.mainRig.position - c.Pos);
                     Hit(c, st, t, c.amount, 22f, 5f, 1.5f);
-                    MC_Stand9.Impact(t.mainRig.position, bp, issue, 1.1f);
-                    MC_FxPlus.Shockwave(t.mainRig.position, 0.3f, 3.5f, issue, 0.35f);
+                    MC_Stand9.Impact(t.mainRig.position, bp, accent, 1.1f);
+                    MC_FxPlus.Shockwave(t.mainRig.position, 0.3f, 3.5f, accent, 0.35f);
                     Cry(t.mainRig.position, p, "MUDA!", 1.8f);
                     yield return new WaitForSeconds(0.45f);
                     Done(st);
@@ -877,14 +877,14 @@ namespace GarneNo
                 {
                     // A time stop, then suddenly behind the target for a MUDA hit.
                     if (!alive) break;
-                    MC_Banner.Show("ZA WARUDO!", issue);
+                    MC_Banner.Show("ZA WARUDO!", accent);
                     MC_Feel.PlayBass(c.Pos);
                     MC_InvertSphere.Make(c.Pos + Vector3.up, 6f, 0.25f, 0.2f);
                     MC_PostFx stopFx = MC_PostFx.Make("TWTeleport", -85f, new Color(1f, 0.92f, 0.75f), 18f, 0.35f, new Color(0.15f, 0.1f, 0.02f), 0.15f, 0.15f, new Color(0.8f, 0.75f, 0.6f));
                     // The freeze lasts 0.8 s over max(6, radius): 14 m.
                     foreach (DataHandler d in MC_AnimeKit.Foes(c, c.Pos, Mathf.Max(6, c.radius))) MC_AnimeKit.Freeze(d, 0.8f, c.Pos);
                     yield return new WaitForSeconds(0.35f);
-                    if (MC_PFx.Alive(t)) MC_HeroKits.Blink(c, MC_HeroKits.Beside(c, t, 1.3f, true), issue); // behind it
+                    if (MC_PFx.Alive(t)) MC_HeroKits.Blink(c, MC_HeroKits.Beside(c, t, 1.3f, true), accent); // behind it
                     yield return new WaitForSeconds(0.3f);
                     if (stopFx != null) stopFx.End(0.2f);
                     // The blink happens at 0.35 s, the stand appears at 0.65 s and the hit lands
@@ -894,7 +894,7 @@ namespace GarneNo
                     if (MC_PFx.Alive(t))
                     {
                         Hit(c, st, t, c.amount, 8f, 1.5f, 1.3f);
-                        MC_Stand9.Impact(t.mainRig.position, MC_AnimeKit.Flat(t.mainRig.position - c.Pos), issue, 0.8f);
+                        MC_Stand9.Impact(t.mainRig.position, MC_AnimeKit.Flat(t.mainRig.position - c.Pos), accent, 0.8f);
                         Cry(c.Pos, p, "MUDA!", 1.4f);
                     }
                     yield return new WaitForSeconds(0.4f);
@@ -979,7 +979,7 @@ namespace GarneNo
                     {
                         // An extra finisher after Barrage's own, at 4× amount: 88 at 22.
                         MC_Stand9.Hit(c, st, t, c.amount * 4f, 12f, 3f, 1.6f);
-                        MC_Banner.Show("DORARARA!", issue);
+                        MC_Banner.Show("DORARARA!", accent);
                     }
                     yield return new WaitForSeconds(0.3f);
                     Done(st);
@@ -1080,7 +1080,7 @@ namespace GarneNo
                     // Attackers take part of the damage back for a while.
                     MC_Stand st = Out(c, p, 1f);
                     // c.radius holds the percent, clamped to 0–100 first: 40 gives 0.40.
-                    MC_Stand9Reflect.For(c, Mathf.Clamp(c.radius, 0f, 100f) / 100f, Mathf.Max(0.5f, c.duration), issue);
+                    MC_Stand9Reflect.For(c, Mathf.Clamp(c.radius, 0f, 100f) / 100f, Mathf.Max(0.5f, c.duration), accent);
                     MC_FxPlus.Glow(c.Pos, new Color(0.4f, 0.9f, 0.4f), 2f, 0.4f, true);
                     yield return new WaitForSeconds(0.6f);
                     Done(st);
@@ -1093,14 +1093,14 @@ namespace GarneNo
                     // while and the enemies' next moves show as ghosts.
                     float et = Mathf.Max(0.5f, c.duration);
                     // Dodging is set up first and lasts et, at least 0.5 s.
-                    MC_Stand9Reflect.Dodge(c, et, issue);
-                    MC_Banner.Show("EPITAPH", issue);
+                    MC_Stand9Reflect.Dodge(c, et, accent);
+                    MC_Banner.Show("EPITAPH", accent);
                     MC_Stand st = Out(c, p, 1.2f);
                     MC_FxPlus.Glow(st != null ? st.transform.position + Vector3.up * 1.7f * st.size : c.Pos + Vector3.up * 1.6f,
-                                    MC_FxPlus.Hot(issue, 0.5f), 1.2f, 0.4f, true);
+                                    MC_FxPlus.Hot(accent, 0.5f), 1.2f, 0.4f, true);
                     MC_FxPlus.Glow(c.Pos + Vector3.up * 0.8f, Color.white, 1.5f, 0.3f, true);
                     MC_PostFx epi = MC_PostFx.Make("Epitaph", -30f, new Color(1f, 0.75f, 0.8f), 12f, 0.35f, new Color(0.15f, 0f, 0.03f), 0.2f, 0.2f, null);
-                    Color gc = new Color(issue.r, issue.g, issue.b, 0.35f);
+                    Color gc = new Color(accent.r, accent.g, accent.b, 0.35f);
                     // Radius is at least 8 m, since the entry's radius is 0. Each ghost is offset
                     // 1.2 m toward the user and shown for at most 1.2 s.
                     foreach (DataHandler d in MC_AnimeKit.Foes(c, c.Pos, Mathf.Max(8, c.radius)))
@@ -1117,7 +1117,7 @@ namespace GarneNo
                     // A clean hand-chop straight through the target.
                     if (!alive) break;
                     MC_Stand st = Out(c, p, 1.2f);
-                    MC_FxPlus.Glow(st != null ? st.FistPos(0) : c.Pos + Vector3.up, MC_FxPlus.Hot(issue, 0.5f), 0.7f, 0.18f, true);
+                    MC_FxPlus.Glow(st != null ? st.FistPos(0) : c.Pos + Vector3.up, MC_FxPlus.Hot(accent, 0.5f), 0.7f, 0.18f, true);
                     yield return new WaitForSeconds(0.18f);
                     if (!MC_PFx.Alive(t)) { Done(st); break; }
                     Vector3 at = t.mainRig.position;
@@ -1128,12 +1128,12 @@ namespace GarneNo
                     // The beam runs from 0.6 m in front of the target to 1.4 m past it, along the
                     // flat line from the user.
                     Vector3 entry = at - fd * 0.6f, exit = at + fd * 1.4f;
-                    MC_FxPlus.Beam(new[] { entry, exit }, issue, 0.2f, 0.3f, 0.7f);
+                    MC_FxPlus.Beam(new[] { entry, exit }, accent, 0.2f, 0.3f, 0.7f);
                     MC_FxPlus.Beam(new[] { entry, exit }, Color.white, 0.06f, 0.2f, 0.7f);
                     MC_SeriesLook.Blood(exit, 1.6f);
                     MC_SeriesLook.Blood(at, 1f);
-                    MC_HeroFx.ImpactFrame(at, issue, 1.2f);
-                    MC_Stand9.Impact(exit, fd, issue, 1f);
+                    MC_HeroFx.ImpactFrame(at, accent, 1.2f);
+                    MC_Stand9.Impact(exit, fd, accent, 1f);
                     yield return new WaitForSeconds(0.5f);
                     Done(st);
                 }
@@ -1172,21 +1172,21 @@ namespace GarneNo
                     if (!alive) break;
                     // Length of the erased window; enemies stay erased 0.3 s longer.
                     float erase = 0.9f;
-                    MC_Banner.Show("KING CRIMSON!", issue);
+                    MC_Banner.Show("KING CRIMSON!", accent);
                     MC_Feel.PlayBass(c.Pos);
                     MC_PostFx era = MC_PostFx.Make("Erase", -35f, new Color(0.72f, 0.55f, 0.62f), 22f, 0.5f, new Color(0.05f, 0f, 0.02f), 0.25f, 0.2f, new Color(0.75f, 0.35f, 0.4f));
                     // Radius is at least 8 m; the entry's 14 m is used.
                     foreach (DataHandler d in MC_AnimeKit.Foes(c, c.Pos, Mathf.Max(8, c.radius)))
                     {
                         MC_TimeStop.Erase(d, erase + 0.3f);
-                        if (d.unit != null) MC_FxPlus.GhostUnit(d.unit, Vector3.zero, new Color(issue.r, issue.g, issue.b, 0.3f), erase);
+                        if (d.unit != null) MC_FxPlus.GhostUnit(d.unit, Vector3.zero, new Color(accent.r, accent.g, accent.b, 0.3f), erase);
                     }
                     yield return new WaitForSeconds(0.25f);
                     // Steps into place behind its mark.
-                    if (MC_PFx.Alive(t)) MC_HeroKits.Blink(c, MC_HeroKits.Beside(c, t, 1.2f, true), issue);
+                    if (MC_PFx.Alive(t)) MC_HeroKits.Blink(c, MC_HeroKits.Beside(c, t, 1.2f, true), accent);
                     // The blink happens at 0.25 s, and this wait ends at 0.9 s.
                     yield return new WaitForSeconds(erase - 0.25f);
-                    MC_CrackOverlay crack = MC_CrackOverlay.Make(issue, 0.25f);
+                    MC_CrackOverlay crack = MC_CrackOverlay.Make(accent, 0.25f);
                     // The crack shatters 0.18 s after it appears.
                     MC_PQ.Later(0.18f, () => { if (crack != null) crack.Shatter(); });
                     if (era != null) era.End(0.15f);
@@ -1198,8 +1198,8 @@ namespace GarneNo
                         Vector3 pt = t.mainRig.position;
                         MC_Stand9.Hit(c, st, t, c.amount, 7f, 1f, 1.5f);
                         MC_SeriesLook.Blood(pt, 1.3f);
-                        MC_HeroFx.ImpactFrame(pt, issue, 1f);
-                        MC_Stand9.Impact(pt, MC_AnimeKit.Flat(pt - c.Pos), issue, 1.1f);
+                        MC_HeroFx.ImpactFrame(pt, accent, 1f);
+                        MC_Stand9.Impact(pt, MC_AnimeKit.Flat(pt - c.Pos), accent, 1.1f);
                         Cry(c.Pos, p, "Only I may live in the time that remains!", 0.8f);
                     }
                     yield return new WaitForSeconds(0.4f);
@@ -1277,7 +1277,7 @@ namespace GarneNo
                         Vector3 a = t.mainRig.position;
                         // Three flames orbit 0.6 m out at 6 rad/s, 2.1 rad apart, at heights of
                         // −0.4, 0 and 0.4 m.
-                        for (int i = 0; i < 3; i++) { float aa = Time.time * 6f + i * 2.1f; MC_FxPlus.Glow(a + new Vector3(Mathf.Cos(aa), (i - 1) * 0.4f, Mathf.Sin(aa)) * 0.6f, issue, 0.5f, 0.08f, false); }
+                        for (int i = 0; i < 3; i++) { float aa = Time.time * 6f + i * 2.1f; MC_FxPlus.Glow(a + new Vector3(Mathf.Cos(aa), (i - 1) * 0.4f, Mathf.Sin(aa)) * 0.6f, accent, 0.5f, 0.08f, false); }
                         yield return new WaitForSeconds(0.05f);
                     }
                     Done(st);
@@ -1299,7 +1299,7 @@ namespace GarneNo
                         // Spread evenly over −40°…40°, so 6 ankhs fly 16° apart. A single ankh
                         // uses 0.5, flies straight, and avoids dividing by zero.
                         Vector3 dd = Quaternion.AngleAxis(Mathf.Lerp(-40f, 40f, cxn > 1 ? (float)i / (cxn - 1) : 0.5f), Vector3.up) * dir;
-                        R.StartCoroutine(Ankh(c, at, dd, f, issue));
+                        R.StartCoroutine(Ankh(c, at, dd, f, accent));
                         yield return new WaitForSeconds(0.06f);
                     }
                     Cry(c.Pos, p, "CROSSFIRE HURRICANE SPECIAL!", 1f);
@@ -1313,10 +1313,10 @@ namespace GarneNo
                     if (!alive) break;
                     Vector3 root = MC_PFx.Ground(t.mainRig.position);
                     // A warning ring shows for 0.3 s before the pillar.
-                    MC_FxPlus.Shockwave(root, 0.2f, c.radius, issue, 0.4f);
+                    MC_FxPlus.Shockwave(root, 0.2f, c.radius, accent, 0.4f);
                     yield return new WaitForSeconds(0.3f);
                     // Column width is at least 0.5 m.
-                    MC_FxPlus.Beam(new[] { root, root + Vector3.up * 5f }, issue, Mathf.Max(0.5f, c.radius * 0.5f), 0.6f, 0.4f);
+                    MC_FxPlus.Beam(new[] { root, root + Vector3.up * 5f }, accent, Mathf.Max(0.5f, c.radius * 0.5f), 0.6f, 0.4f);
                     // Each enemy inside takes amount plus a 15% burn for the duration: 120, then
                     // 18 over 3 s.
                     foreach (DataHandler f in MC_AnimeKit.Foes(c, root, Mathf.Max(1f, c.radius)))
@@ -1329,8 +1329,8 @@ namespace GarneNo
                     MC_TimedBuff.For(c.data)?.Set("mc_stand9_detect", 1f, Mathf.Max(0, c.radius) / 100f, 0f, Mathf.Max(0.5f, c.duration));
                     // The buff above reads its bonus from the radius slot: 30 gives 0.30. Enemies
                     // are marked within a fixed 20 m, independent of that value.
-                    foreach (DataHandler f in MC_AnimeKit.Foes(c, c.Pos, 20f)) MC_FxPlus.Glow(f.mainRig.position + Vector3.up * 1.4f, issue, 0.5f, 1.2f, false);
-                    MC_FxPlus.Glow(c.Pos, issue, 1.5f, 0.3f, true);
+                    foreach (DataHandler f in MC_AnimeKit.Foes(c, c.Pos, 20f)) MC_FxPlus.Glow(f.mainRig.position + Vector3.up * 1.4f, accent, 0.5f, 1.2f, false);
+                    MC_FxPlus.Glow(c.Pos, accent, 1.5f, 0.3f, true);
                     yield break;
                 }
                 case "Magician's Red: Red Fists":
@@ -1362,14 +1362,14 @@ namespace GarneNo
                     // A green thread slips into the target: it is hurt and stunned.
                     if (!alive) break;
                     Vector3 from = c.Pos + Vector3.up * 0.5f, to = t.mainRig.position;
-                    MC_FxPlus.Beam(new[] { from, Vector3.Lerp(from, to, 0.5f) + Vector3.up, to }, issue, 0.12f, 0.4f, 0.7f);
+                    MC_FxPlus.Beam(new[] { from, Vector3.Lerp(from, to, 0.5f) + Vector3.up, to }, accent, 0.12f, 0.4f, 0.7f);
                     yield return new WaitForSeconds(0.2f);
                     // No stand was summoned, so leaving here needs no dismissal.
                     if (!MC_PFx.Alive(t)) break;
                     MC_AnimeKit.Hurt(c, t, c.amount, Vector3.zero, 0f);
                     // Stun lasts at least 0.5 s.
                     MC_HeroKits.Stun(t, Mathf.Max(0.5f, c.duration));
-                    MC_FxPlus.Glow(t.mainRig.position, issue, 2f, Mathf.Max(0.5f, c.duration), false);
+                    MC_FxPlus.Glow(t.mainRig.position, accent, 2f, Mathf.Max(0.5f, c.duration), false);
                 }
                 break;
                 case "Hierophant Green: Tentacle Lash":
@@ -1383,7 +1383,7 @@ namespace GarneNo
                     {
                         Vector3[] seg = new Vector3[6];
                         for (int i = 0; i < 6; i++) { float tt = i / 5f; seg[i] = o + dir * c.radius * tt + across * (s) * Mathf.Sin(tt * Mathf.PI) * 1.5f; }
-                        MC_FxPlus.Beam(seg, issue, 0.15f, 0.3f, 0.7f);
+                        MC_FxPlus.Beam(seg, accent, 0.15f, 0.3f, 0.7f);
                     }
                     // The sphere is centred half the reach ahead with radius 0.6 × reach: 8 gives
                     // 4 m ahead and 4.8 m. Knockback uses the same sideways direction for every
@@ -1405,14 +1405,14 @@ namespace GarneNo
                     float ed = Mathf.Max(0.5f, c.duration);
                     // The buff lasts at least 0.5 s.
                     MC_TimedBuff.For(c.data)?.Set("mc_stand9_armour", 1.6f, 0.30f, -0.30f, ed);
-                    MC_Banner.Show("ARMOUR OFF!", issue);
+                    MC_Banner.Show("ARMOUR OFF!", accent);
                     float end = Time.time + ed;
                     // Afterimage ghosts appear every 0.12 s and stop early if the user dies.
                     while (Time.time < end)
                     {
                         if (!MC_PFx.Alive(c.data)) break;
                         MC_Stands.Ghost(c.Pos + Vector3.up * 0.3f + UnityEngine.Random.insideUnitSphere * 0.6f,
-                                         Quaternion.identity, new Color(issue.r, issue.g, issue.b, 0.4f), 0.3f, 0.25f);
+                                         Quaternion.identity, new Color(accent.r, accent.g, accent.b, 0.4f), 0.3f, 0.25f);
                         yield return new WaitForSeconds(0.12f);
                     }
                 }
@@ -1482,7 +1482,7 @@ namespace GarneNo
                             if (MC_AnimeKit.SegDist(d.mainRig.position, at, at + off * c.radius) < 0.6f)
                                 MC_AnimeKit.Hurt(c, d, c.amount, off * 0.3f, 0);
                         // Every fourth thrust shouts the preset's cry.
-                        if (i % 4 == 0) MC_Stands.Cry(c.Pos + dir * 2f + Vector3.up * UnityEngine.Random.Range(1f, 2f), p.Cry, issue, 0.8f);
+                        if (i % 4 == 0) MC_Stands.Cry(c.Pos + dir * 2f + Vector3.up * UnityEngine.Random.Range(1f, 2f), p.Cry, accent, 0.8f);
                         yield return new WaitForSeconds(0.04f);
                     }
                     Done(st);
@@ -1499,7 +1499,7 @@ namespace GarneNo
                     // A 2 m cut along the user's forward, centred at its feet.
                     MC_HeroFx.Cut(gp - c.Forward, gp + c.Forward, new Color(0.6f, 0.75f, 1f), 0.08f);
                     yield return new WaitForSeconds(0.2f);
-                    MC_HeroKits.Blink(c, MC_HeroKits.Beside(c, foe, 1.2f, true), issue);
+                    MC_HeroKits.Blink(c, MC_HeroKits.Beside(c, foe, 1.2f, true), accent);
                     MC_Stand st = Out(c, p, 1f);
                     yield return new WaitForSeconds(0.1f);
                     // Hit itself skips a target that died.
@@ -1516,7 +1516,7 @@ namespace GarneNo
                     // The arm uses the initial aim without re-aiming.
                     Vector3 tip = o + dir * c.radius;
                     if (st != null) st.Punch(tip, 1, 0.2f);
-                    MC_FxPlus.Beam(new[] { o, tip }, issue, 0.12f, 0.2f, 0.7f);
+                    MC_FxPlus.Beam(new[] { o, tip }, accent, 0.12f, 0.2f, 0.7f);
                     for (float u = 0; u < 1f; u += 0.15f) MC_FxPlus.Glow(Vector3.Lerp(o, tip, u), Color.white, 0.25f, 0.2f, false);
                     // Only the first enemy within 0.9 m of the arm line is hit; the break ends the
                     // search.
@@ -1553,7 +1553,7 @@ namespace GarneNo
                     {
                         // An extra finisher at 3×: 60 at 20.
                         MC_Stand9.Hit(c, st, t, c.amount * 3f, 10f, 2f, 1.5f);
-                        MC_Banner.Show("ARRIVEDERCI!", issue);
+                        MC_Banner.Show("ARRIVEDERCI!", accent);
                     }
                     yield return new WaitForSeconds(0.3f);
                     Done(st);
@@ -1565,8 +1565,8 @@ namespace GarneNo
                     // For a while, attacks on the user are undone and hit back.
                     MC_Stand st = Out(c, p, c.duration + 0.3f);
                     // The radius slot carries the entry's "Hit back" value, 80.
-                    MC_Stand9Reflect.Zero(c, Mathf.Max(0.5f, c.duration), c.radius, issue);
-                    MC_Banner.Show("RETURN TO ZERO", issue);
+                    MC_Stand9Reflect.Zero(c, Mathf.Max(0.5f, c.duration), c.radius, accent);
+                    MC_Banner.Show("RETURN TO ZERO", accent);
                     // The stand lives 0.3 s longer than this wait.
                     yield return new WaitForSeconds(Mathf.Max(0.5f, c.duration));
                     Done(st);
@@ -1587,7 +1587,7 @@ namespace GarneNo
                         // The target can die during the wait.
                         if (!MC_PFx.Alive(t)) break;
                         MC_AnimeKit.Hurt(c, t, c.amount, UnityEngine.Random.onUnitSphere * 2f, 1);  // recoil jolts
-                        MC_FxPlus.Glow(t.mainRig.position, issue, 1.2f, 0.2f, true);
+                        MC_FxPlus.Glow(t.mainRig.position, accent, 1.2f, 0.2f, true);
                         MC_SeriesLook.Blood(t.mainRig.position, 0.6f);
                     }
                     Done(st);
@@ -1604,7 +1604,7 @@ namespace GarneNo
                     {
                         // At 4×: 120 at 30.
                         MC_Stand9.Hit(c, st, t, c.amount * 4f, 12f, 3f, 1.8f);
-                        MC_Banner.Show("MUDA MUDA MUDA!", issue);
+                        MC_Banner.Show("MUDA MUDA MUDA!", accent);
                     }
                     yield return new WaitForSeconds(0.3f);
                     Done(st);
@@ -1635,7 +1635,7 @@ namespace GarneNo
                         MC_TimedBuff.For(d)?.Set("mc_stand9_heaven", 1.6f, 0.40f, 0f, tt);
                         MC_FxPlus.Streaks(d.mainRig.position, Color.white, 10, 6f, 0.3f, 0.04f, 0f);
                     }
-                    MC_Banner.Show("MADE IN HEAVEN", issue);
+                    MC_Banner.Show("MADE IN HEAVEN", accent);
                     MC_FxPlus.Shockwave(MC_PFx.Ground(c.Pos), 0.3f, c.radius, Color.white, 0.5f);
                     yield break;
                 }
@@ -1682,7 +1682,7 @@ namespace GarneNo
                 }
                 case "Made in Heaven: Universe Reset":
                 {
-                    MC_Banner.Show("THE UNIVERSE RESETS", issue);
+                    MC_Banner.Show("THE UNIVERSE RESETS", accent);
                     MC_Vfx.Flash(c.Pos + Vector3.up, Color.white, 12f, 6f, 0.5f);
                     for (int i = 0; i < 6; i++)
                     {
@@ -1736,9 +1736,9 @@ namespace GarneNo
                         // Slows by 0.7 for the same time.
                         MC_Stand9.Slow(d, 0.7f, stol);
                         MC_FxPlus.Glow(d.mainRig.position + Vector3.up * 1.2f, Color.white, 1.2f, 0.3f, true);
-                        MC_FloatText.Show(d.mainRig.transform, "DISC STOLEN", issue);
+                        MC_FloatText.Show(d.mainRig.transform, "DISC STOLEN", accent);
                     }
-                    MC_FxPlus.Shockwave(MC_PFx.Ground(c.Pos), 0.3f, c.radius, issue, 0.4f);
+                    MC_FxPlus.Shockwave(MC_PFx.Ground(c.Pos), 0.3f, c.radius, accent, 0.4f);
                     yield return new WaitForSeconds(0.8f);
                     Done(st);
                 }
