@@ -27,7 +27,7 @@ namespace GarneNo
         /// Per-build state: the root, the tint, an optional glow override, and the part holders
         /// keyed by tag.
         /// </summary>
-        internal class B
+        internal class BuildState
         {
             public Transform Root; public Color Tint; public Color? Glow;
             public Dictionary<string, Transform> Parts = new Dictionary<string, Transform>();
@@ -99,7 +99,7 @@ namespace GarneNo
         public static Dictionary<string, Transform> Build(string name, Transform root, Color tint, Color? glow,
                                                           out Vector3 muzzle, out Vector3 foregrip, out float length)
         {
-            B b = new B { Root = root, Tint = tint, Glow = glow };
+            BuildState b = new BuildState { Root = root, Tint = tint, Glow = glow };
             // The outputs are zeroed first, so an unknown name returns with zero muzzle, foregrip
             // and length.
             muzzle = Vector3.zero; foregrip = Vector3.zero; length = 0f;
@@ -289,7 +289,7 @@ namespace GarneNo
 
         // --- primitive kits -------------------------------------------------
 
-        internal static void Pistol(B b, float len, Color body, Color accent, float thick)
+        internal static void Pistol(BuildState b, float len, Color body, Color accent, float thick)
         {
             // len is the overall length. The barrel occupies its last 0.2 and ends at len. thick
             // widens the frame and bore but never changes heights. For example, len 0.4 with thick
@@ -306,7 +306,7 @@ namespace GarneNo
         /// magazine are fixed. With len 0.7 the receiver is 0.4 long, centred at z 0.2, and spans z
         /// 0 to 0.4.
         /// </summary>
-        internal static void Rifle(B b, float len, Color body, Color trim)
+        internal static void Rifle(BuildState b, float len, Color body, Color trim)
         {
             b.Box("body", Vector3.zero, new Vector3(0f, 0.04f, -0.15f), new Vector3(0.05f, 0.12f, 0.3f), body);
             b.Box("body", Vector3.zero, new Vector3(0f, 0.05f, 0.2f), new Vector3(0.07f, 0.1f, len - 0.3f), body);
@@ -315,7 +315,7 @@ namespace GarneNo
             b.Box("body", Vector3.zero, new Vector3(0f, -0.04f, 0.3f), new Vector3(0.04f, 0.1f, 0.12f), trim);
         }
 
-        internal static void Bow(B b, float h, float curve, Color limb, bool glowLimb, Color stringColour)
+        internal static void Bow(BuildState b, float h, float curve, Color limb, bool glowLimb, Color stringColour)
         {
             int n = 7;                                // limb segments, each tilted to the curve so it reads as a curve not a zigzag
             for (int i = 0; i < n; i++)

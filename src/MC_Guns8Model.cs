@@ -35,7 +35,7 @@ namespace GarneNo
         {
             // Every weapon draws through this one builder. Its Parts dictionary is what Build
             // returns.
-            var b = new MC_Guns7Model.B { Root = root, Tint = tint, Glow = glow };
+            var b = new MC_Guns7Model.BuildState { Root = root, Tint = tint, Glow = glow };
             // C# requires every out value to be set on all paths, including the null return, so
             // unknown names leave muzzle, foregrip and length at zero.
             muzzle = Vector3.zero; foregrip = Vector3.zero; length = 0f;

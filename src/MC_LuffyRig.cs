@@ -408,20 +408,20 @@ namespace GarneNo
                 else
                 {
                     free = new Snap { chain = ch, go = new GameObject("MC_LuffyAfterimage") };
-                    free.am = Object.Instantiate(ch.armSrc);
-                    free.am.MarkDynamic();
-                    free.a = Part(free.go.transform, free.am, GhostMats(free.am.subMeshCount), false);
+                    free.armM = Object.Instantiate(ch.armSrc);
+                    free.armM.MarkDynamic();
+                    free.armR = Part(free.go.transform, free.armM, GhostMats(free.armM.subMeshCount), false);
                     if (ch.fistSrc != null)
                     {
-                        free.fm = Object.Instantiate(ch.fistSrc);
-                        free.fm.MarkDynamic();
-                        free.f = Part(free.go.transform, free.fm, GhostMats(free.fm.subMeshCount), false);
+                        free.fistM = Object.Instantiate(ch.fistSrc);
+                        free.fistM.MarkDynamic();
+                        free.fistR = Part(free.go.transform, free.fistM, GhostMats(free.fistM.subMeshCount), false);
                     }
                     snaps.Add(free);
                 }
             }
-            free.am.SetVertices(p.bufA);
-            if (free.fm != null) free.fm.SetVertices(p.bufF);
+            free.armM.SetVertices(p.bufA);
+            if (free.fistM != null) free.fistM.SetVertices(p.bufF);
             free.go.transform.SetPositionAndRotation(p.tf.position, p.tf.rotation);
             free.go.SetActive(true);
             free.born = Time.time;
@@ -440,8 +440,8 @@ namespace GarneNo
             // Ghosts start at alpha 0.55 and fade from there.
             mpb.SetColor("_Color", new Color(sn.col.r, sn.col.g, sn.col.b, 0.55f * k));
             mpb.SetColor("_RimColor", Color.Lerp(sn.col, Color.white, 0.7f));
-            sn.a.SetPropertyBlock(mpb);
-            if (sn.f != null) sn.f.SetPropertyBlock(mpb);
+            sn.armR.SetPropertyBlock(mpb);
+            if (sn.fistR != null) sn.fistR.SetPropertyBlock(mpb);
         }
 
         public static void GearTwoBody(DataHandler d, float life)
@@ -602,8 +602,8 @@ namespace GarneNo
             foreach (var sn in snaps)
             {
                 if (sn.go != null) Object.Destroy(sn.go);
-                if (sn.am != null) Object.Destroy(sn.am);
-                if (sn.fm != null) Object.Destroy(sn.fm);
+                if (sn.armM != null) Object.Destroy(sn.armM);
+                if (sn.fistM != null) Object.Destroy(sn.fistM);
             }
             if (washMat != null) Object.Destroy(washMat);
         }
@@ -1057,8 +1057,8 @@ namespace GarneNo
         {
             public Chain chain;
             public GameObject go;
-            public MeshRenderer a, f;
-            public Mesh am, fm;
+            public MeshRenderer armR, fistR;
+            public Mesh armM, fistM;
             public float born, life;
             public Color col;
         }
