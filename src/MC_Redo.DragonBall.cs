@@ -10,8 +10,8 @@ public static partial class MC_Redo
 	{
 		internal static IEnumerator MeteorCombo(MC_AbilityCtx c)
 		{
-			DataHandler dataHandler = Target(c, Mathf.Max(5f, c.radius));
-			if (dataHandler == null)
+			DataHandler target = Target(c, Mathf.Max(5f, c.radius));
+			if (target == null)
 			{
 				yield break;
 			}
@@ -19,73 +19,73 @@ public static partial class MC_Redo
 			// The hit count is kept between 3 and 20. Each hit waits 0.085 s, and upright time and
 			// hover time both scale by 0.09 per hit so they outlast the combo. With 10 hits the
 			// combo takes about 0.85 s, hover 1.3 s and upright 1.9 s.
-			int num = Mathf.Clamp(c.count, 3, 20);
-			MC_StayUpright.For(c.data, (float)num * 0.09f + 1f);
-			MC_UnitOps.Impulse(dataHandler, Vector3.up * 7f);
-			MC_HoverStart(dataHandler, (float)num * 0.09f + 0.4f);
+			int hits = Mathf.Clamp(c.count, 3, 20);
+			MC_StayUpright.For(c.data, (float)hits * 0.09f + 1f);
+			MC_UnitOps.Impulse(target, Vector3.up * 7f);
+			MC_HoverStart(target, (float)hits * 0.09f + 0.4f);
 			Vector3 from = c.Pos;
-			float num2 = Random.Range(0f, 360f);
-			for (int i = 0; i < num; i++)
+			float angle = Random.Range(0f, 360f);
+			for (int i = 0; i < hits; i++)
 			{
-				if (!Alive(dataHandler) || !Alive(c.data))
+				if (!Alive(target) || !Alive(c.data))
 				{
 					break;
 				}
 				// Each step turns 100–160 degrees, so consecutive teleports land on roughly
 				// opposite sides of the target.
-				num2 += Random.Range(100f, 160f);
-				Vector3 vector = Quaternion.AngleAxis(num2, Vector3.up) * Vector3.forward * 1.2f + Vector3.up * Random.Range(-0.3f, 0.8f);
-				Vector3 to = dataHandler.mainRig.position + vector;
+				angle += Random.Range(100f, 160f);
+				Vector3 offset = Quaternion.AngleAxis(angle, Vector3.up) * Vector3.forward * 1.2f + Vector3.up * Random.Range(-0.3f, 0.8f);
+				Vector3 to = target.mainRig.position + offset;
 				MC_UnitOps.Teleport(c.data, MC_UnitOps.SafeOffset(c.Pos, to - c.Pos));
 				MC_Redo.Streak(from, c.Pos, fx, 0.5f);
 				from = c.Pos;
-				MC_GameSwing.Toward(c.data, dataHandler, 0f);
-				Hurt(c, dataHandler, c.amount, -MC_Redo.Flat(vector) * 1.5f, 0.5f);
-				MC_Redo.Impact(dataHandler.mainRig.position, fx, 0.8f, (i % 2 == 0) ? MC_Redo.ImpactStyle.Blast : MC_Redo.ImpactStyle.Energy);
+				MC_GameSwing.Toward(c.data, target, 0f);
+				Hurt(c, target, c.amount, -MC_Redo.Flat(offset) * 1.5f, 0.5f);
+				MC_Redo.Impact(target.mainRig.position, fx, 0.8f, (i % 2 == 0) ? MC_Redo.ImpactStyle.Blast : MC_Redo.ImpactStyle.Energy);
 				MC_CamShake.Shake(0.06f, 0.06f);
 				yield return Wait(0.085f);
 			}
 			// Hover must be stopped on this early exit too, or a target left alive would keep
 			// hovering.
-			if (!Alive(dataHandler) || !Alive(c.data))
+			if (!Alive(target) || !Alive(c.data))
 			{
-				MC_HoverStop(dataHandler);
+				MC_HoverStop(target);
 				yield break;
 			}
-			Vector3 to2 = dataHandler.mainRig.position + Vector3.up * 2.2f;
+			Vector3 to2 = target.mainRig.position + Vector3.up * 2.2f;
 			MC_UnitOps.Teleport(c.data, MC_UnitOps.SafeOffset(c.Pos, to2 - c.Pos));
 			MC_Redo.Streak(from, c.Pos, fx, 0.8f);
 			MC_Vfx.HitStop(0.07f);
 			// Hover is stopped before the slam so the 30-unit downward push can drive the target
 			// to the ground.
-			MC_HoverStop(dataHandler);
-			MC_HeroFx.ImpactFrame(dataHandler.mainRig.position, fx, 1.1f);
-			Hurt(c, dataHandler, c.amount * 3f, Vector3.down * 30f, 0f);
-			MC_Redo.Impact(dataHandler.mainRig.position, fx, 1.4f, MC_Redo.ImpactStyle.Blunt);
+			MC_HoverStop(target);
+			MC_HeroFx.ImpactFrame(target.mainRig.position, fx, 1.1f);
+			Hurt(c, target, c.amount * 3f, Vector3.down * 30f, 0f);
+			MC_Redo.Impact(target.mainRig.position, fx, 1.4f, MC_Redo.ImpactStyle.Blunt);
 			yield return Wait(0.2f);
 			// Falls back to the caster's position when the target died during the wait.
-			Vector3 vector2 = MC_PFx.Ground(Alive(dataHandler) ? dataHandler.mainRig.position : c.Pos);
-			MC_Redo.Impact(vector2, fx, 2f, MC_Redo.ImpactStyle.Ground);
-			MC_Redo.Debris(vector2, fx, 1.2f);
-			MC_HeroFx.Crater(vector2, 2.2f, new Color(1f, 0.85f, 0.5f, 0.5f), -1f);
+			Vector3 ground = MC_PFx.Ground(Alive(target) ? target.mainRig.position : c.Pos);
+			MC_Redo.Impact(ground, fx, 2f, MC_Redo.ImpactStyle.Ground);
+			MC_Redo.Debris(ground, fx, 1.2f);
+			MC_HeroFx.Crater(ground, 2.2f, new Color(1f, 0.85f, 0.5f, 0.5f), -1f);
 			MC_CamShake.Shake(0.3f, 0.3f);
 		}
 
 		private static GameObject Prop(Transform parent, PrimitiveType type, Color col, Vector3 pos, Vector3 scale)
 		{
-			GameObject gameObject = GameObject.CreatePrimitive(type);
+			GameObject go = GameObject.CreatePrimitive(type);
 			// The collider is removed so the prop never touches the physics of units.
-			Object.Destroy(gameObject.GetComponent<Collider>());
+			Object.Destroy(go.GetComponent<Collider>());
 			if (parent != null)
 			{
-				gameObject.transform.SetParent(parent, worldPositionStays: false);
+				go.transform.SetParent(parent, worldPositionStays: false);
 			}
-			gameObject.transform.localPosition = pos;
-			gameObject.transform.localScale = scale;
-			MeshRenderer component = gameObject.GetComponent<MeshRenderer>();
-			component.sharedMaterial = MC_SeriesLook.Model.Mat(col);
-			component.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-			return gameObject;
+			go.transform.localPosition = pos;
+			go.transform.localScale = scale;
+			MeshRenderer rend = go.GetComponent<MeshRenderer>();
+			rend.sharedMaterial = MC_SeriesLook.Model.Mat(col);
+			rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+			return go;
 		}
 
 		internal static IEnumerator PowerPole(MC_AbilityCtx c)
@@ -183,11 +183,11 @@ public static partial class MC_Redo
 			float t0 = Time.time;
 			while (Time.time < t0 + 0.2f && Alive(t) && Alive(c.data))
 			{
-				Vector3 vector = Hands(c, 0.4f);
-				Vector3 position = Vector3.Lerp(vector, t.mainRig.position, (Time.time - t0) / 0.2f);
-				link.SetPosition(0, vector);
-				link.SetPosition(1, position);
-				hand.transform.SetPositionAndRotation(position, Quaternion.LookRotation(Vector3.up, -(position - vector).normalized));
+				Vector3 handPos = Hands(c, 0.4f);
+				Vector3 reach = Vector3.Lerp(handPos, t.mainRig.position, (Time.time - t0) / 0.2f);
+				link.SetPosition(0, handPos);
+				link.SetPosition(1, reach);
+				hand.transform.SetPositionAndRotation(reach, Quaternion.LookRotation(Vector3.up, -(reach - handPos).normalized));
 				yield return null;
 			}
 			// Skipped when the arm reach ended because either unit died.
@@ -203,23 +203,23 @@ public static partial class MC_Redo
 				while (Time.time < t0 + 0.45f && Alive(t) && Alive(c.data))
 				{
 					float f = (Time.time - t0) / 0.45f;
-					Vector3 position2 = Vector3.Lerp(Vector3.Lerp(from, mid, f), Vector3.Lerp(mid, to, f), f);
+					Vector3 point = Vector3.Lerp(Vector3.Lerp(from, mid, f), Vector3.Lerp(mid, to, f), f);
 					// Teleport takes an offset, so the current position is subtracted from the
 					// curve point.
-					MC_UnitOps.Teleport(t, position2 - t.mainRig.position);
-					Vector3 vector2 = Hands(c, 0.4f);
-					link.SetPosition(0, vector2);
+					MC_UnitOps.Teleport(t, point - t.mainRig.position);
+					Vector3 handPos = Hands(c, 0.4f);
+					link.SetPosition(0, handPos);
 					link.SetPosition(1, t.mainRig.position);
 					hand.transform.position = t.mainRig.position;
 					yield return null;
 				}
 				if (Alive(t))
 				{
-					Vector3 position3 = t.mainRig.position;
+					Vector3 landed = t.mainRig.position;
 					MC_HeroKits.Strike(c, t, c.amount, Vector3.down * 26f, 0f, fx, MC_Element.Energy, false);
-					MC_Redo.Impact(MC_PFx.Ground(position3), fx, 1.6f, MC_Redo.ImpactStyle.Ground);
-					MC_Redo.Debris(MC_PFx.Ground(position3), fx, 1f);
-					MC_HeroFx.Crater(position3, 1.4f, new Color(0f, 0f, 0f, 0f), -1f);
+					MC_Redo.Impact(MC_PFx.Ground(landed), fx, 1.6f, MC_Redo.ImpactStyle.Ground);
+					MC_Redo.Debris(MC_PFx.Ground(landed), fx, 1f);
+					MC_HeroFx.Crater(landed, 1.4f, new Color(0f, 0f, 0f, 0f), -1f);
 					MC_CamShake.Shake(0.25f, 0.3f);
 				}
 			}
@@ -285,16 +285,16 @@ public static partial class MC_Redo
 
 		internal static IEnumerator FinalExplosion(MC_AbilityCtx c)
 		{
-			Color topbar = Col(c, new Color(1f, 0.85f, 0.4f));
+			Color fx = Col(c, new Color(1f, 0.85f, 0.4f));
 			float radius = Mathf.Max(3f, c.radius);
 			float charge = Charge(c, 1.1f);
 			Transform t = c.data.mainRig.transform;
 			Hold(c, charge + 0.3f);
-			MC_HeroFx.Say(c.data, "...Farewell.", topbar, 1f, 1.6f);
+			MC_HeroFx.Say(c.data, "...Farewell.", fx, 1f, 1.6f);
 			if (charge > 0f)
 			{
-				MC_FxPlus.Flames(t, topbar, charge, 120f, 3f, 0.6f, 0.6f);
-				MC_Redo.R.StartCoroutine(MC_HeroFx.Gather(t, topbar, charge, 1.6f));
+				MC_FxPlus.Flames(t, fx, charge, 120f, 3f, 0.6f, 0.6f);
+				MC_Redo.R.StartCoroutine(MC_HeroFx.Gather(t, fx, charge, 1.6f));
 				MC_Feel.RaiseDebris(c.Feet, 1.5f, charge, 20);
 				float t0 = Time.time;
 				while (Time.time < t0 + charge && Alive(c.data))
@@ -302,9 +302,9 @@ public static partial class MC_Redo
 					// Division is safe here because this loop only runs when charge > 0. The glow
 					// grows from 2 to 7 as k goes from 0 to 1.
 					float k = (Time.time - t0) / charge;
-					MC_FxPlus.Glow(c.Pos, topbar, 2f + k * 5f, 0.12f, inPlace: false);
-					Vector3 vector = c.Feet + MC_Redo.Flat(Random.onUnitSphere) * Random.Range(1f, radius * 0.6f);
-					MC_Vfx.Lightning(c.Pos, vector, topbar, 0.06f, 0.15f, 8, 0.5f);
+					MC_FxPlus.Glow(c.Pos, fx, 2f + k * 5f, 0.12f, inPlace: false);
+					Vector3 boltEnd = c.Feet + MC_Redo.Flat(Random.onUnitSphere) * Random.Range(1f, radius * 0.6f);
+					MC_Vfx.Lightning(c.Pos, boltEnd, fx, 0.06f, 0.15f, 8, 0.5f);
 					MC_CamShake.Shake(0.03f + k * 0.08f, 0.1f);
 					yield return Wait(0.08f);
 				}
@@ -316,13 +316,13 @@ public static partial class MC_Redo
 			Vector3 pos = c.Pos;
 			Vector3 v = MC_PFx.Ground(pos);
 			MC_CombatHud.Flash(new Color(1f, 0.95f, 0.8f), 0.6f, 0.4f);
-			MC_HeroFx.ImpactFrame(pos, topbar, 1.5f);
+			MC_HeroFx.ImpactFrame(pos, fx, 1.5f);
 			MC_FxPlus.Glow(pos, Color.white, radius * 2.5f, 0.6f, inPlace: true);
-			Dome(pos, topbar, radius, 1.5f, 0.65f);
-			MC_FxPlus.Pillar(v, topbar, radius * 0.5f, 30f, 1.4f);
-			MC_FxPlus.Shockwave(v, 1f, radius * 1.6f, topbar, 1f);
+			Dome(pos, fx, radius, 1.5f, 0.65f);
+			MC_FxPlus.Pillar(v, fx, radius * 0.5f, 30f, 1.4f);
+			MC_FxPlus.Shockwave(v, 1f, radius * 1.6f, fx, 1f);
 			MC_FxPlus.Shockwave(v, 0.5f, radius * 1.1f, Color.white, 0.6f);
-			MC_Redo.Debris(v, topbar, radius * 0.4f);
+			MC_Redo.Debris(v, fx, radius * 0.4f);
 			MC_Feel.RaiseDebris(v, 2.5f, 3f, 40);
 			MC_HeroFx.Crater(pos, radius * 0.7f, new Color(1f, 0.6f, 0.2f, 0.7f), -1f);
 			Blast(c, pos, radius, c.amount, 30f, 12f);
@@ -373,19 +373,19 @@ public static partial class MC_Redo
 				{
 					end = t.mainRig.position;
 				}
-				Vector3 vector = Head(c.data) + c.Forward * 0.15f;
-				tip = MC_InfinityGuard.BeamEnd(vector, end, c.Team, c.unit, 0.3f);
+				Vector3 eyes = Head(c.data) + c.Forward * 0.15f;
+				tip = MC_InfinityGuard.BeamEnd(eyes, end, c.Team, c.unit, 0.3f);
 				// The beam counts as cut when its end lands more than 0.01 units from the target
 				// (0.01² = 0.0001). A cut beam still draws but deals no damage and no final
 				// knockback.
 				cut = (tip - end).sqrMagnitude > 0.0001f;
 				// Sideways spacing of 0.09 on each side of the head. Even lines take one side and
 				// odd lines the other, so each side gets one pink and one white line.
-				Vector3 vector2 = Vector3.Cross(Vector3.up, MC_Redo.Flat(end - vector)) * 0.09f;
+				Vector3 spread = Vector3.Cross(Vector3.up, MC_Redo.Flat(end - eyes)) * 0.09f;
 				for (int j = 0; j < 4; j++)
 				{
-					Vector3 vector3 = vector + ((j % 2 == 0) ? vector2 : (-vector2));
-					lines[j].SetPosition(0, vector3);
+					Vector3 lineStart = eyes + ((j % 2 == 0) ? spread : (-spread));
+					lines[j].SetPosition(0, lineStart);
 					lines[j].SetPosition(1, tip);
 				}
 				if (Time.time >= nextTick)
@@ -401,11 +401,11 @@ public static partial class MC_Redo
 				yield return null;
 			}
 			LineRenderer[] array = lines;
-			foreach (LineRenderer lineRenderer in array)
+			foreach (LineRenderer line in array)
 			{
-				if (lineRenderer != null)
+				if (line != null)
 				{
-					Object.Destroy(lineRenderer.gameObject);
+					Object.Destroy(line.gameObject);
 				}
 			}
 			MC_Redo.Impact(tip, pink, 1.2f, MC_Redo.ImpactStyle.Pierce);
@@ -471,9 +471,9 @@ public static partial class MC_Redo
 				// glows spiral at 12 radians per charge while the radius shrinks from 0.9 to 0.1.
 				float f = (Time.time - t0) / charge;
 				Vector3 a = Hands(c, 0.8f);
-				Vector3 vector = (side * Mathf.Cos(f * 12f) + Vector3.up * Mathf.Sin(f * 12f)) * Mathf.Lerp(0.9f, 0.1f, f);
-				MC_FxPlus.Glow(a + vector, gold, 0.6f + f, 0.08f, inPlace: true);
-				MC_FxPlus.Glow(a - vector, fx, 0.6f + f, 0.08f, inPlace: true);
+				Vector3 swirl = (side * Mathf.Cos(f * 12f) + Vector3.up * Mathf.Sin(f * 12f)) * Mathf.Lerp(0.9f, 0.1f, f);
+				MC_FxPlus.Glow(a + swirl, gold, 0.6f + f, 0.08f, inPlace: true);
+				MC_FxPlus.Glow(a - swirl, fx, 0.6f + f, 0.08f, inPlace: true);
 				yield return Wait(0.03f);
 			}
 			if (!Alive(c.data))
@@ -519,14 +519,14 @@ public static partial class MC_Redo
 
 		private static void FormStay(MC_AbilityCtx c, Color col, float secs, MC_FormLook.Look look, float flames = 1f)
 		{
-			Transform transform = c.data.mainRig.transform;
+			Transform body = c.data.mainRig.transform;
 			// A look with ki set replaces the flame and ground glow. Any non-null look is still
 			// started.
 			if (look == null || !look.ki)
 			{
-				MC_FxPlus.Flames(transform, col, secs, 90f * flames, CrossMax * Mathf.Sqrt(flames), 0.5f, 0.55f);
-				MC_FxPlus.Flames(transform, MC_FxPlus.Hot(col, 0.7f), secs, 35f * flames, CleaveMax, 0.25f, 0.3f);
-				MC_FxPlus.GroundGlow(transform, c.Feet, col, 3.5f, secs).pulse = 0.3f;
+				MC_FxPlus.Flames(body, col, secs, 90f * flames, CrossMax * Mathf.Sqrt(flames), 0.5f, 0.55f);
+				MC_FxPlus.Flames(body, MC_FxPlus.Hot(col, 0.7f), secs, 35f * flames, CleaveMax, 0.25f, 0.3f);
+				MC_FxPlus.GroundGlow(body, c.Feet, col, 3.5f, secs).pulse = 0.3f;
 			}
 			if (look != null)
 			{
@@ -583,17 +583,17 @@ public static partial class MC_Redo
 				yield return Wait(0.8f);
 				if (Alive(c.data))
 				{
-					DataHandler dataHandler = null;
+					DataHandler foe = null;
 					// Only the first foe the search returns is zapped.
 					foreach (DataHandler item in Foes(c, c.Pos, 4f))
 					{
-						dataHandler = item;
+						foe = item;
 						break;
 					}
-					if (dataHandler != null)
+					if (foe != null)
 					{
-						MC_Vfx.Lightning(c.Pos, dataHandler.mainRig.position, spark, 0.07f, 0.2f, 8, 0.4f);
-						Hurt(c, dataHandler, arc, MC_Redo.Flat(dataHandler.mainRig.position - c.Pos) * 3f, 1f);
+						MC_Vfx.Lightning(c.Pos, foe.mainRig.position, spark, 0.07f, 0.2f, 8, 0.4f);
+						Hurt(c, foe, arc, MC_Redo.Flat(foe.mainRig.position - c.Pos) * 3f, 1f);
 					}
 				}
 			}
