@@ -331,7 +331,7 @@ namespace GarneNo
             Vector3 side = Vector3.Cross(Vector3.up, dir);
             Vector3[] path = new Vector3[8];
             for (int i = 0; i < path.Length; i++)
-                path[i] = MC_PFx.Ground(start + dir * c.radius * i / (float)(path.Length - 1)) + Vector3.up * 0.05f;
+                path[i] = MC_PFx.Ground(start + dir * c.radius * i / (path.Length - 1)) + Vector3.up * 0.05f;
             // The wide pale strip outlasts the narrow core by 0.5 s.
             MC_FxPlus.BeamPiece(path, new Color(0.82f, 0.94f, 1f, 0.55f), 2.6f, hold + 0.5f, 0.3f).thinTo = 1f;
             MC_FxPlus.BeamPiece(path, new Color(0.6f, 0.85f, 1f, 0.8f), 0.6f, hold, 0.3f).thinTo = 1f;

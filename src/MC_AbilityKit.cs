@@ -42,7 +42,7 @@ namespace GarneNo
 
         /// <summary>Seal slot <paramref name="i"/>'s cast: while sealed, <see cref="Fire"/> refuses any
         /// call that does not name a blueprint as its power source.</summary>
-        private static long SealKey(MC_UnitPowers host, int i) { return (long)host.GetInstanceID() * 64L + i; }
+        private static long SealKey(MC_UnitPowers host, int i) { return host.GetInstanceID() * 64L + i; }
         /// <summary>
         /// The key is instance ID × 64 + slot, so ID 10, slot 2 gives 642. Keys stay distinct per
         /// host only while the slot index is within 0..63.
@@ -1174,7 +1174,7 @@ namespace GarneNo
             {
                 // Shots spread evenly across the fan. Five shots over 60 degrees fly at −30, −15,
                 // 0, 15 and 30.
-                float yaw = shots == 1 ? 0f : Mathf.Lerp(-fan / 2f, fan / 2f, (float)p / (float)(shots - 1));
+                float yaw = shots == 1 ? 0f : Mathf.Lerp(-fan / 2f, fan / 2f, (float)p / (shots - 1));
                 Quaternion rot = Quaternion.AngleAxis(yaw, Vector3.up) * Quaternion.LookRotation(dir) * Quaternion.Euler(-lift, 0f, 0f);
                 GameObject shot = UnityEngine.Object.Instantiate<GameObject>(projectile, origin, rot);
                 TeamHolder teamHolder = shot.GetComponent<TeamHolder>();

@@ -714,7 +714,7 @@ namespace GarneNo
             {
                 // Lances are evenly spaced up to the full reach. With 5 lances and 15 m, they
                 // stand at 3, 6, 9, 12 and 15 m.
-                Vector3 spot = MC_PFx.Ground(c.Feet + dir * reach * i / (float)n);
+                Vector3 spot = MC_PFx.Ground(c.Feet + dir * reach * i / n);
                 MC_FxPlus.GroundGlow(null, spot, A(Dark, 0.8f), 1.6f, 1.2f);
                 MC_FxPlus.Streaks(spot, new Color(0.9f, 0.85f, 0.7f), 6, 5f, 0.4f, 0.06f, 1.5f);
                 // The last lance is 1.5× taller and wider.

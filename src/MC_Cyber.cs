@@ -41,12 +41,12 @@ namespace GarneNo
             if (d == null || d.unit == null)
                 return null;
             var mine = d.unit.GetComponent<MC_Cyber>();
-            if ((UnityEngine.Object)mine != null)
+            if (mine != null)
                 return mine;
             mine = d.unit.gameObject.AddComponent<MC_Cyber>();
             mine.data = d;
             var bp = d.unit.unitBlueprint;
-            if ((UnityEngine.Object)bp != null)
+            if (bp != null)
             {
                 mine.ramMax = Mathf.Max(1f, MC_UnitPowerStore.F(bp, "cyber.ram"));
                 mine.ramRegen = Mathf.Max(0f, MC_UnitPowerStore.F(bp, "cyber.ramRegen"));
@@ -237,7 +237,7 @@ namespace GarneNo
 
         private void Glitching(int st)
         {
-            if ((UnityEngine.Object)data.unit == (UnityEngine.Object)null)
+            if (data.unit == null)
                 return;
             // a live second ghost, red and cyan, and a hand jerked off target
             MC_FxPlus.GhostUnit(data.unit, Vector3.right * 0.08f, new Color(1f, 0.1f, 0.2f, 0.4f), 0.08f);

@@ -63,7 +63,7 @@ namespace GarneNo
                 team = c.Team,
                 centre = centre,
                 radius = radius,
-                power = (Mathf.Max(1f, (float)c.amount) + 30f) * Mathf.Max(1f, radius) * MC_DomainRules.LevelPower(c),
+                power = (Mathf.Max(1f, c.amount) + 30f) * Mathf.Max(1f, radius) * MC_DomainRules.LevelPower(c),
                 caster = c.data,
                 colour = colour,
                 name = MC_AnimeKit.AbilityName(c),

@@ -747,7 +747,7 @@ namespace GarneNo
             {
                 // Behind the cast at 0.3 r and 0.42 r to each side, so with radius 20 each torii
                 // stands 6 back and 8.4 out.
-                Vector3 at = back * radius * 0.3f + side * (float)i * radius * 0.42f;
+                Vector3 at = back * radius * 0.3f + side * i * radius * 0.42f;
                 Quaternion rot = Quaternion.LookRotation(-at.normalized);
                 var torii = MC_Models.Spawn("torii", root);
                 // A missing torii skips only that one.

@@ -37,11 +37,11 @@ namespace GarneNo
         // ---- targeting & anchors -------------------------------------------------------------------------------
 
         /// <summary>The unit's right hand and chest, falling back to an offset from the main rig when the part is missing.</summary>
-        public static Vector3 Hand(DataHandler d) => d == null || d.mainRig == null ? Vector3.zero : d.rightHand != null ? (Vector3)d.rightHand.position : d.mainRig.position + Vector3.up * 0.4f;
+        public static Vector3 Hand(DataHandler d) => d == null || d.mainRig == null ? Vector3.zero : d.rightHand != null ? d.rightHand.position : d.mainRig.position + Vector3.up * 0.4f;
         /// <summary>
         /// Returns zero when the unit or its main rig is null.
         /// </summary>
-        public static Vector3 Chest(DataHandler d) => d == null || d.mainRig == null ? Vector3.zero : d.torso != null ? (Vector3)d.torso.position : d.mainRig.position + Vector3.up * 0.3f;
+        public static Vector3 Chest(DataHandler d) => d == null || d.mainRig == null ? Vector3.zero : d.torso != null ? d.torso.position : d.mainRig.position + Vector3.up * 0.3f;
 
         public static Anchor AtUnit(DataHandler d)
         {

@@ -314,7 +314,7 @@ namespace GarneNo
             // Target level is power × form × (1 + 0.1 per stack) × 0.6–1.0 by health. For example,
             // 5000 × 2 × 1.1 at full health gives 11000.
             float wanted = power * MC_HeroKits.FormMultiplier(data) * (1f + stacks * 0.1f)
-                         * Mathf.Lerp(0.6f, 1f, data.health / Mathf.Max(1f, (float)data.maxHealth));
+                         * Mathf.Lerp(0.6f, 1f, data.health / Mathf.Max(1f, data.maxHealth));
             // This eases toward the target at a rate of 2 per second instead of jumping to it.
             value = Mathf.Lerp(value, wanted, Time.deltaTime * 2f);
             // The shout fires once per component.

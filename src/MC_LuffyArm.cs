@@ -381,7 +381,7 @@ namespace GarneNo
             if (!Active) yield break;
             gear = to;
             if (banners) MC_Banner.Show(MC_Luffy.GearNames[to],
-                to == 3 ? MC_Luffy.Red : (Color)Color.white);
+                to == 3 ? MC_Luffy.Red : Color.white);
             MC_Vfx.HitStop(0.06f);
             // Ring radius grows with the gear, 6 for Second and 10 for Fourth; the shake is 0.23
             // for Second and 0.39 for Fourth.

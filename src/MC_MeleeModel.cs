@@ -1172,7 +1172,7 @@ namespace GarneNo
 				// Entries last as long as this component.
 				adapted.TryGetValue(h.target, out var value);
 				adapted[h.target] = value + 1;
-				h.mult *= 1f + Mathf.Min(1.5f, (float)value * 0.15f);
+				h.mult *= 1f + Mathf.Min(1.5f, value * 0.15f);
 				// The label shows on every third hit on the same target.
 				if (effects && (value + 1) % 3 == 0 && h.target.mainRig != null)
 				{

@@ -127,7 +127,7 @@ namespace GarneNo
                 MC_FxRework.Ring(c.Pos, Vector3.up, spark, 0.3f, range, 0.35f);
                 MC_Redo.R.StartCoroutine(MC_FxPlus.Shield(
                     c.Feet, range, third, spark, () => MC_PFx.Alive(c.data),
-                    ((Component)c.data.mainRig).transform));
+                    c.data.mainRig.transform));
                 // Each shot is reversed only once. A shot without a TeamHolder never changes team,
                 // so this set is all that stops it being flipped again on every frame it stays
                 // inside the barrier.

@@ -68,7 +68,7 @@ namespace GarneNo
                 {
                     // The volley fans evenly across the spread. Five shots over 80 degrees go at
                     // -40, -20, 0, 20 and 40. A single shot goes straight.
-                    Vector3 d = Quaternion.AngleAxis(n == 1 ? 0f : Mathf.Lerp(-spread * 0.5f, spread * 0.5f, (float)i / (float)(n - 1)), Vector3.up) * aim;
+                    Vector3 d = Quaternion.AngleAxis(n == 1 ? 0f : Mathf.Lerp(-spread * 0.5f, spread * 0.5f, (float)i / (n - 1)), Vector3.up) * aim;
                     DataHandler pick = null; float best = 20f;
                     // The foe list is taken once before the volley, so the Alive check skips units
                     // that die partway through. Only foes within 20 degrees of a shot's line are

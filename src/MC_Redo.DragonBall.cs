@@ -20,9 +20,9 @@ public static partial class MC_Redo
 			// hover time both scale by 0.09 per hit so they outlast the combo. With 10 hits the
 			// combo takes about 0.85 s, hover 1.3 s and upright 1.9 s.
 			int hits = Mathf.Clamp(c.count, 3, 20);
-			MC_StayUpright.For(c.data, (float)hits * 0.09f + 1f);
+			MC_StayUpright.For(c.data, hits * 0.09f + 1f);
 			MC_UnitOps.Impulse(target, Vector3.up * 7f);
-			MC_HoverStart(target, (float)hits * 0.09f + 0.4f);
+			MC_HoverStart(target, hits * 0.09f + 0.4f);
 			Vector3 from = c.Pos;
 			float angle = Random.Range(0f, 360f);
 			for (int i = 0; i < hits; i++)
@@ -549,7 +549,7 @@ public static partial class MC_Redo
 			Color fx = Col(c, MC_HeroKits.SsjGold);
 			float secs = Mathf.Max(1f, c.duration);
 			// amount 50 gives fury 0.5 and an aura scale of 1.25.
-			float fury = (float)c.amount / 100f;
+			float fury = c.amount / 100f;
 			MC_HeroFx.Say(c.data, "HAAAAAAA!!", fx, 1.1f, 1f);
 			MC_FxRework.Strike(c.Feet, fx, 1f);
 			MC_Vfx.HitStop(0.06f);
@@ -564,7 +564,7 @@ public static partial class MC_Redo
 			Color fx = Col(c, MC_HeroKits.SsjGold);
 			Color spark = new Color(0.6f, 0.85f, 1f);
 			float secs = Mathf.Max(1f, c.duration);
-			float fury = (float)c.amount / 100f;
+			float fury = c.amount / 100f;
 			MC_HeroFx.Say(c.data, "HAAAAA!!", fx, 1.1f, 1.2f);
 			FormBurst(c, fx, 1.25f, "SUPER SAIYAN 2");
 			for (int i = 0; i < 6; i++)
@@ -575,7 +575,7 @@ public static partial class MC_Redo
 			FormStay(c, fx, secs, MC_FormLook.Saiyan("Super Saiyan 2", fx), 1.2f);
 			float end = Time.time + secs;
 			// amount 100 gives 30 damage per zap.
-			float arc = 15f + (float)c.amount * 0.15f;
+			float arc = 15f + c.amount * 0.15f;
 			while (Time.time < end && Alive(c.data))
 			{
 				// The wait comes before the check, so the first zap is 0.8 s in and one can land

@@ -328,7 +328,7 @@ namespace GarneNo
             // Seven pieces run from 0.3 below to 0.42 above the rig, 0.2 behind it, each a step
             // round the hue wheel.
             for (int k = 0; k < 7; k++)
-                MC_FxPlus.GlowPiece(anchor.position + Vector3.up * (k * 0.12f - 0.3f) - anchor.forward * 0.2f, Color.HSVToRGB((float)k / 7f, 0.7f, 1f), 0.3f, 0.6f, k % 2 == 0).follow = anchor;
+                MC_FxPlus.GlowPiece(anchor.position + Vector3.up * (k * 0.12f - 0.3f) - anchor.forward * 0.2f, Color.HSVToRGB(k / 7f, 0.7f, 1f), 0.3f, 0.6f, k % 2 == 0).follow = anchor;
             int shards = player ? 10 : 6;
             for (int k = 0; k < shards; k++)
                 R.StartCoroutine(Shard(at + Vector3.up * 1.2f, Quaternion.AngleAxis(k * (360f / shards) + UnityEngine.Random.Range(-6f, 6f), Vector3.up) * Vector3.forward));
@@ -469,7 +469,7 @@ namespace GarneNo
             MC_FxRework.Go(MC_FxPlus.TintBody(d.unit, Color.HSVToRGB(UnityEngine.Random.value, 0.5f, 1f), 0.8f, 0.4f, 6f, 0.6f));
             var anchor = d.mainRig.transform;
             for (int k = 0; k < 7; k++)
-                MC_FxPlus.GlowPiece(anchor.position + Vector3.up * (k * 0.12f - 0.3f) - anchor.forward * 0.2f, Color.HSVToRGB((float)k / 7f, 0.7f, 1f), 0.35f, 0.8f, k % 2 == 0).follow = anchor;
+                MC_FxPlus.GlowPiece(anchor.position + Vector3.up * (k * 0.12f - 0.3f) - anchor.forward * 0.2f, Color.HSVToRGB(k / 7f, 0.7f, 1f), 0.35f, 0.8f, k % 2 == 0).follow = anchor;
             for (int k = 0; k < 20; k++)
                 R.StartCoroutine(Shard(at + Vector3.up * 1.2f, Quaternion.AngleAxis(k * 18f + UnityEngine.Random.Range(-6f, 6f), Vector3.up) * Vector3.forward));
             MC_Waves.Ring(at, 10f, 0.4f, 0.1f);

@@ -430,7 +430,7 @@ namespace GarneNo {
                     MC_SigFx.Aura(rig, who.kind, color, b, life, fam);
                 // The ground burst is drawn even when AuraOn is off. Its radius is 1.4 + 0.4 ×
                 // weight: 2.6 at weight 3, 2.2 at weight 2 and 1.8 at weight 1.
-                MC_SigFx.Ground(rig, color, 1.4f + 0.4f * (float)weight, wind + 0.1f, weight, fam);
+                MC_SigFx.Ground(rig, color, 1.4f + 0.4f * weight, wind + 0.1f, weight, fam);
             } else if (weight == 2 && casts % 2 == 1) {
                 // Medium casts with an odd count get only this small ring and skip the hand
                 // gather. Medium casts with an even count fall through to the gather.
@@ -443,12 +443,12 @@ namespace GarneNo {
                 Transform hand = ((data.rightHand != null) ? data.rightHand : rig);
                 Color col = jujutsu ? MoveColour(a.Name, color) : ki ? KiColour(a.Name, color) : color;
                 // The size is 0.22 + 0.1 × weight, so 0.42 at weight 2 and 0.52 at weight 3.
-                MC_SigFx.Gather(hand, col, 0.22f + 0.1f * (float)weight, wind * 0.85f, fam);
+                MC_SigFx.Gather(hand, col, 0.22f + 0.1f * weight, wind * 0.85f, fam);
                 // Hollow Purple adds Gojo's blue on the left hand and red on the right, each of
                 // size 0.3 + 0.17 × 3 = 0.81. Without a left hand only the purple gather is shown.
                 if (a.Name.StartsWith("Hollow Purple") && data.leftHand != null) {
-                    MC_SigFx.Gather(data.leftHand, Gojo.a, 0.3f + 0.17f * (float)weight, wind * 0.85f, fam);
-                    MC_SigFx.Gather(hand, new Color(1f, 0.15f, 0.15f), 0.3f + 0.17f * (float)weight, wind * 0.85f, fam);
+                    MC_SigFx.Gather(data.leftHand, Gojo.a, 0.3f + 0.17f * weight, wind * 0.85f, fam);
+                    MC_SigFx.Gather(hand, new Color(1f, 0.15f, 0.15f), 0.3f + 0.17f * weight, wind * 0.85f, fam);
                 }
             }
         }

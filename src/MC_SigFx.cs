@@ -872,7 +872,7 @@ namespace GarneNo
                     // is eroded fully outside that.
                     float k = Mathf.Clamp01(Mathf.Min(f * 5f, (1f - f) * 4f));
                     // At power 2 the column grows from about 2.6 to 3.7 units.
-                    float h = 2.6f * Mathf.Sqrt((float)power) * (0.7f + 0.3f * f);
+                    float h = 2.6f * Mathf.Sqrt(power) * (0.7f + 0.3f * f);
                     DrawNow(column, ColumnL, cel, A(col, 0.75f), ground,
                             Quaternion.Euler(0f, now * 30f, 0f),
                             new Vector3(radius * 1.5f, h, radius * 1.5f), 1f - k, seed);

@@ -1786,7 +1786,7 @@ namespace GarneNo
             ParticleSystem flamesL = MC_Vfx.Stream(nozL, glow, 60f, secs + 0.5f, 0.2f, 2.5f, 0.7f, 0.05f);
             ParticleSystem flamesR = MC_Vfx.Stream(nozR, glow, 60f, secs + 0.5f, 0.2f, 2.5f, 0.7f, 0.05f);
             var result = new Landing { landed = Vector3.zero, didLand = false };
-            var fly = ((Component)d.unit).gameObject.AddComponent<MC_JetFlight>();
+            var fly = d.unit.gameObject.AddComponent<MC_JetFlight>();
             fly.data = d; fly.target = target; fly.flyUntil = Time.time + secs; fly.height = height;
             // A dive needs a target, so with no enemy found the flight just ends.
             fly.dive = dive && target != null;

@@ -169,7 +169,7 @@ namespace GarneNo
                 MemberInfo m = Member(name);
                 // Only float values are kept. A missing member, an unreadable property or another
                 // type leaves the stat out of the template.
-                object value = m is FieldInfo ? (object)((FieldInfo)m).GetValue(unit)
+                object value = m is FieldInfo ? ((FieldInfo)m).GetValue(unit)
                     : m is PropertyInfo && ((PropertyInfo)m).CanRead ? ((PropertyInfo)m).GetValue(unit, null) : null;
                 // Invariant culture keeps the decimal point the same whatever the machine's
                 // locale, matching the parse in ApplyTo.
