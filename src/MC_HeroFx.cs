@@ -68,8 +68,7 @@ namespace GarneNo
           float nz = Mathf.Abs(Hash(Mathf.FloorToInt(u * 90f) * 31 + Mathf.FloorToInt(v * 30f)));
           // A 0.05 soft ramp at the rim. In the outer 30% of the half-width, noisy cells drop to
           // 0.3 to give the hairy edge.
-          float edge = Mathf.Clamp01((thick - d) / 0.05f) * ((d > thick * 0.7f && nz < 0.4f) ? 0.3f : 1f);
-          return edge;
+          return Mathf.Clamp01((thick - d) / 0.05f) * ((d > thick * 0.7f && nz < 0.4f) ? 0.3f : 1f);
         }, TextureWrapMode.Clamp);
         return brush;
       }

@@ -269,8 +269,7 @@ namespace GarneNo
 				WeaponItem weaponItem = GetComponent<WeaponItem>();
 				if (weaponItem != null && weaponItem.Entity != null)
 				{
-					UnityEngine.Object item = MC_DatabaseMaster._instance.GetItemByGUID(weaponItem.Entity.GUID, AssetType.Prefab);
-					GameObject prefab = item as GameObject;
+					GameObject prefab = MC_DatabaseMaster._instance.GetItemByGUID(weaponItem.Entity.GUID, AssetType.Prefab) as GameObject;
 					if (prefab != null)
 					{
 						// The 0.01 floor avoids dividing by zero in Build; Abs handles mirrored

@@ -400,8 +400,7 @@ public static partial class MC_Redo
 				}
 				yield return null;
 			}
-			LineRenderer[] array = lines;
-			foreach (LineRenderer line in array)
+			foreach (LineRenderer line in lines)
 			{
 				if (line != null)
 				{
