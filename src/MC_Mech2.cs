@@ -1074,7 +1074,7 @@ namespace GarneNo {
             var conds = string.Join("/", ComboConds);
             l.Add(D("step1", UI_FieldType.Enum, slots, 0));
             // Step 1 fires by its own trigger, so only steps 2 to 6 carry a condition.
-            for (var i = 2; i <= 6; i++) {
+            for (var i = 2; i <= ComboSteps; i++) {
                 l.Add(D("step" + i, UI_FieldType.Enum, MC_AbilityCatalog.SlotChoices("Step " + i, "None"), 0));
                 l.Add(D("cond" + i, UI_FieldType.Enum, "Step " + i + " only if:" + conds, 0));
             }
@@ -1095,7 +1095,7 @@ namespace GarneNo {
             }
 
             var b = new StringBuilder("Combo chain:");
-            for (var i = 1; i <= 6; i++) {
+            for (var i = 1; i <= ComboSteps; i++) {
                 var a = MC_UnitPowerStore.I(bp, "m2combo.step" + i);
                 if (a > 0) {
                     // The summary lists the stored slot picks as numbers; empty steps are left

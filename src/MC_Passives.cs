@@ -1920,7 +1920,7 @@ namespace GarneNo
         public static bool Wants(UnitBlueprint bp)
         {
             // A blueprint counts only if at least one of its eight slots is enabled.
-            for (int i = 1; i <= 8; i++)
+            for (int i = 1; i <= Slots; i++)
                 if (MC_UnitPowerStore.B(bp, "psv" + i + ".enabled")) return true;
             return false;
         }
@@ -1949,7 +1949,7 @@ namespace GarneNo
             // Slots are rebuilt from the blueprint on each Init.
             slots.Clear();
             UnitBlueprint bp = u.unitBlueprint;
-            for (int i = 1; i <= 8 && bp != null; i++)
+            for (int i = 1; i <= Slots && bp != null; i++)
             {
                 string prefix = "psv" + i;
                 if (!MC_UnitPowerStore.B(bp, prefix + ".enabled")) continue;

@@ -92,7 +92,7 @@ namespace GarneNo
                             // An existing premade can count as old only while Marker is missing.
                             // Once a run with no failures writes Marker, these units are not
                             // rewritten again until someone deletes that file.
-                            bool wasOld = version && MC_UnitPowerStore.I(existing, "premade.version") < 9;
+                            bool wasOld = version && MC_UnitPowerStore.I(existing, "premade.version") < Version;
                             bool wasOldHero = rework && Reworked.Contains(h.name)
                                 && MC_UnitPowerStore.I(existing, "premade.hero") < HeroVer(h.name);
                             if (wasOld || wasOldHero)
@@ -190,7 +190,7 @@ namespace GarneNo
         // base weapon nearest its length and given its preset, once.
         static void EnsureWeapons(string dir)
         {
-            string path = Path.Combine(dir, "premade_weapons_v" + 2 + ".dat");
+            string path = Path.Combine(dir, "premade_weapons_v" + WeaponsVersion + ".dat");
             // The list written by the set before this one.
             string oldPath = Path.Combine(dir, "premade_weapons.dat");
             var done = ReadLines(path);

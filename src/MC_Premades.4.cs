@@ -216,7 +216,7 @@ namespace GarneNo
                     Debug.LogWarning($"UC++ : premade {h.name}: eye style not set: {e.Message}");
                 }
             }
-            MC_UnitPowerStore.Set(bp, "premade.version", 9);
+            MC_UnitPowerStore.Set(bp, "premade.version", Version);
             // This is matched on the full name, " (Clan Head)" included. The outfit lookup drops
             // that suffix.
             if (Reworked.Contains(h.name))
@@ -326,20 +326,20 @@ namespace GarneNo
         private static readonly Dictionary<string, object[][]> PremadeTerrain = new Dictionary<string, object[][]>
         {
             { "Aang", new[] {
-                new object[] { "Earth Wall", 77, 0f, 12f },
-                new object[] { "Rip and Throw Boulder", 17, 8f, 9f },
-                new object[] { "Stone Spikes", 14, 3f, 12f } } },
+                new object[] { "Earth Wall", ShotIncoming, 0f, 12f },
+                new object[] { "Rip and Throw Boulder", EnemyFar, 8f, 9f },
+                new object[] { "Stone Spikes", Crowd, 3f, 12f } } },
             { "Hulk", new[] {
-                new object[] { "Rip and Throw Boulder", 17, 8f, 9f },
-                new object[] { "Throw Map Prop", 0, 12f, 12f } } },
+                new object[] { "Rip and Throw Boulder", EnemyFar, 8f, 9f },
+                new object[] { "Throw Map Prop", Every, 12f, 12f } } },
             { "Shigeo Kageyama (Mob)", new[] {
-                new object[] { "Throw Map Prop", 17, 8f, 10f } } },
+                new object[] { "Throw Map Prop", EnemyFar, 8f, 10f } } },
             { "Darth Vader", new[] {
-                new object[] { "Throw Map Prop", 17, 8f, 12f } } },
+                new object[] { "Throw Map Prop", EnemyFar, 8f, 12f } } },
             { "Eren Yeager", new[] {
-                new object[] { "Rip and Throw Boulder", 17, 10f, 12f } } },
+                new object[] { "Rip and Throw Boulder", EnemyFar, 10f, 12f } } },
             { "Saitama", new[] {
-                new object[] { "Rip and Throw Boulder", 17, 12f, 20f } } },
+                new object[] { "Rip and Throw Boulder", EnemyFar, 12f, 20f } } },
         };
 
         private static void AddTerrain(List<UnitBlueprint> made)
