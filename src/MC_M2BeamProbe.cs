@@ -5,7 +5,7 @@ namespace GarneNo;
 /// <summary>
 /// Attached to the pilot holding a beam: ties it to the beam clash, keeps the clash alive
 /// while they hold, steers it softly, and severs it the moment they cannot — with a small
-/// kickback and a cut lockout before they can raise a new one (mid2 §4).
+/// kickback and a cut lockout before they can raise a new one.
 ///
 /// Visuals borrow MC_CelBeam's ribbon where the engine has a beam mesh, and fall back to
 /// the two-line beam where it does not.
@@ -15,7 +15,7 @@ public class MC_M2BeamProbe : MonoBehaviour
     private const float Brace            = 0.3f;
     private const float LifeFloor        = 1.2f;
     private const float LifeCap          = 4f;
-    private const float SteerSpeed       = 1.5707964f; // rad/s, mid2 §3.3
+    private const float SteerSpeed       = 1.5707964f; // rad/s
 
     /// <summary>The cast being served; set in Begin.</summary>
     internal MC_AbilityCtx ctx;
@@ -96,7 +96,7 @@ public class MC_M2BeamProbe : MonoBehaviour
             entry = MC_BeamClash.Register(ctx, colour, Mathf.Max(1f, ctx.amount) / len, beamName);
         }
 
-        // Soft steering until the clash has begun (mid2 §3.3).
+        // Soft steering until the clash has begun.
         if (!entry.Holding && Time.time >= entry.ExtendUntil)
         {
             var lock_ = MC_AnimeKit.Target(ctx, length + 5f);
@@ -151,7 +151,7 @@ public class MC_M2BeamProbe : MonoBehaviour
         MC_Mech2.beamCut[ctx.unit] = Time.time + 1.5f; // kickback before a new beam (the cost)
         ctx.host?.M2Interrupt();
 
-        // The opponent's redirected energy bites on its way back (mid2 §4).
+        // The opponent's redirected energy bites on its way back.
         if (entry.backlash > 0f)
         {
             MC_PFx.Damage(h, entry.backlash, -dir);

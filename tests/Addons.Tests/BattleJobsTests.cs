@@ -1,4 +1,4 @@
-// Jobs 13, 14, 15 and 22: abilities firing on their triggers, passives and meters on the hit chain,
+// Abilities firing on their triggers, passives and meters on the hit chain,
 // domains (sure hit, clash) and the battle-end clean-up, through the pack as the start joins it.
 using System;
 using System.Linq;
@@ -34,7 +34,7 @@ public class BattleJobsTests
 
     static int Fired(string ability) { return MC_BattleLog.Entries.Count(e => e.ability == ability); }
 
-    // ----- job 13: abilities firing in battle on their triggers -------------------------------
+    // ----- abilities firing in battle on their triggers -------------------------------
 
     [Fact]
     public void AbilityFiresOnItsTriggerHurtsTheFoeAndIsCreditedToItsSlot()
@@ -178,7 +178,7 @@ public class BattleJobsTests
         });
     }
 
-    // ----- job 14: passives and meters on the hit chain ---------------------------------------
+    // ----- passives and meters on the hit chain ---------------------------------------
 
     [Fact]
     public void AttackerPassiveRaisesItsHits()
@@ -338,7 +338,7 @@ public class BattleJobsTests
         });
     }
 
-    // ----- job 15: domains -------------------------------------------------------------------
+    // ----- domains -------------------------------------------------------------------
 
     const float Slash = 20f;
 
@@ -446,7 +446,7 @@ public class BattleJobsTests
         });
     }
 
-    // ----- job 22: battle-end clean-up -------------------------------------------------------
+    // ----- battle-end clean-up -------------------------------------------------------
 
     [Fact]
     public void BattleEndClearsDomainsClashesAndHeroState()

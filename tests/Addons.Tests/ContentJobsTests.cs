@@ -1,7 +1,6 @@
-// The pack's content jobs, through the start (Host.Start) and the core's hooks: premade units and
-// their faction, message and list filter (job 7), melee/projectile/stand presets (8), the premade
-// guns (9), the anime weapon packs (10), costumes and looks (11), the FX preview (12) and the save
-// guard (20).
+// The pack's content, through the start (Host.Start) and the core's hooks: premade units and
+// their faction, message and list filter, melee/projectile/stand presets, the premade guns, the
+// anime weapon packs, costumes and looks, the FX preview and the save guard.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -66,7 +65,7 @@ public class ContentJobsTests
         MC_Hooks.EnsurePremades();
     }
 
-    // ----- job 7: premade units, faction, message, list filter -----------------------------------
+    // ----- premade units, faction, message, list filter -----------------------------------
 
     [Fact]
     public void Premades_AreMadeWithTheirKitsAndFiledUnderTheFaction()
@@ -191,7 +190,7 @@ public class ContentJobsTests
         }
     }
 
-    // ----- job 8: melee, projectile and stand presets --------------------------------------------
+    // ----- melee, projectile and stand presets --------------------------------------------
 
     [Fact]
     public void MeleePresets_MakeEachAnimeWeaponWithItsOwnModel()
@@ -232,7 +231,7 @@ public class ContentJobsTests
         finally { Forget(bp, AssetType.Unit); }
     }
 
-    // ----- job 9: premade guns ---------------------------------------------------------------------
+    // ----- premade guns ---------------------------------------------------------------------
 
     [Fact]
     public void Guns_AreMadeFromGameGunsWithTheirOwnNumbersAndProjectiles()
@@ -275,7 +274,7 @@ public class ContentJobsTests
         Assert.Same(slugs[0], gun.GetComponentInChildren<RangeWeapon>(true).ObjectToSpawn);
     }
 
-    // ----- job 10: anime weapon packs ---------------------------------------------------------------
+    // ----- anime weapon packs ---------------------------------------------------------------
 
     [Fact]
     public void AnimeWeapons_GetTheirSignatureAndAnIconDrawnFromTheirModel()
@@ -344,7 +343,7 @@ public class ContentJobsTests
         }
     }
 
-    // ----- job 11: costumes and looks ---------------------------------------------------------------
+    // ----- costumes and looks ---------------------------------------------------------------
 
     [Fact]
     public void Costumes_DressKnownPremadesAsTheySpawn()
@@ -374,7 +373,7 @@ public class ContentJobsTests
         Assert.Equal(eyes, MC_UnitPowerStore.Raw(bp, "looks.eyeColour") != null);
     }
 
-    // ----- job 12: FX preview -------------------------------------------------------------------------
+    // ----- FX preview -------------------------------------------------------------------------
 
     [Fact]
     public void FxPreview_OpensFromTheEditorAndPlaysTheSlotOnThePreviewModel()
@@ -424,7 +423,7 @@ public class ContentJobsTests
         }
     }
 
-    // ----- job 20: save guard ---------------------------------------------------------------------------
+    // ----- save guard ---------------------------------------------------------------------------
 
     static string MirrorDir()
     {

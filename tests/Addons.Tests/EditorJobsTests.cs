@@ -1,4 +1,4 @@
-// Jobs 1-6, 21 and 23: start-up, the ability catalog, the ability editor panel, the ability library,
+// Start-up, the ability catalog, the ability editor panel, the ability library,
 // the unit-editor sections, unit templates, save-compatibility renames and the Harmony patches,
 // through the hooks and entry points the core uses.
 using System;
@@ -37,7 +37,7 @@ public class EditorJobsTests : IDisposable
         typeof(MC_AbilityLibrary).GetField("entries", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
     }
 
-    // ----- job 1: start-up ----------------------------------------------------------------------
+    // ----- start-up ----------------------------------------------------------------------
 
     [Fact]
     public void Startup_RegistersThePackWithTheCore()
@@ -60,7 +60,7 @@ public class EditorJobsTests : IDisposable
         Assert.Equal(patches, MC_Hooks.Patch.Count);
     }
 
-    // ----- job 2: the ability catalog -----------------------------------------------------------
+    // ----- the ability catalog -----------------------------------------------------------
 
     [Fact]
     public void Catalog_JoinsBaseActionsAndEveryKitUnderKnownCategories()
@@ -98,7 +98,7 @@ public class EditorJobsTests : IDisposable
         Assert.Equal("Slot 3 (Meteor)", Row(ed, "MCU:ab1:chainTo").Value.Split("   (")[0]);
     }
 
-    // ----- job 3: the ability editor panel ------------------------------------------------------
+    // ----- the ability editor panel ------------------------------------------------------
 
     [Fact]
     public void Panel_ShowsTheSlotsOwnFieldsLabelsAndHeader()
@@ -204,7 +204,7 @@ public class EditorJobsTests : IDisposable
         Assert.Null(MC_UnitPowerStore.Raw(bp, "ab1.taunt"));
     }
 
-    // ----- job 4: the ability library -----------------------------------------------------------
+    // ----- the ability library -----------------------------------------------------------
 
     [Fact]
     public void Library_SavedSlotComesBackAsAPresetOnAnotherUnit()
@@ -281,7 +281,7 @@ public class EditorJobsTests : IDisposable
         Assert.Equal("Fair cost: " + MC_AbilityEd.WithAbilitiesHook(bp, bp.GetUnitCost(true)), ed.SummaryLines[0]);
     }
 
-    // ----- job 5: unit-editor sections and unit mechanics fields --------------------------------
+    // ----- unit-editor sections and unit mechanics fields --------------------------------
 
     [Fact]
     public void Sections_RegisterEveryPowerAndSummariseTheSwitchedOnOnes()
@@ -363,7 +363,7 @@ public class EditorJobsTests : IDisposable
         finally { Host.ClearUnits(); }
     }
 
-    // ----- job 6: unit templates ----------------------------------------------------------------
+    // ----- unit templates ----------------------------------------------------------------
 
     [Fact]
     public void Templates_SaveAUnitAndApplyItToAnother()
@@ -431,7 +431,7 @@ public class EditorJobsTests : IDisposable
         }
     }
 
-    // ----- job 21: save-compatibility renames ---------------------------------------------------
+    // ----- save-compatibility renames ---------------------------------------------------
 
     // A slot saved (here in the ability library) under an ability's old name is labelled and
     // fires under its current one.
@@ -457,7 +457,7 @@ public class EditorJobsTests : IDisposable
         finally { SetLibrary(); }
     }
 
-    // ----- job 23: the Harmony patches ----------------------------------------------------------
+    // ----- the Harmony patches ----------------------------------------------------------
 
     [Fact]
     public void FrozenUnit_DoesNotAttack()

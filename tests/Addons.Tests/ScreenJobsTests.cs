@@ -1,4 +1,4 @@
-// Jobs 16-19 of issue 10, through the pack as the start joins it (Host): time stop and freeze,
+// Through the pack as the start joins it (Host): time stop and freeze,
 // beam struggles, playable characters under possession, and the battle HUDs and debug lines.
 using System;
 using System.Collections.Generic;
@@ -33,7 +33,7 @@ public class ScreenJobsTests
         return Slot(bp, 1, action, "At battle start", new object[] { "target", 1 }.Concat(more).ToArray());
     }
 
-    // ------------------------------------------------------------------ 16: time stop and freeze
+    // ------------------------------------------------------------------ time stop and freeze
 
     [Fact]
     public void TimeStop_HoldsFoesAndTheirHits_ThenLandsTheHitsWhenTimeResumes()
@@ -146,7 +146,7 @@ public class ScreenJobsTests
         });
     }
 
-    // ------------------------------------------------------------------ 17: beam struggles
+    // ------------------------------------------------------------------ beam struggles
 
     // A Kamehameha (red) and a Galick Gun (blue) unit facing each other, spawned in that order
     // unless blueFirst.
@@ -262,7 +262,7 @@ public class ScreenJobsTests
         });
     }
 
-    // ------------------------------------------------------------------ 18: playable characters under possession
+    // ------------------------------------------------------------------ playable characters under possession
 
     const string Hero = "All Might (Prime \u2014 Playable)";
 
@@ -338,7 +338,7 @@ public class ScreenJobsTests
         });
     }
 
-    // ------------------------------------------------------------------ 19: the battle HUDs and debug lines
+    // ------------------------------------------------------------------ the battle HUDs and debug lines
 
     [Fact]
     public void TheTeamHud_ListsEachSidesAbilityUnits_InItsOwnColumn()
