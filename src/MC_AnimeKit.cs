@@ -494,6 +494,30 @@ namespace GarneNo
             return (p - (a + ab * t)).magnitude;
         }
 
+        // Resting scale of each body while a squash on it runs, and when the latest one ends, so a
+        // squash that starts over a running one keeps the resting scale, not a squashed one.
+        static readonly Dictionary<Transform, Vector3> restScale = new Dictionary<Transform, Vector3>();
+        static readonly Dictionary<Transform, float> squashEnd = new Dictionary<Transform, float>();
+
+        // The body's resting scale, for a squash of the given seconds starting now.
+        internal static Vector3 BeginSquash(Transform t, float seconds)
+        {
+            Vector3 rest;
+            float end;
+            if (!(squashEnd.TryGetValue(t, out end) && Time.time < end && restScale.TryGetValue(t, out rest)))
+                rest = t.localScale;
+            restScale[t] = rest;
+            squashEnd[t] = Time.time + seconds;
+            return rest;
+        }
+
+        // The squash that was to end then is over; when it is the latest, the resting scale is dropped.
+        internal static void EndSquash(Transform t, float end)
+        {
+            float last;
+            if (squashEnd.TryGetValue(t, out last) && last == end) { squashEnd.Remove(t); restScale.Remove(t); }
+        }
+
         internal static void Root(MC_AbilityCtx c, float seconds)
         {
             // A 0.05 move multiplier for the given seconds roots the caster almost completely.

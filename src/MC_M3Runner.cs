@@ -585,21 +585,13 @@ namespace GarneNo
             MC_MeleeFx.Play(16, h.point, h.dir, Color.white, 1.2f);
             StartCoroutine(Wobble(d));
         }
-        // Resting scale of each body while a wobble on it is running, and when that wobble began.
-        static readonly Dictionary<Transform, Vector3> wobbleBase = new Dictionary<Transform, Vector3>();
-        static readonly Dictionary<Transform, float> wobbleStart = new Dictionary<Transform, float>();
         // Two fading squash-and-stretch cycles on the body.
         static IEnumerator Wobble(DataHandler d)
         {
             if (d == null || d.unit == null) yield break;
             var t = d.unit.transform;
-            Vector3 baseScale;
-            float prevStart;
-            if (!(wobbleStart.TryGetValue(t, out prevStart) && Time.time < prevStart + 0.6f && wobbleBase.TryGetValue(t, out baseScale)))
-                baseScale = t.localScale;
+            var baseScale = MC_AnimeKit.BeginSquash(t, 0.6f);
             float t0 = Time.time;
-            wobbleBase[t] = baseScale;
-            wobbleStart[t] = t0;
             while (t != null && Time.time < t0 + 0.6f)
             {
                 float k = (Time.time - t0) / 0.6f;
@@ -611,8 +603,7 @@ namespace GarneNo
             }
             // The original scale is put back even if the loop ended early.
             if (t != null) t.localScale = baseScale;
-            float lastStart;
-            if (wobbleStart.TryGetValue(t, out lastStart) && lastStart == t0) { wobbleStart.Remove(t); wobbleBase.Remove(t); }
+            MC_AnimeKit.EndSquash(t, t0 + 0.6f);
         }
     }
 

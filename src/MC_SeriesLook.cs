@@ -377,18 +377,10 @@ public static void Chains(Transform from, List<DataHandler> to, float seconds, C
             // The stretch targets d.unit's transform, while the smoke uses mainRig.
             R.StartCoroutine(Stretch(d.unit.transform, 0.8f));
         }
-        // Resting scale of each body while a stretch on it is running, and when that stretch began.
-        static readonly Dictionary<Transform, Vector3> stretchBase = new Dictionary<Transform, Vector3>();
-        static readonly Dictionary<Transform, float> stretchStart = new Dictionary<Transform, float>();
         static IEnumerator Stretch(Transform t, float seconds)
         {
-            Vector3 baseScale;
-            float prevStart;
-            if (!(stretchStart.TryGetValue(t, out prevStart) && Time.time < prevStart + seconds && stretchBase.TryGetValue(t, out baseScale)))
-                baseScale = t.localScale;
+            Vector3 baseScale = MC_AnimeKit.BeginSquash(t, seconds);
             float t0 = Time.time;
-            stretchBase[t] = baseScale;
-            stretchStart[t] = t0;
             while (t != null && Time.time < t0 + seconds)
             {
                 float k = (Time.time - t0) / seconds;
@@ -401,8 +393,7 @@ public static void Chains(Transform from, List<DataHandler> to, float seconds, C
             // The captured scale is restored exactly, so any leftover drift from the last frame is
             // cleared.
             if (t != null) t.localScale = baseScale;
-            float lastStart;
-            if (stretchStart.TryGetValue(t, out lastStart) && lastStart == t0) { stretchStart.Remove(t); stretchBase.Remove(t); }
+            MC_AnimeKit.EndSquash(t, t0 + seconds);
         }
 
         /// Haki arcs: red lightning traced over the hands while it holds.

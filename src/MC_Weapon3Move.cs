@@ -930,10 +930,8 @@ namespace GarneNo {
             if (d == null || d.unit == null) yield break;
             // Two and a half squash cycles in 0.7 s, fading linearly from 40%. Height shrinks
             // while width grows, and the reverse.
-            Transform t = d.unit.transform; Vector3 baseScale; float t0 = Time.time;
             // A unit already wobbling keeps the scale it had before the first wobble began.
-            if (!wobbleBase.TryGetValue(t, out baseScale)) { baseScale = t.localScale; wobbleBase[t] = baseScale; }
-            int runs; wobbleRuns.TryGetValue(t, out runs); wobbleRuns[t] = runs + 1;
+            Transform t = d.unit.transform; Vector3 baseScale = MC_AnimeKit.BeginSquash(t, 0.7f); float t0 = Time.time;
             while (t != null && Time.time < t0 + 0.7f) {
                 float k = (Time.time - t0) / 0.7f;
                 float j = Mathf.Sin(k * Mathf.PI * 5f) * (1f - k) * 0.4f;
@@ -942,11 +940,8 @@ namespace GarneNo {
             }
             // The exact starting scale is restored, not one left partway through a cycle.
             if (t != null) t.localScale = baseScale;
-            if (wobbleRuns.TryGetValue(t, out runs) && runs > 1) wobbleRuns[t] = runs - 1;
-            else { wobbleRuns.Remove(t); wobbleBase.Remove(t); }
+            MC_AnimeKit.EndSquash(t, t0 + 0.7f);
         }
-        static readonly Dictionary<Transform, Vector3> wobbleBase = new Dictionary<Transform, Vector3>();
-        static readonly Dictionary<Transform, int> wobbleRuns = new Dictionary<Transform, int>();
 
         // ==============================================================
         // Samehada, Kubiki Houchou, Kunai, Gunbai, Dragon and Ruyi Jingu Bang.
