@@ -762,19 +762,13 @@ namespace GarneNo
             List<string> order = new List<string>(h.bases);
             order.Add("squire");
             order.Add("peasant");
-            int left = order.Count;
-            foreach (string basekey in order)
+            for (int i = 0; i < order.Count; i++)
             {
-                left--;
-                // Template falls back to the first unit when a key matches nothing. That fallback
-                // is used only for the last key; otherwise the next key is tried.
-                UnitBlueprint baseTemplate = Template(new[] { basekey });
+                // Template takes the first of the keys left that matches a game unit, and falls back
+                // to the first unit only when none does. A later key is reached only when a clone
+                // fails or has no Entity.
+                UnitBlueprint baseTemplate = Template(order.GetRange(i, order.Count - i).ToArray());
                 if (baseTemplate == null)
-                {
-                    continue;
-                }
-                string tn = (baseTemplate.Entity != null && !string.IsNullOrEmpty(baseTemplate.Entity.Name)) ? baseTemplate.Entity.Name : baseTemplate.name;
-                if (left > 0 && (baseTemplate.Entity == null || !tn.ToLowerInvariant().Contains(basekey)))
                 {
                     continue;
                 }
