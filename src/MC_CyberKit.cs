@@ -311,7 +311,14 @@ namespace GarneNo
                         MC_AnimeKit.Hurt(c, t, t.health + 99999f, Vector3.up, 0f);
                         MC_CyberFx.GlitchText(at + Vector3.up * 1.8f, "FLATLINED", new Color(1f, 0.2f, 0.25f), 0.8f);
                     }
-                    else MC_CyberFx.GlitchText(at + Vector3.up * 1.8f, "HACK FAILED", Cyan, 0.5f);
+                    else
+                    {
+                        // A healthy target is only stunned, and half the RAM comes back.
+                        MC_Cyber cyber = MC_Cyber.For(c.data);
+                        if (cyber != null) cyber.ram = Mathf.Min(cyber.ramMax, cyber.ram + Mathf.Max(0, c.count) * 0.5f);
+                        MC_TimedBuff.For(t)?.Set("mc_stun", 0.2f, -0.6f, 0f, 1f);
+                        MC_CyberFx.GlitchText(at + Vector3.up * 1.8f, "HACK FAILED", Cyan, 0.5f);
+                    }
                     break;
                 }
                 case "System Reset":

@@ -991,7 +991,7 @@ namespace GarneNo
             }
             else
             {
-                c.host.SummonCopies(c.bp, count, at, healthPercent, colour, 0f);
+                c.host.SummonCopies(c.bp, count, at, healthPercent, colour, 0f, size);
             }
         }
 

@@ -1292,7 +1292,7 @@ namespace GarneNo
             MC_PFx.Pulse(MC_PFx.Ground(pos),0.2f,2.5f,colour,0.12f,0.5f);
         }
 
-        internal void SummonCopies(UnitBlueprint what, int count, Vector3 pos, float healthPercent, Color colour, float poofAfter=0f)
+        internal void SummonCopies(UnitBlueprint what, int count, Vector3 pos, float healthPercent, Color colour, float poofAfter=0f, float size=1f)
         {
             summoned.RemoveAll(d=>d==null||!MC_PFx.Alive(d));
             // Copies are also capped by the whole summon family: with 7 in the family only 1 more
@@ -1300,7 +1300,7 @@ namespace GarneNo
             count=Mathf.Min(Mathf.Clamp(count,1,10),MaxSummons-Mathf.Max(summoned.Count,FamilySize(FamilyTop(data))));
             if(count<=0 || !EnemiesLeft()) return;
             int first=summoned.Count;
-            SpawnUnits(what,count,pos,1f,healthPercent,summoned);
+            SpawnUnits(what,count,pos,size,healthPercent,summoned);
             MC_PFx.Pulse(MC_PFx.Ground(pos),0.2f,2.5f,colour,0.12f,0.5f);
             // Copies that are not already clones are marked to vanish after poofAfter seconds.
             if(poofAfter>0f)

@@ -476,8 +476,8 @@ namespace GarneNo
             var v = new List<Vector3>
             {
                 new Vector3(-thick, y0, -width * 0.3f), new Vector3(thick, y0, -width * 0.3f),
-                new Vector3(-thick, y0, width),         new Vector3(thick, y0, width),
                 new Vector3(-thick, y1 - width * 0.6f, -width * 0.3f), new Vector3(thick, y1 - width * 0.6f, -width * 0.3f),
+                new Vector3(-thick, y0, width),         new Vector3(thick, y0, width),
                 new Vector3(-thick * 0.3f, y1, width),  new Vector3(thick * 0.3f, y1, width)
             };
             var t = new List<int> { 0, 2, 3, 0, 3, 1, 4, 5, 7, 4, 7, 6, 0, 1, 5, 0, 5, 4,

@@ -306,6 +306,36 @@ public class BattleJobsTests
         finally { MC_CombatHooks.ReworkedMoves.Value = reworked; MC_Mech2Cfg.TypeStatuses.Value = typeStatuses; }
     }
 
+    // With the reworked moves off, a Suicide hack on a healthy foe stuns it and gives half its RAM back,
+    // and Mahoraga with no unit picked summons copies at 1.6 times the size.
+    [Fact]
+    public void StockSuicideHackAndMahoragaKeepTheirPromises()
+    {
+        var hacker = Slot(Blank(), 1, "Suicide", "At battle start", "amount", 35f, "radius", 30f, "count", 6);
+        MC_UnitPowerStore.Set(hacker, "cyber.ram", 10f);
+        MC_UnitPowerStore.Set(hacker, "cyber.ramRegen", 0f);
+        var me = At(hacker, -3f, Team.Red);
+        var summoner = At(Slot(Blank(), 1, "Mahoraga", "At battle start", "amount", 0f, "count", 1), -5f, Team.Red);
+        var foe = At(Blank(), 3f, Team.Blue);
+        bool reworked = MC_CombatHooks.ReworkedMoves.Value;
+        MC_CombatHooks.ReworkedMoves.Value = false;
+        try
+        {
+            Battle(() =>
+            {
+                Host.Run(2f);
+                Assert.False(foe.data.Dead);
+                Assert.Equal(7f, MC_Cyber.For(me.data).ram, 2);
+                var copies = MC_PFx.Units().Where(d => d.team == Team.Red && d != me.data && d != summoner.data).ToList();
+                var sizes = copies.Select(d => d.unit.transform.localScale.y).ToList();
+                foreach (DataHandler d in copies) UnityEngine.Object.Destroy(d.unit.gameObject);
+                Assert.NotEmpty(sizes);
+                Assert.All(sizes, size => Assert.Equal(1.6f, size, 2));
+            });
+        }
+        finally { MC_CombatHooks.ReworkedMoves.Value = reworked; }
+    }
+
     [Fact]
     public void ZenkaiFromABigHitMakesTheSaiyanHitHarder()
     {

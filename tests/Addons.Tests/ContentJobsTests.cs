@@ -208,6 +208,26 @@ public class ContentJobsTests
         Assert.Contains(MC_ProjectilePresets.All, p => p.Name == "Smart Bullet");
     }
 
+    // Every face of Zangetsu's cleaver blade faces outwards.
+    [Fact]
+    public void Zangetsu_BladeFacesOutwards()
+    {
+        var holder = Blank();
+        holder.RightWeapon = OwnWeapon("Zangetsu");
+        Host.Spawn(holder, Vector3.zero, Team.Red);
+        try
+        {
+            Host.Run(0.5f);
+            Mesh blade = UnityEngine.Object.FindObjectsOfType<MeshFilter>().Select(f => f.sharedMesh).First(m => m != null && m.name == "MC_Cleaver");
+            Vector3[] v = blade.vertices;
+            int[] t = blade.triangles;
+            Vector3 centre = blade.bounds.center;
+            for (int i = 0; i < t.Length; i += 3)
+                Assert.True(Vector3.Dot(Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]), (v[t[i]] + v[t[i + 1]] + v[t[i + 2]]) / 3f - centre) > 0f);
+        }
+        finally { Host.ClearUnits(); }
+    }
+
     [Theory]
     [InlineData(0, false, "The World", false)]
     [InlineData(13, false, "The World", true)]
